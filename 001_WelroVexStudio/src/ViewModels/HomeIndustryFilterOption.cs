@@ -1,0 +1,35 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace WelroVex.Studio.ViewModels;
+
+/// <summary>Lọc theo ngành.</summary>
+public sealed partial class HomeIndustryFilterOption : ObservableObject
+{
+    public HomeIndustryFilterOption(string value, string label)
+    {
+        Value = value;
+        Label = label;
+    }
+
+    public string Value { get; }
+    public string Label { get; }
+
+    /// <summary>
+    /// Only selection is observable, so a bound chip can toggle it while Value and Label stay
+    /// fixed.
+    /// </summary>
+    [ObservableProperty] private bool _isSelected;
+}
+
+/// <summary>Lọc theo loại avatar.</summary>
+public sealed class HomeAvatarFilterOption
+{
+    public HomeAvatarFilterOption(string value, string label)
+    {
+        Value = value;
+        Label = label;
+    }
+
+    public string Value { get; }
+    public string Label { get; }
+}

@@ -1,0 +1,166 @@
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using WelroVex.Studio.Application.DependencyInjection;
+using WelroVex.Studio.Application.Packaging;
+using WelroVex.Studio.Application.Runtime;
+using WelroVex.Studio.Domain;
+using WelroVex.Studio.Infrastructure.Auth;
+using WelroVex.Studio.Infrastructure.Preferences;
+using WelroVex.Studio.Infrastructure.Spout;
+using WelroVex.Studio.Services;
+using Notification.Wpf;
+using CommonOptions = WelroVex.Studio.Infrastructure.Common.JsonSerializationDefaults;
+using System.Windows;
+using AppBackendClient = WelroVex.Studio.Application.Backend.BackendClient;
+using AppCompositorClient = WelroVex.Studio.Application.Compositor.CompositorClient;
+using AppLocalCapabilityStore = WelroVex.Studio.Application.LocalCapabilities.LocalCapabilityStore;
+using AppLogging = WelroVex.Studio.Application.Logging;
+using AppSecureUserStore = WelroVex.Studio.Application.Auth.SecureUserStore;
+using AppSourceDetector = WelroVex.Studio.Application.Sources.SourceDetector;
+using AppSpoutServerClient = WelroVex.Studio.Application.Spout.SpoutServerClient;
+using AppStudioPreferences = WelroVex.Studio.Application.Preferences.StudioPreferences;
+
+namespace WelroVex.Studio.ViewModels;
+
+public partial class ShellViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private bool _isAccountMenuOpen;
+
+    /// <summary>
+    /// Holds the enum's default value until a page is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private ShellPage _currentPage;
+
+    [ObservableProperty]
+    private string _currentUserEmail = "guest@app.example";
+
+    /// <summary>
+    /// Toolkit hook that runs only when the page actually changes, so setting the same page again
+    /// neither saves it nor refreshes the list.
+    /// </summary>
+    partial void OnCurrentPageChanged(ShellPage value)
+    {
+        // Runs before the Splash check, so every page change is saved, the home page included.
+        SaveLastActivePage();
+
+        // Auto-refresh session list whenever user navigates to the splash page.
+        if (value == ShellPage.Splash)
+            _ = RefreshSessionListForHomeAsync();
+    }
+
+    /// <summary>
+    /// Initials always follow the email, so assigning CurrentUserEmail is enough to update both the
+    /// initials and the avatar.
+    /// </summary>
+    partial void OnCurrentUserEmailChanged(string value)
+    {
+        UserInitials = GetInitials(value);
+    }
+
+    /// <summary>
+    /// Raising the change for UserAvatarBrush makes the avatar redraw whenever the initials change,
+    /// including when the email changes.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(UserAvatarBrush))]
+    private string _userInitials = "G";
+
+    [ObservableProperty]
+    private string _backendPlanLabel = "Free plan";
+
+    [ObservableProperty]
+    private string _planBadgeText = "ACTIVE";
+
+    [ObservableProperty]
+    private bool _showPlanBadge;
+
+    [ObservableProperty]
+    private bool _isFreePlan;
+
+    [ObservableProperty]
+    private bool _showUpgradeButton;
+
+    [ObservableProperty]
+    private string _upgradeLabel = "Upgrade";
+
+    [ObservableProperty]
+    private bool _planBadgeIsAccent;
+
+    [ObservableProperty]
+    private string _loginEmail = "";
+
+    [ObservableProperty]
+    private string _loginPassword = "";
+
+    [ObservableProperty]
+    private string _backendUrl;
+
+    [ObservableProperty]
+    private string _loginStatus = "Sign in to sync your WelroVex Cloud account.";
+
+    /// <summary>
+    /// Every status change re-runs UpdateLoginPanelCopy, so the panel texts follow the current
+    /// login status.
+    /// </summary>
+    partial void OnLoginStatusChanged(string value) => UpdateLoginPanelCopy();
+
+    [ObservableProperty]
+    private string _loginTitle = "WelroVex Cloud";
+
+    [ObservableProperty]
+    private string _loginSubtitle = "Sign in to sync your WelroVex Cloud account and use hosted backend features.";
+
+    [ObservableProperty]
+    private string _loginEmailLabel = "Email";
+
+    [ObservableProperty]
+    private string _loginPasswordLabel = "Password";
+
+    [ObservableProperty]
+    private string _backendUrlLabel = "Backend URL";
+
+    [ObservableProperty]
+    private string _loginForgotLabel = "Forgot password?";
+
+    [ObservableProperty]
+    private string _loginRegisterPrompt = "Don't have a WelroVex account?";
+
+    [ObservableProperty]
+    private string _loginRegisterLabel = "Create one now";
+
+    [ObservableProperty]
+    private string _loginLegalPrefix = "By signing in, you agree to the";
+
+    [ObservableProperty]
+    private string _loginTermsLabel = "Terms of Service";
+
+    [ObservableProperty]
+    private string _loginPrivacyLabel = "Privacy Policy";
+
+    [ObservableProperty]
+    private string _loginButtonLabel = "Sign in";
+
+    [ObservableProperty]
+    private string _loginKicker = "Welcome back";
+
+    [ObservableProperty]
+    private string _loginHeadline = "Sign in to your Welrovex account";
+
+    [ObservableProperty]
+    private string _loginDescription = "Access professional tools for your broadcast.";
+
+    [ObservableProperty]
+    private string _logoutLabel = "Logout";
+
+    [ObservableProperty]
+    private string _backToHomeLabel = "BACK TO HOME";
+
+    [ObservableProperty]
+    private string _sessionSelectLabel = "Session Select";
+
+    [ObservableProperty]
+    private string _mySessionsLabel = "MY SESSIONS";
+}

@@ -1,0 +1,205 @@
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.Mail;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Threading;
+using System.Security.Cryptography;
+using System.Web;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
+using WelroVex.Studio.Application.Integrations.GenAi.Commands;
+using WelroVex.Studio.Application.Assets.Queries;
+using WelroVex.Studio.Application.Integrations.ElevenLabs.Commands;
+using WelroVex.Studio.Application.Integrations.DeadSouls.Commands;
+using WelroVex.Studio.Domain.Captions;
+using WelroVex.Studio.Domain.Integrations.DeadSouls;
+using WelroVex.Studio.Application.Integrations.DeadSouls.Queries;
+using WelroVex.Studio.Application.Live.Models;
+using WelroVex.Studio.Application.Media.Commands;
+using WelroVex.Studio.Application.Media.Models;
+using WelroVex.Studio.Application.Media.Queries;
+using WelroVex.Studio.Application.Services;
+using WelroVex.Studio.Domain.Media;
+using WelroVex.Studio.Domain;
+using WelroVex.Studio.Domain.Integrations.ElevenLabs;
+using WelroVex.Studio.Models;
+using WelroVex.Studio.Views;
+using INotificationService = WelroVex.Studio.Services.INotificationService;
+using ProviderCatalogService = WelroVex.Studio.Application.Services.ProviderCatalogService;
+using WelroVex.Studio.Infrastructure.Audio.Abstractions;
+using Notification.Wpf;
+using DomainGlobalSetting = WelroVex.Studio.Domain.Settings.GlobalSetting;
+using DomainGeneratedVoice = WelroVex.Studio.Domain.Audio.GeneratedVoice;
+using DomainRemoteMediaLibraryItem = WelroVex.Studio.Domain.Media.RemoteMediaLibraryItem;
+using DomainSoundboardItem = WelroVex.Studio.Domain.Soundboards.SoundboardItem;
+using DomainSoundboardLibrary = WelroVex.Studio.Domain.Soundboards.SoundboardLibrary;
+using WelroVex.Studio.Infrastructure.Integrations.DeadSouls;
+
+namespace WelroVex.Studio.ViewModels;
+
+public partial class ShellViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private string exploreTabVoiceLabel = "TTS";
+
+    [ObservableProperty]
+    private string exploreFeatureTitle = "Voice Generation";
+
+    [ObservableProperty]
+    private string exploreFeatureSubtitle = "Synthesize speech or clone a voice";
+
+    [ObservableProperty]
+    private System.Windows.Media.ImageSource? exploreFeatureImage;
+
+    [ObservableProperty]
+    private string contactModalTitle = "Contact Support";
+
+    [ObservableProperty]
+    private string contactModalSubtitle = "Fill out the details below to reach our support team. We'll get back to you as soon as possible.";
+
+    [ObservableProperty]
+    private string contactFormName = string.Empty;
+
+    [ObservableProperty]
+    private string contactFormEmail = string.Empty;
+
+    [ObservableProperty]
+    private string contactFormSubject = string.Empty;
+
+    [ObservableProperty]
+    private string contactFormMessage = string.Empty;
+
+    [ObservableProperty]
+    private string contactCaptchaQuestion = string.Empty;
+
+    [ObservableProperty]
+    private string contactCaptchaInput = string.Empty;
+
+    [ObservableProperty]
+    private string contactFormStatus = string.Empty;
+
+    [ObservableProperty]
+    private string contactSendLabel = "Send Message";
+
+    [ObservableProperty]
+    private string contactNameLabel = "Your Name";
+
+    [ObservableProperty]
+    private string contactSubjectLabel = "Subject";
+
+    [ObservableProperty]
+    private string contactMessageLabel = "Message";
+
+    [ObservableProperty]
+    private string contactCaptchaLabel = "Security Check";
+
+    [ObservableProperty]
+    private string contactPhoneLabel = "Phone";
+
+    [ObservableProperty]
+    private string contactPhone = "+1 (555) 010-0000";
+
+    [ObservableProperty]
+    private string contactWebsiteLabel = "Website";
+
+    [ObservableProperty]
+    private string contactWebsite = "www.support-site.example";
+
+    [ObservableProperty]
+    private bool isSendingContact;
+
+    /// <summary>
+    /// The toolkit calls this only after the backing field has changed, so setting the same value
+    /// again does not restart the width animation or rewrite the tooltips.
+    /// </summary>
+    partial void OnIsHomeSidebarCollapsedChanged(bool value)
+    {
+        var target = value ? WebSidebarMaxWidth : WebSidebarMinWidth;
+        // The current HomeSidebarWidth is passed as the start, so a toggle during a running
+        // animation continues from the width reached so far.
+        AnimateHomeSidebarWidth(HomeSidebarWidth, target);
+
+        // The two tooltips always hold opposite texts and swap each time the flag flips.
+        SidebarCollapseTooltip = value
+            ? NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar")
+            : NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar");
+        SidebarExpandTooltip = value
+            ? NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar")
+            : NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar");
+    }
+
+    [ObservableProperty]
+    private bool isHomeSidebarCollapsed;
+
+    /// <summary>
+    /// These initializers call GetLocalized once, when the view model is constructed, so the texts
+    /// stay fixed unless something assigns them again.
+    /// </summary>
+    [ObservableProperty]
+    private string sidebarCollapseTooltip = NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar");
+
+    [ObservableProperty]
+    private string sidebarExpandTooltip = NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar");
+
+    [ObservableProperty]
+    private string navScriptsLabel = NotificationWindowModel.GetLocalized("Nav.Scripts", "Scripts");
+
+    [ObservableProperty]
+    private string navAvatarsLabel = NotificationWindowModel.GetLocalized("Nav.Avatars", "Avatars");
+
+    [ObservableProperty]
+    private string navProductsLabel = NotificationWindowModel.GetLocalized("Nav.Products", "Products");
+
+    [ObservableProperty]
+    private string navVoicesLabel = NotificationWindowModel.GetLocalized("Nav.Voices", "Voices");
+
+    /// <summary>
+    /// The session, product category and voice gender filters all share one filter pass, and a
+    /// change to any of them re-runs that whole pass.
+    /// </summary>
+    [ObservableProperty]
+    private HomeAvatarFilterOption selectedHomeSessionFilter = HomeAvatarFilterOption.All;
+
+    partial void OnSelectedHomeSessionFilterChanged(HomeAvatarFilterOption value)
+    {
+        // The new value is not passed on because the toolkit has already stored it in the
+        // property, where ApplyWebAvatarFilters can read it.
+        _ = value;
+        ApplyWebAvatarFilters();
+    }
+
+    [ObservableProperty]
+    private HomeAvatarFilterOption selectedProductCategoryFilter = HomeAvatarFilterOption.All;
+
+    partial void OnSelectedProductCategoryFilterChanged(HomeAvatarFilterOption value)
+    {
+        // The toolkit has already stored the new value in the property, so the filter pass uses
+        // it.
+        _ = value;
+        ApplyWebAvatarFilters();
+    }
+
+    [ObservableProperty]
+    private HomeAvatarFilterOption selectedVoiceGenderOption = HomeAvatarFilterOption.All;
+
+    partial void OnSelectedVoiceGenderOptionChanged(HomeAvatarFilterOption value)
+    {
+        // The toolkit has already stored the new value in the property, so the filter pass uses
+        // it.
+        _ = value;
+        ApplyWebAvatarFilters();
+    }
+}

@@ -1,0 +1,518 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Linq;
+using System.Net.Http;
+using System.Windows.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using WelroVex.Studio.Application.Live;
+using WelroVex.Studio.Domain;
+using WelroVex.Studio.Domain.Auth;
+using WelroVex.Studio.Domain.Integrations.Facebook;
+using WelroVex.Studio.Domain.Live;
+using WelroVex.Studio.Domain.Ports;
+using WelroVex.Studio.Domain.Devices;
+using WelroVex.Studio.Domain.Library;
+using WelroVex.Studio.Domain.Production;
+using WelroVex.Studio.Domain.Progress;
+using WelroVex.Studio.Native.Wgc;
+using WelroVex.Studio.Services;
+using WelroVex.Studio.App.Rendering;
+using WelroVex.Studio.Native.WindowDetect;
+using WelroVex.Studio.Infrastructure.Registration;
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using MahApps.Metro.IconPacks;
+using WelroVex.Studio.Infrastructure.Comments;
+using WelroVex.Studio.Infrastructure.Audio;
+using WelroVex.Studio.Infrastructure.ObsControl;
+using WelroVex.Studio.Infrastructure.TciBridge;
+using WelroVex.Studio.Infrastructure.Playlist;
+using WelroVex.Studio.Infrastructure.Settings;
+using WelroVex.Studio.Services.WebView;
+using WelroVex.Studio.Services.Facebook;
+
+namespace WelroVex.Studio.ViewModels;
+
+public partial class ShellViewModel : ObservableObject
+{
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnShowOverlayImageChanged(bool value)
+    {
+        foreach (var card in DecorLibrary.Where(c => !c.IsBackground))
+            card.Visible = value;
+        PersistLibraryCatalog();
+        ShowDecorLayerEditor = false;
+        RefreshDecorLayerEditor();
+        ApplyDecorVisibilityAsync();
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnOverlayNormXChanged(double value)
+    {
+        if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
+        SelectedDecor.Item.NormX = value;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnOverlayNormYChanged(double value)
+    {
+        if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
+        SelectedDecor.Item.NormY = value;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnOverlayNormWChanged(double value)
+    {
+        if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
+        SelectedDecor.Item.NormW = value;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnOverlayNormHChanged(double value)
+    {
+        if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
+        SelectedDecor.Item.NormH = value;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnSelectedSceneLayerChanged(SceneLayerVm? value)
+    {
+        NotifyDeleteCommandsCanExecute();
+    }
+
+    // Bỏ chọn một lớp chữ đang rỗng ⇒ xóa lớp đó.
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnSelectedSceneLayerChanged(SceneLayerVm? oldValue, SceneLayerVm? newValue)
+    {
+        if (oldValue is not { IsText: true } old) { return; }
+        if (newValue is not null && string.Equals(newValue.Key, old.Key, StringComparison.OrdinalIgnoreCase)) { return; }
+        var key = old.Key;
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+        {
+            if (string.Equals(SelectedSceneLayer?.Key, key, StringComparison.OrdinalIgnoreCase)) { return; }
+            var defn = TextByKey(key);
+            if (defn is null) { return; }
+            var eff = string.Equals(defn.Key, ActiveTextKey, StringComparison.OrdinalIgnoreCase)
+                ? DecorText : defn.Text;
+            if (string.IsNullOrWhiteSpace(eff)) { RemoveTextItem(key); }
+        }), DispatcherPriority.Background);
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextNormXChanged(double value)
+    {
+        if (_suppressTextNormRefresh) { return; }
+        var layer = ActiveTextLayer;
+        if (layer is null || !_decorTextHostPresent) { return; }
+        layer.NormX = DecorTextNormX;
+        PushLayerTransformThrottledAsync(layer, true);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextNormYChanged(double value)
+    {
+        if (_suppressTextNormRefresh) { return; }
+        var layer = ActiveTextLayer;
+        if (layer is null || !_decorTextHostPresent) { return; }
+        layer.NormY = DecorTextNormY;
+        PushLayerTransformThrottledAsync(layer, true);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextNormWChanged(double value)
+    {
+        if (_suppressTextNormRefresh) { return; }
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextNormHChanged(double value)
+    {
+        if (_suppressTextNormRefresh) { return; }
+    }
+
+    // MARK: - Đồ họa chữ
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextChanged(string value)
+    {
+        if (_loadingTextEditor) { return; }
+        RefreshTextFrameLists();
+        RebuildSceneLayers();
+        if (_textOverlayAddInFlight) { return; }
+        ScheduleDecorTextRefresh(350);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnShowDecorTextChanged(bool value)
+        { if (!_loadingTextEditor) { if (!_deferTextHideToExit || value) { ApplyDecorVisibilityAsync(); } } }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextColorChanged(string value)
+    {
+        RefreshTextFrameLists();
+        ScheduleDecorTextRefresh(180);
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameEnabledChanged(bool value)
+    {
+        RefreshTextFrameLists();
+        RebuildSceneLayers();
+        ScheduleLiveSceneRefresh(MaxLiveScriptVideos);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnShowDecorFrameChanged(bool value)
+    {
+        foreach (var frame in SceneLayers.Where(l => l.IsFrame && l.Visible != value))
+            frame.Visible = value;
+        ApplyDecorVisibilityAsync();
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameColorChanged(string value)
+    {
+        if (!DecorFrameEnabled) { return; }
+        RefreshTextFrameLists();
+        ScheduleFrameRestyle(MaxLiveScriptVideos);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameNormWChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameNormHChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnKeepVideoAudioChanged(bool value)
+    {
+        // Propagate to PlaylistSession and mirror into the 'avatar' channel so the mixer panel stays in sync.
+        if (_playlistSession is not null) { _playlistSession.KeepVideoAudio = value; }
+        // During a silent refresh just record the value; skip command/engine side effects.
+        if (_suppressKeepVideoAudioPush) { return; }
+        var avatar = AudioChannels.FirstOrDefault(c => c.Kind == AudioChannelKind.Avatar);
+        if (avatar is null) { return; }
+        var newMuted = !value;
+        if (avatar.Muted == newMuted) { return; }
+        avatar.SuppressPush = true;
+        avatar.Muted = newMuted;
+        avatar.SuppressPush = false;
+        _audioPrefs[avatar.SourceId] = (avatar.VolumePercent, avatar.Muted);
+        _audioPrefs[avatar.SourceId + ".__touched"] = (0, true);
+        if (_broadcast.IsConnected) { _ = PushAudioChannelAsync(avatar); }
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnHasAvatarLoadedChanged(bool value)
+        => OnPropertyChanged(nameof(HasStudioBoundAvatar));
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnCommentsSectionLabelChanged(string value)
+        => OnPropertyChanged(nameof(CommentsHeaderLabel));
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnYoutubeChatIngestingChanged(bool value)
+        => SyncLiveChatChrome();
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnCommentAutoReplyChanged(bool value) => ApplyCommentSettings();
+
+    // Hai nút chọn loại (radio): bật một cái ⇒ tắt cái kia.
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorToolIsTextChanged(bool value) { if (value) { DecorToolIsFrame = false; } }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorToolIsFrameChanged(bool value) { if (value) { DecorToolIsText = false; } }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnSelectedAvatarChanged(MediaCardVm? value)
+        => NotifyDeleteCommandsCanExecute();
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnSelectedDecorChanged(MediaCardVm? value)
+    {
+        if (value is not null) { SyncSceneSelectionFromMedia(value); }
+        NotifyDeleteCommandsCanExecute();
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnShowDevicePickerModalChanged(bool value)
+        => OnPropertyChanged(nameof(ShowGlobalModalHost));
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDevicesUsageLabelChanged(string value)
+        => OnPropertyChanged(nameof(HasDevicesUsage));
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnPlanStatusNoticeChanged(string value)
+        => OnPropertyChanged(nameof(HasPlanStatusNotice));
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnEntitlementNoticeChanged(string value)
+        => OnPropertyChanged(nameof(HasEntitlementNotice));
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnSelectedAdminWorkspaceChanged(ApiAdminWorkspace? value)
+    {
+        OnPropertyChanged(nameof(HasSelectedAdminWorkspace));
+        _ = LoadAdminWorkspaceAsync(value);
+    }
+    // MARK: - Đồ họa chữ (dynamic text template)
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextIsDynamicChanged(bool value)
+    {
+        if (_loadingTextEditor) { return; }
+        TextSetupTab = value ? "dynamic" : "general";
+        if (value && string.IsNullOrWhiteSpace(DecorTextTemplate))
+        {
+            _loadingTextEditor = true;
+            try
+            {
+                DecorTextTemplate = DynamicTextResolver.HasTokens(DecorText)
+                    ? DecorText : "Chỉ {gia_live}";
+            }
+            finally { _loadingTextEditor = false; }
+        }
+        SaveActiveTextFromEditor();
+        ApplyDynamicTexts();
+        RebuildSceneLayers();
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextFitModeChanged(string value)
+    {
+        if (value != FitModeBox && value != ReplyInCommentLanguage)
+        {
+            DecorTextFitMode = ReplyInCommentLanguage;
+            return;
+        }
+        if (!_loadingTextEditor && !_suppressFontSizeCodeSync)
+        {
+            if (value == FitModeBox && !DecorTextFontSizeAuto)
+            {
+                _suppressFontSizeCodeSync = true;
+                try { DecorTextFontSizeAuto = true; SyncDecorTextFontSizeCodeFromState(); }
+                finally { _suppressFontSizeCodeSync = false; }
+            }
+            else if (value != FitModeBox && DecorTextFontSizeAuto)
+            {
+                _suppressFontSizeCodeSync = true;
+                try
+                {
+                    DecorTextFontSizeAuto = false;
+                    if (DecorTextFontSize < MaxCreateAvatarVideos) { DecorTextFontSize = 42; }
+                    SyncDecorTextFontSizeCodeFromState();
+                }
+                finally { _suppressFontSizeCodeSync = false; }
+            }
+        }
+        if (_loadingTextEditor) { return; }
+        SaveActiveTextFromEditor();
+        PersistSceneLayout();
+        ScheduleDecorTextRefresh(60);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextFontSizeAutoChanged(bool value)
+    {
+        if (_loadingTextEditor || _suppressFontSizeCodeSync) { return; }
+        SyncDecorTextFontSizeCodeFromState();
+        SaveActiveTextFromEditor();
+        PersistSceneLayout();
+        ScheduleDecorTextRefresh(60);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextFontSizeCodeChanged(string value)
+    {
+        if (_suppressFontSizeCodeSync || _loadingTextEditor) { return; }
+        ApplyDecorTextFontSizeCode(value);
+    }
+
+    // Gỡ sticker đang gắn ⇒ hỏi xác nhận trước.
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnTextAttachedStickerKeyChanged(string value)
+    {
+        OnPropertyChanged(nameof(StickerAttachHint));
+        if (_loadingRuleEditor || SelectedSceneLayer is not { IsText: true } decor) { return; }
+        var currentKey = StickerKeyOfGroup(GroupOf(decor.Key)) ?? "";
+        if (string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(currentKey))
+        {
+            _ = ConfirmDetachStickerAsync(decor, currentKey);
+            return;
+        }
+        ApplyTextAttachedSticker(decor, value);
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextTemplateChanged(string value) => OnDynamicEditorChanged();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextSourceChanged(string value) => OnDynamicEditorChanged();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextWhenEmptyChanged(string value)
+    {
+        OnPropertyChanged(nameof(DecorTextWhenEmptyIsFallback));
+        OnDynamicEditorChanged();
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextFallbackChanged(string value) => OnDynamicEditorChanged();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextPriceFormatChanged(string value) => OnDynamicEditorChanged();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorTextStrikethroughChanged(bool value)
+    {
+        if (_loadingTextEditor) { return; }
+        SaveActiveTextFromEditor();
+        PersistSceneLayout();
+        ScheduleDecorTextRefresh(InsertVoiceMaxChars);
+    }
+
+    // MARK: - Phân lớp (nhóm)
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnLayerGroupCodeChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsLayerGrouped));
+        OnPropertyChanged(nameof(LayerShowWhenTitle));
+        if (_loadingRuleEditor || SelectedSceneLayer is not { } layer) { return; }
+        var rule = EnsureRule(layer.Key);
+        if (value == NewGroupCode)
+        {
+            var group = new LayerGroupDocument
+            {
+                Id = "g" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                Name = "Nhóm " + (LayerGroups.Count + 1),
+                // Nhóm mới nhận luôn bộ chọn hiện tại của lớp.
+                ShowWhen = LayerShowWhen.Normalize(rule.ShowWhen),
+                ShowProductId = rule.ShowProductId,
+            };
+            LayerGroups.Add(group);
+            rule.GroupId = group.Id;
+        }
+        else
+        {
+            rule.GroupId = string.IsNullOrEmpty(value) ? null : value;
+        }
+        PruneEmptyGroups();
+        PersistSceneLayout();
+        _ = ApplyLayerRulesAsync();
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnLayerGroupNameChanged(string value)
+    {
+        if (_loadingRuleEditor || SelectedSceneLayer is not { } layer) { return; }
+        if (GroupOf(layer.Key) is not { } group) { return; }
+        group.Name = string.IsNullOrWhiteSpace(value) ? "Nhóm" : value.Trim();
+        foreach (var row in SceneLayers) { row.GroupName = GroupOf(row.Key) is { } g ? (StickerKeyOfGroup(g) is { } k ? TagOf(k) : g.Name) : null; }
+        // Tên hiện trong picker: cập nhật entry nếu có (thứ tự giữ nguyên).
+        var option = LayerGroupOptions.FirstOrDefault(o => o.Code == group.Id);
+        if (option is not null) { LayerGroupOptions[LayerGroupOptions.IndexOf(option)] = option with { Label = "Nhóm · " + group.Name }; }
+        PersistSceneLayout();
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnLayerShowWhenCodeChanged(string value)
+    {
+        OnPropertyChanged(nameof(LayerShowWhenIsProduct));
+        SaveLayerShowRule();
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnLayerShowProductCodeChanged(string value) => SaveLayerShowRule();
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnLayerIsDynamicTvcImageChanged(bool value)
+    {
+        NotifyImageSetupTabs();
+        if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
+        var rule = EnsureRule(layer.Key);
+        rule.DynamicTvc = value ? DynamicTvcImage : null;
+        if (value)
+        {
+            rule.ShowWhen = "always";
+            rule.ShowProductId = null;
+            if (TvcOf(TvcProductOnAir, DynamicTvcImage).Count == 0
+                && PlaylistProducts.All(p => TvcOf(p.Id, DynamicTvcImage).Count == 0))
+            { HostActivity = "Sản phẩm của kịch bản chưa có ảnh TVC — vào Sản phẩm → Sửa → Thêm TVC."; }
+        }
+        else
+        {
+            _dynamicHiddenKeys.Remove(layer.Key);
+        }
+        PersistLibraryCatalog();
+        PersistSceneLayout();
+        DecorateLayersWithRules();
+        ApplyDynamicTvcSwitchAsync(layer, value);
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDynamicImageSourceChanged(string value)
+    {
+        if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
+        EnsureRule(layer.Key).DynamicImageSource =
+            value == DynamicImageSample ? DynamicImageSample : null;
+        OnPropertyChanged(nameof(DynamicImageCounts));
+        PersistSceneLayout();
+        RefreshDynamicTvcAsync(null);
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDynamicImageSecondsChanged(int value)
+    {
+        if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
+        var rule = EnsureRule(layer.Key);
+        rule.DynamicImageSeconds = value == 6 ? null : Math.Clamp(value, 1, 600);
+        PersistSceneLayout();
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnIsFacebookGoLiveChanged(bool value) => NotifyFacebookFields();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnFacebookAutoLiveChanged(bool value) => NotifyFacebookFields();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnIsFacebookBusyChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnFacebookConfiguredChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnHasFacebookPagesChanged(bool value) => NotifyFacebookFields();
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnIsFacebookChatActiveChanged(bool value) => SyncLiveChatChrome();
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameBorderColorChanged(string value) => ScheduleFrameRestyle(250);
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameBorderSizeChanged(int value) => ScheduleFrameRestyle(250);
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameOpacityPercentChanged(int value)
+    {
+        var clamped = Math.Clamp(value, 10, 100);
+        if (clamped != value) { DecorFrameOpacityPercent = clamped; return; }
+        ScheduleFrameRestyle(250);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameCornerRadiusChanged(int value)
+    {
+        if (value < 0) { DecorFrameCornerRadius = 0; return; }
+        ScheduleFrameRestyle(250);
+    }
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameFillTransparentChanged(bool value) => ScheduleFrameRestyle(250);
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameBorderGradientChanged(bool value) => ScheduleFrameRestyle(250);
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameBorderColor2Changed(string value) => ScheduleFrameRestyle(250);
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnDecorFrameLockRatioChanged(bool value)
+    {
+        foreach (var frame in SceneLayers.Where(l => l.IsFrame)) { frame.FrameLockAspect = value; }
+        PersistSceneLayout();
+    }
+
+    // MARK: - Overlay dialog xác nhận + cửa sổ cài đặt
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnShowConfirmOverlayChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ShowGlobalModalHost));
+        OnPropertyChanged(nameof(ShowSettingsWindowModalHost));
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnIsSettingsWindowOpenChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ShowGlobalModalHost));
+        OnPropertyChanged(nameof(ShowSettingsWindowModalHost));
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
+    private void OnIsAuthenticatedChanged(bool value) => SyncShellVisibility();
+}
