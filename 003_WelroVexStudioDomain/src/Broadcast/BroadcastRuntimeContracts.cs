@@ -6,7 +6,7 @@ namespace WelroVex.Studio.Domain.Broadcast;
 /// <summary>
 /// These records compare by value, so requests with identical fields count as equal.
 /// </summary>
-public sealed record ReplaceMediaRequest(string Id, string Path, bool Loop = false, bool AtEnd = false);
+public sealed record ReplaceMediaRequest(string Id, string Path, bool Loop = false, bool AtEnd = false, bool AutoPlay = true);
 public sealed record AddImageRequest(string Id, string Path, bool Visible = true);
 /// <summary>
 /// Colour defaults are eight-digit hex strings with alpha first, so CC here is partly transparent.

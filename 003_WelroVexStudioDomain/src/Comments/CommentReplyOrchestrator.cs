@@ -85,9 +85,9 @@ public sealed class CommentReplyOrchestrator
                     AutoReplyAllowed = false
                 },
                 Mode: "manual",
-                ShouldAutoReply: false,
+                ShouldSpeak: false,
                 Reason: reason,
-                Gate: gate);
+                KnowledgeGate: gate);
         }
 
         RememberCooldown(comment.Author, draft.Intent, now);
@@ -100,9 +100,9 @@ public sealed class CommentReplyOrchestrator
                 AutoReplyAllowed = true
             },
             Mode: "auto",
-            ShouldAutoReply: true,
+            ShouldSpeak: true,
             Reason: "allowed",
-            Gate: gate);
+            KnowledgeGate: gate);
     }
 
     private bool IsOnCooldown(string author, string intent, DateTimeOffset now)
@@ -133,8 +133,8 @@ public sealed class CommentReplyOrchestrator
             comment,
             draft with { AutoReplyAllowed = false },
             mode,
-            ShouldAutoReply: false,
+            ShouldSpeak: false,
             Reason: reason,
-            Gate: gate);
+            KnowledgeGate: gate);
     }
 }

@@ -13,10 +13,10 @@ public sealed record ClipReplyStep(
     /// transitions: once the crossfade to the next product has begun, the old product is finished and the
     /// new one starts from its first intro.
     /// </summary>
-    int Resume,
+    int Resume = 0,
 
     /// <summary>Intro clips of the current product elapsed since the last interruption, clamped to 99.</summary>
-    int IntrosSinceReply,
+    int IntrosSinceReply = 99,
 
     ClipReplyGroup? Group = null,
     Guid? Target = null);

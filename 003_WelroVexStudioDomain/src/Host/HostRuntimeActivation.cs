@@ -2,12 +2,6 @@ using System;
 
 namespace WelroVex.Studio.Domain.Host;
 
-public sealed record ClipReplyStep(string Path, ClipReplySlot Slot,
-                                   Guid ProductId, int Resume = 0,
-                                   int IntrosSinceReply = 99,
-                                   ClipReplyGroup? Group = null,
-                                   Guid? Target = null);
-
 public sealed record ClipReplyPending(ClipReplyGroup? Reply = null,
                                       Guid? SwitchTo = null,
                                       bool Welcome = false,

@@ -103,14 +103,14 @@ public sealed record StreamServiceProfile(
             h = Math.Max(2, (h / 2) * 2);
         }
 
-        // Compatible is false whenever any limit was exceeded. The Effective values then hold the
+        // IsCompatible is false whenever any limit was exceeded. The Suggested values then hold the
         // clamped settings to use instead.
         return new StreamCompatibilityResult(
-            Compatible: problems.Count == 0,
-            Problems: problems,
-            EffectiveCanvasWidth: w,
-            EffectiveCanvasHeight: h,
-            EffectiveFps: f,
-            EffectiveVideoBitrateKbps: br);
+            IsCompatible: problems.Count == 0,
+            Issues: problems,
+            SuggestedWidth: w,
+            SuggestedHeight: h,
+            SuggestedFps: f,
+            SuggestedBitrateKbps: br);
     }
 }
