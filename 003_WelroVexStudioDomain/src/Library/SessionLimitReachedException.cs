@@ -10,6 +10,14 @@ public sealed class SessionLimitReachedException : InvalidOperationException
   public const string Code = "SESSION_LIMIT_REACHED";
   public const string TrialEndedCode = "TRIAL_ENDED";
 
+  /// <summary>A null message falls back to the plan code.</summary>
+  public SessionLimitReachedException(int? maxSessions, string? message, bool trialEnded = false)
+    : base(message ?? (trialEnded ? TrialEndedCode : Code))
+  {
+    MaxSessions = maxSessions;
+    TrialEnded = trialEnded;
+  }
+
   public int? MaxSessions { get; }
   public bool TrialEnded { get; }
 }

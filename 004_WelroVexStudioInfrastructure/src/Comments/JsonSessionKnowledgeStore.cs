@@ -53,14 +53,14 @@ public sealed class JsonSessionKnowledgeStore : ISessionKnowledgeStore
     }
 
     private static SessionKnowledge DefaultSample() => new(
-        SkuId: "sku-demo",
-        ProductTitle: "Serum demo WelroVex",
-        PriceDisplay: "199.000đ",
-        ShippingSummary: "Giao 2–4 ngày nội thành",
+        ProductId: "sku-demo",
+        ProductName: "Serum demo WelroVex",
+        Price: "199.000đ",
+        Shipping: "Giao 2–4 ngày nội thành",
         ReturnPolicy: "Đổi trả 7 ngày nếu còn seal",
         Variants: "30ml / 50ml",
         Category: "Beauty",
         Promotion: "Freeship đơn từ 149k",
-        ProhibitedClaims: ["chữa bệnh"],
-        Faq: ["Dưỡng ẩm nhẹ", "Phù hợp da thường"]);
+        ForbiddenTopics: ["chữa bệnh"],
+        SellingPoints: ["Dưỡng ẩm nhẹ", "Phù hợp da thường"]);
 }

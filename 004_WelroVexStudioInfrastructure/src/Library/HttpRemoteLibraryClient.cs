@@ -1033,7 +1033,7 @@ public sealed class HttpRemoteLibraryClient : IRemoteLibraryClient
                 int? max = doc.RootElement.TryGetProperty("maxSessions", out var m) && m.ValueKind == JsonValueKind.Number
                     ? m.GetInt32() : (int?)null;
                 string? msg = doc.RootElement.TryGetProperty("message", out var s) ? s.GetString() : null;
-                return new SessionLimitReachedException(max, msg, TrialEnded: errorCode == "TRIAL_ENDED");
+                return new SessionLimitReachedException(max, msg, trialEnded: errorCode == "TRIAL_ENDED");
             }
         }
         catch (JsonException)

@@ -116,8 +116,8 @@ public sealed class DpapiStreamDestinationStore : IStreamDestinationStore
                 if (legacy is not null)
                 {
                     store = new StoreDto();
-                    store.Platforms[PlatformKey(StreamPlatform.YoutubeLive)] = legacy;
-                    store.LastPlatform = PlatformKey(StreamPlatform.YoutubeLive);
+                    store.Platforms[PlatformKey(StreamPlatform.Youtube)] = legacy;
+                    store.LastPlatform = PlatformKey(StreamPlatform.Youtube);
                     // The migrated map is written at once, so later loads read the new file. The
                     // legacy file is left in place.
                     File.WriteAllText(_filePath, JsonSerializer.Serialize(store, JsonOptions));
@@ -139,10 +139,10 @@ public sealed class DpapiStreamDestinationStore : IStreamDestinationStore
     /// </summary>
     private static string PlatformKey(StreamPlatform platform) => platform switch
     {
-        StreamPlatform.YoutubeLive => "youtube",
-        StreamPlatform.TikTokLive => "tiktok",
-        StreamPlatform.ShopeeLive => "shopee",
-        StreamPlatform.FacebookLive => "facebook",
+        StreamPlatform.Youtube => "youtube",
+        StreamPlatform.TikTok => "tiktok",
+        StreamPlatform.Shopee => "shopee",
+        StreamPlatform.Facebook => "facebook",
         _ => "youtube"
     };
 
@@ -155,15 +155,15 @@ public sealed class DpapiStreamDestinationStore : IStreamDestinationStore
             // YouTube.
             return store.LastPlatform?.Trim().ToLowerInvariant() switch
             {
-                "tiktok" => StreamPlatform.TikTokLive,
-                "shopee" => StreamPlatform.ShopeeLive,
-                "facebook" => StreamPlatform.FacebookLive,
-                _ => StreamPlatform.YoutubeLive
+                "tiktok" => StreamPlatform.TikTok,
+                "shopee" => StreamPlatform.Shopee,
+                "facebook" => StreamPlatform.Facebook,
+                _ => StreamPlatform.Youtube
             };
         }
         catch
         {
-            return StreamPlatform.YoutubeLive;
+            return StreamPlatform.Youtube;
         }
     }
 

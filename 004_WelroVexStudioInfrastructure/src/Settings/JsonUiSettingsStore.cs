@@ -43,13 +43,13 @@ public sealed class JsonUiSettingsStore : IUiSettingsStore
             // Each absent property falls back on its own, so a file without some keys still keeps
             // the rest. A Theme name that does not parse becomes Light.
             return new UiSettings(
-                Culture: dto.Culture ?? "vi",
-                Theme: Enum.TryParse<AppTheme>(dto.Theme, ignoreCase: true, out var theme) ? theme : AppTheme.Light,
-                ShowFooterMetrics: dto.ShowFooterMetrics ?? true,
-                AutoReconnectBroadcast: dto.AutoReconnectBroadcast ?? true,
-                ConfirmStopStream: dto.ConfirmStopStream ?? true,
-                DefaultPreviewZoomPercent: dto.DefaultPreviewZoomPercent ?? 100,
-                DefaultCanvasOrientation: dto.DefaultCanvasOrientation ?? "9:16");
+                culture: dto.Culture ?? "vi",
+                theme: Enum.TryParse<AppTheme>(dto.Theme, ignoreCase: true, out var theme) ? theme : AppTheme.Light,
+                showFooterMetrics: dto.ShowFooterMetrics ?? true,
+                autoReconnectBroadcast: dto.AutoReconnectBroadcast ?? true,
+                confirmStopStream: dto.ConfirmStopStream ?? true,
+                defaultPreviewZoomPercent: dto.DefaultPreviewZoomPercent ?? 100,
+                defaultCanvasOrientation: dto.DefaultCanvasOrientation ?? "9:16");
         }
         catch
         {

@@ -655,19 +655,19 @@ public sealed class YoutubeLiveChatIngestSource : ICommentIngestSource
 
         return new LiveComment(
             CommentId: id!,
-            UserName: name,
-            Text: text!,
+            Author: name,
+            Message: text!,
             Source: "youtube",
             ReceivedAt: DateTimeOffset.UtcNow,
-            ChannelId: channelId,
-            UserThumb: thumb,
+            AuthorId: channelId,
+            AuthorAvatarUrl: thumb,
             PublishedAt: publishedAt,
             MessageType: kind,
-            IsChannelOwner: isOwner,
+            IsOwner: isOwner,
             IsModerator: isMod,
             IsMember: isSponsor,
-            SuperChatAmount: superChatAmount,
-            SuperChatCurrency: currency);
+            Amount: superChatAmount,
+            Currency: currency);
     }
 
     private static bool IsLiveEndedReason(string? reasonOrMessage)
