@@ -58,7 +58,9 @@ public static partial class ShopeeProductLink
 
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)) return false;
 
-        var path = uri.AbsolutePath;
+        // In shopee://product/{shop}/{item} the "product" part is parsed as the host, so it goes back in
+        // front of the path.
+        var path = uri.Scheme == "shopee" ? "/" + uri.Host + uri.AbsolutePath : uri.AbsolutePath;
         // SlashForm is tried on the path only. DotForm also searches the fragment, e.g.
         // "/ao-thun-i.12.34".
         var match = SlashForm().Match(path)
