@@ -2,9 +2,8 @@ using Xunit;
 
 namespace WelroVex.Studio.Tests.Application;
 
-/// <summary>Tests that change process-wide state (environment variables, time zone) run here, one at a time.</summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class PinnedEnvironment
+/// <summary>Process-wide state for the "Environment" collection (see EnvironmentCollection).</summary>
+public static class PinnedEnvironment
 {
     public const string Name = "Environment";
 
