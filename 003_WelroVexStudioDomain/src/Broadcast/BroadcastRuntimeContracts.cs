@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Threading.Channels;
+using WelroVex.Studio.Domain.ModeA;
 
 namespace WelroVex.Studio.Domain.Broadcast;
 
@@ -16,3 +17,6 @@ public sealed record AddTextRequest(string Id, string Text, int FontSize = 42, s
 public sealed record AddAudioRequest(string Id, string Path, bool Loop = false);
 public sealed record AddAudioInputRequest(string Id, string DeviceId = "default", bool Desktop = false);
 public sealed record AddCameraRequest(string Id, string DeviceId = "");
+
+/// <summary>Null filters leave the source's filters as they are.</summary>
+public sealed record SoftSwapMediaPlaylistRequest(string Id, bool PlayOrderShuffle = false, int LoopCrossfadeMs = 0, VideoFilterSettings? VideoFilters = null);

@@ -49,6 +49,12 @@ public interface IBroadcastEngine : IAsyncDisposable
     /// <summary>영상 루프 경계 시드 크로스페이드 아밍(frame-soak(2026-08-01) SeekFirstConsumer 측정: 응급 트림=시각 speed-up, 워핑=타일 왜곡, 페이드=캔버스 전역 GPU 병목, 위치=부하무관 성립 → 경계 1~2루프만 마무리 traffic seek 1회, 핑퐁/16c영상/2.8ms throttle 완충 확인). 조건부 액션: 값 범위 밖·거부(mediaslot/1080p/카탈로그-소스명불일치)는 에러 없는 no-op — 호출부는 무조건 보내도 된다.</summary>
     Task SetLoopSeamAsync(string id, string path, int crossfadeMs, CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// Soft swap of the avatar's media in place (no scene rebuild): the source restarts its media with the
+    /// given play order, loop crossfade and filters. Visibility, transform and order stay as they were.
+    /// </summary>
+    Task SoftSwapAvatarMediaSourcesAsync(SoftSwapMediaPlaylistRequest request, CancellationToken cancellationToken = default);
+
     Task AddImageAsync(AddImageRequest request, CancellationToken cancellationToken = default);
 
     Task AddColorAsync(AddColorRequest request, CancellationToken cancellationToken = default);

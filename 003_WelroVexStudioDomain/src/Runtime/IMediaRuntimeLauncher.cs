@@ -18,4 +18,13 @@ public interface IMediaRuntimeLauncher
 
     /// <summary>Stop the child process if this session started it.</summary>
     void StopOwnedProcess();
+
+    /// <summary>What the launcher is doing now and the runtime host it runs, for diagnostics.</summary>
+    MediaRuntimeSnapshot Snapshot();
 }
+
+/// <summary>
+/// Activity is the launcher's state (idle, starting, running, reused, failed, stopped); CurrentPath is
+/// the runtime host in use. The launcher plays no voice and keeps no queue, so those stay empty.
+/// </summary>
+public sealed record MediaRuntimeSnapshot(string Activity, string? CurrentPath, string? CurrentVoiceName, IReadOnlyList<string> Queue);
