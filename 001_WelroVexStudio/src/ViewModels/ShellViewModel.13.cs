@@ -16,13 +16,9 @@ namespace WelroVex.Studio.ViewModels;
 public partial class ShellViewModel : ObservableObject
 {
     private const int HybridAvatarCoveragePercent = 30;
-    private const int MaxCreateAvatarVideos = 12;
-    private const int HostMaxSuggestions = 20;
     private const int BounceDebounceMs = 150;
     private const int InsertVoiceMaxChars = 120;
     private const int LoopCrossfadeLengthMs = 80;
-    private readonly IBroadcastEngine _broadcast;
-    private readonly ModeAPlaylistRunner _playlist;
     private readonly ProcessMetricsSampler _processMetrics;
     private CancellationTokenSource? _previewCts;
     private CancellationTokenSource? _metricsCts;
@@ -36,7 +32,6 @@ public partial class ShellViewModel : ObservableObject
     private int _cachedSharedW;
     private int _cachedSharedH;
     private ulong _cachedSharedGen;
-    private DateTime _previewPreferJpegUntilUtc;
     private volatile bool _previewUiHeavyCached;
     private ImageSource? _jpegPending;
     private int _jpegHasPending;

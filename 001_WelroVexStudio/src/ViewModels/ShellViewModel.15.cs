@@ -17,13 +17,8 @@ namespace WelroVex.Studio.ViewModels;
 /// <summary>Vòng đời tài khoản / thiết bị / quyền trên máy (huỷ đăng nhập, heartbeat, giới hạn thiết bị, gói hết hạn).</summary>
 public partial class ShellViewModel
 {
-    private const int MaxCreateAvatarVideos = 12;
-    private const int HostMaxSuggestions = 20;
     private const string ReplyInCommentLanguage = "auto";
 
-    private readonly IAuthSessionStore _authStore;
-    private readonly IWelroVexApiClient _apiClient;
-    private readonly IRemoteLibraryClient _remoteLibrary;
 
     private DispatcherTimer? _deviceHeartbeatTimer;
     private int _deviceRevokeHandled;

@@ -115,33 +115,6 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
-    private async Task LoadAdminWorkspaceAsync(ApiAdminWorkspace ws)
-    {
-        var token = _authStore.Load().AccessToken;
-        if (string.IsNullOrWhiteSpace(token)) return;
-        try
-        {
-            var tree = await _apiClient.AdminGetWorkspaceDevicesAsync(BackendUrl, token, ws.WorkspaceId);
-            AdminWorkspaceDevices.Clear();
-            foreach (var d in tree.Devices) AdminWorkspaceDevices.Add(DeviceRowVm.FromApi(d));
-            AdminMaxDevices = tree.Limits.MaxDevices.ToString(CultureInfo.InvariantCulture);
-            // Only a positive byte limit is shown, in GiB with at most one decimal. For example,
-            // 1610612736 shows as "1.5". A null or zero limit shows as blank, and saving a blank
-            // sends null.
-            AdminStorageGb = tree.Limits.MaxStorageBytes is > 0 and var b
-                ? (b / (1024.0 * 1024 * 1024)).ToString("0.#", CultureInfo.InvariantCulture)
-                : "";
-            // Monthly credits always start blank here. Saving without typing a value therefore
-            // sends null for them.
-            AdminMonthlyCredits = "";
-            AdminContractEnd = tree.Credits.ContractEndsAt?.ToLocalTime().DateTime;
-        }
-        catch (Exception ex)
-        {
-            AdminStatus = ex.Message;
-        }
-    }
-
     [RelayCommand]
     private async Task AdminSaveLimitsAsync()
     {
@@ -464,14 +437,6 @@ public partial class ShellViewModel : ObservableObject
 
     // --- Text setup — tabs + cỡ chữ thông minh ---
 
-    public bool TextSetupTabIsDynamic => DecorTextIsDynamic && TextSetupTab == "dynamic";
-    public bool TextSetupTabIsSticker => TextSetupTab == "sticker";
-    public bool TextSetupTabIsAnim => TextSetupTab == "anim";
-    /// <summary>
-    /// General is the fallback whenever no other tab applies. This includes "dynamic" selected
-    /// while the text is not dynamic.
-    /// </summary>
-    public bool TextSetupTabIsGeneral => !TextSetupTabIsDynamic && !TextSetupTabIsSticker && !TextSetupTabIsAnim;
 
     /// <summary>'Mẹo' ở cuối chỉ hiện cho image chung không lip sync — tab-filter.</summary>
     public bool ShowRulesSection

@@ -20,7 +20,6 @@ public partial class ShellViewModel : ObservableObject
     public const long LibraryPickerMaxImageBytes = 15728640L;
     public const string DefaultHostVoice = "Kore";
 
-    private readonly IAuthSessionStore _authStore;
     private readonly IWelroVexApiClient _apiClient;
     private string? _avatarScriptVoiceCode;
     private List<ApiWorkspaceProduct>? _avatarProductLibrary;

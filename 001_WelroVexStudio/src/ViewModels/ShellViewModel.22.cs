@@ -44,8 +44,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-    private readonly ILocalizer _localizer;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private readonly ILibraryDiskCache _catalogCache;
     private HomeSessionCardVm? _renameSessionTarget;
     /// <summary>

@@ -25,24 +25,11 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly ILocalizer _localizer;
-    private readonly IBroadcastEngine _broadcast;
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private readonly ILibraryDiskCache _catalogCache;
-    private CancellationTokenSource? _previewCts;
-    private SharedTexturePresenter? _sharedPreview;
     private DateTime _previewPreferJpegUntilUtc = DateTime.MinValue;
-    private ModeASession? _playlistSession;
     private int _activateEpoch;
     private readonly SemaphoreSlim _activateGate = new(1, 1);
     private bool _holdEnterSessionAudio;
     private bool _studioActivateInFlight;
-    private bool _catalogTemplateEditorActive;
-    private string? _catalogTemplateEditId;
-    private string? _catalogTemplateDraftName;
-    private string? _catalogTemplateDraftIndustry;
-    private string? _unsavedNewSessionId;
     private const int EnterRevealSettleMs = 400;
     private (HomeSessionCardVm Card, DateTimeOffset Started, int Comments, int Replies)? _liveRun;
     private HostSessionStats _hostStats = HostSessionStats.Empty;

@@ -18,13 +18,10 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly IBroadcastEngine _broadcast;
 
     private bool _loadingLayerAnimEditor;
     private string? _animPausedHostId;
     private readonly Dictionary<string, CancellationTokenSource> _bounceDebounce = new();
-    private const int BounceDebounceMs = 150;
-    private readonly List<TextLayerDocument> _textLayers = new();
 
     // ── Tab cấu hình ảnh ──────────────────────────────────────────────────
 

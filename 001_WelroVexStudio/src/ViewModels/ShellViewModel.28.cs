@@ -23,13 +23,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly IBroadcastEngine _broadcast;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private readonly ILibraryDiskCache _libraryCache;
     private const string SharedIdleCatalogAssetId = "cat-avatar-video-shared-idle";
-    private readonly ILibraryDiskCache _catalogCache;
-    private bool _catalogTemplateEditorActive;
     private const string DefaultStudioSessionId = "default";
     /// <summary>
     /// 20 GiB = 21,474,836,480 bytes.
@@ -46,20 +40,8 @@ public partial class ShellViewModel : ObservableObject
     public ObservableCollection<MediaCardVm> AvatarLibrary { get; } = new();
     public ObservableCollection<MediaCardVm> DecorLibrary { get; } = new();
     public LocStrings L => LocalizationService.Instance.Strings;
-    public string? LastError { get; set; }
-    public string? BusyMessage { get; set; }
-    public double BusyProgress { get; set; }
-    public bool BusyIsIndeterminate { get; set; }
-    public string? BusyProgressText { get; set; }
     public bool ShowStudio { get; set; }
-    public string? CurrentUserEmail { get; set; }
 
-    /// <summary>Card phiên trên Trang chủ — "hiện tại" cho Studio / tải lịch sử.</summary>
-    public HomeSessionCardVm? SelectedSession { get; set; }
-    public string? LibraryStorageLabel { get; set; }
-    public double LibraryStoragePercent { get; set; }
-    public bool LibraryStorageWarning { get; set; }
-    public bool ShowLibraryStorageBar { get; set; }
 
     private static bool IsAllowedLibraryPickerExtension(string path, bool isAvatar)
     {

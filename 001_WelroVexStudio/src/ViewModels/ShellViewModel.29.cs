@@ -11,13 +11,7 @@ namespace WelroVex.Studio.ViewModels
 {
     public partial class ShellViewModel
     {
-        private readonly ILocalMediaLibraryStore _mediaLibrary;
-        private readonly ISceneLayoutStore _sceneLayoutStore;
-        private readonly IRemoteLibraryClient _remoteLibrary;
-        private readonly ILibraryDiskCache _libraryCache;
-        private int _busyServerDownloads;
         private SceneLayoutDocument _sceneLayout;
-        private readonly List<TextLayerDocument> _textLayers = new();
 
         private void RestoreLiveAvatarsFromLocalIndexIfMissing()
         {

@@ -10,12 +10,6 @@ using WelroVex.Studio.Domain.Library;
 
 public partial class ShellViewModel : ObservableObject
 {
-    /// <summary>
-    /// Holds server clip ids to delete on the next save. Videos that were never uploaded are not
-    /// queued here.
-    /// </summary>
-    private readonly List<string> _removedAvatarClipIds;
-    private List<ApiWorkspaceProduct> _avatarProductLibrary;
     private bool _syncingAvatarVideo;
 
     private const string AvatarGeneralGroupName = "Giới thiệu chung";

@@ -25,16 +25,13 @@ public partial class ShellViewModel : ObservableObject
     /// This is the AnalyticsView value for the run list.
     /// </summary>
     public const string DynamicImageList = "list";
-    private readonly IBroadcastEngine _broadcast;
     private readonly WelroVex.Studio.Services.IAuthSessionStore _authStore;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private List<LiveCampaign> _campaigns = new();
     private bool _analyticsFilterSilent;
     private LiveRunDetail? _runDetail;
     private readonly LiveRunApiClient _liveRunApi = new();
     private LiveRunRecorder? _runRecorder;
     private bool _runUploading;
-    private const int MaxLiveScriptVideos = 200;
     public bool ShowAnalyticsPage => HomeHubSection == HomeHubSection.Analytics;
     public bool IsAnalyticsList => AnalyticsView == DynamicImageList;
     public bool IsAnalyticsDetail => AnalyticsView == "detail";

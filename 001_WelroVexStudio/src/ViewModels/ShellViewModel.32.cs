@@ -19,17 +19,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    /// <summary>
-    /// A stored replyMode equal to this value is shown as "Tự động" in the comparison table.
-    /// </summary>
-    private const string ReplyInCommentLanguage = "auto";
-    private const int MaxCreateAvatarVideos = 12;
-    /// <summary>
-    /// This is the AnalyticsView value used to leave the detail, compare and campaign screens.
-    /// </summary>
-    public const string DynamicImageList = "list";
-
-    private readonly LiveRunApiClient _liveRunApi;
 
     /// <summary>
     /// Bảng so sánh chỉ số theo cột mỗi buổi live (buổi nào bi quan trọng hơn nằm đúng cột đó).
@@ -39,7 +28,6 @@ public partial class ShellViewModel : ObservableObject
     public ObservableCollection<string> CompareMetricLabels { get; } = new();
     public System.Collections.ObjectModel.ObservableCollection<ChartLegendVm> CompareLegend { get; } = new();
 
-    private LiveRunDetail? _runDetail;
     private string? _runOrderFile;
 
     private Guid? _editingCampaignId;

@@ -61,14 +61,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-    /// <summary>Giá trị <c>mode</c> trên máy chủ — avatar lipsync dùng Creator + LiveTalking.</summary>
-    public const string AvatarModeLipsync = "lipsync";
 
-    private readonly ILocalizer _localizer;
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private readonly ILibraryDiskCache _catalogCache;
-    private ModeASession? _playlistSession;
 
     // ─── Kịch bản live ──────────────────────────────────
     // Phiên live của host dùng KỊCH BẢN: video + sản phẩm + câu thoại gắn chung một nguồn.
@@ -76,9 +69,7 @@ public partial class ShellViewModel
     /// <summary>Quyền sửa/xóa kịch bản live.</summary>
     public const string PermScriptsEdit = "scripts.edit";
 
-    private int _liveSceneRefreshGeneration;
     private string? _lastBoundAvatarMode;
-    private bool _catalogTemplateEditorActive;
     private bool _libraryScriptsLoaded;
 
     [RelayCommand]
@@ -186,9 +177,6 @@ public partial class ShellViewModel
     private enum LiveScriptPickerPurpose { CreateSession, AttachToSession }
     private LiveScriptPickerPurpose _liveScriptPickerPurpose;
 
-    /// <summary>Mục đích của bộ chọn lúc bắt đầu soạn kịch bản mới — gắn vào phiên hay tạo phiên mới.</summary>
-    private LiveScriptPickerPurpose? _liveScriptThen;
-
     public ObservableCollection<LibraryLiveScriptRowVm> LiveScriptPickerItems { get; } = [];
 
     public string LiveScriptPickerTitle => _liveScriptPickerPurpose == LiveScriptPickerPurpose.AttachToSession
@@ -211,7 +199,6 @@ public partial class ShellViewModel
 
     /// <summary>Phiên đang mở ĐÃ gắn kịch bản → không liệt nó vào danh sách của chính nó.</summary>
     private Guid? _sessionLiveScriptId;
-    private RemoteLiveScript? _sessionLiveScript;
 
     private async Task OpenLiveScriptPickerAsync(LiveScriptPickerPurpose purpose)
     {

@@ -24,15 +24,8 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly ILocalizer _localizer;
-    private readonly IThemePresenter _themePresenter;
     private readonly WelroVex.Studio.Domain.Broadcast.IBroadcastEngine _broadcast;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IRemoteLibraryClient _remoteLibrary;
 
-    private bool _libraryScriptsLoaded;
-    private LiveScriptPickerPurpose? _liveScriptThen;
-    private Guid? _sessionLiveScriptId;
     private LiveScriptEditorVm? _productLibraryScriptEditor;
     private Action<string?>? _onAvatarCreated;
     private bool _caldazaImportBusy;

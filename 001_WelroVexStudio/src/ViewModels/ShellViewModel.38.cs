@@ -10,13 +10,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    /// <summary>AI theo âm thanh — lip-sync theo giọng đọc (cách cũ).</summary>
-    public const string AvatarModeLipsync = "lipsync";
 
-    private const int LoopCrossfadeLengthMs = 80;
-
-    private readonly IWelroVexApiClient _apiClient;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private readonly HashSet<string> _caldazaSilentClipIds = new();
 
     private async Task<Dictionary<string, Guid>> ImportCaldazaProductsAsync(

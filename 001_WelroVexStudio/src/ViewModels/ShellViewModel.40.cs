@@ -11,17 +11,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    public const string AvatarModeLipsync = "lipsync";
 
-    private volatile bool _clipReplyActive;
-    private readonly IBroadcastEngine _broadcast;
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    /// <summary>
-    /// Reply mode sent when AI replies are on; "manual" is sent otherwise.
-    /// </summary>
-    private const string ReplyInCommentLanguage = "auto";
-    private bool _libraryScriptsLoaded;
     private readonly HashSet<Guid> _pausedProducts;
     private bool _productOrderQuiet;
 
@@ -34,9 +24,6 @@ public partial class ShellViewModel : ObservableObject
     private volatile bool _cycleActive;
     private CycleStep? _cycleNext;
 
-    public ObservableCollection<HomeAvatarSampleVm> HomeAvatarSamples { get; }
-
-    private Dictionary<string, double> LayerRotations { get; }
     public ObservableCollection<SceneLayerVm> SceneLayers { get; } = new();
     [ObservableProperty] private string? _title = "WelroVex Studio";
     [ObservableProperty] private string? _lastError;

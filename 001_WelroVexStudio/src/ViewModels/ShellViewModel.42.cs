@@ -663,5 +663,4 @@ public partial class ShellViewModel
         }
     }
 
-    public ObservableCollection<SceneLayerVm> SceneLayers { get; }
 }

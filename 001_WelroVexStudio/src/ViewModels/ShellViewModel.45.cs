@@ -41,7 +41,6 @@ public partial class ShellViewModel : ObservableObject
 {
     private const double AvatarVideoAspectTolerance = 0.04;
 
-    private readonly IBroadcastEngine _broadcast;
     private bool _deferTextHideToExit;
     private int _cachedCanvasW;
     private int _cachedCanvasH;

@@ -23,16 +23,8 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-    private const int HybridAvatarCoveragePercent = 30;
-    private const int MaxCreateAvatarVideos = 12;
-    private readonly IBroadcastEngine _broadcast;
-    private readonly ModeAPlaylistRunner _playlist;
     private ModeASession _playlistSession = new();
-    private bool _holdEnterSessionAudio;
-    private const int InsertVoiceMaxChars = 120;
-    private const int MaxLiveScriptVideos = 200;
 
-    private bool _liveLayerDragActive;
     private readonly Dictionary<string, string> _hostBoundPathBySourceId = new(StringComparer.OrdinalIgnoreCase);
 
     private bool _suppressTextNormRefresh;
@@ -40,9 +32,6 @@ public partial class ShellViewModel
     // Text and font size last sent to the host.
     private string? _decorTextLastSent;
     private int _decorTextLastSentSize;
-
-    // Creation-ordered text layers, bottom-to-top (index 0 = lowest).
-    private readonly List<TextLayerDocument> _textLayers = new();
 
     // Id of the text layer currently bound to the editor.
     private string? _activeTextId;

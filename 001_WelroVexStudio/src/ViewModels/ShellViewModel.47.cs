@@ -47,23 +47,9 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private const double AvatarVideoAspectTolerance = 0.04;
-    private readonly IBroadcastEngine _broadcast;
-    private int _jpegPausePipeline;
-    private long _jpegPauseSinceUtcTicks;
-    private const int EnterRevealSettleMs = 400;
-    private const int MaxLiveScriptVideos = 200;
-    private readonly Dictionary<string, string> _hostBoundPathBySourceId;
-    private bool _suppressTextNormRefresh;
     private int _decorTextRefreshGeneration;
     private double _decorTextMeasureRatio;
-    private string _decorTextLastSent;
-    private int _decorTextLastSentSize;
-    private readonly List<TextLayerDocument> _textLayers;
-    private string _activeTextId;
     private bool _loadingTextEditor;
-    private readonly HashSet<string> _textHostPresent;
-    private const int LoopCrossfadeLengthMs = 80;
 
     private async Task FitAllAutoTextBoxesToHostAsync()
     {

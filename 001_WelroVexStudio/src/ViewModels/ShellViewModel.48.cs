@@ -310,9 +310,6 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Geladene TTS-Zeilen des Skripts mit WAV.</summary>
     public ObservableCollection<VoiceLineRowVm> VoiceLineRows { get; } = new();
 
-    /// <summary>Lokalisierte Dienste-Strings für die Session-Detail-Tabelle.</summary>
-    public LocStrings L { get; }
-
     /// <summary>
     /// A loaded script decides the label. Host mode counts only when no script is loaded.
     /// </summary>

@@ -20,19 +20,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    public const string AvatarModeLipsync = "lipsync";
     private readonly ModeAClipQueue _clipQueue = new();
-    private IReadOnlyList<SessionClipInfo> _sessionClips = [];
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private bool _catalogTemplateEditorActive;
-    private string? _unsavedNewSessionId;
-    private RemoteLiveScript? _sessionLiveScript;
-    private LiveScriptEditorVm? _productLibraryScriptEditor;
-    private int _scenePersistGen;
-    private string? _sessionPlayOrder;
-    private long _sessionCloudRevision;
-    private DateTimeOffset _sessionCloudUpdatedUtc;
     private bool _productLibraryForModal;
     private bool _productEditorAddsToSession;
     private bool _productEditorAddsToModal;

@@ -26,7 +26,6 @@ public partial class ShellViewModel : ObservableObject
     /// riêng” thì hiện lại <b>cài đặt đang dùng</b>, không roll về 0 (sẽ tưởng mất thay đổi vừa làm).
     /// <c>null</c> khi đang thao tác cài đặt cả phiên.</summary>
     private ChromaProfile? _sessionChromaAside;
-    [ObservableProperty] private string _chromaTargetCode = "";
 
     /// <summary>Đang NẠP giá trị lên thanh chỉnh ảnh — lúc đó không được tưởng người dùng vừa sửa.</summary>
     private bool _loadingChromaControls;
@@ -35,9 +34,6 @@ public partial class ShellViewModel : ObservableObject
     private IReadOnlyList<SessionClipInfo> _sessionClips = new List<SessionClipInfo>();
 
     private readonly ModeAPlaylistRunner _playlist;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IWelroVexApiClient _apiClient;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private RemoteLiveScript? _sessionLiveScript;
 
     private async Task<IReadOnlyList<ApiWorkspaceProduct>> LoadWorkspaceProductsAsync(bool force = false)
@@ -189,8 +185,6 @@ public partial class ShellViewModel : ObservableObject
         // either the old map or the new one, never a half-built one.
         _chromaByPath = map;
     }
-
-    private const int MaxCreateAvatarVideos = 12;
 
 
     // ── Phông xanh: từng sản phẩm tự chỉnh riêng ──────────────────────────

@@ -28,18 +28,10 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly IBroadcastEngine _broadcast;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IWelroVexApiClient _apiClient;
 
     private int _commentRecvCount;
     private readonly ConcurrentQueue<LiveComment> _pendingYoutubeComments = new();
 
-    // ============ SPEC-20260802 CARD-2: Báo cáo phiên live ============
-    private readonly LiveRunApiClient _liveRunApi;
-    private LiveRunRecorder? _runRecorder;
-
-    private const int MaxLiveScriptVideos = 200;
 
     private ApiShopeeLiveSession? _shopeeLive;
     private ShopeeLiveCommentPoller? _shopeePoller;

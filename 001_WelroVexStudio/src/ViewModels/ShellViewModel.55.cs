@@ -48,18 +48,12 @@ public partial class ShellViewModel : CommunityToolkit.Mvvm.ComponentModel.Obser
 
     // AI 工厂: 商品资料
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ProductBriefVm? _aiStudioProductBrief;
-        /// <summary>
-        /// This runs only when the new brief differs from the old one by default equality, so
-        /// reassigning the same instance does not call RefreshPanels.
-        /// </summary>
-        partial void OnAiStudioProductBriefChanged(ProductBriefVm? value) => RefreshPanels();
     /// <summary>
     /// This has no change hook, so showing or hiding the brief does not call RefreshPanels by
     /// itself.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _showAiStudioProductBrief;
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _aiStudioAnalyzing;
-        partial void OnAiStudioAnalyzingChanged(bool value) => RefreshPanels();
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _aiStudioBriefSaveLabel = "保存资料";
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _aiStudioAddMediaLabel = "添加图片/视频";
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _aiStudioGenerateScriptLabel = "生成话术";
@@ -76,48 +70,27 @@ public partial class ShellViewModel : CommunityToolkit.Mvvm.ComponentModel.Obser
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _audioDiagText = "";
     // Avatar mode chooser: user picks how to proceed (digital human / human avatar)
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _showAvatarModeChooser;
-        partial void OnShowAvatarModeChooserChanged(bool value) => RefreshPanels();
     // Avatar script line picker for clickable voice/product config
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _createAvatarMode = "";
-        partial void OnCreateAvatarModeChanged(string value) => RefreshPanels();
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] AvatarScriptLineVm? _selectedAvatarScriptLine;
-        partial void OnSelectedAvatarScriptLineChanged(AvatarScriptLineVm? value) => RefreshPanels();
 
     /// <summary>
     /// This starts with a voice already set, so the script flow has one before the user picks.
     /// Unlike the per-line voice below, the property is not nullable.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ApiAiVoice _avatarScriptVoice = new() { Name = "晓晓" };
-        partial void OnAvatarScriptVoiceChanged(ApiAiVoice value) => RefreshPanels();
     /// <summary>
     /// Null here means no voice has been chosen for the selected line.
     /// </summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ApiAiVoice? _selectedLineVoice;
-        partial void OnSelectedLineVoiceChanged(ApiAiVoice? value) => RefreshPanels();
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ClipProductOption? _selectedLineProduct;
-        partial void OnSelectedLineProductChanged(ClipProductOption? value) => RefreshPanels();
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _avatarScriptBusy;
-    /// <summary>
-    /// The toolkit calls this hook only when the value actually changes, so Start and Stop
-    /// alternate rather than repeat. The animation is switched before RefreshPanels runs, so the
-    /// panels are rebuilt with it already running or stopped.
-    /// </summary>
-    partial void OnAvatarScriptBusyChanged(bool value)
-    {
-        if (value) avatarScriptVm.StartBusyAnimation();
-        else avatarScriptVm.StopBusyAnimation();
-        RefreshPanels();
-    }
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] string _avatarScriptStatus = "新建真人演员后，选音色 → 生成脚本 → 生成图片 → 训练";
-    partial void OnAvatarScriptStatusChanged(string value) => RefreshPanels();
 
     // Script audio playback state
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _isScriptAudioPlaying;
-    partial void OnIsScriptAudioPlayingChanged(bool value) => RefreshPanels();
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _showAvatarPickerModal;
-    partial void OnShowAvatarPickerModalChanged(bool value) => RefreshPanels();
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] bool _avatarPickerBusy;
-    partial void OnAvatarPickerBusyChanged(bool value) => RefreshPanels();
 }

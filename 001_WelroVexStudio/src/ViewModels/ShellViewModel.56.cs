@@ -80,11 +80,6 @@ public partial class ShellViewModel : ObservableObject
     private ClipKindOption _createAvatarRecommendedMode;
     [ObservableProperty]
     private bool _createAvatarRightsConfirmed;
-    /// <summary>
-    /// The fields from here down have no initializer and stay null until assigned.
-    /// </summary>
-    [ObservableProperty]
-    private string _title;
 
     [ObservableProperty]
     private string _subtitle;

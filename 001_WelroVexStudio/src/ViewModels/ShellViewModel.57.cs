@@ -53,9 +53,6 @@ public partial class ShellViewModel : ObservableObject
     private string _connectLabel;
 
     [ObservableProperty]
-    private string _lastError;
-
-    [ObservableProperty]
     private string _previewPlaceholder;
 
     [ObservableProperty]

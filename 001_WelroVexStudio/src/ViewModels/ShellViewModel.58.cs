@@ -14,12 +14,6 @@ public partial class ShellViewModel : ObservableObject
     private string _bitrateKbps;
 
     [ObservableProperty]
-    private bool _isBusy;
-
-    [ObservableProperty]
-    private string _busyMessage;
-
-    [ObservableProperty]
     private double _busyProgress;
 
     [ObservableProperty]

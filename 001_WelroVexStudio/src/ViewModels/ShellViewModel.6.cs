@@ -68,20 +68,10 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Hàng đầu rail "Tạo mới" — ô tạo avatar luôn nằm đầu hàng, bên trái avatar mẫu.</summary>
     public const string AddAvatarSlotId = "__add_avatar__";
 
-    private const int MaxCreateAvatarVideos = 12;
-    private bool _createAvatarIsCatalog;
     private string? _createAvatarPreviewFirstPath;
 
     private const string SellerAddAvatarTag = "Avatar riêng của bạn";
 
-    /// <summary>Clip đang phát + clip đã lên hàng đợi giữ chu kỳ (<see cref="ClipReplyCycle"/>).</summary>
-    private readonly ModeAClipQueue _clipQueue;
-    /// <summary>
-    /// Empty until a session is loaded. It is only read to label queued clips.
-    /// </summary>
-    private IReadOnlyList<SessionClipInfo> _sessionClips = [];
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private const string TemplateEditorEmail = "editor@studio-vendor.example";
 
     // Quyền/vai trò của người dùng đăng nhập — dùng để xét quyền sửa avatar catalog.
@@ -100,9 +90,6 @@ public partial class ShellViewModel : ObservableObject
 
     private const string CycleReason = "Theo vai trò";
     private readonly Random _cycleRng = new();
-
-    /// <summary>Cài đặt AI của kịch bản phiên (vd. tự chuyển clip phù hợp).</summary>
-    private RemoteLiveScriptAiSettings _sessionAi;
 
     public IReadOnlyList<ClipKindOption> AvatarRecommendedModeOptions { get; } =
     [
@@ -521,8 +508,6 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Bước chu kỳ đang phát (null = chưa phát).</summary>
     private ClipReplyStep? _clipOnAir;
     private ClipReplyStep? _clipNext;
-    private (bool Reply, bool Switch, bool Welcome) _clipNextServed;
-    private ClipReplyPending _clipNextPendingBefore;
     /// <summary>
     /// volatile keeps reads of this flag current across threads.
     /// </summary>

@@ -43,52 +43,11 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty] private bool decorToolIsText;
 
-        /// <summary>
-        /// Text and frame tools both drive the utility bar and its toggle colour, so each handler
-        /// raises both.
-        /// </summary>
-        partial void OnDecorToolIsTextChanged(bool value)
-        {
-            OnPropertyChanged(nameof(ShowDecorUtilityBar));
-            OnPropertyChanged(nameof(DecorUtilityToggleColor));
-        }
-
         [ObservableProperty] private bool decorToolIsFrame;
-
-        /// <summary>
-        /// Only the frame tool also affects the frame tile highlight.
-        /// </summary>
-        partial void OnDecorToolIsFrameChanged(bool value)
-        {
-            OnPropertyChanged(nameof(ShowDecorUtilityBar));
-            OnPropertyChanged(nameof(DecorUtilityToggleColor));
-            OnPropertyChanged(nameof(DecorFrameTileHighlightColor));
-        }
 
         [ObservableProperty] private MediaCardVm? selectedAvatar;
 
-        partial void OnSelectedAvatarChanged(MediaCardVm? value)
-        {
-            OnPropertyChanged(nameof(AvatarDetailHeaderIcon));
-
-            // Compared by reference, so an equal but distinct card does not re-raise
-            // SelectedDetail. Clearing the selection while SelectedDetail is also null does
-            // re-raise it, since two nulls compare equal.
-            if (ReferenceEquals(value, SelectedDetail))
-                OnPropertyChanged(nameof(SelectedDetail));
-        }
-
         [ObservableProperty] private MediaCardVm? selectedDecor;
-
-        partial void OnSelectedDecorChanged(MediaCardVm? value)
-        {
-            OnPropertyChanged(nameof(DecorDetailHeaderIcon));
-
-            // Same reference rule as the avatar handler: only the exact instance SelectedDetail
-            // returns triggers its notification.
-            if (ReferenceEquals(value, SelectedDetail))
-                OnPropertyChanged(nameof(SelectedDetail));
-        }
 
         /// <summary>
         /// A change to the detail view also flips ShowGlobalModalHost. The device picker below
@@ -101,63 +60,19 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty] private bool showDevicePickerModal;
 
-        /// <summary>
-        /// ShowGlobalModalHost depends on this flag as well as on DetailView; dropping this raise
-        /// leaves the host stale when only the picker opens or closes.
-        /// </summary>
-        partial void OnShowDevicePickerModalChanged(bool value)
-        {
-            OnPropertyChanged(nameof(ShowGlobalModalHost));
-        }
-
         [ObservableProperty] private string devicePickerMessage;
         [ObservableProperty] private bool devicePickerCanConfirm;
         [ObservableProperty] private string devicesUsageLabel;
 
-        /// <summary>
-        /// SettingsDevicesUsageLabel gets no notification of its own, so it is raised from here.
-        /// </summary>
-        partial void OnDevicesUsageLabelChanged(string value)
-        {
-            OnPropertyChanged(nameof(SettingsDevicesUsageLabel));
-        }
-
         [ObservableProperty] private string planStatusNotice;
 
-        /// <summary>
-        /// The Settings mirror is raised first, then a layout pass is requested.
-        /// </summary>
-        partial void OnPlanStatusNoticeChanged(string value)
-        {
-            OnPropertyChanged(nameof(SettingsPlanStatusNotice));
-            RequestLayoutIfPossible();
-        }
-
         [ObservableProperty] private string entitlementNotice;
-
-        partial void OnEntitlementNoticeChanged(string value)
-        {
-            OnPropertyChanged(nameof(SettingsEntitlementNotice));
-        }
 
         [ObservableProperty]
         private string myDevicesStatus;
 
         [ObservableProperty] private string adminWorkspaceQuery;
         [ObservableProperty] private Services.ApiAdminWorkspace? selectedAdminWorkspace;
-
-        /// <summary>
-        /// Every computed property that reads the selected workspace must be raised here, or it
-        /// keeps showing the previous workspace.
-        /// </summary>
-        partial void OnSelectedAdminWorkspaceChanged(Services.ApiAdminWorkspace? value)
-        {
-            OnPropertyChanged(nameof(SelectedAdminWorkspaceIsFlagged));
-            OnPropertyChanged(nameof(SelectedAdminWorkspaceIsSuspended));
-            OnPropertyChanged(nameof(SelectedAdminWorkspaceHasRestrictions));
-            OnPropertyChanged(nameof(SelectedAdminWorkspaceActions));
-            OnPropertyChanged(nameof(CanRunSelectedAdminWorkspaceAction));
-        }
 
         [ObservableProperty] private string adminMaxDevices;
         [ObservableProperty] private string adminStorageGb;

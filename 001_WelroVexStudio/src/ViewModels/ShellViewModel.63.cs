@@ -80,12 +80,6 @@ public partial class ShellViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(DynamicImageIsSample))]
     [NotifyPropertyChangedFor(nameof(DynamicImageIsList))]
     private string _dynamicImageSource = "";
-    /// <summary>
-    /// Both flags are recomputed from the source on every read and store no state. The attributes
-    /// on the source field raise their change notifications whenever the source is set.
-    /// </summary>
-    public bool DynamicImageIsSample => DynamicTvcImageCodec.IsDynamicTvcUrl(DynamicImageSource);
-    public bool DynamicImageIsList => DynamicTvcImageCodec.IsListUrl(DynamicImageSource);
 
     /// <summary>Seconds per image when source is a list (saved as <c>|seconds=N</c>).</summary>
     [ObservableProperty] private int _dynamicImageSeconds = 3;

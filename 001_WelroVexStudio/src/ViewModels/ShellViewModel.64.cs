@@ -38,29 +38,6 @@ public partial class ShellViewModel : ObservableObject
     private string _currentUserEmail = "guest@app.example";
 
     /// <summary>
-    /// Toolkit hook that runs only when the page actually changes, so setting the same page again
-    /// neither saves it nor refreshes the list.
-    /// </summary>
-    partial void OnCurrentPageChanged(ShellPage value)
-    {
-        // Runs before the Splash check, so every page change is saved, the home page included.
-        SaveLastActivePage();
-
-        // Auto-refresh session list whenever user navigates to the splash page.
-        if (value == ShellPage.Splash)
-            _ = RefreshSessionListForHomeAsync();
-    }
-
-    /// <summary>
-    /// Initials always follow the email, so assigning CurrentUserEmail is enough to update both the
-    /// initials and the avatar.
-    /// </summary>
-    partial void OnCurrentUserEmailChanged(string value)
-    {
-        UserInitials = GetInitials(value);
-    }
-
-    /// <summary>
     /// Raising the change for UserAvatarBrush makes the avatar redraw whenever the initials change,
     /// including when the email changes.
     /// </summary>
@@ -100,12 +77,6 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private string _loginStatus = "Sign in to sync your WelroVex Cloud account.";
-
-    /// <summary>
-    /// Every status change re-runs UpdateLoginPanelCopy, so the panel texts follow the current
-    /// login status.
-    /// </summary>
-    partial void OnLoginStatusChanged(string value) => UpdateLoginPanelCopy();
 
     [ObservableProperty]
     private string _loginTitle = "WelroVex Cloud";

@@ -121,26 +121,6 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool isSendingContact;
 
-    /// <summary>
-    /// The toolkit calls this only after the backing field has changed, so setting the same value
-    /// again does not restart the width animation or rewrite the tooltips.
-    /// </summary>
-    partial void OnIsHomeSidebarCollapsedChanged(bool value)
-    {
-        var target = value ? WebSidebarMaxWidth : WebSidebarMinWidth;
-        // The current HomeSidebarWidth is passed as the start, so a toggle during a running
-        // animation continues from the width reached so far.
-        AnimateHomeSidebarWidth(HomeSidebarWidth, target);
-
-        // The two tooltips always hold opposite texts and swap each time the flag flips.
-        SidebarCollapseTooltip = value
-            ? NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar")
-            : NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar");
-        SidebarExpandTooltip = value
-            ? NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar")
-            : NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar");
-    }
-
     [ObservableProperty]
     private bool isHomeSidebarCollapsed;
 
@@ -173,33 +153,10 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private HomeAvatarFilterOption selectedHomeSessionFilter = HomeAvatarFilterOption.All;
 
-    partial void OnSelectedHomeSessionFilterChanged(HomeAvatarFilterOption value)
-    {
-        // The new value is not passed on because the toolkit has already stored it in the
-        // property, where ApplyWebAvatarFilters can read it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
-
     [ObservableProperty]
     private HomeAvatarFilterOption selectedProductCategoryFilter = HomeAvatarFilterOption.All;
-
-    partial void OnSelectedProductCategoryFilterChanged(HomeAvatarFilterOption value)
-    {
-        // The toolkit has already stored the new value in the property, so the filter pass uses
-        // it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
 
     [ObservableProperty]
     private HomeAvatarFilterOption selectedVoiceGenderOption = HomeAvatarFilterOption.All;
 
-    partial void OnSelectedVoiceGenderOptionChanged(HomeAvatarFilterOption value)
-    {
-        // The toolkit has already stored the new value in the property, so the filter pass uses
-        // it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
 }

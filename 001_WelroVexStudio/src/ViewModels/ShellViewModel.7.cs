@@ -24,10 +24,7 @@ namespace WelroVex.Studio.ViewModels
         // ─────────────────────────────────────────────
         private bool _bindCreatedAvatarToSession;
         private readonly List<string> _removedAvatarClipIds = new();
-        private bool _createAvatarIsCatalog;
         private readonly HashSet<string> _createAvatarCatalogClipPaths = new(StringComparer.OrdinalIgnoreCase);
-        private readonly IRemoteLibraryClient _remoteLibrary;
-        private Action<string>? _onAvatarCreated;
 
         public Action? RequestPreviewLayerChromeRefresh { get; set; }
 

@@ -140,12 +140,4 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool _productImportShowErrorsOnly;
 
-    /// <summary>True when the product order is shuffled rather than sequential.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ProductOrderIsSequential))]
-    private bool _productOrderShuffle;
-
-    /// <summary>True when the quick-session compose / queue surface is visible.</summary>
-    [ObservableProperty]
-    private bool _showQuickSession;
 }

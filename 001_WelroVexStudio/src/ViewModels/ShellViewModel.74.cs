@@ -5,28 +5,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    /// <summary>
-    /// Each [ObservableProperty] field gets a generated public property (_quickSessionStep becomes
-    /// QuickSessionStep); bind to and assign that property, because writing the field directly
-    /// raises no change notification.
-    /// </summary>
-    [ObservableProperty]
-    private int _quickSessionStep;
-
-    [ObservableProperty]
-    private bool _isQuickSessionLoading;
-
-    [ObservableProperty]
-    private string _quickSessionStatus;
-
-    [ObservableProperty]
-    private string _quickSessionName;
-
-    [ObservableProperty]
-    private bool _quickSessionAiReply;
-
-    [ObservableProperty]
-    private string _quickSessionProductSearch;
 
     [ObservableProperty]
     private string _streamKeyExpiryText;

@@ -90,18 +90,11 @@ public partial class ShellViewModel : ObservableObject
     private string? _updateDownloadUrl;
 
     /// <summary>
-    /// A null, empty or whitespace-only URL all count as no download.
-    /// </summary>
-    public bool HasUpdateDownload => !string.IsNullOrWhiteSpace(UpdateDownloadUrl);
-
-    /// <summary>
     /// Also notifies CanCheckUpdate, whose value changes only through this field.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCheckUpdate))]
     private bool _isCheckingUpdate;
-
-    public bool CanCheckUpdate => !IsCheckingUpdate;
 
     [ObservableProperty]
     private bool _isShopeeGoLive;

@@ -50,9 +50,7 @@ public partial class ShellViewModel : ObservableObject
     private readonly IMediaRuntimeLauncher _runtime;
     private readonly ILocalizer _localizer;
     private readonly IThemePresenter _themePresenter;
-    private readonly IBroadcastEngine _broadcast;
     private readonly ModeABroadcastOrchestrator _modeA;
-    private readonly ModeAPlaylistRunner _playlist;
     private readonly TtsBroadcastService _tts;
     private readonly ModeBScriptRunner _scriptRunner;
     private readonly IScriptStore _scriptStore;
@@ -61,12 +59,8 @@ public partial class ShellViewModel : ObservableObject
     private readonly ManualCommentIngestSource _manualComments;
     private readonly YoutubeLiveChatIngestSource _youtubeComments;
     private readonly IYoutubeLiveChatController _youtubeChat;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IWelroVexApiClient _apiClient;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private readonly ILibraryDiskCache _libraryCache;
     private readonly IProductBriefStore _productBriefStore;
-    private readonly LibraryDiskCache _catalogCache;
 
     public ShellViewModel(
         IUiSettingsService settings, IStreamDestinationStore streamDestination, IAiApiKeyStore aiApiKeys, IAiProviderProbe aiProbe, ILocalMediaLibraryStore mediaLibrary, ISceneLayoutStore sceneLayoutStore, IMediaRuntimeLauncher runtime, ILocalizer localizer,

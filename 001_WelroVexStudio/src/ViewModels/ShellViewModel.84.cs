@@ -50,9 +50,6 @@ public partial class ShellViewModel : ObservableObject
         private int _avatarLoadGen;
 
         [ObservableProperty]
-        private string _name;
-
-        [ObservableProperty]
         private bool _insertVoiceNextClip;
 
         /// <summary>
@@ -80,14 +77,6 @@ public partial class ShellViewModel : ObservableObject
         [ObservableProperty]
         private CreateAvatarMediaItemVm? _selectedVideo;
 
-        /// <summary>
-        /// The four Show* properties are notified here so that bound info-panel visibility follows
-        /// InfoProduct, including when it becomes null.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowProductInfo), nameof(ShowVideoInfo), nameof(ShowInfoEmpty), nameof(ShowAvatarVideosInfo))]
-        private ScriptProductInfoVm? _infoProduct;
-
         private AvatarProductGroupVm? _playAllGroup;
 
         [ObservableProperty]
@@ -95,19 +84,6 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty]
         private AvatarScriptLineVm? _playingLine;
-
-        /// <summary>
-        /// IsLoading and IsBusy both notify IsWorking, CanEdit and CanRefreshFromServer, so those
-        /// read both flags and re-evaluate when either changes. Any new busy flag needs the same
-        /// list.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsWorking), nameof(CanEdit), nameof(CanRefreshFromServer))]
-        private bool _isLoading;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsWorking), nameof(CanEdit), nameof(CanRefreshFromServer))]
-        private bool _isBusy;
 
         private int _syncedFromAvatar;
 
@@ -134,9 +110,6 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty]
         private bool _disableAiReply;
-
-        [ObservableProperty]
-        private bool _showPlayFlowGuide;
 
         private IReadOnlyList<ScriptTemplateChoiceVm>? _templateChoices;
         private bool _diagramScheduled;

@@ -19,13 +19,6 @@ public partial class ShellViewModel : ObservableObject
 {
     public sealed partial class LiveScriptEditorVm : ObservableObject
     {
-        [ObservableProperty]
-        private string insertVoiceClipVolume;
-        [ObservableProperty]
-        private string answerClipSeconds;
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(AssistantCaption))]
-        private bool assistantReply;
         partial void OnReplyModeChanged(string value)
         {
             OnPropertyChanged(nameof(ReplyIsManual));
@@ -38,17 +31,7 @@ public partial class ShellViewModel : ObservableObject
             }
         }
         [ObservableProperty]
-        private string playOrder = "seq";
-        [ObservableProperty]
-        private bool disablePromoReply;
-        [ObservableProperty]
-        private bool disableAiReply;
-        [ObservableProperty]
         private bool showPlayFlowGuide = true;
-        [ObservableProperty]
-        private LiveScriptOption? language;
-        [ObservableProperty]
-        private LiveScriptOption? productLanguage;
         partial void OnPlayOrderChanged(string value)
         {
             OnPropertyChanged(nameof(OrderIsSequential));
@@ -75,28 +58,17 @@ public partial class ShellViewModel : ObservableObject
         {
             NotifyAnswerSetup();
         }
-        [RelayCommand]
-        private void SetReplyMode(string? mode)
-        {
-            // Any value other than "auto", null included, falls back to "manual", so ReplyMode
-            // only ever gets one of these two values here.
-            ReplyMode = mode == "auto" ? "auto" : "manual";
-        }
         partial void OnVoiceReplyModeChanged(string value)
         {
             OnPropertyChanged(nameof(LipsyncVoiceMode));
             NotifyAnswerSetup();
         }
-        [ObservableProperty]
-        private bool voiceReply;
         partial void OnVoiceReplyChanged(bool value)
         {
             OnPropertyChanged(nameof(VoiceReplyOff));
             OnPropertyChanged(nameof(LipsyncVoiceMode));
             OnPropertyChanged(nameof(VoiceReplyIsAuto));
         }
-        [ObservableProperty]
-        private ApiAiVoice? voice;
         /// <summary>
         /// Runs on every Voice assignment. Loading and reverting set the value without asking the
         /// user, so those paths must return before the conflict check.
@@ -127,9 +99,6 @@ public partial class ShellViewModel : ObservableObject
             // Any value other than "auto", null included, becomes "off".
             VoiceReplyMode = mode == "auto" ? "auto" : "off";
         }
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(HasAvatar))]
-        private LiveScriptAvatarChoiceVm? avatar;
         partial void OnAvatarChanged(LiveScriptAvatarChoiceVm? value)
         {
             MarkSelectedAvatar();
@@ -137,8 +106,6 @@ public partial class ShellViewModel : ObservableObject
             OnPropertyChanged(nameof(AvatarSelectKey));
             NotifyLibrary();
         }
-        [ObservableProperty]
-        private CreateAvatarMediaItemVm? selectedVideo;
         partial void OnSelectedVideoChanged(CreateAvatarMediaItemVm? oldValue, CreateAvatarMediaItemVm? newValue)
         {
             // Clearing the old item before marking the new one keeps at most one video flagged as
@@ -179,8 +146,6 @@ public partial class ShellViewModel : ObservableObject
         [NotifyPropertyChangedFor(nameof(ShowInfoEmpty))]
         [NotifyPropertyChangedFor(nameof(ShowAvatarVideosInfo))]
         private ScriptProductInfoVm? infoProduct;
-        [ObservableProperty]
-        private AvatarProductGroupVm? selectedTab;
         partial void OnSelectedTabChanged(AvatarProductGroupVm? value)
         {
             foreach (var g in Groups)
@@ -191,8 +156,6 @@ public partial class ShellViewModel : ObservableObject
             }
             NotifyTab();
         }
-        [ObservableProperty]
-        private AvatarScriptLineVm? playingLine;
         partial void OnPlayingLineChanged(AvatarScriptLineVm? value)
         {
             OnPropertyChanged(nameof(PreviewCaption));
@@ -211,20 +174,12 @@ public partial class ShellViewModel : ObservableObject
         [NotifyPropertyChangedFor(nameof(CanEdit))]
         [NotifyPropertyChangedFor(nameof(CanRefreshFromServer))]
         private bool isBusy;
-        [ObservableProperty]
-        private string workingText;
-        [ObservableProperty]
-        private DiagramLaneVm? pickLane;
         partial void OnPickLaneChanged(DiagramLaneVm? value)
         {
             OnPropertyChanged(nameof(IsPickerOpen));
             OnPropertyChanged(nameof(PickTitle));
             OnPropertyChanged(nameof(PickHint));
         }
-        [ObservableProperty]
-        private string newAvatarName = "";
-        [ObservableProperty]
-        private string newAvatarGender = "Nữ";
         [ObservableProperty]
         private string newAvatarAge = "20";
     }

@@ -11,8 +11,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    /// <summary>Layer kèm vị trí và kích thước.</summary>
-    private sealed record FollowerItem(SceneLayerVm Layer, double X, double Y, double W, double H);
 
     /// <summary>Ngân hàng nội dung: phiên bản và danh sách nội dung.</summary>
     private sealed class BankEntry

@@ -874,10 +874,6 @@ public partial class ShellViewModel : ObservableObject
 
     public ObservableCollection<string> PlaylistItems { get; }
 
-    public ObservableCollection<MediaCardVm> AvatarLibrary { get; }
-
-    public ObservableCollection<MediaCardVm> DecorLibrary { get; }
-
     public void Initialize()
     {
         _settings.Load();

@@ -15,20 +15,9 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private bool _bindCreatedAvatarToSession;
 
-    private const double AvatarVideoAspectTolerance = 0.04;
     private const long MaxAvatarVideoBytes = 300L * 1024 * 1024;
 
-    private string _createAvatarPreviewFirstPath;
-
-    /// <summary>
-    /// Clip lấy từ catalog server (download về cache).
-    /// </summary>
-    private readonly HashSet<string> _createAvatarCatalogClipPaths;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private readonly ILibraryDiskCache _catalogCache;
-    private Action<string> _onAvatarCreated;
 
     /// <summary>
     /// Mở chi tiết avatar từ library: nạp form, poster và các clip video.

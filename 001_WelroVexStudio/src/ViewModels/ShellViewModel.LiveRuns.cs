@@ -19,9 +19,6 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public partial class ShellViewModel
 {
-    private List<LiveCampaign> _campaigns = [];
-    private LiveRunDetail? _runDetail;
-    private readonly LiveRunApiClient _liveRunApi = new();
 
     private void ShowRunDetail(LiveRunDetail d)
     {

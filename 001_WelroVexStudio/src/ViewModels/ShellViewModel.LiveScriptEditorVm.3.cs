@@ -21,16 +21,7 @@ public partial class ShellViewModel
     {
         [ObservableProperty] private string _name = "";
 
-        [ObservableProperty] private string _replyMode = ReplyMode_Single;
-        [ObservableProperty] private int _replyRatePerHour = 4;
-        /// <summary>
-        /// VoiceReplyIsAuto is re-notified whenever the mode changes.
-        /// </summary>
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(VoiceReplyIsAuto))] private string _voiceReplyMode = VoiceReplyMode_Off;
-        [ObservableProperty] private int _voiceReplyRatePerHour = 6;
         [ObservableProperty] private bool _autoSwitchClip = true;
-        [ObservableProperty]
-        private bool _insertVoiceNextClip;
 
         // ------------------------------------------------------------------ library
 

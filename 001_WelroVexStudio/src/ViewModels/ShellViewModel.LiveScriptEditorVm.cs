@@ -67,9 +67,6 @@ public partial class ShellViewModel
         ];
         [ObservableProperty] private int _voiceReplyRatePerHour = 20;
 
-        // ---- Tự động chuyển video live (comment hỏi đúng sản phẩm nào → chuyển) ----
-        [ObservableProperty] private bool _autoSwitchClip = true;
-
         // ---- Chen câu trả lời giữa lúc phát clip ----
         /// <summary>Giọng gốc của clip khi câu thoại AI phát chồng lên.</summary>
         public IReadOnlyList<LiveScriptOption> InsertVoiceClipVolumeOptions { get; } =
@@ -173,7 +170,6 @@ public partial class ShellViewModel
         // ---- Tạo avatar AI mới ----
         [ObservableProperty] private string _newAvatarName = "";
         [ObservableProperty] private string _newAvatarGender = "Nữ";
-        [ObservableProperty] private string _newAvatarAge = "";
 
         public LiveScriptEditorVm(ShellViewModel shell, Guid? scriptId, string mode, string? playOrder = null)
         {
@@ -303,9 +299,6 @@ public partial class ShellViewModel
         [RelayCommand]
         private void SetReplyMode(string? mode) =>
             ReplyMode = mode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
-
-        [RelayCommand]
-        private void SetVoiceReply(string? on) => VoiceReply = on != "off";
 
         [RelayCommand]
         private void SetPlayOrder(string? order) => PlayOrder = NormalizePlayOrder(order, IsLipsync);
