@@ -40,8 +40,7 @@ public partial class ShellViewModel : ObservableObject
     public ObservableCollection<MediaCardVm> AvatarLibrary { get; } = new();
     public ObservableCollection<MediaCardVm> DecorLibrary { get; } = new();
     public LocStrings L => LocalizationService.Instance.Strings;
-    public bool ShowStudio { get; set; }
-
+    [ObservableProperty] private bool _showStudio;
 
     private static bool IsAllowedLibraryPickerExtension(string path, bool isAvatar)
     {

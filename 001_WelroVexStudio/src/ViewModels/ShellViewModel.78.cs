@@ -86,6 +86,7 @@ public partial class ShellViewModel : ObservableObject
     private string voiceHostStatus = "";
     [ObservableProperty] private string voiceSayText = "";
 
+    [ObservableProperty] private string? renewalNotice;
     partial void OnRenewalNoticeChanged(string? value) => OnPropertyChanged(nameof(HasRenewalNotice));
 
     /// <summary>

@@ -44,8 +44,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowOverlayImageChanged(bool value)
+    partial void OnShowOverlayImageChanged(bool value)
     {
         foreach (var card in DecorLibrary.Where(c => !c.IsBackground))
             card.Visible = value;
@@ -54,39 +53,33 @@ public partial class ShellViewModel : ObservableObject
         RefreshDecorLayerEditor();
         ApplyDecorVisibilityAsync();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnOverlayNormXChanged(double value)
+    partial void OnOverlayNormXChanged(double value)
     {
         if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
         SelectedDecor.Item.NormX = value;
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnOverlayNormYChanged(double value)
+    partial void OnOverlayNormYChanged(double value)
     {
         if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
         SelectedDecor.Item.NormY = value;
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnOverlayNormWChanged(double value)
+    partial void OnOverlayNormWChanged(double value)
     {
         if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
         SelectedDecor.Item.NormW = value;
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnOverlayNormHChanged(double value)
+    partial void OnOverlayNormHChanged(double value)
     {
         if (SelectedDecor is null || SelectedDecor.IsBackground) { return; }
         SelectedDecor.Item.NormH = value;
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedSceneLayerChanged(SceneLayerVm? value)
+    partial void OnSelectedSceneLayerChanged(SceneLayerVm? value)
     {
         NotifyDeleteCommandsCanExecute();
     }
 
     // Bỏ chọn một lớp chữ đang rỗng ⇒ xóa lớp đó.
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedSceneLayerChanged(SceneLayerVm? oldValue, SceneLayerVm? newValue)
+    partial void OnSelectedSceneLayerChanged(SceneLayerVm? oldValue, SceneLayerVm? newValue)
     {
         if (oldValue is not { IsText: true } old) { return; }
         if (newValue is not null && string.Equals(newValue.Key, old.Key, StringComparison.OrdinalIgnoreCase)) { return; }
@@ -102,8 +95,7 @@ public partial class ShellViewModel : ObservableObject
         }), DispatcherPriority.Background);
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextNormXChanged(double value)
+    partial void OnDecorTextNormXChanged(double value)
     {
         if (_suppressTextNormRefresh) { return; }
         var layer = ActiveTextLayer;
@@ -111,8 +103,7 @@ public partial class ShellViewModel : ObservableObject
         layer.NormX = DecorTextNormX;
         PushLayerTransformThrottledAsync(layer, true);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextNormYChanged(double value)
+    partial void OnDecorTextNormYChanged(double value)
     {
         if (_suppressTextNormRefresh) { return; }
         var layer = ActiveTextLayer;
@@ -120,21 +111,18 @@ public partial class ShellViewModel : ObservableObject
         layer.NormY = DecorTextNormY;
         PushLayerTransformThrottledAsync(layer, true);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextNormWChanged(double value)
+    partial void OnDecorTextNormWChanged(double value)
     {
         if (_suppressTextNormRefresh) { return; }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextNormHChanged(double value)
+    partial void OnDecorTextNormHChanged(double value)
     {
         if (_suppressTextNormRefresh) { return; }
     }
 
     // MARK: - Đồ họa chữ
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextChanged(string value)
+    partial void OnDecorTextChanged(string value)
     {
         if (_loadingTextEditor) { return; }
         RefreshTextFrameLists();
@@ -142,43 +130,35 @@ public partial class ShellViewModel : ObservableObject
         if (_textOverlayAddInFlight) { return; }
         ScheduleDecorTextRefresh(350);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowDecorTextChanged(bool value)
+    partial void OnShowDecorTextChanged(bool value)
         { if (!_loadingTextEditor) { if (!_deferTextHideToExit || value) { ApplyDecorVisibilityAsync(); } } }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextColorChanged(string value)
+    partial void OnDecorTextColorChanged(string value)
     {
         RefreshTextFrameLists();
         ScheduleDecorTextRefresh(180);
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameEnabledChanged(bool value)
+    partial void OnDecorFrameEnabledChanged(bool value)
     {
         RefreshTextFrameLists();
         RebuildSceneLayers();
         ScheduleLiveSceneRefresh(MaxLiveScriptVideos);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowDecorFrameChanged(bool value)
+    partial void OnShowDecorFrameChanged(bool value)
     {
         foreach (var frame in SceneLayers.Where(l => l.IsFrame && l.Visible != value))
             frame.Visible = value;
         ApplyDecorVisibilityAsync();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameColorChanged(string value)
+    partial void OnDecorFrameColorChanged(string value)
     {
         if (!DecorFrameEnabled) { return; }
         RefreshTextFrameLists();
         ScheduleFrameRestyle(MaxLiveScriptVideos);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameNormWChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameNormHChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnKeepVideoAudioChanged(bool value)
+    partial void OnDecorFrameNormWChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
+    partial void OnDecorFrameNormHChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
+    partial void OnKeepVideoAudioChanged(bool value)
     {
         // Propagate to PlaylistSession and mirror into the 'avatar' channel so the mixer panel stays in sync.
         if (_playlistSession is not null) { _playlistSession.KeepVideoAudio = value; }
@@ -195,62 +175,48 @@ public partial class ShellViewModel : ObservableObject
         _audioPrefs[avatar.SourceId + ".__touched"] = (0, true);
         if (_broadcast.IsConnected) { _ = PushAudioChannelAsync(avatar); }
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasAvatarLoadedChanged(bool value)
+    partial void OnHasAvatarLoadedChanged(bool value)
         => OnPropertyChanged(nameof(HasStudioBoundAvatar));
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnCommentsSectionLabelChanged(string value)
+    partial void OnCommentsSectionLabelChanged(string value)
         => OnPropertyChanged(nameof(CommentsHeaderLabel));
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnYoutubeChatIngestingChanged(bool value)
+    partial void OnYoutubeChatIngestingChanged(bool value)
         => SyncLiveChatChrome();
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnCommentAutoReplyChanged(bool value) => ApplyCommentSettings();
+    partial void OnCommentAutoReplyChanged(bool value) => ApplyCommentSettings();
 
     // Hai nút chọn loại (radio): bật một cái ⇒ tắt cái kia.
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorToolIsTextChanged(bool value) { if (value) { DecorToolIsFrame = false; } }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorToolIsFrameChanged(bool value) { if (value) { DecorToolIsText = false; } }
+    partial void OnDecorToolIsTextChanged(bool value) { if (value) { DecorToolIsFrame = false; } }
+    partial void OnDecorToolIsFrameChanged(bool value) { if (value) { DecorToolIsText = false; } }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedAvatarChanged(MediaCardVm? value)
+    partial void OnSelectedAvatarChanged(MediaCardVm? value)
         => NotifyDeleteCommandsCanExecute();
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDecorChanged(MediaCardVm? value)
+    partial void OnSelectedDecorChanged(MediaCardVm? value)
     {
         if (value is not null) { SyncSceneSelectionFromMedia(value); }
         NotifyDeleteCommandsCanExecute();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowDevicePickerModalChanged(bool value)
+    partial void OnShowDevicePickerModalChanged(bool value)
         => OnPropertyChanged(nameof(ShowGlobalModalHost));
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDevicesUsageLabelChanged(string value)
+    partial void OnDevicesUsageLabelChanged(string value)
         => OnPropertyChanged(nameof(HasDevicesUsage));
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnPlanStatusNoticeChanged(string value)
+    partial void OnPlanStatusNoticeChanged(string value)
         => OnPropertyChanged(nameof(HasPlanStatusNotice));
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnEntitlementNoticeChanged(string value)
+    partial void OnEntitlementNoticeChanged(string value)
         => OnPropertyChanged(nameof(HasEntitlementNotice));
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedAdminWorkspaceChanged(ApiAdminWorkspace? value)
+    partial void OnSelectedAdminWorkspaceChanged(ApiAdminWorkspace? value)
     {
         OnPropertyChanged(nameof(HasSelectedAdminWorkspace));
         _ = LoadAdminWorkspaceAsync(value);
     }
     // MARK: - Đồ họa chữ (dynamic text template)
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextIsDynamicChanged(bool value)
+    partial void OnDecorTextIsDynamicChanged(bool value)
     {
         if (_loadingTextEditor) { return; }
         TextSetupTab = value ? "dynamic" : "general";
@@ -268,8 +234,7 @@ public partial class ShellViewModel : ObservableObject
         ApplyDynamicTexts();
         RebuildSceneLayers();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextFitModeChanged(string value)
+    partial void OnDecorTextFitModeChanged(string value)
     {
         if (value != FitModeBox && value != ReplyInCommentLanguage)
         {
@@ -301,8 +266,7 @@ public partial class ShellViewModel : ObservableObject
         PersistSceneLayout();
         ScheduleDecorTextRefresh(60);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextFontSizeAutoChanged(bool value)
+    partial void OnDecorTextFontSizeAutoChanged(bool value)
     {
         if (_loadingTextEditor || _suppressFontSizeCodeSync) { return; }
         SyncDecorTextFontSizeCodeFromState();
@@ -310,16 +274,14 @@ public partial class ShellViewModel : ObservableObject
         PersistSceneLayout();
         ScheduleDecorTextRefresh(60);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextFontSizeCodeChanged(string value)
+    partial void OnDecorTextFontSizeCodeChanged(string value)
     {
         if (_suppressFontSizeCodeSync || _loadingTextEditor) { return; }
         ApplyDecorTextFontSizeCode(value);
     }
 
     // Gỡ sticker đang gắn ⇒ hỏi xác nhận trước.
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnTextAttachedStickerKeyChanged(string value)
+    partial void OnTextAttachedStickerKeyChanged(string value)
     {
         OnPropertyChanged(nameof(StickerAttachHint));
         if (_loadingRuleEditor || SelectedSceneLayer is not { IsText: true } decor) { return; }
@@ -332,22 +294,16 @@ public partial class ShellViewModel : ObservableObject
         ApplyTextAttachedSticker(decor, value);
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextTemplateChanged(string value) => OnDynamicEditorChanged();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextSourceChanged(string value) => OnDynamicEditorChanged();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextWhenEmptyChanged(string value)
+    partial void OnDecorTextTemplateChanged(string value) => OnDynamicEditorChanged();
+    partial void OnDecorTextSourceChanged(string value) => OnDynamicEditorChanged();
+    partial void OnDecorTextWhenEmptyChanged(string value)
     {
         OnPropertyChanged(nameof(DecorTextWhenEmptyIsFallback));
         OnDynamicEditorChanged();
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextFallbackChanged(string value) => OnDynamicEditorChanged();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextPriceFormatChanged(string value) => OnDynamicEditorChanged();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorTextStrikethroughChanged(bool value)
+    partial void OnDecorTextFallbackChanged(string value) => OnDynamicEditorChanged();
+    partial void OnDecorTextPriceFormatChanged(string value) => OnDynamicEditorChanged();
+    partial void OnDecorTextStrikethroughChanged(bool value)
     {
         if (_loadingTextEditor) { return; }
         SaveActiveTextFromEditor();
@@ -357,8 +313,7 @@ public partial class ShellViewModel : ObservableObject
 
     // MARK: - Phân lớp (nhóm)
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnLayerGroupCodeChanged(string value)
+    partial void OnLayerGroupCodeChanged(string value)
     {
         OnPropertyChanged(nameof(IsLayerGrouped));
         OnPropertyChanged(nameof(LayerShowWhenTitle));
@@ -386,8 +341,7 @@ public partial class ShellViewModel : ObservableObject
         _ = ApplyLayerRulesAsync();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnLayerGroupNameChanged(string value)
+    partial void OnLayerGroupNameChanged(string value)
     {
         if (_loadingRuleEditor || SelectedSceneLayer is not { } layer) { return; }
         if (GroupOf(layer.Key) is not { } group) { return; }
@@ -399,18 +353,15 @@ public partial class ShellViewModel : ObservableObject
         PersistSceneLayout();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnLayerShowWhenCodeChanged(string value)
+    partial void OnLayerShowWhenCodeChanged(string value)
     {
         OnPropertyChanged(nameof(LayerShowWhenIsProduct));
         SaveLayerShowRule();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnLayerShowProductCodeChanged(string value) => SaveLayerShowRule();
+    partial void OnLayerShowProductCodeChanged(string value) => SaveLayerShowRule();
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnLayerIsDynamicTvcImageChanged(bool value)
+    partial void OnLayerIsDynamicTvcImageChanged(bool value)
     {
         NotifyImageSetupTabs();
         if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
@@ -434,8 +385,7 @@ public partial class ShellViewModel : ObservableObject
         ApplyDynamicTvcSwitchAsync(layer, value);
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDynamicImageSourceChanged(string value)
+    partial void OnDynamicImageSourceChanged(string value)
     {
         if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
         EnsureRule(layer.Key).DynamicImageSource =
@@ -445,8 +395,7 @@ public partial class ShellViewModel : ObservableObject
         RefreshDynamicTvcAsync(null);
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDynamicImageSecondsChanged(int value)
+    partial void OnDynamicImageSecondsChanged(int value)
     {
         if (_loadingRuleEditor || SelectedSceneLayer is not { IsDecor: true } layer) { return; }
         var rule = EnsureRule(layer.Key);
@@ -454,44 +403,42 @@ public partial class ShellViewModel : ObservableObject
         PersistSceneLayout();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsFacebookGoLiveChanged(bool value) => NotifyFacebookFields();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnFacebookAutoLiveChanged(bool value) => NotifyFacebookFields();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsFacebookBusyChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnFacebookConfiguredChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasFacebookPagesChanged(bool value) => NotifyFacebookFields();
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsFacebookChatActiveChanged(bool value) => SyncLiveChatChrome();
+    partial void OnIsFacebookGoLiveChanged(bool value) => NotifyFacebookFields();
+    partial void OnFacebookAutoLiveChanged(bool value) => NotifyFacebookFields();
+    [ObservableProperty] private bool _isFacebookBusy;
+    [ObservableProperty] private bool _facebookConfigured;
+    [ObservableProperty] private bool _hasFacebookPages;
+    [ObservableProperty] private bool _isFacebookChatActive;
+    partial void OnIsFacebookBusyChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
+    partial void OnFacebookConfiguredChanged(bool value) => OnPropertyChanged(nameof(CanConnectFacebook));
+    partial void OnHasFacebookPagesChanged(bool value) => NotifyFacebookFields();
+    partial void OnIsFacebookChatActiveChanged(bool value) => SyncLiveChatChrome();
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameBorderColorChanged(string value) => ScheduleFrameRestyle(250);
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameBorderSizeChanged(int value) => ScheduleFrameRestyle(250);
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameOpacityPercentChanged(int value)
+    [ObservableProperty] private string _decorFrameBorderColor;
+    [ObservableProperty] private int _decorFrameBorderSize;
+    [ObservableProperty] private int _decorFrameOpacityPercent;
+    [ObservableProperty] private int _decorFrameCornerRadius;
+    [ObservableProperty] private bool _decorFrameFillTransparent;
+    [ObservableProperty] private bool _decorFrameBorderGradient;
+    [ObservableProperty] private string _decorFrameBorderColor2;
+    [ObservableProperty] private bool _decorFrameLockRatio;
+    partial void OnDecorFrameBorderColorChanged(string value) => ScheduleFrameRestyle(250);
+    partial void OnDecorFrameBorderSizeChanged(int value) => ScheduleFrameRestyle(250);
+    partial void OnDecorFrameOpacityPercentChanged(int value)
     {
         var clamped = Math.Clamp(value, 10, 100);
         if (clamped != value) { DecorFrameOpacityPercent = clamped; return; }
         ScheduleFrameRestyle(250);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameCornerRadiusChanged(int value)
+    partial void OnDecorFrameCornerRadiusChanged(int value)
     {
         if (value < 0) { DecorFrameCornerRadius = 0; return; }
         ScheduleFrameRestyle(250);
     }
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameFillTransparentChanged(bool value) => ScheduleFrameRestyle(250);
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameBorderGradientChanged(bool value) => ScheduleFrameRestyle(250);
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameBorderColor2Changed(string value) => ScheduleFrameRestyle(250);
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDecorFrameLockRatioChanged(bool value)
+    partial void OnDecorFrameFillTransparentChanged(bool value) => ScheduleFrameRestyle(250);
+    partial void OnDecorFrameBorderGradientChanged(bool value) => ScheduleFrameRestyle(250);
+    partial void OnDecorFrameBorderColor2Changed(string value) => ScheduleFrameRestyle(250);
+    partial void OnDecorFrameLockRatioChanged(bool value)
     {
         foreach (var frame in SceneLayers.Where(l => l.IsFrame)) { frame.FrameLockAspect = value; }
         PersistSceneLayout();
@@ -499,20 +446,20 @@ public partial class ShellViewModel : ObservableObject
 
     // MARK: - Overlay dialog xác nhận + cửa sổ cài đặt
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnShowConfirmOverlayChanged(bool value)
+    [ObservableProperty] private bool _showConfirmOverlay;
+    partial void OnShowConfirmOverlayChanged(bool value)
     {
         OnPropertyChanged(nameof(ShowGlobalModalHost));
         OnPropertyChanged(nameof(ShowSettingsWindowModalHost));
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsSettingsWindowOpenChanged(bool value)
+    [ObservableProperty] private bool _isSettingsWindowOpen;
+    partial void OnIsSettingsWindowOpenChanged(bool value)
     {
         OnPropertyChanged(nameof(ShowGlobalModalHost));
         OnPropertyChanged(nameof(ShowSettingsWindowModalHost));
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsAuthenticatedChanged(bool value) => SyncShellVisibility();
+    [ObservableProperty] private bool _isAuthenticated;
+    partial void OnIsAuthenticatedChanged(bool value) => SyncShellVisibility();
 }

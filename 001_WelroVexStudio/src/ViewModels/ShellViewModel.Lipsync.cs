@@ -131,11 +131,11 @@ public partial class ShellViewModel : ObservableObject
     {
         // IsTrialEnded is refreshed on every call. The warning is shown at most once, never after
         // the trial has ended, and only when a day count is available.
-        IsTrialEnded = RenewalNotice.IsTrialEnded(planCode, planStatus);
+        IsTrialEnded = WelroVex.Studio.Application.Billing.RenewalNotice.IsTrialEnded(planCode, planStatus);
         if (_trialToastShown || IsTrialEnded) return;
-        if (RenewalNotice.TrialDaysLeft(planCode, planStatus, periodEnd, DateTimeOffset.Now) is not { } daysLeft) return;
+        if (WelroVex.Studio.Application.Billing.RenewalNotice.TrialDaysLeft(planCode, planStatus, periodEnd, DateTimeOffset.Now) is not { } daysLeft) return;
         _trialToastShown = true;
-        Notify.Warning(RenewalNotice.TrialText(daysLeft, periodEnd!.Value), "Sắp hết dùng thử");
+        Notify.Warning(WelroVex.Studio.Application.Billing.RenewalNotice.TrialText(daysLeft, periodEnd!.Value), "Sắp hết dùng thử");
     }
 
     private async Task OfferUpgradeForTrialEndedAsync()
