@@ -14,6 +14,13 @@ public partial class ShellViewModel : ObservableObject
 {
     private sealed partial class nu
     {
+        public ShellViewModel fnd;
+        public double progress;
+        public bool fromServer;
+        public string name;
+        public int safeIndex;
+        public int safeTotal;
+
         internal void ApplyBusyProgress()
         {
             // The message depends on whether any server downloads are counted.
@@ -314,7 +321,7 @@ public partial class ShellViewModel : ObservableObject
 
             // The snapshot is taken before the catalog is written. A failure in
             // PersistLibraryCatalog is ignored, but the snapshot stays in the store.
-            this.owner.SnapshotSceneLayoutToStore(captureRuntime: true, runTrim: true);
+            this.owner.SnapshotSceneLayoutToStore(saveDisk: true, pushCloud: true);
             try
             {
                 this.owner.PersistLibraryCatalog();
@@ -507,12 +514,12 @@ public partial class ShellViewModel : ObservableObject
             List<SessionDiagramLaneVm> list2 = (from l in list
                                                 select new SessionDiagramLaneVm(l, (from c in clips
                                                                                     where ScriptDiagram.LaneOf(this.order, c.Kind, c.IsSilent, shared) == l
-                                                                                    select this.owner.bnj(c)).ToList())).ToList();
+                                                                                    select this.owner.SessionDiagramTile(c)).ToList())).ToList();
             // Clips that LaneOf puts in no lane are collected into one trailing lane with a null
             // header. That lane is added only if it has clips.
             List<SessionDiagramTileVm> list3 = (from c in clips
                                                 where ScriptDiagram.LaneOf(order, c.Kind, c.IsSilent, shared) == null
-                                                select this.owner.bnj(c)).ToList();
+                                                select this.owner.SessionDiagramTile(c)).ToList();
             if (list3.Count > 0)
             {
                 list2.Add(new SessionDiagramLaneVm(null, list3));
@@ -520,6 +527,17 @@ public partial class ShellViewModel : ObservableObject
 
             this.owner.SessionDiagramSections.Add(new SessionDiagramSectionVm(title, list2));
         }
+    }
+
+    /// <summary>
+    /// A clip's diagram tile: its code from the session's clip codes and, when the clip's file is
+    /// in the library, that card's thumbnail. Paths compare ordinally and ignore case.
+    /// </summary>
+    private SessionDiagramTileVm SessionDiagramTile(SessionClipInfo c)
+    {
+        var code = _sessionClipCodes.TryGetValue(c.LocalPath, out var pre) ? pre.Item1 : "";
+        var card = AvatarLibrary.FirstOrDefault(m => string.Equals(m.LocalPath, c.LocalPath, StringComparison.OrdinalIgnoreCase));
+        return new SessionDiagramTileVm(code, c.Title, c.LocalPath, "", card?.Thumbnail);
     }
 
     private sealed class DiagramLaneBuilder
@@ -542,7 +560,7 @@ public partial class ShellViewModel : ObservableObject
         {
             return new SessionDiagramLaneVm(l, (from c in this.clips
                                                 where ScriptDiagram.LaneOf(this.section.order, c.Kind, c.IsSilent, this.shared) == l
-                                                select this.section.owner.bnj(c)).ToList());
+                                                select this.section.owner.SessionDiagramTile(c)).ToList());
         }
 
         internal bool IsUnassigned(SessionClipInfo c)
