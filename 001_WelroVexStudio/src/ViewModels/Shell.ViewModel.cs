@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Domain.Chat;
 using WelroVex.Studio.Domain.Comments;
 using WelroVex.Studio.Domain.Script;
 

@@ -10,20 +10,11 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Domain.Assets;
-using WelroVex.Studio.Domain.Environments;
-using WelroVex.Studio.Domain.Mc;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Ffmpeg;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.ModeB;
-using WelroVex.Studio.Domain.ModeC;
-using WelroVex.Studio.Domain.Scene;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Sessions;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.ViewModels.Modes;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Playlists;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Comments;
 using WelroVex.Studio.Domain.ModeA;

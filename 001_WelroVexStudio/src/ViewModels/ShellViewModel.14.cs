@@ -11,17 +11,11 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using WelroVex.Studio.Domain.AvatarOutput;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Comments.Youtube;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Mainflux;
-using WelroVex.Studio.Domain.Security.Licensing;
 using WelroVex.Studio.Preview;
 using WelroVex.Studio.Infrastructure;
-using WelroVex.Studio.Domain.Scenes;
-using WelroVex.Studio.Domain.Security.WebAccess;
-using WelroVex.Studio.Domain.Sessions;
 
 namespace WelroVex.Studio.ViewModels;
 public partial class ShellViewModel : ObservableObject

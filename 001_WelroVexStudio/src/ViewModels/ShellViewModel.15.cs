@@ -19,7 +19,6 @@ public partial class ShellViewModel
 {
     private const string ReplyInCommentLanguage = "auto";
 
-
     private DispatcherTimer? _deviceHeartbeatTimer;
     private int _deviceRevokeHandled;
     private string? _entitlementVersion;

@@ -22,39 +22,13 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.News;
-using WelroVex.Studio.Application.Broadcast;
-using WelroVex.Studio.Application.Cfa;
-using WelroVex.Studio.Application.Composition;
-using WelroVex.Studio.Application.Media;
-using WelroVex.Studio.Application.Launch;
-using WelroVex.Studio.Application.Library;
-using WelroVex.Studio.Application.Live;
-using WelroVex.Studio.Application.Stages;
 using WelroVex.Studio.Application.Settings;
-using WelroVex.Studio.Application.Sync;
-using WelroVex.Studio.Application.Playback;
-using WelroVex.Studio.Application.Rooms;
-using WelroVex.Studio.Application.Script;
-using WelroVex.Studio.Application.Tools;
 using WelroVex.Studio.Diagnostics;
-using WelroVex.Studio.Domain.Avatars;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Domain.Composition;
-using WelroVex.Studio.Domain.Live;
 using WelroVex.Studio.Domain.Script;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Stages;
-using WelroVex.Studio.Domain.Tools;
-using WelroVex.Studio.Domain.Wallet;
-using WelroVex.Studio.Infrastructure.FileDownload;
-using WelroVex.Studio.Infrastructure.Video;
-using WelroVex.Studio.Infrastructure.Playback;
-using WelroVex.Studio.Infrastructure.Streaming;
-using WelroVex.Studio.Infrastructure.ScreenCapture;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Updates;
 using FontFamily = System.Windows.Media.FontFamily;
 using Point = System.Windows.Point;
 
@@ -436,7 +410,6 @@ public partial class ShellViewModel : ObservableObject
     }
 
     // --- Text setup — tabs + cỡ chữ thông minh ---
-
 
     /// <summary>'Mẹo' ở cuối chỉ hiện cho image chung không lip sync — tab-filter.</summary>
     public bool ShowRulesSection

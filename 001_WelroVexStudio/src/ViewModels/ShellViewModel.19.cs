@@ -13,18 +13,14 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions;
 using WelroVex.Studio.Controls;
 using WelroVex.Studio.Domain.Comments;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Infrastructure.Assets;
 using WelroVex.Studio.Infrastructure.Comments;
-using WelroVex.Studio.Infrastructure.FileSystem;
 using WelroVex.Studio.Infrastructure.Settings;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -5,18 +5,11 @@ using System.Net.Mail;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media.Animation;
-using Vortice.DXGI;
 using Microsoft.Win32;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Scene;
-using WelroVex.Studio.Domain.Session;
-using WelroVex.Studio.Domain.Video;
-using WelroVex.Studio.Infrastructure.Image;
-using WelroVex.Studio.Infrastructure.Katana;
-using WelroVex.Studio.Infrastructure.Streaming;
 using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels;

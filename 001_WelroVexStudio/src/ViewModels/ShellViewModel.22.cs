@@ -1,16 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
-using WelroVex.Studio.Domain.Ai;
-using WelroVex.Studio.Domain.Licensing;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Media;
 using WelroVex.Studio.Domain.Localization;
-using WelroVex.Studio.Domain.Telemetry;
-using WelroVex.Studio.Infrastructure.Ai;
-using WelroVex.Studio.Infrastructure.Identity;
-using WelroVex.Studio.Infrastructure.Licensing;
-using WelroVex.Studio.Infrastructure.Streaming;
 using WelroVex.Studio.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

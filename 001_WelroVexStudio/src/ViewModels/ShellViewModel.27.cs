@@ -18,7 +18,6 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public partial class ShellViewModel : ObservableObject
 {
-
     private bool _loadingLayerAnimEditor;
     private string? _animPausedHostId;
     private readonly Dictionary<string, CancellationTokenSource> _bounceDebounce = new();

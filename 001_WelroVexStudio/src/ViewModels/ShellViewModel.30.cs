@@ -12,22 +12,12 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Overlay;
 
 using MessageBox = System.Windows.MessageBox;
 using MediaOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Products;
-using WelroVex.Studio.Domain.Session;
-using WelroVex.Studio.Domain.Social;
 using WelroVex.Studio.Infrastructure;
-using WelroVex.Studio.Infrastructure.Evident.Models;
-using WelroVex.Studio.Infrastructure.Overlay;
-using WelroVex.Studio.Infrastructure.Realtime;
-using WelroVex.Studio.Infrastructure.Social;
-using NotifyWpf = Notification.Wpf;
 using WelroVex.Studio.Infrastructure.Broadcast;
-using WelroVex.Studio.Infrastructure.Render;
 
 namespace WelroVex.Studio.ViewModels;
 

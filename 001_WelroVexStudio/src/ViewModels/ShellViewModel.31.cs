@@ -12,10 +12,8 @@ using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Analytics;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Overlays;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Services.Overlays;
 
 namespace WelroVex.Studio.ViewModels;
 

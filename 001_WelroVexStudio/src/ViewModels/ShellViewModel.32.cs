@@ -19,7 +19,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     /// <summary>
     /// Bảng so sánh chỉ số theo cột mỗi buổi live (buổi nào bi quan trọng hơn nằm đúng cột đó).
     /// </summary>

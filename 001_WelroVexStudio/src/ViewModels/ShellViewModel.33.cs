@@ -3,18 +3,8 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Web.WebView2.Core;
-using WelroVex.Studio.Application.Abstractions;
 using WelroVex.Studio.Domain.Comments;
-using WelroVex.Studio.Domain.Accounts;
-using WelroVex.Studio.Domain.Ai;
-using WelroVex.Studio.Domain.Live;
-using WelroVex.Studio.Domain.Sessions;
-using WelroVex.Studio.Domain.Scripts;
-using WelroVex.Studio.Domain.Videos;
 using WelroVex.Studio.Domain.Voice;
-using WelroVex.Studio.Host.Cdp;
-using WelroVex.Studio.Platform.Facebook;
-using WelroVex.Studio.Streaming;
 
 
 namespace WelroVex.Studio.ViewModels;

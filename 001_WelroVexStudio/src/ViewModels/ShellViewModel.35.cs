@@ -17,25 +17,13 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WelroVex.Studio.Application.Ai;
-using WelroVex.Studio.Domain.Ai;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Products;
 using WelroVex.Studio.Domain.Analytics;
-using WelroVex.Studio.Domain.Branding;
-using WelroVex.Studio.Domain.Timeline;
-using WelroVex.Studio.Infrastructure.Ai;
-using WelroVex.Studio.Infrastructure.Rendering;
-using WelroVex.Studio.Infrastructure.Tiktok;
-using WelroVex.Studio.Infrastructure.Encoding;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Common;
 using Microsoft.Win32;
-using WelroVex.Studio.Domain.Avatars;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -5,64 +5,26 @@ using System.Threading;
 using System.Windows;
 using Microsoft.Web.WebView2.Wpf;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Export;
-using WelroVex.Studio.Application.Companion;
-using WelroVex.Studio.Application.Live;
-using WelroVex.Studio.Application.Library;
-using WelroVex.Studio.Application.Browser;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Application.Playback;
-using WelroVex.Studio.Application.PromptStudio;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Application.Services.Desktop;
 using WelroVex.Studio.Application.Settings;
-using WelroVex.Studio.Domain.Automations;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Playback;
-using WelroVex.Studio.Domain.Assets;
 using WelroVex.Studio.Domain.Settings;
 using WelroVex.Studio.Domain.Voice;
-using WelroVex.Studio.Infrastructure.Compositing;
-using WelroVex.Studio.Infrastructure.FaceRig;
-using WelroVex.Studio.Infrastructure.Export;
-using WelroVex.Studio.Infrastructure.Native;
-using WelroVex.Studio.Infrastructure.Playback;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Publishing;
-using WelroVex.Studio.Domain.Export;
-using WelroVex.Studio.Domain.Live;
 using WelroVex.Studio.Domain.Localization;
-using WelroVex.Studio.Infrastructure.Live;
 using WelroVex.Studio.Localization;
 using WelroVex.Studio.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Playback;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Infrastructure.Compositing;
-using WelroVex.Studio.Infrastructure.Diagnostics;
-using WelroVex.Studio.Infrastructure.FaceRig;
-using WelroVex.Studio.Infrastructure.Native;
-using WelroVex.Studio.Infrastructure.Playback;
-using WelroVex.Studio.Infrastructure.Windows;
-using WelroVex.Studio.ViewModels.PreviewLayout;
-using WelroVex.Studio.ViewModels.Scenes;
-using WelroVex.Studio.ViewModels.Timeline;
-using Notification.Wpf;
 using System.Net.NetworkInformation;
 using System.Net.Http;
 using System.Text.Json;
-using WelroVex.Studio.Infrastructure.Live;
-using WelroVex.Studio.Infrastructure.Infrastructure.PromptStudio;
 
 namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-
-
     // ─── Kịch bản live ──────────────────────────────────
     // Phiên live của host dùng KỊCH BẢN: video + sản phẩm + câu thoại gắn chung một nguồn.
 

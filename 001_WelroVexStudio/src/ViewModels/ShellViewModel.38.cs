@@ -10,7 +10,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     private readonly HashSet<string> _caldazaSilentClipIds = new();
 
     private async Task<Dictionary<string, Guid>> ImportCaldazaProductsAsync(

@@ -11,7 +11,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     private readonly HashSet<Guid> _pausedProducts;
     private bool _productOrderQuiet;
 

@@ -5,43 +5,13 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Domain.Ai;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Domain.Chat;
-using WelroVex.Studio.Domain.Catalog;
 using WelroVex.Studio.Domain.Comments;
-using WelroVex.Studio.Domain.Conversation;
-using WelroVex.Studio.Domain.Engagement;
-using WelroVex.Studio.Domain.Inventory;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.Moderation;
-using WelroVex.Studio.Domain.Pinning;
-using WelroVex.Studio.Domain.Showroom;
 using WelroVex.Studio.Domain.Voice;
-using WelroVex.Studio.Domain.Voice.Conversation;
-using WelroVex.Studio.Infrastructure.Studio;
 using WelroVex.Studio.Domain.Host;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Timeline;
-using WelroVex.Studio.Domain.Moments;
-using WelroVex.Studio.Domain.Orders;
-using WelroVex.Studio.Domain.Prompting;
-using WelroVex.Studio.Domain.Promo;
-using WelroVex.Studio.Domain.Recording;
-using WelroVex.Studio.Domain.Reporting;
-using WelroVex.Studio.Domain.Sales;
-using WelroVex.Studio.Domain.Scripting;
-using WelroVex.Studio.Domain.Teleprompter;
-using WelroVex.Studio.Domain.Translation;
-using WelroVex.Studio.Domain.Scanning;
-using WelroVex.Studio.Domain.Session;
-using WelroVex.Studio.Domain.Slides;
-using WelroVex.Studio.Domain.Talent;
-using WelroVex.Studio.Infrastructure.Scanning;
-using WelroVex.Studio.Infrastructure.Timeline;
-using WelroVex.Studio.Infrastructure.Fonts;
-using WelroVex.Studio.Infrastructure.Recording;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -662,5 +632,4 @@ public partial class ShellViewModel
             await Task.Delay(300);
         }
     }
-
 }

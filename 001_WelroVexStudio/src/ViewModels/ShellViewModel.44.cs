@@ -11,23 +11,10 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Contracts.Broadcast;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Application.Observability;
-using WelroVex.Studio.Application.Obs;
-using WelroVex.Studio.Application.Outputs;
-using WelroVex.Studio.Application.Roadmap;
-using WelroVex.Studio.Application.Session;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Domain.Health;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Outputs;
-using WelroVex.Studio.Domain.Workspace;
-using WelroVex.Studio.Infrastructure.Workspace;
 using WelroVex.Studio.Media;
-using WelroVex.Studio.Models;
-using WelroVex.Studio.ViewModels.Panels;
-using WelroVex.Studio.Windows;
 
 namespace WelroVex.Studio.ViewModels
 {

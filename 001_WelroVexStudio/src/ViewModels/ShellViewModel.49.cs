@@ -7,14 +7,11 @@ using WelroVex.Studio.Domain.Host;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.UI.Controls;
 using Media = System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using Notification.Wpf;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Application.Rendering;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -5,12 +5,10 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows.Media;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Application.Broadcast;
 using WelroVex.Studio.Domain.Comments;
 using WelroVex.Studio.Domain.Comments.Youtube;
 using WelroVex.Studio.Domain.Settings;
 using WelroVex.Studio.Domain.Tts;
-using WelroVex.Studio.Domain.Workspace;
 using WelroVex.Studio.Services;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -20,8 +18,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using WelroVex.Studio.Infrastructure;
-using WelroVex.Studio.Resources.Strings;
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 

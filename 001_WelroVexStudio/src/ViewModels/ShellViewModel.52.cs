@@ -28,10 +28,8 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     private int _commentRecvCount;
     private readonly ConcurrentQueue<LiveComment> _pendingYoutubeComments = new();
-
 
     private ApiShopeeLiveSession? _shopeeLive;
     private ShopeeLiveCommentPoller? _shopeePoller;

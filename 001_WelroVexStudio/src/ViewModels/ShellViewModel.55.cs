@@ -8,21 +8,10 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Assets;
-using WelroVex.Studio.Application.Licensing;
-using WelroVex.Studio.Domain.Avatars;
-using WelroVex.Studio.Domain.Assets;
-using WelroVex.Studio.Domain.Scripts;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Stream;
-using WelroVex.Studio.Domain.Effects;
-using WelroVex.Studio.Infrastructure.Assets;
-using WelroVex.Studio.Infrastructure.Streaming;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
-using static WelroVex.Studio.Services.LinkImageCapture;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -1,13 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Application.Interfaces;
-using WelroVex.Studio.Application.UseCases;
-using WelroVex.Studio.Domain.Entities;
-using WelroVex.Studio.Domain.Enums;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WelroVex.Studio.Domain.Events;
-using WelroVex.Studio.ViewModels.Overlays;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -1,15 +1,6 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Domain.Audio;
-using WelroVex.Studio.Domain.Contracts;
-using WelroVex.Studio.Domain.Core;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Models.Events;
-using WelroVex.Studio.Domain.Output;
-using WelroVex.Studio.Domain.Scene;
-using WelroVex.Studio.Domain.Services;
-using WelroVex.Studio.Domain.Sources;
 using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels

@@ -1,14 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Domain.Extensions;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security;
 using System.Windows;
 using System.Windows.Threading;
-using Notification.Wpf.Constants;
-using NotificationType = Notification.Wpf.NotificationType;
 
 namespace WelroVex.Studio.ViewModels;
 

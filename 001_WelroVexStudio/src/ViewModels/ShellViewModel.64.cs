@@ -1,25 +1,9 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.DependencyInjection;
-using WelroVex.Studio.Application.Packaging;
-using WelroVex.Studio.Application.Runtime;
 using WelroVex.Studio.Domain;
-using WelroVex.Studio.Infrastructure.Auth;
-using WelroVex.Studio.Infrastructure.Preferences;
-using WelroVex.Studio.Infrastructure.Spout;
 using WelroVex.Studio.Services;
-using Notification.Wpf;
-using CommonOptions = WelroVex.Studio.Infrastructure.Common.JsonSerializationDefaults;
 using System.Windows;
-using AppBackendClient = WelroVex.Studio.Application.Backend.BackendClient;
-using AppCompositorClient = WelroVex.Studio.Application.Compositor.CompositorClient;
-using AppLocalCapabilityStore = WelroVex.Studio.Application.LocalCapabilities.LocalCapabilityStore;
-using AppLogging = WelroVex.Studio.Application.Logging;
-using AppSecureUserStore = WelroVex.Studio.Application.Auth.SecureUserStore;
-using AppSourceDetector = WelroVex.Studio.Application.Sources.SourceDetector;
-using AppSpoutServerClient = WelroVex.Studio.Application.Spout.SpoutServerClient;
-using AppStudioPreferences = WelroVex.Studio.Application.Preferences.StudioPreferences;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -1,18 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Application.Login;
-using WelroVex.Studio.Domain.Avatars;
-using WelroVex.Studio.Domain.Products;
-using WelroVex.Studio.Domain.Sessions;
-using WelroVex.Studio.Domain.Web;
-using WelroVex.Studio.Infrastructure.Audio;
-using WelroVex.Studio.Infrastructure.RemoteApi;
-using WelroVex.Studio.Infrastructure.RemoteApi.Catalog;
-using WelroVex.Studio.Infrastructure.RemoteApi.Support;
-using WelroVex.Studio.Infrastructure.RemoteApi.WorkloadJobs;
-using WelroVex.Studio.Views;
-using WelroVex.Studio.Views.Modals;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -20,33 +20,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Integrations.GenAi.Commands;
-using WelroVex.Studio.Application.Assets.Queries;
-using WelroVex.Studio.Application.Integrations.ElevenLabs.Commands;
-using WelroVex.Studio.Application.Integrations.DeadSouls.Commands;
-using WelroVex.Studio.Domain.Captions;
-using WelroVex.Studio.Domain.Integrations.DeadSouls;
-using WelroVex.Studio.Application.Integrations.DeadSouls.Queries;
-using WelroVex.Studio.Application.Live.Models;
-using WelroVex.Studio.Application.Media.Commands;
-using WelroVex.Studio.Application.Media.Models;
-using WelroVex.Studio.Application.Media.Queries;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Domain.Media;
 using WelroVex.Studio.Domain;
-using WelroVex.Studio.Domain.Integrations.ElevenLabs;
-using WelroVex.Studio.Models;
-using WelroVex.Studio.Views;
-using INotificationService = WelroVex.Studio.Services.INotificationService;
-using ProviderCatalogService = WelroVex.Studio.Application.Services.ProviderCatalogService;
-using WelroVex.Studio.Infrastructure.Audio.Abstractions;
-using Notification.Wpf;
-using DomainGlobalSetting = WelroVex.Studio.Domain.Settings.GlobalSetting;
-using DomainGeneratedVoice = WelroVex.Studio.Domain.Audio.GeneratedVoice;
-using DomainRemoteMediaLibraryItem = WelroVex.Studio.Domain.Media.RemoteMediaLibraryItem;
-using DomainSoundboardItem = WelroVex.Studio.Domain.Soundboards.SoundboardItem;
-using DomainSoundboardLibrary = WelroVex.Studio.Domain.Soundboards.SoundboardLibrary;
-using WelroVex.Studio.Infrastructure.Integrations.DeadSouls;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -158,5 +132,4 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private HomeAvatarFilterOption selectedVoiceGenderOption = HomeAvatarFilterOption.All;
-
 }

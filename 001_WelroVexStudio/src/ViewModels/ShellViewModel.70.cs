@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
 using WelroVex.Studio.Application;
 #nullable disable
 

@@ -4,23 +4,10 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Automation;
-using WelroVex.Studio.Application.Bandwidth;
-using WelroVex.Studio.Application.Projects;
-using WelroVex.Studio.Application.Storage;
-using WelroVex.Studio.Domain.Avatars;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Projects;
-using WelroVex.Studio.Domain.Sessions;
-using WelroVex.Studio.Infrastructure.Automation;
-using WelroVex.Studio.Infrastructure.Bandwidth;
-using WelroVex.Studio.Infrastructure.Imaging;
-using WelroVex.Studio.Infrastructure.Rendering;
 using WelroVex.Studio.Controls;
 using WelroVex.Studio.Domain.Analytics;
-using WelroVex.Studio.Logging;
 using WelroVex.Studio.Services;
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -1,10 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Application.Workflows;
-using WelroVex.Studio.Domain.Entities;
-using WelroVex.Studio.Domain.Inference;
-using WelroVex.Studio.Domain.Time;
 
 namespace WelroVex.Studio.ViewModels;
 

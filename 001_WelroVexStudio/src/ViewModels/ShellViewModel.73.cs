@@ -3,10 +3,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MahApps.Metro.IconPacks;
-using WelroVex.Studio.Application.Interfaces;
-using WelroVex.Studio.Domain.Entities;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -139,5 +136,4 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Filter the per-row preview list to rows with errors.</summary>
     [ObservableProperty]
     private bool _productImportShowErrorsOnly;
-
 }

@@ -5,7 +5,6 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     [ObservableProperty]
     private string _streamKeyExpiryText;
 

@@ -6,13 +6,8 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions.Ai;
-using WelroVex.Studio.Domain.Ai;
-using WelroVex.Studio.Infrastructure.Ai;
-using WelroVex.Studio.Views;
 using WelroVex.Studio.Services;
 using Microsoft.Web.WebView2.Core;
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using WelroVex.Studio.Models;
-using WelroVex.Studio.Presentation;
 using WelroVex.Studio.Services;
 
 using System.Net.Http;
@@ -13,11 +11,6 @@ using System.Text.Json;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
-
-using WelroVex.Studio.Models.Ugc;
-using WelroVex.Studio.Services.Inspector;
-
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -5,18 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Commands;
-using WelroVex.Studio.Domain.Events;
-using WelroVex.Studio.Dialogs;
-using WelroVex.Studio.Domain.ValueObjects;
-using WelroVex.Studio.Infrastructure.Api;
-using WelroVex.Studio.Infrastructure.Configuration;
-using WelroVex.Studio.Infrastructure.Sessions;
-using WelroVex.Studio.Infrastructure.SignalR;
-using WelroVex.Studio.Infrastructure.Telemetry;
-using WelroVex.Studio.Infrastructure.Updates;
-using WelroVex.Studio.Models;
 using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
 using WelroVex.Studio.Application;
 using WelroVex.Studio.Application.Comments;
 using WelroVex.Studio.Application.ModeA;

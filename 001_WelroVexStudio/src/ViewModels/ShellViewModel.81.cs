@@ -11,18 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MediaColor = System.Windows.Media.Color;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Application.Decor;
-using WelroVex.Studio.Application.Media;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Domain.Decor;
-using WelroVex.Studio.Domain.DirectorEcosystem;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Scripts;
 using WelroVex.Studio.Infrastructure;
-using WelroVex.Studio.Infrastructure.Interop;
-using WelroVex.Studio.Infrastructure.Ndi;
-using WelroVex.Studio.Infrastructure.Setup;
 
 namespace WelroVex.Studio.ViewModels;
 

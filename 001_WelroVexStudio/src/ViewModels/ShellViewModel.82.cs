@@ -8,17 +8,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Application;
-using WelroVex.Studio.Domain.Auth;
-using WelroVex.Studio.Domain.Avatars;
-using WelroVex.Studio.Domain.Licensing;
-using WelroVex.Studio.Domain.Layers;
-using WelroVex.Studio.Domain.Products;
-using WelroVex.Studio.Domain.Scenes;
-using WelroVex.Studio.Domain.Scripts;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Sessions;
-using WelroVex.Studio.Domain.Staff;
-using WelroVex.Studio.Domain.Streaming;
 using WelroVex.Studio.Services;
 using AppTheme = WelroVex.Studio.Domain.Settings.AppTheme;
 
@@ -422,5 +412,4 @@ public partial class ShellViewModel
     {
         SaveViewModes();
     }
-
 }

@@ -5,17 +5,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Domain.Ai;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Live;
-using WelroVex.Studio.Domain.Permissions;
-using WelroVex.Studio.Infrastructure.Radium;
-using WelroVex.Studio.Domain.Shopee;
 using WelroVex.Studio.Domain;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
-using WelroVex.Studio.Views.Dialogs;
 using WpfApplication = System.Windows.Application;
 
 namespace WelroVex.Studio.ViewModels;

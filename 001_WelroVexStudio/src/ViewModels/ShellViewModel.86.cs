@@ -10,7 +10,6 @@ using WelroVex.Studio.Domain;
 using WelroVex.Studio.Infrastructure;
 using WelroVex.Studio.Services;
 using Microsoft.Web.WebView2.Wpf;
-using WelroVex.Studio.Migration;
 using Microsoft.Win32;
 
 namespace WelroVex.Studio.ViewModels;

@@ -4,14 +4,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Settings;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     /// <summary>Ngân hàng nội dung: phiên bản và danh sách nội dung.</summary>
     private sealed class BankEntry
     {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using WelroVex.Studio.Diagnostics;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Infrastructure.Layout;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using WelroVex.Studio.Domain.Avatar;
-using WelroVex.Studio.Domain.Media;
 using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels;

@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Domain.Ai;
 using WelroVex.Studio.Domain.Host;
-using WelroVex.Studio.Domain.Sessions;
 using WelroVex.Studio.Domain.Voice;
 
 namespace WelroVex.Studio.ViewModels;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Workspace;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
 using Microsoft.Win32;

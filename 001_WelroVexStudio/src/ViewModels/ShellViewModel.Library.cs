@@ -15,9 +15,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-
     private const long MaxAvatarVideoBytes = 300L * 1024 * 1024;
-
 
     /// <summary>
     /// Mở chi tiết avatar từ library: nạp form, poster và các clip video.

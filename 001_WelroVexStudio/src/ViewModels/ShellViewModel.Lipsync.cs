@@ -9,7 +9,6 @@ using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
 using WelroVex.Studio.Domain.Voice;
 using WelroVex.Studio.Application.Billing;
-using WelroVex.Studio.Application.Voice;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -19,7 +19,6 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public partial class ShellViewModel
 {
-
     private void ShowRunDetail(LiveRunDetail d)
     {
         _runDetail = d;

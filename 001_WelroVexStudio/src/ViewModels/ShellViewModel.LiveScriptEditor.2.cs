@@ -4,9 +4,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain;
-using WelroVex.Studio.Infrastructure.Api;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views.Windows;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -10,7 +10,6 @@ using WelroVex.Studio.Domain.Host;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 using Microsoft.Win32;
 
 namespace WelroVex.Studio.ViewModels;

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 
 namespace WelroVex.Studio.ViewModels;
 

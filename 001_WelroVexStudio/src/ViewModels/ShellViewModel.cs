@@ -8,20 +8,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Ai;
-using WelroVex.Studio.Application.Preview;
-using WelroVex.Studio.Application.Publishing;
-using WelroVex.Studio.Domain.Api;
-using WelroVex.Studio.Domain.Publishing;
-using WelroVex.Studio.Infrastructure.EnvironmentChecks;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Services.Health;
-using WelroVex.Studio.Services.Stream;
-using WelroVex.Studio.Services.Comments;
-using WelroVex.Studio.Services.Tiktok;
-using WelroVex.Studio.Services.Library;
 using WelroVex.Studio.Media;
-using WelroVex.Studio.Services.Prompting;
 
 namespace WelroVex.Studio.ViewModels
 {
