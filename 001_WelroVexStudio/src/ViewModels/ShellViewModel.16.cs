@@ -22,39 +22,13 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.News;
-using WelroVex.Studio.Application.Broadcast;
-using WelroVex.Studio.Application.Cfa;
-using WelroVex.Studio.Application.Composition;
-using WelroVex.Studio.Application.Media;
-using WelroVex.Studio.Application.Launch;
-using WelroVex.Studio.Application.Library;
-using WelroVex.Studio.Application.Live;
-using WelroVex.Studio.Application.Stages;
 using WelroVex.Studio.Application.Settings;
-using WelroVex.Studio.Application.Sync;
-using WelroVex.Studio.Application.Playback;
-using WelroVex.Studio.Application.Rooms;
-using WelroVex.Studio.Application.Script;
-using WelroVex.Studio.Application.Tools;
 using WelroVex.Studio.Diagnostics;
-using WelroVex.Studio.Domain.Avatars;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Domain.Composition;
-using WelroVex.Studio.Domain.Live;
 using WelroVex.Studio.Domain.Script;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Stages;
-using WelroVex.Studio.Domain.Tools;
-using WelroVex.Studio.Domain.Wallet;
-using WelroVex.Studio.Infrastructure.FileDownload;
-using WelroVex.Studio.Infrastructure.Video;
-using WelroVex.Studio.Infrastructure.Playback;
-using WelroVex.Studio.Infrastructure.Streaming;
-using WelroVex.Studio.Infrastructure.ScreenCapture;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Updates;
 using FontFamily = System.Windows.Media.FontFamily;
 using Point = System.Windows.Point;
 
@@ -108,33 +82,6 @@ public partial class ShellViewModel : ObservableObject
             AdminWorkspaces.Clear();
             foreach (var w in rows) AdminWorkspaces.Add(w);
             AdminStatus = rows.Count == 0 ? "Không tìm thấy workspace." : "";
-        }
-        catch (Exception ex)
-        {
-            AdminStatus = ex.Message;
-        }
-    }
-
-    private async Task LoadAdminWorkspaceAsync(ApiAdminWorkspace ws)
-    {
-        var token = _authStore.Load().AccessToken;
-        if (string.IsNullOrWhiteSpace(token)) return;
-        try
-        {
-            var tree = await _apiClient.AdminGetWorkspaceDevicesAsync(BackendUrl, token, ws.WorkspaceId);
-            AdminWorkspaceDevices.Clear();
-            foreach (var d in tree.Devices) AdminWorkspaceDevices.Add(DeviceRowVm.FromApi(d));
-            AdminMaxDevices = tree.Limits.MaxDevices.ToString(CultureInfo.InvariantCulture);
-            // Only a positive byte limit is shown, in GiB with at most one decimal. For example,
-            // 1610612736 shows as "1.5". A null or zero limit shows as blank, and saving a blank
-            // sends null.
-            AdminStorageGb = tree.Limits.MaxStorageBytes is > 0 and var b
-                ? (b / (1024.0 * 1024 * 1024)).ToString("0.#", CultureInfo.InvariantCulture)
-                : "";
-            // Monthly credits always start blank here. Saving without typing a value therefore
-            // sends null for them.
-            AdminMonthlyCredits = "";
-            AdminContractEnd = tree.Credits.ContractEndsAt?.ToLocalTime().DateTime;
         }
         catch (Exception ex)
         {
@@ -463,15 +410,6 @@ public partial class ShellViewModel : ObservableObject
     }
 
     // --- Text setup — tabs + cỡ chữ thông minh ---
-
-    public bool TextSetupTabIsDynamic => DecorTextIsDynamic && TextSetupTab == "dynamic";
-    public bool TextSetupTabIsSticker => TextSetupTab == "sticker";
-    public bool TextSetupTabIsAnim => TextSetupTab == "anim";
-    /// <summary>
-    /// General is the fallback whenever no other tab applies. This includes "dynamic" selected
-    /// while the text is not dynamic.
-    /// </summary>
-    public bool TextSetupTabIsGeneral => !TextSetupTabIsDynamic && !TextSetupTabIsSticker && !TextSetupTabIsAnim;
 
     /// <summary>'Mẹo' ở cuối chỉ hiện cho image chung không lip sync — tab-filter.</summary>
     public bool ShowRulesSection

@@ -12,10 +12,8 @@ using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Analytics;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Overlays;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Services.Overlays;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -25,16 +23,13 @@ public partial class ShellViewModel : ObservableObject
     /// This is the AnalyticsView value for the run list.
     /// </summary>
     public const string DynamicImageList = "list";
-    private readonly IBroadcastEngine _broadcast;
     private readonly WelroVex.Studio.Services.IAuthSessionStore _authStore;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private List<LiveCampaign> _campaigns = new();
     private bool _analyticsFilterSilent;
     private LiveRunDetail? _runDetail;
     private readonly LiveRunApiClient _liveRunApi = new();
     private LiveRunRecorder? _runRecorder;
     private bool _runUploading;
-    private const int MaxLiveScriptVideos = 200;
     public bool ShowAnalyticsPage => HomeHubSection == HomeHubSection.Analytics;
     public bool IsAnalyticsList => AnalyticsView == DynamicImageList;
     public bool IsAnalyticsDetail => AnalyticsView == "detail";

@@ -5,80 +5,33 @@ using System.Threading;
 using System.Windows;
 using Microsoft.Web.WebView2.Wpf;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Export;
-using WelroVex.Studio.Application.Companion;
-using WelroVex.Studio.Application.Live;
-using WelroVex.Studio.Application.Library;
-using WelroVex.Studio.Application.Browser;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Application.Playback;
-using WelroVex.Studio.Application.PromptStudio;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Application.Services.Desktop;
 using WelroVex.Studio.Application.Settings;
-using WelroVex.Studio.Domain.Automations;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Playback;
-using WelroVex.Studio.Domain.Assets;
 using WelroVex.Studio.Domain.Settings;
 using WelroVex.Studio.Domain.Voice;
-using WelroVex.Studio.Infrastructure.Compositing;
-using WelroVex.Studio.Infrastructure.FaceRig;
-using WelroVex.Studio.Infrastructure.Export;
-using WelroVex.Studio.Infrastructure.Native;
-using WelroVex.Studio.Infrastructure.Playback;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Publishing;
-using WelroVex.Studio.Domain.Export;
-using WelroVex.Studio.Domain.Live;
 using WelroVex.Studio.Domain.Localization;
-using WelroVex.Studio.Infrastructure.Live;
 using WelroVex.Studio.Localization;
 using WelroVex.Studio.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Domain.Models;
-using WelroVex.Studio.Domain.Playback;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Infrastructure.Compositing;
-using WelroVex.Studio.Infrastructure.Diagnostics;
-using WelroVex.Studio.Infrastructure.FaceRig;
-using WelroVex.Studio.Infrastructure.Native;
-using WelroVex.Studio.Infrastructure.Playback;
-using WelroVex.Studio.Infrastructure.Windows;
-using WelroVex.Studio.ViewModels.PreviewLayout;
-using WelroVex.Studio.ViewModels.Scenes;
-using WelroVex.Studio.ViewModels.Timeline;
-using Notification.Wpf;
 using System.Net.NetworkInformation;
 using System.Net.Http;
 using System.Text.Json;
-using WelroVex.Studio.Infrastructure.Live;
-using WelroVex.Studio.Infrastructure.Infrastructure.PromptStudio;
 
 namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-    /// <summary>Giá trị <c>mode</c> trên máy chủ — avatar lipsync dùng Creator + LiveTalking.</summary>
-    public const string AvatarModeLipsync = "lipsync";
-
-    private readonly ILocalizer _localizer;
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
-    private readonly ILibraryDiskCache _catalogCache;
-    private ModeASession? _playlistSession;
-
     // ─── Kịch bản live ──────────────────────────────────
     // Phiên live của host dùng KỊCH BẢN: video + sản phẩm + câu thoại gắn chung một nguồn.
 
     /// <summary>Quyền sửa/xóa kịch bản live.</summary>
     public const string PermScriptsEdit = "scripts.edit";
 
-    private int _liveSceneRefreshGeneration;
     private string? _lastBoundAvatarMode;
-    private bool _catalogTemplateEditorActive;
     private bool _libraryScriptsLoaded;
 
     [RelayCommand]
@@ -186,9 +139,6 @@ public partial class ShellViewModel
     private enum LiveScriptPickerPurpose { CreateSession, AttachToSession }
     private LiveScriptPickerPurpose _liveScriptPickerPurpose;
 
-    /// <summary>Mục đích của bộ chọn lúc bắt đầu soạn kịch bản mới — gắn vào phiên hay tạo phiên mới.</summary>
-    private LiveScriptPickerPurpose? _liveScriptThen;
-
     public ObservableCollection<LibraryLiveScriptRowVm> LiveScriptPickerItems { get; } = [];
 
     public string LiveScriptPickerTitle => _liveScriptPickerPurpose == LiveScriptPickerPurpose.AttachToSession
@@ -211,7 +161,6 @@ public partial class ShellViewModel
 
     /// <summary>Phiên đang mở ĐÃ gắn kịch bản → không liệt nó vào danh sách của chính nó.</summary>
     private Guid? _sessionLiveScriptId;
-    private RemoteLiveScript? _sessionLiveScript;
 
     private async Task OpenLiveScriptPickerAsync(LiveScriptPickerPurpose purpose)
     {

@@ -9,31 +9,14 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Avatar;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Domain.Avatar;
-using WelroVex.Studio.Application.Session;
-using WelroVex.Studio.Application.Stream;
 using WelroVex.Studio.Domain.Broadcast;
-using WelroVex.Studio.Domain.Config;
 using WelroVex.Studio.Domain.Diagnostics;
-using WelroVex.Studio.Domain.Stream;
-using WelroVex.Studio.Domain.VaultGateway;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Security;
-using WelroVex.Studio.Domain.StreamCheck;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Infrastructure.Avatar;
 using WelroVex.Studio.Infrastructure.Broadcast;
-using WelroVex.Studio.Infrastructure.Config;
-using WelroVex.Studio.Infrastructure.Diagnostics;
 using WelroVex.Studio.Infrastructure.Library;
-using WelroVex.Studio.Security;
-using WelroVex.Studio.Infrastructure.StreamCheck;
-using WelroVex.Studio.Application.StreamCheck;
-using WelroVex.Studio.Infrastructure.VaultGateway;
 using WelroVex.Studio.Media;
-using WelroVex.Studio.Ui;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -41,7 +24,6 @@ public partial class ShellViewModel : ObservableObject
 {
     private const double AvatarVideoAspectTolerance = 0.04;
 
-    private readonly IBroadcastEngine _broadcast;
     private bool _deferTextHideToExit;
     private int _cachedCanvasW;
     private int _cachedCanvasH;

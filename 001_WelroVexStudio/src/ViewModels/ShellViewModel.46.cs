@@ -10,11 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.Avatars;
-using WelroVex.Studio.Application.Audio;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Application.Scene;
-using WelroVex.Studio.Domain.Audio;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
@@ -23,16 +19,8 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
-    private const int HybridAvatarCoveragePercent = 30;
-    private const int MaxCreateAvatarVideos = 12;
-    private readonly IBroadcastEngine _broadcast;
-    private readonly ModeAPlaylistRunner _playlist;
     private ModeASession _playlistSession = new();
-    private bool _holdEnterSessionAudio;
-    private const int InsertVoiceMaxChars = 120;
-    private const int MaxLiveScriptVideos = 200;
 
-    private bool _liveLayerDragActive;
     private readonly Dictionary<string, string> _hostBoundPathBySourceId = new(StringComparer.OrdinalIgnoreCase);
 
     private bool _suppressTextNormRefresh;
@@ -40,9 +28,6 @@ public partial class ShellViewModel
     // Text and font size last sent to the host.
     private string? _decorTextLastSent;
     private int _decorTextLastSentSize;
-
-    // Creation-ordered text layers, bottom-to-top (index 0 = lowest).
-    private readonly List<TextLayerDocument> _textLayers = new();
 
     // Id of the text layer currently bound to the editor.
     private string? _activeTextId;

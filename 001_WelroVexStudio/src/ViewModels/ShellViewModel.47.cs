@@ -9,61 +9,22 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Application.Auth;
-using WelroVex.Studio.Application.Broadcast;
-using WelroVex.Studio.Application.Catalog;
-using WelroVex.Studio.Application.Localization;
-using WelroVex.Studio.Application.Logging;
 using WelroVex.Studio.Application.ModeA;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Application.OutputSetup;
-using WelroVex.Studio.Application.Paths;
-using WelroVex.Studio.Application.TvcArgosThumb;
-using WelroVex.Studio.Catalog;
-using WelroVex.Studio.Domain.Auth;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.OutputSetup;
-using WelroVex.Studio.Domain.Provider;
 using WelroVex.Studio.Domain.Script;
 using WelroVex.Studio.Domain.Voice;
-using WelroVex.Studio.Domain.Preview;
 using WelroVex.Studio.Domain.Settings;
-using WelroVex.Studio.Domain.Subtitle;
 using Microsoft.Web.WebView2.Core;
-using WelroVex.Studio.Domain.Catalog;
-using WelroVex.Studio.Infrastructure.Auth;
-using WelroVex.Studio.Domain.Tvc;
-using WelroVex.Studio.Infrastructure.Broadcast.Obs;
-using WelroVex.Studio.Infrastructure.Media;
-using WelroVex.Studio.Infrastructure.Persistence;
-using WelroVex.Studio.Infrastructure.Provider;
-using WelroVex.Studio.Infrastructure.System;
-using WelroVex.Studio.Infrastructure.Tvc;
-using WelroVex.Studio.Infrastructure.Voice;
-using WelroVex.Studio.ViewModels.ChildViewModels;
 
 namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private const double AvatarVideoAspectTolerance = 0.04;
-    private readonly IBroadcastEngine _broadcast;
-    private int _jpegPausePipeline;
-    private long _jpegPauseSinceUtcTicks;
-    private const int EnterRevealSettleMs = 400;
-    private const int MaxLiveScriptVideos = 200;
-    private readonly Dictionary<string, string> _hostBoundPathBySourceId;
-    private bool _suppressTextNormRefresh;
     private int _decorTextRefreshGeneration;
     private double _decorTextMeasureRatio;
-    private string _decorTextLastSent;
-    private int _decorTextLastSentSize;
-    private readonly List<TextLayerDocument> _textLayers;
-    private string _activeTextId;
     private bool _loadingTextEditor;
-    private readonly HashSet<string> _textHostPresent;
-    private const int LoopCrossfadeLengthMs = 80;
 
     private async Task FitAllAutoTextBoxesToHostAsync()
     {

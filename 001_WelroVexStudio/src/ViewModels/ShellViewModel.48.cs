@@ -16,22 +16,12 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.ModeA.Autopilot;
-using WelroVex.Studio.Domain.ModeA.Chat;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Moderation;
 using WelroVex.Studio.Domain.Host;
-using WelroVex.Studio.Domain.Conversation;
-using WelroVex.Studio.Domain.Language;
 using WelroVex.Studio.Domain.Localization;
-using WelroVex.Studio.Domain.Media;
-using WelroVex.Studio.Domain.Persona;
 using WelroVex.Studio.Domain.Voice;
 using WelroVex.Studio.Localization;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
-using MahApps.Metro.IconPacks;
-using Notification.Wpf;
 using Microsoft.Web.WebView2.Core;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -309,9 +299,6 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>Geladene TTS-Zeilen des Skripts mit WAV.</summary>
     public ObservableCollection<VoiceLineRowVm> VoiceLineRows { get; } = new();
-
-    /// <summary>Lokalisierte Dienste-Strings für die Session-Detail-Tabelle.</summary>
-    public LocStrings L { get; }
 
     /// <summary>
     /// A loaded script decides the label. Host mode counts only when no script is loaded.

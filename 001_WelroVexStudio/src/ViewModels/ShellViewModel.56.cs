@@ -1,13 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Application.Interfaces;
-using WelroVex.Studio.Application.UseCases;
-using WelroVex.Studio.Domain.Entities;
-using WelroVex.Studio.Domain.Enums;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WelroVex.Studio.Domain.Events;
-using WelroVex.Studio.ViewModels.Overlays;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -80,11 +74,6 @@ public partial class ShellViewModel : ObservableObject
     private ClipKindOption _createAvatarRecommendedMode;
     [ObservableProperty]
     private bool _createAvatarRightsConfirmed;
-    /// <summary>
-    /// The fields from here down have no initializer and stay null until assigned.
-    /// </summary>
-    [ObservableProperty]
-    private string _title;
 
     [ObservableProperty]
     private string _subtitle;

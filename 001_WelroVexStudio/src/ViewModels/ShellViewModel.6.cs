@@ -11,49 +11,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Web.WebView2.Core;
 using WelroVex.Studio.Application.ModeA;
-using WelroVex.Studio.Domain.Live;
 using WelroVex.Studio.Domain.Library;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using WelroVex.Studio.Domain.Ai;
-using WelroVex.Studio.Domain.Community;
 using WelroVex.Studio.Domain.Comments;
-using WelroVex.Studio.Domain.Live.Display;
 using WelroVex.Studio.Domain.Host;
-using WelroVex.Studio.Domain.Payout;
-using WelroVex.Studio.Domain.Packaging;
-using WelroVex.Studio.Domain.Ai.Training;
-using WelroVex.Studio.Domain.Users;
-using WelroVex.Studio.Domain.VideoMidi;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Domain.ModeB;
-using WelroVex.Studio.Human;
-using WelroVex.Studio.Human.Lipsync;
 using WelroVex.Studio.Infrastructure;
-using WelroVex.Studio.Infrastructure.Ai;
-using WelroVex.Studio.Infrastructure.Download;
-using WelroVex.Studio.Infrastructure.Packaging;
-using WelroVex.Studio.Infrastructure.Live;
-using WelroVex.Studio.Infrastructure.Live.Arena;
-using WelroVex.Studio.Infrastructure.Mobile;
-using WelroVex.Studio.Infrastructure.Render;
-using WelroVex.Studio.Infrastructure.Render.Compose;
-using WelroVex.Studio.Infrastructure.Render.Gpu;
-using WelroVex.Studio.Infrastructure.Scene;
-using WelroVex.Studio.Infrastructure.Splash;
-using WelroVex.Studio.Infrastructure.VideoPad;
 using WelroVex.Studio.Media;
-using WelroVex.Studio.Platform;
-using WelroVex.Studio.Platform.Chat;
-using WelroVex.Studio.Platform.Chat.Providers;
-using WelroVex.Studio.Platform.Platforms.Lazada;
-using WelroVex.Studio.Platform.Platforms.Shopee;
-using WelroVex.Studio.Platform.Platforms.TikTok;
-using WelroVex.Studio.Platform.YouTube;
-using WelroVex.Studio.Platform.Scene;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -68,20 +35,10 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Hàng đầu rail "Tạo mới" — ô tạo avatar luôn nằm đầu hàng, bên trái avatar mẫu.</summary>
     public const string AddAvatarSlotId = "__add_avatar__";
 
-    private const int MaxCreateAvatarVideos = 12;
-    private bool _createAvatarIsCatalog;
     private string? _createAvatarPreviewFirstPath;
 
     private const string SellerAddAvatarTag = "Avatar riêng của bạn";
 
-    /// <summary>Clip đang phát + clip đã lên hàng đợi giữ chu kỳ (<see cref="ClipReplyCycle"/>).</summary>
-    private readonly ModeAClipQueue _clipQueue;
-    /// <summary>
-    /// Empty until a session is loaded. It is only read to label queued clips.
-    /// </summary>
-    private IReadOnlyList<SessionClipInfo> _sessionClips = [];
-    private readonly ModeAPlaylistRunner _playlist;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private const string TemplateEditorEmail = "editor@studio-vendor.example";
 
     // Quyền/vai trò của người dùng đăng nhập — dùng để xét quyền sửa avatar catalog.
@@ -100,9 +57,6 @@ public partial class ShellViewModel : ObservableObject
 
     private const string CycleReason = "Theo vai trò";
     private readonly Random _cycleRng = new();
-
-    /// <summary>Cài đặt AI của kịch bản phiên (vd. tự chuyển clip phù hợp).</summary>
-    private RemoteLiveScriptAiSettings _sessionAi;
 
     public IReadOnlyList<ClipKindOption> AvatarRecommendedModeOptions { get; } =
     [
@@ -521,8 +475,6 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Bước chu kỳ đang phát (null = chưa phát).</summary>
     private ClipReplyStep? _clipOnAir;
     private ClipReplyStep? _clipNext;
-    private (bool Reply, bool Switch, bool Welcome) _clipNextServed;
-    private ClipReplyPending _clipNextPendingBefore;
     /// <summary>
     /// volatile keeps reads of this flag current across threads.
     /// </summary>

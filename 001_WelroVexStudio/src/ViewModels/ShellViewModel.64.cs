@@ -1,25 +1,9 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelroVex.Studio.Application.DependencyInjection;
-using WelroVex.Studio.Application.Packaging;
-using WelroVex.Studio.Application.Runtime;
 using WelroVex.Studio.Domain;
-using WelroVex.Studio.Infrastructure.Auth;
-using WelroVex.Studio.Infrastructure.Preferences;
-using WelroVex.Studio.Infrastructure.Spout;
 using WelroVex.Studio.Services;
-using Notification.Wpf;
-using CommonOptions = WelroVex.Studio.Infrastructure.Common.JsonSerializationDefaults;
 using System.Windows;
-using AppBackendClient = WelroVex.Studio.Application.Backend.BackendClient;
-using AppCompositorClient = WelroVex.Studio.Application.Compositor.CompositorClient;
-using AppLocalCapabilityStore = WelroVex.Studio.Application.LocalCapabilities.LocalCapabilityStore;
-using AppLogging = WelroVex.Studio.Application.Logging;
-using AppSecureUserStore = WelroVex.Studio.Application.Auth.SecureUserStore;
-using AppSourceDetector = WelroVex.Studio.Application.Sources.SourceDetector;
-using AppSpoutServerClient = WelroVex.Studio.Application.Spout.SpoutServerClient;
-using AppStudioPreferences = WelroVex.Studio.Application.Preferences.StudioPreferences;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -36,29 +20,6 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private string _currentUserEmail = "guest@app.example";
-
-    /// <summary>
-    /// Toolkit hook that runs only when the page actually changes, so setting the same page again
-    /// neither saves it nor refreshes the list.
-    /// </summary>
-    partial void OnCurrentPageChanged(ShellPage value)
-    {
-        // Runs before the Splash check, so every page change is saved, the home page included.
-        SaveLastActivePage();
-
-        // Auto-refresh session list whenever user navigates to the splash page.
-        if (value == ShellPage.Splash)
-            _ = RefreshSessionListForHomeAsync();
-    }
-
-    /// <summary>
-    /// Initials always follow the email, so assigning CurrentUserEmail is enough to update both the
-    /// initials and the avatar.
-    /// </summary>
-    partial void OnCurrentUserEmailChanged(string value)
-    {
-        UserInitials = GetInitials(value);
-    }
 
     /// <summary>
     /// Raising the change for UserAvatarBrush makes the avatar redraw whenever the initials change,
@@ -100,12 +61,6 @@ public partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private string _loginStatus = "Sign in to sync your WelroVex Cloud account.";
-
-    /// <summary>
-    /// Every status change re-runs UpdateLoginPanelCopy, so the panel texts follow the current
-    /// login status.
-    /// </summary>
-    partial void OnLoginStatusChanged(string value) => UpdateLoginPanelCopy();
 
     [ObservableProperty]
     private string _loginTitle = "WelroVex Cloud";

@@ -20,33 +20,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using WelroVex.Studio.Application.Integrations.GenAi.Commands;
-using WelroVex.Studio.Application.Assets.Queries;
-using WelroVex.Studio.Application.Integrations.ElevenLabs.Commands;
-using WelroVex.Studio.Application.Integrations.DeadSouls.Commands;
-using WelroVex.Studio.Domain.Captions;
-using WelroVex.Studio.Domain.Integrations.DeadSouls;
-using WelroVex.Studio.Application.Integrations.DeadSouls.Queries;
-using WelroVex.Studio.Application.Live.Models;
-using WelroVex.Studio.Application.Media.Commands;
-using WelroVex.Studio.Application.Media.Models;
-using WelroVex.Studio.Application.Media.Queries;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Domain.Media;
 using WelroVex.Studio.Domain;
-using WelroVex.Studio.Domain.Integrations.ElevenLabs;
-using WelroVex.Studio.Models;
-using WelroVex.Studio.Views;
-using INotificationService = WelroVex.Studio.Services.INotificationService;
-using ProviderCatalogService = WelroVex.Studio.Application.Services.ProviderCatalogService;
-using WelroVex.Studio.Infrastructure.Audio.Abstractions;
-using Notification.Wpf;
-using DomainGlobalSetting = WelroVex.Studio.Domain.Settings.GlobalSetting;
-using DomainGeneratedVoice = WelroVex.Studio.Domain.Audio.GeneratedVoice;
-using DomainRemoteMediaLibraryItem = WelroVex.Studio.Domain.Media.RemoteMediaLibraryItem;
-using DomainSoundboardItem = WelroVex.Studio.Domain.Soundboards.SoundboardItem;
-using DomainSoundboardLibrary = WelroVex.Studio.Domain.Soundboards.SoundboardLibrary;
-using WelroVex.Studio.Infrastructure.Integrations.DeadSouls;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -121,26 +95,6 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool isSendingContact;
 
-    /// <summary>
-    /// The toolkit calls this only after the backing field has changed, so setting the same value
-    /// again does not restart the width animation or rewrite the tooltips.
-    /// </summary>
-    partial void OnIsHomeSidebarCollapsedChanged(bool value)
-    {
-        var target = value ? WebSidebarMaxWidth : WebSidebarMinWidth;
-        // The current HomeSidebarWidth is passed as the start, so a toggle during a running
-        // animation continues from the width reached so far.
-        AnimateHomeSidebarWidth(HomeSidebarWidth, target);
-
-        // The two tooltips always hold opposite texts and swap each time the flag flips.
-        SidebarCollapseTooltip = value
-            ? NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar")
-            : NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar");
-        SidebarExpandTooltip = value
-            ? NotificationWindowModel.GetLocalized("Sidebar.Expand.Tooltip", "Expand Sidebar")
-            : NotificationWindowModel.GetLocalized("Sidebar.Collapse.Tooltip", "Collapse Sidebar");
-    }
-
     [ObservableProperty]
     private bool isHomeSidebarCollapsed;
 
@@ -173,33 +127,9 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private HomeAvatarFilterOption selectedHomeSessionFilter = HomeAvatarFilterOption.All;
 
-    partial void OnSelectedHomeSessionFilterChanged(HomeAvatarFilterOption value)
-    {
-        // The new value is not passed on because the toolkit has already stored it in the
-        // property, where ApplyWebAvatarFilters can read it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
-
     [ObservableProperty]
     private HomeAvatarFilterOption selectedProductCategoryFilter = HomeAvatarFilterOption.All;
 
-    partial void OnSelectedProductCategoryFilterChanged(HomeAvatarFilterOption value)
-    {
-        // The toolkit has already stored the new value in the property, so the filter pass uses
-        // it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
-
     [ObservableProperty]
     private HomeAvatarFilterOption selectedVoiceGenderOption = HomeAvatarFilterOption.All;
-
-    partial void OnSelectedVoiceGenderOptionChanged(HomeAvatarFilterOption value)
-    {
-        // The toolkit has already stored the new value in the property, so the filter pass uses
-        // it.
-        _ = value;
-        ApplyWebAvatarFilters();
-    }
 }

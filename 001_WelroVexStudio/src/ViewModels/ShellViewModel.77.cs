@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using WelroVex.Studio.Models;
-using WelroVex.Studio.Presentation;
 using WelroVex.Studio.Services;
 
 using System.Net.Http;
@@ -13,11 +11,6 @@ using System.Text.Json;
 using System.Web;
 using System.Windows;
 using System.Windows.Threading;
-
-using WelroVex.Studio.Models.Ugc;
-using WelroVex.Studio.Services.Inspector;
-
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 
@@ -90,18 +83,11 @@ public partial class ShellViewModel : ObservableObject
     private string? _updateDownloadUrl;
 
     /// <summary>
-    /// A null, empty or whitespace-only URL all count as no download.
-    /// </summary>
-    public bool HasUpdateDownload => !string.IsNullOrWhiteSpace(UpdateDownloadUrl);
-
-    /// <summary>
     /// Also notifies CanCheckUpdate, whose value changes only through this field.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCheckUpdate))]
     private bool _isCheckingUpdate;
-
-    public bool CanCheckUpdate => !IsCheckingUpdate;
 
     [ObservableProperty]
     private bool _isShopeeGoLive;

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
 using WelroVex.Studio.Application;
 using WelroVex.Studio.Application.Comments;
 using WelroVex.Studio.Application.ModeA;
@@ -50,9 +49,7 @@ public partial class ShellViewModel : ObservableObject
     private readonly IMediaRuntimeLauncher _runtime;
     private readonly ILocalizer _localizer;
     private readonly IThemePresenter _themePresenter;
-    private readonly IBroadcastEngine _broadcast;
     private readonly ModeABroadcastOrchestrator _modeA;
-    private readonly ModeAPlaylistRunner _playlist;
     private readonly TtsBroadcastService _tts;
     private readonly ModeBScriptRunner _scriptRunner;
     private readonly IScriptStore _scriptStore;
@@ -61,12 +58,8 @@ public partial class ShellViewModel : ObservableObject
     private readonly ManualCommentIngestSource _manualComments;
     private readonly YoutubeLiveChatIngestSource _youtubeComments;
     private readonly IYoutubeLiveChatController _youtubeChat;
-    private readonly IAuthSessionStore _authStore;
-    private readonly IWelroVexApiClient _apiClient;
-    private readonly IRemoteLibraryClient _remoteLibrary;
     private readonly ILibraryDiskCache _libraryCache;
     private readonly IProductBriefStore _productBriefStore;
-    private readonly LibraryDiskCache _catalogCache;
 
     public ShellViewModel(
         IUiSettingsService settings, IStreamDestinationStore streamDestination, IAiApiKeyStore aiApiKeys, IAiProviderProbe aiProbe, ILocalMediaLibraryStore mediaLibrary, ISceneLayoutStore sceneLayoutStore, IMediaRuntimeLauncher runtime, ILocalizer localizer,

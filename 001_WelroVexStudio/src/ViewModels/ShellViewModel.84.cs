@@ -5,17 +5,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
-using WelroVex.Studio.Application.Abstractions;
-using WelroVex.Studio.Domain.Ai;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Domain.Live;
-using WelroVex.Studio.Domain.Permissions;
-using WelroVex.Studio.Infrastructure.Radium;
-using WelroVex.Studio.Domain.Shopee;
 using WelroVex.Studio.Domain;
 using WelroVex.Studio.Services;
-using WelroVex.Studio.Views;
-using WelroVex.Studio.Views.Dialogs;
 using WpfApplication = System.Windows.Application;
 
 namespace WelroVex.Studio.ViewModels;
@@ -50,9 +42,6 @@ public partial class ShellViewModel : ObservableObject
         private int _avatarLoadGen;
 
         [ObservableProperty]
-        private string _name;
-
-        [ObservableProperty]
         private bool _insertVoiceNextClip;
 
         /// <summary>
@@ -80,14 +69,6 @@ public partial class ShellViewModel : ObservableObject
         [ObservableProperty]
         private CreateAvatarMediaItemVm? _selectedVideo;
 
-        /// <summary>
-        /// The four Show* properties are notified here so that bound info-panel visibility follows
-        /// InfoProduct, including when it becomes null.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowProductInfo), nameof(ShowVideoInfo), nameof(ShowInfoEmpty), nameof(ShowAvatarVideosInfo))]
-        private ScriptProductInfoVm? _infoProduct;
-
         private AvatarProductGroupVm? _playAllGroup;
 
         [ObservableProperty]
@@ -95,19 +76,6 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty]
         private AvatarScriptLineVm? _playingLine;
-
-        /// <summary>
-        /// IsLoading and IsBusy both notify IsWorking, CanEdit and CanRefreshFromServer, so those
-        /// read both flags and re-evaluate when either changes. Any new busy flag needs the same
-        /// list.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsWorking), nameof(CanEdit), nameof(CanRefreshFromServer))]
-        private bool _isLoading;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsWorking), nameof(CanEdit), nameof(CanRefreshFromServer))]
-        private bool _isBusy;
 
         private int _syncedFromAvatar;
 
@@ -134,9 +102,6 @@ public partial class ShellViewModel : ObservableObject
 
         [ObservableProperty]
         private bool _disableAiReply;
-
-        [ObservableProperty]
-        private bool _showPlayFlowGuide;
 
         private IReadOnlyList<ScriptTemplateChoiceVm>? _templateChoices;
         private bool _diagramScheduled;

@@ -9,7 +9,6 @@ using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
 using WelroVex.Studio.Domain.Voice;
 using WelroVex.Studio.Application.Billing;
-using WelroVex.Studio.Application.Voice;
 using WelroVex.Studio.Media;
 using WelroVex.Studio.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -131,11 +130,11 @@ public partial class ShellViewModel : ObservableObject
     {
         // IsTrialEnded is refreshed on every call. The warning is shown at most once, never after
         // the trial has ended, and only when a day count is available.
-        IsTrialEnded = RenewalNotice.IsTrialEnded(planCode, planStatus);
+        IsTrialEnded = WelroVex.Studio.Application.Billing.RenewalNotice.IsTrialEnded(planCode, planStatus);
         if (_trialToastShown || IsTrialEnded) return;
-        if (RenewalNotice.TrialDaysLeft(planCode, planStatus, periodEnd, DateTimeOffset.Now) is not { } daysLeft) return;
+        if (WelroVex.Studio.Application.Billing.RenewalNotice.TrialDaysLeft(planCode, planStatus, periodEnd, DateTimeOffset.Now) is not { } daysLeft) return;
         _trialToastShown = true;
-        Notify.Warning(RenewalNotice.TrialText(daysLeft, periodEnd!.Value), "Sắp hết dùng thử");
+        Notify.Warning(WelroVex.Studio.Application.Billing.RenewalNotice.TrialText(daysLeft, periodEnd!.Value), "Sắp hết dùng thử");
     }
 
     private async Task OfferUpgradeForTrialEndedAsync()

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using Notification.Wpf;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Domain.Host;
@@ -21,16 +20,7 @@ public partial class ShellViewModel
     {
         [ObservableProperty] private string _name = "";
 
-        [ObservableProperty] private string _replyMode = ReplyMode_Single;
-        [ObservableProperty] private int _replyRatePerHour = 4;
-        /// <summary>
-        /// VoiceReplyIsAuto is re-notified whenever the mode changes.
-        /// </summary>
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(VoiceReplyIsAuto))] private string _voiceReplyMode = VoiceReplyMode_Off;
-        [ObservableProperty] private int _voiceReplyRatePerHour = 6;
         [ObservableProperty] private bool _autoSwitchClip = true;
-        [ObservableProperty]
-        private bool _insertVoiceNextClip;
 
         // ------------------------------------------------------------------ library
 
