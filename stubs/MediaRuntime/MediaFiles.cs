@@ -59,6 +59,40 @@ internal static class MediaFiles
         return null;
     }
 
+    /// <summary>Duration of a RIFF/WAVE file: data chunk size over the fmt chunk's byte rate; null for other files.</summary>
+    public static long? WavDurationMs(string path)
+    {
+        try
+        {
+            using var file = File.OpenRead(path);
+            Span<byte> head = stackalloc byte[12];
+            file.ReadExactly(head);
+            if (Encoding.ASCII.GetString(head[..4]) != "RIFF" || Encoding.ASCII.GetString(head[8..]) != "WAVE") return null;
+            long byteRate = 0;
+            while (file.Position + 8 <= file.Length)
+            {
+                file.ReadExactly(head[..8]);
+                var type = Encoding.ASCII.GetString(head[..4]);
+                long size = BinaryPrimitives.ReadUInt32LittleEndian(head[4..]);
+                if (type == "data") return byteRate > 0 ? size * 1000 / byteRate : null;
+                if (type == "fmt " && size >= 12)
+                {
+                    // fmt: format tag, channels, sample rate, then byte rate.
+                    file.ReadExactly(head[..12]);
+                    byteRate = BinaryPrimitives.ReadUInt32LittleEndian(head[8..]);
+                    size -= 12;
+                }
+                // Chunks are padded to an even size.
+                file.Position += size + (size & 1);
+            }
+            return null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Pixel size from a PNG header; null for other files.</summary>
     public static (int, int)? ImageSize(string path)
     {

@@ -4,8 +4,8 @@
 // this one renders and sends nothing. It listens on ws://127.0.0.1:<port>/ and answers each JSON
 // request {"id","method","params"} from a small model of what it was told: the canvas, scenes, sources
 // with their media, visibility, order, transform, volume and play state, and the stream's configured
-// and started state. A video plays for the duration in its MP4 header, or for --media-ms (default
-// 2000 ms) when the file has none, then reports ended. A preview frame is a blank PNG of the canvas size.
+// and started state. A video or audio plays for the duration in its MP4 or WAV header, or for --media-ms
+// (default 2000 ms) when the file has none, then reports ended. A preview frame is a blank PNG of the canvas size.
 //
 // Usage: WelroVex.Broadcast [--port 8790] [--media-ms 2000]
 

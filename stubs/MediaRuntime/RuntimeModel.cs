@@ -394,7 +394,7 @@ internal sealed class RuntimeModel(long defaultMediaMs)
     {
         s.Path = path;
         s.Missing = !File.Exists(path);
-        s.DurationMs = s.Missing ? 0 : MediaFiles.Mp4DurationMs(path) ?? defaultMediaMs;
+        s.DurationMs = s.Missing ? 0 : MediaFiles.Mp4DurationMs(path) ?? MediaFiles.WavDurationMs(path) ?? defaultMediaMs;
         (s.NativeW, s.NativeH) = s.Missing ? (0, 0) : CanvasSize();
         s.Loop = loop;
         s.Playing = play && !s.Missing;

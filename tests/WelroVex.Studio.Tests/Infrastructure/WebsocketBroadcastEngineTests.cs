@@ -8,7 +8,7 @@ namespace WelroVex.Studio.Tests.Infrastructure;
 [Collection(MediaRuntimeCollection.Name)]
 public sealed class WebsocketBroadcastEngineTests
 {
-    private static async Task<WebsocketBroadcastEngine> ConnectAsync(StandInBundle bundle)
+    internal static async Task<WebsocketBroadcastEngine> ConnectAsync(StandInBundle bundle)
     {
         var (ok, log) = await bundle.Launcher.EnsureRunningAsync();
         Assert.True(ok, log);
