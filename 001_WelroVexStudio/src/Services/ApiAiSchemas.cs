@@ -1,7 +1,6 @@
 namespace WelroVex.Studio.Services;
 
 using System;
-using WelroVex.Studio.Domain.Models;
 
 public sealed record ApiAiFaq(string Question, string Answer);
 

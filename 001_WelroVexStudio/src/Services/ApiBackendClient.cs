@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using WelroVex.Studio.Application.Update;
 
 namespace WelroVex.Studio.Services;
 
@@ -11,10 +10,11 @@ public sealed record ApiOrder(Guid Id, Guid WorkspaceId, string SkuCode, long Am
     string? SepayOrderInvoiceNumber, string? SepayTransactionId, DateTimeOffset CreatedAt, DateTimeOffset? PaidAt);
 
 /// <summary>Workspace của user đã đủ số thiết bị được phép.</summary>
-public sealed class ApiSessionLimitException : InvalidOperationException
+public sealed class ApiSessionLimitException(int maxDevices, IReadOnlyList<ApiActiveDevice> devices)
+    : InvalidOperationException("SESSION_LIMIT")
 {
-    public int MaxDevices { get; }
-    public IReadOnlyList<ApiActiveDevice> Devices { get; }
+    public int MaxDevices { get; } = maxDevices;
+    public IReadOnlyList<ApiActiveDevice> Devices { get; } = devices;
 }
 
 /// <summary>Thiết bị đang phát live.</summary>

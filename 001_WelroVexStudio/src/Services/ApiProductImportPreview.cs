@@ -1,7 +1,6 @@
 namespace WelroVex.Studio.Services;
 
 using System.Collections.Generic;
-using WelroVex.Studio.Domain.Models;
 
 /// <summary>
 /// Equality compares Rows and the file lists by reference, so equal contents in different lists

@@ -5,9 +5,6 @@ using System.Net.Http.Json;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WelroVex.Studio.Api;
-using WelroVex.Studio.Domain.Ai;
-using WelroVex.Studio.Domain.Integrations;
 
 namespace WelroVex.Studio.Services;
 

@@ -134,6 +134,12 @@ public static class LocalTts
 
     static DateTimeOffset? _downSince;
 
+    /// <summary>True while an outage is recorded (from MarkDown until MarkUp).</summary>
+    public static bool IsDown
+    {
+        get { lock (Gate) return _downSince != null; }
+    }
+
     static int _linesOnServer;
 
     /// <summary>Token của task probe do MarkDown chạy; MarkDown lần sau huỷ task cũ.</summary>

@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WelroVex.Studio.Application.Services;
-using WelroVex.Studio.Domain.Entities;
 
 namespace WelroVex.Studio.Services;
 

@@ -251,7 +251,7 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
         // Set once the workspace's own /billing/workspace row has been read. The /license/validate
         // answer below then no longer overrides the plan or the credit balance.
         var workspaceBillingLoaded = false;
-        var enabledFeatures = Array.Empty<string>();
+        IReadOnlyList<string> enabledFeatures = Array.Empty<string>();
         // Billing is requested only when /me names an active workspace.
         if (me?.ActiveWorkspaceId is { } wsId)
         {
@@ -337,11 +337,11 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
 
         return new ApiBackendSession(
             Email: user.Email ?? email ?? "",
-            BaseUrl: baseUri,
+            BaseUri: baseUri,
             ApiVersion: system.Version,
             Environment: system.Environment,
-            PlanCode: planCode,
-            CreditBalance: credits,
+            Plan: planCode,
+            Credits: credits,
             GraceUntil: graceUntil ?? licenseGraceUntil,
             EnabledFeatures: enabledFeatures,
             AccessToken: token,
@@ -935,7 +935,7 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
         // header gives 0.
         return new ApiAiSpeech(audio, ReadLongHeader(response, "X-Tts-Duration-Ms"),
             (int)ReadLongHeader(response, "X-Credits-Charged"), (int)ReadLongHeader(response, "X-Credit-Balance"),
-            fromCache, Failed: false, Error: null);
+            fromCache);
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public static class WindowTitleBarTheme
         // Theme changes reapply to every open window, not only new ones.
         presenter.ThemeChanged += () =>
         {
-            foreach (Window w in Application.Current.Windows) Apply(w, presenter.Current);
+            foreach (Window w in System.Windows.Application.Current.Windows) Apply(w, presenter.Current);
         };
     }
 
@@ -65,5 +65,5 @@ public static class WindowTitleBarTheme
     }
 
     private static Color? ColorOf(string key) =>
-        Application.Current?.TryFindResource(key) is Color c ? c : null;
+        System.Windows.Application.Current?.TryFindResource(key) is Color c ? c : null;
 }

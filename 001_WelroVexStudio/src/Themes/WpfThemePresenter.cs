@@ -15,7 +15,7 @@ public sealed class WpfThemePresenter : IThemePresenter
 
     public void Apply(AppTheme theme)
     {
-        Application? app = Application.Current;
+        System.Windows.Application? app = System.Windows.Application.Current;
         // Without an application nothing changes: Current keeps its value and no event fires.
         if (app is null) return;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Services;
-using Notification.Wpf;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelroVex.Studio.Domain.Library;
-using WelroVex.Studio.Infrastructure;
 using WelroVex.Studio.Media;
 
 namespace WelroVex.Studio.ViewModels;
@@ -48,7 +47,7 @@ public partial class MediaCardVm : ObservableObject
                         var medium = MediaThumbnailGenerator.EnsureMediumThumbnail(item);
                         var mid = MediaThumbnailGenerator.LoadThumbnailImage(medium, null, 600);
                         if (mid == null) return;
-                        Application.Current?.Dispatcher.BeginInvoke(() =>
+                        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
                         {
                             // Only fills an empty preview, so an image set in the meantime, for
                             // example by EnsurePreviewImage, is kept.
@@ -87,7 +86,7 @@ public partial class MediaCardVm : ObservableObject
                 if (small == null && medium == null) return;
                 // No dispatcher means the application is shutting down, so the loaded images are
                 // dropped.
-                var ui = Application.Current?.Dispatcher;
+                var ui = System.Windows.Application.Current?.Dispatcher;
                 if (ui == null) return;
                 ui.BeginInvoke(() =>
                 {

@@ -1,7 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MahApps.Metro.IconPacks;
 using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels;
