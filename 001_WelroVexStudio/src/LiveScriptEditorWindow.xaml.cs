@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using WelroVex.Studio.Controls;
 using WelroVex.Studio.Services;
 using WelroVex.Studio.ViewModels;
-using Notification.Wpf.Controls;
 using MahApps.Metro.IconPacks;
 
 namespace WelroVex.Studio;

@@ -18,7 +18,6 @@ using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Controls;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Services;
-using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 namespace WelroVex.Studio.ViewModels;
