@@ -19,9 +19,13 @@ internal static class AppTestEnvironment
         Root = Path.Combine(Path.GetTempPath(), "welrovex-tests-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
-        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Root, ".cache"));
+        // GetFolderPath answers "" for a folder that does not exist, so each is created.
+        foreach (var (name, dir) in new[] { ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"), ("XDG_CACHE_HOME", ".cache") })
+        {
+            var path = Path.Combine(Root, dir);
+            Directory.CreateDirectory(path);
+            Environment.SetEnvironmentVariable(name, path);
+        }
         Environment.SetEnvironmentVariable("TZ", "UTC");
     }
 }
