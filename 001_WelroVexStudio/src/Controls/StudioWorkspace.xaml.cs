@@ -259,7 +259,7 @@ public partial class StudioWorkspace : UserControl
         if (_previewWired) return;
         if (DataContext is not ShellViewModel vm) return;
         _vm = vm;
-        PreviewSurface.OverlayClicked += layer => vm.ClickSceneLayer(layer, Keyboard.Modifiers.HasFlag(ModifierKeys.Control), isDoubleClick: true);
+        PreviewSurface.OverlayClicked += layer => vm.ClickSceneLayer(layer, Keyboard.Modifiers.HasFlag(ModifierKeys.Control), fromPreview: true);
         PreviewSurface.EmptyAreaClicked += () => vm.SelectSceneLayer(null);
         PreviewSurface.LayersClampedToBoard += () => vm.SyncEditorNormsAfterBoardClamp();
         PreviewSurface.LayerTransformBegan += isResize => vm.BeginGroupDragCapture(null, isResize);
@@ -295,7 +295,7 @@ public partial class StudioWorkspace : UserControl
         // A click that reaches mouse-up never became a drag, so the pending drag start is dropped.
         ClearSceneLayerDragState();
         if (sender is FrameworkElement { Tag: SceneLayerVm layer })
-            Vm?.ClickSceneLayer(layer, Keyboard.Modifiers.HasFlag(ModifierKeys.Control), isDoubleClick: false);
+            Vm?.ClickSceneLayer(layer, Keyboard.Modifiers.HasFlag(ModifierKeys.Control), fromPreview: false);
     }
 
     private void OnSceneLayerActionPreviewDown(object sender, MouseButtonEventArgs e)

@@ -133,6 +133,7 @@ internal static partial class StringTables
         ["Live_AvatarChangeTipCatalog"] = "Change the avatar from the library",
         ["Live_AvatarChangeTipScript"] = "The avatar comes from the live script — change the script to change it",
         ["Live_ChangeScriptTip"] = "Script: {0} — click to change",
+        ["Live_LayerCamera"] = "Camera",
         ["Live_LayerFrame"] = "Frame",
         ["Live_LayerImage"] = "Image",
         ["Live_OrderClipReply"] = "Clip replies",

@@ -133,6 +133,7 @@ internal static partial class StringTables
         ["Live_AvatarChangeTipCatalog"] = "Đổi avatar từ thư viện",
         ["Live_AvatarChangeTipScript"] = "Avatar theo kịch bản live — đổi kịch bản để đổi avatar",
         ["Live_ChangeScriptTip"] = "Kịch bản: {0} — bấm để đổi",
+        ["Live_LayerCamera"] = "Camera",
         ["Live_LayerFrame"] = "Khung",
         ["Live_LayerImage"] = "Ảnh",
         ["Live_OrderClipReply"] = "Clip trả lời",

@@ -151,7 +151,7 @@ public interface IWelroVexApiClient
 
     /// <summary>Creates FB's live video and returns the RTMP ingest URL.</summary>
     Task<ApiFacebookLiveStream> FacebookCreateLiveAsync(string baseUrl, string accessToken, Guid workspaceId,
-        Guid pageRowId, string title, string description, CancellationToken cancellationToken = default);
+        Guid pageRowId, string title, string? description, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// after is a paging cursor. Pass null for the first page, and after that the cursor returned

@@ -75,6 +75,7 @@ public sealed partial class AvatarProductGroupVm : ObservableObject
     /// <summary>ProductId của nhóm; null = nhóm chưa gán sản phẩm.</summary>
     public Guid? ProductId { get; }
     public bool IsUnassigned => ProductId is null;
+    public bool IsAssigned => ProductId is not null;
 
     // ── Hiện/Ẩn phần câu lời ────────────────────────────────────────────────
     // `ShowLines*` gộp việc có câu với `IsHiddenInScript` — ẩn nhóm thì ẩn luôn câu lời.

@@ -122,7 +122,7 @@ public partial class ShellViewModel : ObservableObject
 
                                 // Also dump the backend's own preview frame.
                                 _ = Task.Run(async () => {
-                                    var hostFrame = await _broadcast.GetPreviewFrameAsync(new PreviewFrameRequest(MaxWidth: 720, MaxHeight: 90), CancellationToken.None);
+                                    var hostFrame = await _broadcast.GetPreviewFrameAsync(new PreviewFrameRequest(MaxWidth: 720, Quality: 90), CancellationToken.None);
 
                                     if (hostFrame.Available) {
                                         var hostDataUrl = hostFrame.ImageDataUrl;
@@ -161,7 +161,7 @@ public partial class ShellViewModel : ObservableObject
                     return;
                 // d3d9 mode invalidates the surface. Other modes present the next ring frame.
                 var invalidated = sp.ModeName == "d3d9"
-                    ? sp.TryInvalidate(blit: false, out _)
+                    ? sp.TryInvalidate(sampleLuma: false, out _)
                     : sp.TryPresentRingFrame();
                 // Measures how long the present call held the surface. The per-window maximum goes
                 // into the 2 s log.
@@ -358,7 +358,7 @@ public partial class ShellViewModel : ObservableObject
                 if (!_previewJpegDumped) {
                     try {
                         var sample = await _broadcast.GetPreviewFrameAsync(
-                            new PreviewFrameRequest(MaxWidth: 480, MaxHeight: 72), token).ConfigureAwait(false);
+                            new PreviewFrameRequest(MaxWidth: 480, Quality: 72), token).ConfigureAwait(false);
                         _previewJpegDumped = true;
                         TryDumpPreviewJpeg(sample.ImageDataUrl);
                         LogPreview($"side jpeg available={sample.Available} len={sample.ImageDataUrl?.Length ?? 0}");
@@ -376,7 +376,7 @@ public partial class ShellViewModel : ObservableObject
         }
 
         private static nint GetPreviewHwnd() {
-            var window = Application.Current?.MainWindow;
+            var window = System.Windows.Application.Current?.MainWindow;
             if (window is null)
                 return nint.Zero;
             // EnsureHandle creates the Win32 handle if the window has none yet. Zero is returned
@@ -385,7 +385,7 @@ public partial class ShellViewModel : ObservableObject
         }
 
         private static bool IsPreviewUiHeavy() {
-            var window = Application.Current?.MainWindow;
+            var window = System.Windows.Application.Current?.MainWindow;
             if (window is null)
                 return false;
             if (window.WindowState == WindowState.Maximized)
@@ -418,7 +418,7 @@ public partial class ShellViewModel : ObservableObject
                 _cachedSharedH = 0;
                 _cachedSharedGen = 0;
             }
-            var dispatcher = Application.Current?.Dispatcher;
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
             if (dispatcher is null || dispatcher.CheckAccess())
                 CleanupPreview();
             else

@@ -50,7 +50,7 @@ public partial class ShellViewModel : ObservableObject
         var msg = row.IsLive
             ? $"“{name}” đang phát live. Thiết bị sẽ tự dừng live trong khoảng 60 giây rồi đăng xuất."
             : $"Đăng xuất “{name}”? Thiết bị đó sẽ phải đăng nhập lại.";
-        if (await RequestConfirmAsync("Đăng xuất thiết bị", msg, "Đăng xuất", "Hủy", danger: true)
+        if (await RequestConfirmAsync("Đăng xuất thiết bị", msg, "Đăng xuất", "Hủy", primaryIsDanger: true)
             != StudioConfirmResult.Primary) return;
         try { await _apiClient.RevokeDeviceAsync(BackendUrl, token, row.DeviceId, row.IsLive); }
         catch (Exception ex) { MyDevicesStatus = ex.Message; return; }
@@ -171,7 +171,7 @@ public partial class ShellViewModel : ObservableObject
         var confirm = await RequestConfirmAsync("Đăng xuất thiết bị",
             $"Đăng xuất “{row.Name}” của {ws.OwnerEmail}?"
             + (row.IsLive ? " Thiết bị đang live sẽ dừng sau ~60 giây." : ""),
-            "Đăng xuất", "Hủy", danger: true);
+            "Đăng xuất", "Hủy", primaryIsDanger: true);
         if (confirm != StudioConfirmResult.Primary) return;
         try
         {
@@ -662,7 +662,7 @@ public partial class ShellViewModel : ObservableObject
         var confirm = await RequestConfirmAsync(
             "Bỏ gắn sticker?",
             $"Chữ sẽ không còn đi cùng “{name}”. Bạn vẫn có thể gắn lại ở tab Gắn sticker.",
-            "Bỏ gắn", "Hủy", danger: false);
+            "Bỏ gắn", "Hủy", primaryIsDanger: false);
         // Detaching is abandoned if the user cancels or selects another layer while the dialog is
         // open. Either way, the revert above stands.
         if (confirm != StudioConfirmResult.Primary ||

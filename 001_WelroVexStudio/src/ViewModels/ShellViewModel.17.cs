@@ -161,10 +161,10 @@ public sealed partial class ShellViewModel
             _dynamicProducts[row.Id] = new DynamicProductData(
                 row.Id,
                 Name: lib?.Name ?? row.Name,
-                PriceLabel: prices.FirstOrDefault(x => x.ProductId == row.Id)?.PriceLabel ?? "",
+                LivePriceLabel: prices.FirstOrDefault(x => x.ProductId == row.Id)?.PriceLabel ?? "",
                 lib?.PriceLabel ?? "",
-                PriceAmount: lib?.PriceAmount ?? 0,
-                Promotion: promo.Trim(),
+                BaseAmount: lib?.PriceAmount ?? 0,
+                Offer: promo.Trim(),
                 SellingPoints: (lib?.SellingPoints ?? Array.Empty<string>()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList(),
                 Attributes: lib?.Attributes is { } a ? a.ToDictionary(k => k.Key, k => k.Value) : new Dictionary<string, string>(),
                 Sku: lib?.Sku ?? "");

@@ -266,7 +266,7 @@ public partial class ShellViewModel : ObservableObject
         string? png = RenderFramePng(st, (int)Math.Round(0.32 * cw), (int)Math.Round(0.18 * ch));
         // If rendering or import fails, nothing is added and no rule is created.
         if (png == null) return;
-        var card = ImportIntoLibrary(MediaRole.Creative, png, allowDecor: false, permanentFile: true);
+        var card = ImportIntoLibrary(MediaRole.Decor, png);
         if (card == null) return;
         // The count starts at 2 and adds one per rule that already has a frame. With no extra
         // frames the name is "Khung 2".
@@ -550,7 +550,7 @@ public partial class ShellViewModel : ObservableObject
         try
         {
             var live = await _apiClient.FacebookCreateLiveAsync(
-                BackendUrl, token, wsId, page.Id, title);
+                BackendUrl, token, wsId, page.Id, title, null);
             if (string.IsNullOrWhiteSpace(live.ServerUrl) || string.IsNullOrWhiteSpace(live.StreamKey))
             {
                 FacebookStatusText = "Facebook không trả link phát — thử lại sau ít phút.";

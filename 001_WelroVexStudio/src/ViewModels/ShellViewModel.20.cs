@@ -31,7 +31,7 @@ public partial class ShellViewModel : ObservableObject
     public int DecorFrameWidthPx
     {
         // The normalized width is rounded to canvas pixels, e.g. 0.5 × 1080 = 540.
-        get => (int)Math.Round(DecorFrameNormW * ResolveCanvasPixelSize().W);
+        get => (int)Math.Round(DecorFrameNormW * ResolveCanvasPixelSize().Width);
         set
         {
             var (cw, _) = ResolveCanvasPixelSize();
@@ -45,7 +45,7 @@ public partial class ShellViewModel : ObservableObject
             // 0.5 → 0.6 multiplies the height in pixels by 1.2, clamped to 8..canvas height. The
             // 0.0001 guard avoids dividing by a near-zero width.
             if (DecorFrameLockRatio && DecorFrameNormW > 0.0001)
-                DecorFrameNormH = Math.Clamp(DecorFrameNormH * ResolveCanvasPixelSize().H * (n / DecorFrameNormW), 8, ResolveCanvasPixelSize().H) / ResolveCanvasPixelSize().H;
+                DecorFrameNormH = Math.Clamp(DecorFrameNormH * ResolveCanvasPixelSize().Height * (n / DecorFrameNormW), 8, ResolveCanvasPixelSize().Height) / ResolveCanvasPixelSize().Height;
             // This is assigned only after the height is computed, because that factor uses the old
             // width.
             DecorFrameNormW = n;
@@ -56,7 +56,7 @@ public partial class ShellViewModel : ObservableObject
 
     public int DecorFrameHeightPx
     {
-        get => (int)Math.Round(DecorFrameNormH * ResolveCanvasPixelSize().H);
+        get => (int)Math.Round(DecorFrameNormH * ResolveCanvasPixelSize().Height);
         set
         {
             var (_, ch) = ResolveCanvasPixelSize();
@@ -65,7 +65,7 @@ public partial class ShellViewModel : ObservableObject
             // This mirrors the width setter: width scales by new/old height and must use the old
             // NormH, so NormH is assigned after.
             if (DecorFrameLockRatio && DecorFrameNormH > 0.0001)
-                DecorFrameNormW = Math.Clamp(DecorFrameNormW * ResolveCanvasPixelSize().W * (n / DecorFrameNormH), 8, ResolveCanvasPixelSize().W) / ResolveCanvasPixelSize().W;
+                DecorFrameNormW = Math.Clamp(DecorFrameNormW * ResolveCanvasPixelSize().Width * (n / DecorFrameNormH), 8, ResolveCanvasPixelSize().Width) / ResolveCanvasPixelSize().Width;
             DecorFrameNormH = n;
             SyncFrameLayerBox();
             ScheduleFrameRestyle();
@@ -382,24 +382,24 @@ public partial class ShellViewModel : ObservableObject
 
     public ObservableCollection<HomeAspectFilterOption> TemplateAspectFilterOptions { get; } = new()
     {
-        new HomeAspectFilterOption("", "Tất cả"),
-        new HomeAspectFilterOption("16:9", "16:9"),
-        new HomeAspectFilterOption("9:16", "9:16"),
+        new HomeAspectFilterOption(HomeAspectFilter.All, "Tất cả"),
+        new HomeAspectFilterOption(HomeAspectFilter.Landscape, "16:9"),
+        new HomeAspectFilterOption(HomeAspectFilter.Portrait, "9:16"),
     };
 
     public ObservableCollection<HomeIndustryFilterOption> TemplateIndustryFilterOptions { get; } = new();
 
     public ObservableCollection<HomeAvatarFilterOption> AvatarGenderFilterOptions { get; } = new()
     {
-        new HomeAvatarFilterOption("", "Tất cả", "all", "\uE00A"),
-        new HomeAvatarFilterOption("Male", "Nam", "male", "\uE0A3"),
-        new HomeAvatarFilterOption("Female", "Nữ", "female", "\uE005"),
-        new HomeAvatarFilterOption("Vô hướng", "Vô hướng", "neutral", "\uE006"),
+        new HomeAvatarFilterOption("", "Tất cả"),
+        new HomeAvatarFilterOption("Male", "Nam"),
+        new HomeAvatarFilterOption("Female", "Nữ"),
+        new HomeAvatarFilterOption("Vô hướng", "Vô hướng"),
     };
 
     public ObservableCollection<HomeAvatarFilterOption> AvatarAgeFilterOptions { get; } = new()
     {
-        new HomeAvatarFilterOption("", "Tất cả độ tuổi", "all"),
+        new HomeAvatarFilterOption("", "Tất cả độ tuổi"),
     };
 
     /// <summary>Combo ngành trên tab Ngành hàng (ghim đầu "Tất cả", bỏ dòng rỗng API).</summary>
@@ -409,10 +409,10 @@ public partial class ShellViewModel : ObservableObject
 
     public ObservableCollection<HomeGuideStepVm> HomeGuideSteps { get; } = new()
     {
-        new HomeGuideStepVm { Title = "Thêm kịch bản chạy trực tiếp", IconGlyph = "\uEB2F" },
-        new HomeGuideStepVm { Title = "Thêm tệp phụ hoặc ảnh nền", IconGlyph = "\uEB3C" },
-        new HomeGuideStepVm { Title = "Nhập khóa phiên trực tiếp", IconGlyph = "\uE71B" },
-        new HomeGuideStepVm { Title = "Bắt đầu cửa sổ trực tiếp", IconGlyph = "\uF71A" },
+        new HomeGuideStepVm(1, "Thêm kịch bản chạy trực tiếp"),
+        new HomeGuideStepVm(2, "Thêm tệp phụ hoặc ảnh nền"),
+        new HomeGuideStepVm(3, "Nhập khóa phiên trực tiếp"),
+        new HomeGuideStepVm(4, "Bắt đầu cửa sổ trực tiếp"),
     };
 
     /// <summary>Thẻ phiên — tile landscape 16:9.</summary>

@@ -652,8 +652,7 @@ public partial class ShellViewModel : ObservableObject
             var g = GroupOf(text.Key);
             if (g == null)
                 continue;
-            var anyFrame = ordered.FirstOrDefault(l => l.IsFrame && g.MemberKeys.Any(k =>
-                string.Equals(k, l.Key, StringComparison.OrdinalIgnoreCase)));
+            var anyFrame = ordered.FirstOrDefault(l => l.IsFrame && GroupOf(l.Key)?.Id == g.Id);
             if (anyFrame == null)
                 continue;
             var ti = ordered.IndexOf(text);

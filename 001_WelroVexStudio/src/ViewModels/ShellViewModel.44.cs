@@ -215,7 +215,7 @@ namespace WelroVex.Studio.ViewModels
                     DecorTextFontSize = cf;
                 }
             }
-            if (fitBoxDrag) ScheduleDecorTextRefresh(plateDelayMs: 40);
+            if (fitBoxDrag) ScheduleDecorTextRefresh(delayMs: 40);
 
             if (SelectedSceneLayer.IsAvatar)
                 SyncPlaylistSessionAvatar();
@@ -250,7 +250,7 @@ namespace WelroVex.Studio.ViewModels
                 OverlayNormH = overlayLayer.NormH;
             }
 
-            SyncProductSlotFrom(SelectedSceneLayer, syncClothesWithMoldura: true);
+            SyncProductSlotFrom(SelectedSceneLayer, pushHost: true);
             NotifyLayerSize();
             if (IsExtraFrameLayer(SelectedSceneLayer))
             {
@@ -379,8 +379,8 @@ namespace WelroVex.Studio.ViewModels
                 DecorLayoutMath.FitBottomRight(
                     layer.Media.Item,
                     layer.Media.Item.AspectRatio > 0.01 ? layer.Media.Item.AspectRatio : 1,
-                    fraction: 0.42,
-                    canvasPixelAspect: CurrentCanvasAspect);
+                    targetNormW: 0.42,
+                    canvasAspect: CurrentCanvasAspect);
                 layer.NormX = layer.Media.Item.NormX;
                 layer.NormY = layer.Media.Item.NormY;
                 layer.NormW = layer.Media.Item.NormW;
@@ -656,7 +656,7 @@ namespace WelroVex.Studio.ViewModels
 
             if (!HasAvatarLoaded && layer.Kind != SceneLayerKind.Background)
             {
-                await EnsureSceneForDecorAsync(waitForMainVideoJpeg: false)
+                await EnsureSceneForDecorAsync()
                     .ConfigureAwait(enforceAspect);
                 if (!HasAvatarLoaded && layer.IsAvatar)
                     return;
@@ -799,7 +799,7 @@ namespace WelroVex.Studio.ViewModels
                         if (layer.Media != null)
                             await EnsureDecorSourceOnHostAsync(layer).ConfigureAwait(true);
                         else
-                            await EnsureSceneForDecorAsync(waitForMainVideoJpeg: true)
+                            await EnsureSceneForDecorAsync()
                                 .ConfigureAwait(true);
                         // The retry reads the status fresh instead of using the canvas cache.
                         var status = await _broadcast.GetStatusAsync().ConfigureAwait(true);

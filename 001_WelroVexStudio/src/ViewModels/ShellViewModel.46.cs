@@ -82,7 +82,7 @@ public partial class ShellViewModel
             foreach (var layer in session.GetValidDecorLayers())
             {
                 if (string.IsNullOrWhiteSpace(layer.SourceId)) continue;
-                bool exists = await SourceLikelyExistsAsync(layer.SourceId, isImage: !layer.IsVideo).ConfigureAwait(true);
+                bool exists = await SourceLikelyExistsAsync(layer.SourceId).ConfigureAwait(true);
                 // A mismatch is only possible when a path was recorded for this id. Ids with no
                 // recorded path never count as mismatched.
                 bool pathMismatch = _hostBoundPathBySourceId.TryGetValue(layer.SourceId, out string? boundPath)
@@ -93,7 +93,7 @@ public partial class ShellViewModel
                     if (layer.IsVideo)
                     {
                         await _broadcast.AddVideoAsync(
-                            new AddVideoRequest(layer.SourceId, layer.Path, Loop: true, VideoClass: "normal", Muted: true)).ConfigureAwait(true);
+                            new AddVideoRequest(layer.SourceId, layer.Path, Loop: true, DecodeProfile: "normal")).ConfigureAwait(true);
                         try
                         {
                             await _broadcast.SetMutedAsync(layer.SourceId, true).ConfigureAwait(true);
@@ -178,7 +178,7 @@ public partial class ShellViewModel
             }
 
             if (session.DecorFrameEnabled
-                && !await SourceLikelyExistsAsync("decor_frame", isImage: true).ConfigureAwait(true))
+                && !await SourceLikelyExistsAsync("decor_frame").ConfigureAwait(true))
             {
                 await ModeABroadcastOrchestrator.AddDecorFrameSourceAsync(session, _broadcast).ConfigureAwait(true);
             }
@@ -198,8 +198,8 @@ public partial class ShellViewModel
                     session,
                     _broadcast,
                     CancellationToken.None,
-                    reapplyTransforms: true,
-                    enforceDefaultVisibility: !_playlist.IsRunning && !HasAvatarLoaded)
+                    reassertZOrder: true,
+                    reassertAvatar: !_playlist.IsRunning && !HasAvatarLoaded)
                 .ConfigureAwait(true);
 
             try
@@ -362,9 +362,9 @@ public partial class ShellViewModel
             {
                 // Box-fit: fit the font to the box width and keep the measured text size.
                 (int f, double bw, double bh) = FitTextFontToBox(text, fontSize, DecorTextFont,
-                    maxWidth: DecorTextNormW * Math.Max(1, boxStatus.Width),
-                    maxHeight: double.MaxValue,
-                    outlineSize: DecorTextOutline ? DecorTextOutlineSize : 0);
+                    boxW: DecorTextNormW * Math.Max(1, boxStatus.Width),
+                    boxH: double.MaxValue,
+                    outline: DecorTextOutline ? DecorTextOutlineSize : 0);
                 fontSize = f;
                 boxText = (bw, bh);             // measured text size (canvas px)
             }
@@ -518,9 +518,9 @@ public partial class ShellViewModel
             if (t.IsBoxFit)
             {
                 (int f, double bw, double bh) = FitTextFontToBox(raw, fontSize, t.Font,
-                    maxWidth: t.W * cw0,
-                    maxHeight: double.MaxValue,
-                    outlineSize: t.Outline ? t.OutlineSize : 0);
+                    boxW: t.W * cw0,
+                    boxH: double.MaxValue,
+                    outline: t.Outline ? t.OutlineSize : 0);
                 fontSize = f;
                 // Box-fit text is sent unwrapped. Only the font size was fitted to the box width.
                 bound = raw;                    // box-fit: no server-side wrap

@@ -50,7 +50,7 @@ public partial class ShellViewModel : ObservableObject
 
         try
         {
-            var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, auth.AccessToken, ws, cancellationToken: default).ConfigureAwait(true);
+            var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, auth.AccessToken, ws, null, cancellationToken: default).ConfigureAwait(true);
             _workspaceProductsCache = [.. page.Items];
         }
         catch

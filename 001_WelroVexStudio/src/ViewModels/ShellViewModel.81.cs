@@ -71,9 +71,9 @@ public sealed partial class ShellViewModel
         {
             // The scene-persist generation is advanced before the outgoing layout is snapshotted.
             Interlocked.Increment(ref _scenePersistGen);
-            SnapshotSceneLayoutToStore(stopMedia: true, writeFile: false);
+            SnapshotSceneLayoutToStore(saveDisk: false, pushCloud: false);
             PersistLibraryCatalog();
-            PushStudioSessionCloudAsync(flush: true, allowUnlocked: false);
+            PushStudioSessionCloudAsync(force: true);
         }
         catch { }
     }
@@ -460,8 +460,8 @@ public sealed partial class ShellViewModel
             cy - nh * 0.5,
             nw,
             nh,
-            fitMode: "free",
-            fitScalePercent: scalePct);
+            mode: "free",
+            scalePercent: scalePct);
     }
 
     partial void OnLayerSetupVolumePercentChanged(double value)
@@ -494,7 +494,7 @@ public sealed partial class ShellViewModel
             return;
         }
 
-        var mute = _audioPrefs.TryGetValue(sourceId, out var existing) && existing.mute;
+        var mute = _audioPrefs.TryGetValue(sourceId, out var existing) && existing.muted;
         _audioPrefs[sourceId] = (clamped, mute);
         SchedulePersistAudioPrefs();
         _ = ReapplyAudioPrefsAsync(sourceId);

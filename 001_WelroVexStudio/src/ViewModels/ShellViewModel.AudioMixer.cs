@@ -194,7 +194,11 @@ public sealed partial class ShellViewModel
 			await Task.Delay(350).ConfigureAwait(false);
 			if (gen != _audioPersistGen)
 				return;
-			await _sceneLayoutStore.UpdateAsync(_ => SnapshotAudioPrefsToLayout()).ConfigureAwait(false);
+			await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+			{
+				SnapshotAudioPrefsToLayout();
+				_sceneLayoutStore.Save(_sceneLayout);
+			});
 		});
 	}
 
@@ -238,9 +242,9 @@ public sealed partial class ShellViewModel
 			// The mic source is added, then muted at volume 0. A failing add does not stop the
 			// mute step.
 			await _broadcast.AddAudioInputAsync(new AddAudioInputRequest(
-				SourceName: "mic",
+				Id: "mic",
 				DeviceId: MicDeviceId,
-				ShowInPreview: false)).ConfigureAwait(true);
+				Desktop: false)).ConfigureAwait(true);
 		}
 		catch { }
 

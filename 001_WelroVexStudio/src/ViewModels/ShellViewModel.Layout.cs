@@ -545,7 +545,7 @@ public partial class ShellViewModel
     /// </summary>
     private async Task AddTextOverlayLiveAsync()
     {
-        await UpsertDecorTextLiveAsync(immediate: true);
+        await UpsertDecorTextLiveAsync(bringToFront: true);
         if (ActiveTextLayer is { } sceneLayer)
         {
             BringLayerToFront(sceneLayer.Key);
@@ -637,7 +637,7 @@ public partial class ShellViewModel
         await Task.Delay(BounceDebounceMs).ConfigureAwait(true);
         if (ActiveTextLayer is { } sceneLayer)
         {
-            BringLayerToFront(sceneLayer.Key, animate: true);
+            BringLayerToFront(sceneLayer.Key, pushHostOrder: true);
             SelectSceneLayer(sceneLayer);
         }
         else
@@ -652,7 +652,7 @@ public partial class ShellViewModel
         var frame = SceneLayers.FirstOrDefault(l => l.IsFrame);
         if (frame is not null)
         {
-            BringLayerToFront("frame", animate: true);
+            BringLayerToFront("frame", pushHostOrder: true);
             SelectSceneLayer(frame);
         }
         else
@@ -982,9 +982,9 @@ public partial class ShellViewModel
             if (s is null)
                 return 0;
             // Normalised width times canvas pixels, e.g. 0.25 × 1920 = 480.
-            return (int)Math.Round(s.NormW * ResolveCanvasPixelSize().w);
+            return (int)Math.Round(s.NormW * ResolveCanvasPixelSize().Width);
         }
-        set => ResizeMediaLayer(widthPx: value);
+        set => ResizeMediaLayer(widthPx: value, heightPx: null);
     }
 
     public int LayerSizeHeightPx
@@ -994,9 +994,9 @@ public partial class ShellViewModel
             var s = SizeLayer;
             if (s is null)
                 return 0;
-            return (int)Math.Round(s.NormH * ResolveCanvasPixelSize().h);
+            return (int)Math.Round(s.NormH * ResolveCanvasPixelSize().Height);
         }
-        set => ResizeMediaLayer(heightPx: value);
+        set => ResizeMediaLayer(widthPx: null, heightPx: value);
     }
 
     /// <summary>

@@ -589,7 +589,7 @@ public partial class ShellViewModel : ObservableObject
             {
                 // Pushes run one after another on the captured context. The list is a copy, so
                 // changes to SceneLayers during the awaits do not affect it.
-                await PushLayerTransformAsync(layer, commit: false).ConfigureAwait(true);
+                await PushLayerTransformAsync(layer, enforceAspect: false).ConfigureAwait(true);
             }
         }
         catch

@@ -11,6 +11,18 @@ public static class DynamicPriceFormats
     public const string K = "k";             // 530K
     public const string Plain = "plain";     // 530.000
     public const string Label = "label";     // giữ nguyên chuỗi POST
+    /// <summary>Short form offered in the editor (530K).</summary>
+    public const string Short = K;
+    /// <summary>Full form offered in the editor (530.000đ).</summary>
+    public const string Full = Vnd;
+
+    /// <summary>Editor labels; "" is the default, which resolves to vnd.</summary>
+    public static readonly IReadOnlyDictionary<string, string> Options = new Dictionary<string, string>
+    {
+        [""] = "Mặc định (530.000đ)",
+        [Short] = "Rút gọn (530K)",
+        [Full] = "Đầy đủ (530.000đ)",
+    };
 
     /// <summary>
     /// Null or unknown formats become vnd. Matching is case-sensitive, so "K" also becomes vnd.
@@ -25,6 +37,15 @@ public static class LayerShowWhen
     public const string HasLivePrice = "has_live";   // phiên có giá live (khác giá gốc)
     public const string HasOffer = "has_offer";      // phiên có ưu đãi
     public const string Product = "product";         // đúng sản phẩm đang live (ShowProductId)
+
+    /// <summary>Editor labels, in the order the picker lists them.</summary>
+    public static readonly IReadOnlyList<KeyValuePair<string, string>> Options = new KeyValuePair<string, string>[]
+    {
+        new(Always, "Luôn hiện"),
+        new(HasLivePrice, "Khi có giá live"),
+        new(HasOffer, "Khi có ưu đãi"),
+        new(Product, "Chỉ khi đúng sản phẩm đang live"),
+    };
 
     /// <summary>
     /// Null or unknown values become always. With nothing on air, every other condition fails.
