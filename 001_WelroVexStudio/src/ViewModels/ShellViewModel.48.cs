@@ -161,7 +161,7 @@ public partial class ShellViewModel : ObservableObject
             var dpi = 1.0;
             try
             {
-                if (Application.Current?.MainWindow is { } mw)
+                if (System.Windows.Application.Current?.MainWindow is { } mw)
                     dpi = VisualTreeHelper.GetDpi(mw).PixelsPerDip;
             }
             catch { /* ignore */ }
@@ -683,7 +683,7 @@ public partial class ShellViewModel : ObservableObject
             existing.Activate();
             return;
         }
-        var window = new SessionDiagramWindow(this) { Owner = Application.Current?.MainWindow };
+        var window = new SessionDiagramWindow(this) { Owner = System.Windows.Application.Current?.MainWindow };
         // Clearing the field lets the next call create a new window after this one closes.
         window.Closed += (_, _) => _sessionDiagramWindow = null;
         _sessionDiagramWindow = window;
