@@ -519,6 +519,9 @@ public partial class ShellViewModel
         await PushLayerTransformAsync(layer, true).ConfigureAwait(true);
     }
 
+    /// <summary>When EnsureSceneForDecorAsync last re-applied the scene (throttles repeated applies).</summary>
+    private DateTime _lastEnsureApplyUtc;
+
     private async Task EnsureSceneForDecorAsync(bool force = false)
     {
         if (!_broadcast.IsConnected || IsBusy)

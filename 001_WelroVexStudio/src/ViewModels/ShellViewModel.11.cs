@@ -508,6 +508,9 @@ public partial class ShellViewModel : ObservableObject
         YoutubeChatStatusText = _youtubeChat.StatusText;
     }
 
+    /// <summary>True from the seller's "connect live chat" until disconnect; retries and the chat chrome follow it.</summary>
+    private bool _liveChatConnectRequested;
+
     [RelayCommand]
     private async Task ConnectLiveChatAsync()
     {

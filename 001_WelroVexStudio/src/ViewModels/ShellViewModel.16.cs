@@ -435,6 +435,9 @@ public partial class ShellViewModel : ObservableObject
             _ => "general",
         };
 
+    /// <summary>The text fit mode of a box that keeps its size (auto font size); the other mode is "auto".</summary>
+    private const string FitModeBox = "box";
+
     // --- Text fit mode + box align ---
 
     public IReadOnlyList<LayerOption> TextFitModeOptions { get; }
@@ -602,6 +605,9 @@ public partial class ShellViewModel : ObservableObject
     /// </summary>
     private static string ShortName(string name) =>
         name.Length > 14 ? name[..14] + "..." : name;
+
+    /// <summary>Set while the layer rule editor is filled from the selected layer, so the change hooks write nothing back.</summary>
+    private bool _loadingRuleEditor;
 
     private void RefreshStickerAttachOptions()
     {

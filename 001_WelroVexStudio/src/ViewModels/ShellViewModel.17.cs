@@ -141,6 +141,9 @@ public sealed partial class ShellViewModel
         return Guid.TryParse(source, out var id) && _dynamicProducts.TryGetValue(id, out var d) ? d : null;
     }
 
+    /// <summary>Each playlist product's TVC media (images and videos), rebuilt with the dynamic products.</summary>
+    private readonly Dictionary<Guid, IReadOnlyList<ApiProductTvc>> _productTvc = new();
+
     private void BuildDynamicProducts(IReadOnlyList<ApiWorkspaceProduct> library)
     {
         // Both maps are rebuilt from scratch, so products dropped from the playlist disappear.
@@ -221,6 +224,9 @@ public sealed partial class ShellViewModel
         // blank, so its content is never empty.
         return string.IsNullOrWhiteSpace(shown) ? template : shown;
     }
+
+    /// <summary>Layer keys hidden because their dynamic content is empty for the product on air.</summary>
+    private readonly HashSet<string> _dynamicHiddenKeys = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Điền lại ảnh/text động theo ngữ cảnh hiện tại (phát mới, trình chiếu).
     /// Chỉ đụng mẫu chữ có token; trường nguồn rỗng ⇒ ẩn lớp ngay trên kênh (không resend content).</summary>

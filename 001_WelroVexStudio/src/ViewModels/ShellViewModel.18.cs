@@ -116,6 +116,12 @@ public partial class ShellViewModel : ObservableObject
 
     public bool ShowImageSetupTabs => ShowLayerAnimSection || ShowImageDynamicTab || ShowImageColorTab;
 
+    /// <summary>Dynamic TVC kind of a sticker showing the product's images (the other kind is "video").</summary>
+    public const string DynamicTvcImage = "image";
+
+    /// <summary>Dynamic image source that shows only the product's first image (the other is <see cref="DynamicImageList"/>).</summary>
+    public const string DynamicImageSample = "sample";
+
     public bool DynamicImageIsSample => DynamicImageSource == DynamicImageSample;
 
     public bool DynamicImageIsList => !DynamicImageIsSample;
@@ -187,6 +193,9 @@ public partial class ShellViewModel : ObservableObject
         }
         await ApplyLayerRulesAsync().ConfigureAwait(true);
     }
+
+    /// <summary>Rotation state of each dynamic TVC sticker, by card id.</summary>
+    readonly Dictionary<string, TvcLayerState> _tvcLayers = new(StringComparer.OrdinalIgnoreCase);
 
     async Task RefreshDynamicTvcAsync(string? advanceCardId = null)
     {
@@ -646,6 +655,18 @@ public partial class ShellViewModel : ObservableObject
             ClearSceneLayerSelection();
         PersistSceneLayout();
     }
+
+    /// <summary>Key of the extra-frame layer the frame panel edits; null edits the default decor frame.</summary>
+    string? _frameEditKey;
+
+    /// <summary>The frame panel's properties, raised together when the edit target changes.</summary>
+    static readonly string[] FrameEditProps =
+    [
+        nameof(FrameEditColor), nameof(FrameEditFillTransparent), nameof(FrameEditBorderColor),
+        nameof(FrameEditBorderGradient), nameof(FrameEditBorderColor2), nameof(FrameEditBorderSize),
+        nameof(FrameEditOpacityPercent), nameof(FrameEditCornerRadius), nameof(FrameEditLockRatio),
+        nameof(FrameEditWidthPx), nameof(FrameEditHeightPx), nameof(FrameEditFillValue), nameof(FrameEditBorderValue),
+    ];
 
     FrameStyleDocument? FrameEditStyle =>
         _frameEditKey is { } key ? RuleFor(key)?.Frame : null;

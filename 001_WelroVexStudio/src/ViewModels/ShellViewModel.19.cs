@@ -437,6 +437,12 @@ public partial class ShellViewModel : ObservableObject
     private static string DefaultFacebookTitle() =>
         $"Live {DateTime.Now:dd/MM HH:mm}";
 
+    /// <summary>The Facebook connection / live creation status line shown to the seller.</summary>
+    [ObservableProperty] private string _facebookStatusText = "";
+
+    /// <summary>The Facebook live created for the current stream; null when none is open.</summary>
+    private ApiFacebookLiveSession? _facebookLive;
+
     [RelayCommand]
     private Task RefreshFacebookPagesAsync() => LoadFacebookPagesAsync();
 

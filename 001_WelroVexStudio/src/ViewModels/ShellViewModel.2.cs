@@ -18,6 +18,10 @@ public partial class ShellViewModel : ObservableObject
     /// file cap, shown to the user as "15 MB".
     /// </summary>
     public const long LibraryPickerMaxImageBytes = 15728640L;
+    /// <summary>Smallest longest edge, in pixels, of an image added from the library picker.</summary>
+    public const int LibraryPickerMinPixelEdge = 64;
+    /// <summary>Largest longest edge, in pixels, of an image added from the library picker.</summary>
+    public const int LibraryPickerMaxPixelEdge = 4096;
     public const string DefaultHostVoice = "Kore";
 
     private readonly IWelroVexApiClient _apiClient;

@@ -126,6 +126,9 @@ public partial class ShellViewModel : ObservableObject
         ScheduleLiveSceneRefresh(0);
     }
 
+    /// <summary>The decor frame's border colour when none is set (opaque white); also the default text colour.</summary>
+    private const string DefaultFrameBorderColor = "#FFFFFFFF";
+
     private void ApplyDecorFrameStyle(string color, string borderColor, int borderSize, int cornerRadius, double opacity,
         bool fillTransparent = false, bool borderGradient = false, string? borderColor2 = null, bool lockRatio = true)
     {
@@ -274,6 +277,9 @@ public partial class ShellViewModel : ObservableObject
         bool primaryIsDanger = false,
         string cancelText = "")
         => RequestConfirmAsync(title, message, primaryText, secondaryText, primaryIsDanger, false, null, "", "", "", "", cancelText);
+
+    /// <summary>The industry line of the confirm overlay's detail card.</summary>
+    [ObservableProperty] private string _confirmDetailIndustry = "";
 
     public Task<StudioConfirmResult> RequestConfirmAsync(
         string title,

@@ -63,6 +63,8 @@ public partial class ShellViewModel
     /// </summary>
     private TaskCompletionSource<string?>? _textPrompt;
     public const string PermSessionsManage = "sessions.manage";
+    /// <summary>Permission to edit a session's layout (videos, avatar, layers) in the studio.</summary>
+    public const string PermSessionsLayout = "sessions.layout";
     private long _sessionCloudRevision;
     private DateTimeOffset _sessionCloudUpdatedUtc;
     private readonly List<TextLayerDocument> _textLayers = new();

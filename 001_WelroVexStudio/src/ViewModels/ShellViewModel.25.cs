@@ -304,6 +304,9 @@ public partial class ShellViewModel
         }
     }
 
+    /// <summary>Name given to a new live script; also the Scripts nav label.</summary>
+    public const string LiveScriptDefaultName = "Kịch bản";
+
     private void RefreshHomePageStrings()
     {
         NavScriptsLabel = LiveScriptDefaultName;

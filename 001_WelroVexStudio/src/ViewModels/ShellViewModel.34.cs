@@ -24,6 +24,11 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
+    /// <summary>The clip (idle/silent or the cycle's assistant clip) the assistant voice is bound to.</summary>
+    private string? _assistantClipPath;
+    /// <summary>The assistant voice line waiting for its clip to come on air.</summary>
+    private VoiceLine? _assistantVoice;
+
     private void OnReplyLaneClipChanged(string? path)
     {
         var clip = _assistantClipPath;

@@ -11,6 +11,18 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
+    /// <summary>
+    /// The roles every assigned product of an avatar script should have: role letter, clip kind
+    /// and the line a missing step shows.
+    /// </summary>
+    private static readonly (string Role, string Kind, string Transcript)[] AvatarScriptRequiredRoles =
+    [
+        ("M", "intro", "Lấy sản phẩm lên"),
+        ("T", "faq", "Giọng AI đọc trên clip cuối"),
+        ("N", "filler", "Sau khi trả lời (ngẫu nhiên)"),
+        ("H", "outro", "Cất sản phẩm, qua sản phẩm kế"),
+    ];
+
     private void RebuildAvatarScriptView()
     {
         AvatarScriptProducts.Clear();
@@ -156,6 +168,13 @@ public partial class ShellViewModel : ObservableObject
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
+
+    /// <summary>The camera device chosen for camera broadcast modes; null picks the first one.</summary>
+    private string? _cameraDeviceId;
+    /// <summary>True while the camera source is on the live scene.</summary>
+    private bool _cameraOnAir;
+    /// <summary>Set while the camera list is refilled, so the selection changes made then do not switch the camera.</summary>
+    private bool _suppressCameraSwitch;
 
     private void ApplyBroadcastModeFromDocument(string? mode, string? cameraDeviceId)
     {
@@ -474,6 +493,9 @@ public partial class ShellViewModel : ObservableObject
         return _platformPolicies.FirstOrDefault(p => p.Platform == code && p.Region == PolicyRegion)
                ?? WelroVex.Studio.Domain.Broadcast.PlatformPolicy.Defaults.First(p => p.Platform == code);
     }
+
+    /// <summary>AI-live approvals by platform code (local ticks and those read back from the server).</summary>
+    private readonly Dictionary<string, bool> _aiApprovals = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Reset cổng chuẩn bị live khi mở lại màn hình — quy định luôn được đánh giá lại mới.</summary>
     private void PrepareGoLivePolicy(Domain.Settings.StreamPlatform platform)

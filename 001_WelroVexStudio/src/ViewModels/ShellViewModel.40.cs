@@ -11,7 +11,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private readonly HashSet<Guid> _pausedProducts;
+    private readonly HashSet<Guid> _pausedProducts = new();
     private bool _productOrderQuiet;
 
     private List<QuickSessionProductVm> _quickSessionProductSource;
@@ -76,6 +76,33 @@ public partial class ShellViewModel : ObservableObject
             return;
         RefreshProductPauseUi();
         DropOffProductAnswers();
+    }
+
+    /// <summary>The seller stopped this product for the session (its clips are not queued).</summary>
+    private bool IsProductPaused(Guid productId) => _pausedProducts.Contains(productId);
+
+    /// <summary>
+    /// Paused and no longer on air. A paused product whose clip is still playing is only leaving
+    /// ("Dừng sau khi cất"); it is off once the media has moved on.
+    /// </summary>
+    private bool IsProductOff(Guid productId) => IsProductPaused(productId) && OnAirProductId != productId;
+
+    /// <summary>The session products that are not off, in session order.</summary>
+    private List<SessionProductVm> LiveSessionProducts() =>
+        SessionProducts.Where(p => !IsProductOff(p.Id)).ToList();
+
+    /// <summary>Paused products and the shuffle switch, as the clip cycle planners take them.</summary>
+    private CycleOptions CycleOpts => new(_pausedProducts.ToHashSet(), ProductOrderShuffle);
+
+    /// <summary>Shows each playlist product's pause state: paused, and leaving while its clip is still on air.</summary>
+    private void RefreshProductPauseUi()
+    {
+        var onAir = OnAirProductId;
+        foreach (var row in PlaylistProducts)
+        {
+            row.IsPaused = IsProductPaused(row.Id);
+            row.IsLeaving = row.IsPaused && row.Id == onAir;
+        }
     }
 
     private void ResetProductPause()

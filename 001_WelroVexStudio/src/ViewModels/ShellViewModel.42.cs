@@ -48,6 +48,27 @@ public partial class ShellViewModel
 
     // --- Question → Answer clip switch -------------------------------------------------
 
+    // --- Reply sequence state: the answer bound to its clip, the turn counters and the
+    // pending product switch. Cleared by ResetReplySequence.
+
+    /// <summary>Sequence-only clip paths currently allowed to play; replaced, never mutated, as
+    /// the playlist filter reads it off the UI thread.</summary>
+    private volatile HashSet<string> _sequenceAllowedPaths = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The answer clip the pending answer voice is bound to.</summary>
+    private string? _answerClipPath;
+    /// <summary>The answer voice line waiting for its clip to come on air.</summary>
+    private VoiceLine? _answerVoice;
+    /// <summary>True once the bound answer clip is playing.</summary>
+    private bool _answerClipOnAir;
+    /// <summary>Seconds into the answer clip before the answer voice starts.</summary>
+    private double _answerLeadIn = 1.0;
+    /// <summary>Rotates the answer clip picked by ReplyClipPlanner.Answer.</summary>
+    private int _answerTurn;
+    /// <summary>Rotates the bridge clip picked by ReplyClipPlanner.Bridge.</summary>
+    private int _bridgeTurn;
+    /// <summary>The product a comment asked for, switched to after the reply.</summary>
+    private Guid? _pendingSectionSwitch;
+
     /// <summary>Fresh tracking for a new session.</summary>
     private void ResetReplySequence()
     {

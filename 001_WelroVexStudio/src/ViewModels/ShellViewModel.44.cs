@@ -80,6 +80,9 @@ namespace WelroVex.Studio.ViewModels
             RebuildSceneLayers();
         }
 
+        /// <summary>Background decor sources already given the "contain" layout since the last commit or scene rebuild.</summary>
+        private readonly HashSet<string> _containLayoutApplied = new(StringComparer.OrdinalIgnoreCase);
+
         private void CommitLayerTransformCore()
         {
             if (SelectedSceneLayer == null)

@@ -547,6 +547,85 @@ public partial class ShellViewModel : ObservableObject
         return true;
     }
 
+    /// <summary>
+    /// Puts one decor card on the live host now: adds its source, or swaps the file of the source
+    /// already there, then applies its look and places it. <paramref name="path"/> is the file to
+    /// show (e.g. a dynamic TVC file); null uses the card's dynamic file, else its own file.
+    /// <paramref name="restartPlayback"/> false leaves a video's playback as it is; null or true
+    /// (re)starts it. Errors from adding or swapping the source reach the caller.
+    /// </summary>
+    private async Task AddDecorLayerLiveAsync(MediaCardVm card, string? path = null, bool? restartPlayback = null)
+    {
+        var sourceId = ResolveDecorSourceId(card);
+        if (!_broadcast.IsConnected || string.IsNullOrWhiteSpace(sourceId))
+        {
+            return;
+        }
+        var file = path ?? DynamicTvcPathOf(card) ?? card.LocalPath;
+        if (string.IsNullOrWhiteSpace(file) || !File.Exists(file))
+        {
+            return;
+        }
+        // The card's own file keeps the card's kind; another file (a dynamic TVC) has the kind of
+        // the sticker's TVC.
+        bool isVideo = string.Equals(file, card.LocalPath, StringComparison.OrdinalIgnoreCase)
+            ? card.IsVideo
+            : DynamicTvcKindOf(card) == "video";
+        bool play = restartPlayback != false;
+        bool added;
+        if (isVideo)
+        {
+            added = !await SourceLikelyExistsAsync(sourceId).ConfigureAwait(true);
+            if (added)
+            {
+                // New decor videos loop muted, as in the scene sync.
+                await _broadcast.AddVideoAsync(new AddVideoRequest(sourceId, file, Loop: true)).ConfigureAwait(true);
+                try { await _broadcast.SetMutedAsync(sourceId, true).ConfigureAwait(true); } catch { }
+            }
+            else
+            {
+                await _broadcast.ReplaceMediaAsync(new ReplaceMediaRequest(sourceId, file, Loop: true, AutoPlay: play)).ConfigureAwait(true);
+            }
+            if (play)
+            {
+                try { await _broadcast.PlayAsync(sourceId).ConfigureAwait(true); } catch { }
+            }
+        }
+        else
+        {
+            added = await AddDecorImageSourceAsync(file, sourceId).ConfigureAwait(true);
+        }
+        _hostBoundPathBySourceId[sourceId] = file;
+        await ApplyLayerLookAsync(sourceId, LookFor(card), force: added).ConfigureAwait(true);
+
+        // Backgrounds cover the canvas; other layers go to the card's position.
+        var layer = new DecorLayer
+        {
+            SourceId = sourceId,
+            Path = file,
+            IsVideo = isVideo,
+            Visible = card.Visible,
+            IsBackground = card.IsBackground,
+            X = card.Item.NormX,
+            Y = card.Item.NormY,
+            W = card.Item.NormW,
+            H = card.Item.NormH,
+        };
+        if (layer.IsBackground)
+        {
+            try
+            {
+                await ModeABroadcastOrchestrator.EnsureLayoutAsync(_broadcast, sourceId, "cover", default).ConfigureAwait(true);
+                await _broadcast.SetVisibleAsync(sourceId, layer.Visible && !IsHostSourceRuleHidden(sourceId), default).ConfigureAwait(true);
+            }
+            catch
+            {
+            }
+            return;
+        }
+        await NudgeDecorTransformOnceAsync(layer).ConfigureAwait(true);
+    }
+
     private async Task NudgeDecorTransformAsync(DecorLayer layer)
     {
         if (string.IsNullOrWhiteSpace(layer.SourceId))

@@ -466,6 +466,9 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
+    /// <summary>Each session clip's code and role letter (e.g. ("AO01_G2", "G")) by file path, rebuilt with the clip rows.</summary>
+    private Dictionary<string, (string Code, string Role)> _sessionClipCodes = new(StringComparer.OrdinalIgnoreCase);
+
     private void RebuildSessionClipRows()
     {
         SessionClipRows.Clear();
@@ -672,6 +675,9 @@ public partial class ShellViewModel : ObservableObject
     public bool SessionDiagramIsLipsync => _sessionLiveScript?.Mode == AvatarModeLipsync;
 
     public bool SessionDiagramEmpty => SessionDiagramSections.Count == 0;
+
+    /// <summary>The open session diagram window, if any.</summary>
+    private SessionDiagramWindow? _sessionDiagramWindow;
 
     [RelayCommand]
     private void OpenSessionDiagram()

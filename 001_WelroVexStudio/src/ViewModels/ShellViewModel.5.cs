@@ -474,6 +474,26 @@ public partial class ShellViewModel : ObservableObject
         return kind == "product" ? "other" : kind ?? "other";
     }
 
+    /// <summary>The clip kinds a video can be tagged with, in the order the pickers show them.</summary>
+    private static readonly IReadOnlyList<ClipKindOption> ClipKindOptionList =
+    [
+        new("intro", "Mở đầu"),
+        new("product", "Giới thiệu"),
+        new("cta", "Chốt đơn"),
+        new("faq", "Trả lời"),
+        new("filler", "Câu nối"),
+        new("idle", "Chờ"),
+        new("outro", "Hạ"),
+        new("transition", "Chuyển SP"),
+        new("reply_open", "Mở lời trả lời"),
+        new("switch_open", "Chuyển theo yêu cầu"),
+        new("reply_promo", "Trả lời: khuyến mãi"),
+        new("reply_ai", "Trả lời: hỏi AI"),
+        new("reply_general", "Trả lời: hỏi chung"),
+        new("welcome", "Chào khách"),
+        new("other", "Khác"),
+    ];
+
     internal static string ClipKindLabelOf(string code)
         => ClipKindOptionList.FirstOrDefault(k => k.Code == code)?.Label ?? "Khác";
 

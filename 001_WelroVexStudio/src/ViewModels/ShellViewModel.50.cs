@@ -248,6 +248,11 @@ public partial class ShellViewModel : ObservableObject
         }, TaskScheduler.Default);
     }
 
+    /// <summary>The platform whose stream destination is loaded and used for going live.</summary>
+    private StreamPlatform _activeStreamPlatform;
+    /// <summary>Set while the stream service picker is filled from code, so it does not count as a user switch.</summary>
+    private bool _suppressStreamServiceSwitch;
+
     public void LoadStreamDestinationForPlatform(StreamPlatform platform)
     {
         _activeStreamPlatform = platform;

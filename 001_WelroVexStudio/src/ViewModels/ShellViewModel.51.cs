@@ -23,6 +23,9 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
+    /// <summary>The saved studio preferences (voice, mic, render mode, TTS engine), loaded at start.</summary>
+    private StudioPrefs _studioPrefs = LoadStudioPrefs();
+
     private void SaveStudioPrefsFromUi()
     {
         var old = _studioPrefs;

@@ -47,6 +47,7 @@ public partial class ShellViewModel : ObservableObject
 
     // Lần chuyển clip gần nhất theo sản phẩm — chống chuyển dồn dập (HostProductClipCooldown).
     private readonly Dictionary<Guid, DateTime> _hostProductCooldown = [];
+    private static readonly TimeSpan HostProductClipCooldown = TimeSpan.FromSeconds(60);
 
     /// <summary>Quyền được sửa/xóa/tạo avatar (catalog hoặc riêng seller).</summary>
     public const string PermAvatarsEdit = "avatars.edit";

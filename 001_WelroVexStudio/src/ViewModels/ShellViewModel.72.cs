@@ -75,6 +75,9 @@ public partial class ShellViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(AvatarHostVisibleClips))]
     private string _liveLayoutTier = LiveStudio.LayoutTierFull;
 
+    /// <summary>The live layout tier of a narrow window (the studio workspace sets "wide", "medium" or "narrow").</summary>
+    public const string LiveLayoutNarrow = "narrow";
+
     /// <summary>
     /// Both panel flags are refreshed from one set, so moving from one panel to the other updates
     /// both bindings at once.

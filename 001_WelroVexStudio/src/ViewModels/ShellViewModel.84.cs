@@ -16,6 +16,18 @@ public partial class ShellViewModel : ObservableObject
 {
     private sealed partial class TvcLayerState
     {
+        /// <summary>The product whose TVC list the sticker shows.</summary>
+        public Guid? Product { get; set; }
+        /// <summary>Position of the shown file in that list.</summary>
+        public int Index { get; set; }
+        /// <summary>Length of the list when it was last read.</summary>
+        public int Count { get; set; }
+        /// <summary>The cached file now on the sticker.</summary>
+        public string? Path { get; set; }
+        /// <summary>When the sticker last switched file.</summary>
+        public DateTime SwitchedUtc { get; set; }
+        /// <summary>Last play position seen for a video TVC, to notice it looping.</summary>
+        public long LastTimeMs { get; set; }
     }
 
     /// <summary>

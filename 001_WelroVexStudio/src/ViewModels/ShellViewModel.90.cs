@@ -20,8 +20,8 @@ public partial class ShellViewModel : ObservableObject
     /// Collects a live session (script, avatar, products, decor media) into a pack manifest
     /// plus the map of pack entry paths to the downloaded temp files.
     /// </summary>
-    private async Task<(ValraLinManifest Manifest, Dictionary<string, string> Files)> BuildSessionPackAsync(
-        StudioSessionCard card, string token, string ws, string temp, List<string> notes)
+    private async Task<(ValraLinManifest Manifest, Dictionary<string, string> Files)> BuildValraLinFromSessionAsync(
+        HomeSessionCardVm card, string token, Guid ws, string temp, List<string> notes)
     {
         // The pack holds exactly one avatar and one script. These fixed keys link script.Avatar
         // and session.Script to them.

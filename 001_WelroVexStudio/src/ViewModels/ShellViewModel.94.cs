@@ -32,7 +32,7 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>Carrega os clips da playlist na sessão Mode A e faz publish do avatar e dos overlays.</summary>
-    private async Task ApplyAndPublishAsync()
+    private async Task TryLoadSceneMediaAsync()
     {
         // State is reset before the session is built, so an empty or not-ready session leaves no
         // stale playlist behind.

@@ -274,6 +274,13 @@ public partial class ShellViewModel
         NotifyStudioBoundAvatarUi();
     }
 
+    /// <summary>An avatar is bound to the studio and loaded on the scene.</summary>
+    public bool HasStudioBoundAvatar => HasAvatarLoaded && !string.IsNullOrWhiteSpace(StudioBoundAvatarName);
+
+    /// <summary>Closes the avatar picker modal.</summary>
+    [RelayCommand]
+    private void CloseAvatarPicker() => ShowAvatarPickerModal = false;
+
     private string AvatarLayerDisplayName =>
         string.IsNullOrWhiteSpace(StudioBoundAvatarName) ? "Avatar" : $"Avatar ({StudioBoundAvatarName})";
 

@@ -194,6 +194,9 @@ public partial class ShellViewModel
     private static string HostDomainNormalize(string? text) =>
         Domain.Host.HostCommentMatcher.Normalize(text);
 
+    /// <summary>The workspace's live scripts as last loaded for the library.</summary>
+    private List<RemoteLiveScriptListItem> _libraryScriptSource = new();
+
     private void ApplySessionScriptKind(HomeSessionCardVm card)
     {
         var script = card.LiveScriptId is { } id

@@ -93,6 +93,9 @@ public partial class ShellViewModel
         OnPropertyChanged(nameof(HasLibraryPickerItems));
     }
 
+    /// <summary>The system sticker catalog (server list, or the disk cache when offline).</summary>
+    private IReadOnlyList<RemoteSystemCatalogMedia> _stickerCatalogItems = Array.Empty<RemoteSystemCatalogMedia>();
+
     private async Task LoadSystemStickersAsync()
     {
         LibraryPickerItems.Clear();

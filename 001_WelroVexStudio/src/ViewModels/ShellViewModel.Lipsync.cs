@@ -491,6 +491,14 @@ public partial class ShellViewModel : ObservableObject
 
     private string HostVoiceCode => string.IsNullOrWhiteSpace(_sessionHostVoice) ? DefaultAiVoiceCode : _sessionHostVoice;
 
+    /// <summary>The voice host runner, created on first use by <see cref="VoiceHost"/>.</summary>
+    private VoiceHostRunner? _voiceHost;
+    /// <summary>True while the host (not the assistant) is speaking; set off the UI thread, read by the clip filter.</summary>
+    private volatile bool _voiceSpeakingNow;
+    /// <summary>Voice cache files being synthesized by a running batch, so a reader awaits that batch instead of asking again.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Task> _pendingVoiceLines =
+        new(StringComparer.OrdinalIgnoreCase);
+
     private VoiceHostRunner VoiceHost
     {
         get
