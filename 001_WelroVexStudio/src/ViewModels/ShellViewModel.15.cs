@@ -26,6 +26,22 @@ public partial class ShellViewModel
     private DateTimeOffset _lastHeartbeatAt;
     private DispatcherTimer? _entitlementNoticeTimer;
 
+    /// <summary>Nhịp heartbeat khi đã đăng nhập; máy bị đăng xuất từ xa dừng live trong khoảng 60 giây.</summary>
+    private static readonly TimeSpan DeviceHeartbeatInterval = TimeSpan.FromSeconds(30);
+
+    /// <summary>Khoảng tối thiểu giữa hai heartbeat sớm khi cửa sổ được focus lại.</summary>
+    private static readonly TimeSpan ActivationRecheckInterval = TimeSpan.FromSeconds(15);
+
+    /// <summary>Thời gian banner "tài khoản vừa được cập nhật" hiện trước khi tự ẩn.</summary>
+    private static readonly TimeSpan EntitlementNoticeDuration = TimeSpan.FromSeconds(10);
+
+    /// <summary>Adds the fact only when it has a value; blank values leave no row.</summary>
+    private static void AddFact(List<DetailFact> facts, string label, string? value)
+    {
+        if (!string.IsNullOrWhiteSpace(value))
+            facts.Add(new DetailFact(label, value.Trim()));
+    }
+
     // --- xem chi tiết (chỉ đọc) sản phẩm / kịch bản ---
 
     private void OpenProductDetail(ApiWorkspaceProduct p)
@@ -271,9 +287,9 @@ public partial class ShellViewModel
                 var confirmed = await RequestConfirmAsync(
                     "Thiết bị đang phát live",
                     "Thiết bị bạn chọn đang phát live. Nếu tiếp tục, thiết bị đó sẽ tự dừng live trong khoảng 60 giây và bị đăng xuất.",
-                    "Dừng live và đăng xuất",
-                    cancelLabel: "Quay lại",
-                    primaryDanger: true).ConfigureAwait(true);
+                    "Dừng live và đăng xuất", "",
+                    primaryIsDanger: true,
+                    cancelText: "Quay lại").ConfigureAwait(true);
                 if (confirmed != StudioConfirmResult.Primary)
                 {
                     LoginStatus = "Đã hủy đăng nhập.";
@@ -486,7 +502,7 @@ public partial class ShellViewModel
         };
         Logout();
         LoginStatus = message;
-        await RequestConfirmAsync("Đã đăng xuất", message, "Đăng nhập lại", cancelLabel: "Đóng").ConfigureAwait(true);
+        await RequestConfirmAsync("Đã đăng xuất", message, "Đăng nhập lại", "", cancelText: "Đóng").ConfigureAwait(true);
     }
 
     // --- danh sách thiết bị của tài khoản ---

@@ -18,6 +18,16 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
+    /// <summary>Định dạng ngày và số kiểu Việt Nam (dd/MM/yyyy, "1.234").</summary>
+    private static readonly System.Globalization.CultureInfo ViCulture = System.Globalization.CultureInfo.GetCultureInfo("vi-VN");
+
+    /// <summary>One address, no spaces: local part, "@", a domain with at least one dot.</summary>
+    private static readonly System.Text.RegularExpressions.Regex ShareEmailPattern =
+        new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>Settings as they were when the dialog opened or last applied; DiscardSettingsChanges restores it.</summary>
+    private SettingsSnapshot? _settingsSnapshot;
+
     [RelayCommand]
     private async Task ShareSessionAsync(HomeSessionCardVm? card)
     {
@@ -479,7 +489,7 @@ public partial class ShellViewModel : ObservableObject
 
     // Đích phát theo từng nền tảng.
     public PlatformRtmpVm RtmpFacebook { get; } = NewRtmp(StreamPlatform.Facebook);
-    public PlatformRtmpVm RtmpYoutube { get; } = NewRtmp(StreamPlatform.YouTube);
+    public PlatformRtmpVm RtmpYoutube { get; } = NewRtmp(StreamPlatform.Youtube);
     public PlatformRtmpVm RtmpShopee { get; } = NewRtmp(StreamPlatform.Shopee);
     public PlatformRtmpVm RtmpTikTok { get; } = NewRtmp(StreamPlatform.TikTok);
 
@@ -504,7 +514,7 @@ public partial class ShellViewModel : ObservableObject
             c.BitrateKbps = saved.BitrateKbps > 0 ? saved.BitrateKbps : 2500;
             c.RevealKey = false;
             // YouTube and Shopee get a different hint key from the other platforms.
-            c.Hint = S(c.Platform is StreamPlatform.YouTube or StreamPlatform.Shopee
+            c.Hint = S(c.Platform is StreamPlatform.Youtube or StreamPlatform.Shopee
                 ? "Set_RtmpBlockHint"
                 : "Set_RtmpBlockHintKeyOnly");
         }

@@ -50,6 +50,13 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool _planBadgeIsAccent;
 
+    /// <summary>
+    /// The signed-out page (sign-in form) is showing; MainWindow switches to the fixed login size
+    /// while it is true. Set by SyncShellVisibility.
+    /// </summary>
+    [ObservableProperty]
+    private bool _showGuestHome = true;
+
     [ObservableProperty]
     private string _loginEmail = "";
 

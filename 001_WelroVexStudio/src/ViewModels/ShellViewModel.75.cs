@@ -28,6 +28,7 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty] private string _settingsSectionAiReply;
     [ObservableProperty] private string _settingsAiHint;
     [ObservableProperty] private string _settingsAiStatusText;
+    [ObservableProperty] private string _settingsAiTestLabel;
     /// <summary>
     /// The generated setter does nothing when the new value equals the current one, so assigning
     /// the same theme name again does not call the OnSelectedThemeNameChanged hook.

@@ -96,6 +96,25 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private bool _isAccountUsageBusy;
 
+    // Đổi mật khẩu (Cài đặt → Tài khoản): ChangePasswordAsync.
+    [ObservableProperty]
+    private string _accountCurrentPassword = "";
+
+    [ObservableProperty]
+    private string _accountNewPassword = "";
+
+    [ObservableProperty]
+    private string _accountConfirmPassword = "";
+
+    [ObservableProperty]
+    private string _accountPasswordStatus = "";
+
+    [ObservableProperty]
+    private bool _accountPasswordOk;
+
+    [ObservableProperty]
+    private bool _isChangingPassword;
+
     [ObservableProperty]
     private ApiAiVoice _settingsAiVoice;
 

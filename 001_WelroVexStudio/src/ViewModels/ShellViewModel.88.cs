@@ -34,6 +34,9 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Một release asset để tải setup mới nhất.</summary>
     private sealed record ReleaseFile(string Url, long? Size);
 
+    /// <summary>Nguồn cập nhật: JSON của release mới nhất (<see cref="LatestRelease"/>), đọc bởi CheckUpdateAsync.</summary>
+    private const string LatestReleaseUrl = "https://welrovex.example/releases/latest.json";
+
     /// <summary>Release mới nhất.</summary>
     private sealed record LatestRelease(string Version, DateTimeOffset? PublishedAt, ReleaseFile? Installer, ReleaseFile? Download);
 

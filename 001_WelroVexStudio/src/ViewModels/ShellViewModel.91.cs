@@ -86,6 +86,27 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
+    /// <summary>The named string property, or null when it is missing, not a string, or blank.</summary>
+    private static string? ReadString(string name, ref JsonElement settings) =>
+        settings.ValueKind == JsonValueKind.Object && settings.TryGetProperty(name, out var value) &&
+        value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString())
+            ? value.GetString()
+            : null;
+
+    /// <summary>The named number property, or null when it is missing or not a number.</summary>
+    private static double? ReadNumber(string name, ref JsonElement settings) =>
+        settings.ValueKind == JsonValueKind.Object && settings.TryGetProperty(name, out var value) &&
+        value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number)
+            ? number
+            : null;
+
+    /// <summary>The named true/false property, or null when it is missing or not a boolean.</summary>
+    private static bool? ReadBool(string name, ref JsonElement settings) =>
+        settings.ValueKind == JsonValueKind.Object && settings.TryGetProperty(name, out var value) &&
+        value.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? value.GetBoolean()
+            : null;
+
     private async Task LoadAdminWorkspaceAsync(ApiAdminWorkspace ws)
     {
         // Fields are cleared first, so a null workspace or a missing token leaves the form blank.
@@ -164,7 +185,7 @@ public partial class ShellViewModel : ObservableObject
                 PlannerClip sectionStart = ReplyClipPlanner.SectionStart(clips, sectionId);
                 if (sectionStart != null)
                 {
-                    sequence.Add(new SequenceClip(sectionStart.Path, "Chuyển sản phẩm", ProductNameOf(sectionId), "Mở sản phẩm trước khi trả lời", IsCategoryClip: true));
+                    sequence.Add(new SequenceClip(sectionStart.Path, "Chuyển sản phẩm", ProductNameOf(sectionId), "Mở sản phẩm trước khi trả lời", ContinueAfter: true));
                     if (_pendingSectionSwitch == sectionId)
                     {
                         _pendingSectionSwitch = null;
@@ -203,12 +224,12 @@ public partial class ShellViewModel : ObservableObject
         // Turn counters advance only once a clip is committed, so answer and bridge clips rotate
         // without skipping.
         _answerTurn = checked(_answerTurn + 1);
-        sequence.Add(new SequenceClip(answerClip.Path, "Trả lời", productName, "Trả lời comment", IsCategoryClip: false));
+        sequence.Add(new SequenceClip(answerClip.Path, "Trả lời", productName, "Trả lời comment", ContinueAfter: false));
         PlannerClip bridgeClip = ReplyClipPlanner.Bridge(clips, currentProduct, _bridgeTurn);
         if (bridgeClip != null)
         {
             _bridgeTurn = checked(_bridgeTurn + 1);
-            sequence.Add(new SequenceClip(bridgeClip.Path, "Câu nối", productName, "Nối sau trả lời", IsCategoryClip: false));
+            sequence.Add(new SequenceClip(bridgeClip.Path, "Câu nối", productName, "Nối sau trả lời", ContinueAfter: false));
         }
         // A still-pending switch is appended after the answer and bridge, so the reply plays on
         // the asked product first.

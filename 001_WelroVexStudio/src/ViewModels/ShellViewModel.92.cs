@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelroVex.Studio.Application.Products;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Services;
@@ -12,6 +13,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
+    [RelayCommand]
     private async Task RefreshAccountUsageAsync()
     {
         AuthSessionState st = _authStore.Load();

@@ -15,6 +15,12 @@ namespace WelroVex.Studio.ViewModels
 {
     public partial class ShellViewModel : ObservableObject
     {
+        /// <summary>When the renewal notice was last asked of the server (see RefreshRenewalNoticeAsync).</summary>
+        private DateTimeOffset _renewalCheckedAt;
+
+        /// <summary>The voice-sample player's Changed handler is attached (EnsureVoicePreviewSubscribed).</summary>
+        private bool _voicePreviewSubscribed;
+
         /// <summary>
         /// Staff roles never see the renewal notice.
         /// </summary>
@@ -232,6 +238,9 @@ namespace WelroVex.Studio.ViewModels
             {
                 return;
             }
+
+            void Add(string id, Domain.Settings.AiProviderCategory category, string name, string hint) =>
+                AiIntegrationProviders.Add(new AiIntegrationProviderVm(id, category, name, hint, TestAiProviderCoreAsync));
 
             Add("gemini", Domain.Settings.AiProviderCategory.Text, "Google Gemini", "Text / vision — Google AI Studio key.");
             Add("chatgpt", Domain.Settings.AiProviderCategory.Text, "ChatGPT (OpenAI)", "Text / assistants — OpenAI API key (sk-…).");
@@ -693,7 +702,7 @@ namespace WelroVex.Studio.ViewModels
             }
 
             var texts = new List<Domain.Library.TextLayerDocument>();
-            void AddText(string value, double x, double y, double width, double height, double size, string color, string align)
+            void AddText(string value, double x, double y, double width, double height, int size, string color, string align)
             {
                 if (string.IsNullOrWhiteSpace(value))
                 {
@@ -703,15 +712,14 @@ namespace WelroVex.Studio.ViewModels
                 texts.Add(new Domain.Library.TextLayerDocument
                 {
                     Text = value.Trim(),
-                    NormX = Math.Clamp(x, 0, 1 - width),
-                    NormY = Math.Clamp(y, 0, 1 - height),
-                    NormW = width,
-                    NormH = height,
+                    X = Math.Clamp(x, 0, 1 - width),
+                    Y = Math.Clamp(y, 0, 1 - height),
+                    W = width,
+                    H = height,
                     FontSize = size,
-                    FrameBorderThicknessPx = 3,
-                    FrameCornerRadiusPx = 18,
-                    FrameBorderColor = color,
-                    FrameHAlign = align,
+                    OutlineSize = 3,
+                    Color = color,
+                    Align = align,
                 });
             }
 
@@ -776,7 +784,7 @@ namespace WelroVex.Studio.ViewModels
                 return;
             }
 
-            var card = ImportIntoLibrary(Domain.Library.MediaRole.Decor, path, background, librarySave: true, pickFilter: false);
+            var card = ImportIntoLibrary(Domain.Library.MediaRole.Decor, path, background, generateThumb: true, selectIntoSession: false);
             if (card == null)
             {
                 return;
