@@ -25,12 +25,30 @@ public partial class SettingsWindow : Window
                 _vm.ConfirmCancelCommand.Execute(null);
             if (!_keepChanges) _vm.DiscardSettingsChanges();
         };
+        _vm.PropertyChanged += OnVmPropertyChanged;
         Closed += (_, _) => _vm.PropertyChanged -= OnVmPropertyChanged;
     }
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // A successful password change clears the view model's fields; the boxes follow.
+        if (e.PropertyName == nameof(ShellViewModel.AccountPasswordOk) && _vm.AccountPasswordOk)
+        {
+            AccountCurrentPasswordBox.Clear();
+            AccountNewPasswordBox.Clear();
+            AccountConfirmPasswordBox.Clear();
+        }
     }
+
+    // PasswordBox.Password cannot be bound, so each box copies its text to the view model.
+    private void OnAccountCurrentPasswordChanged(object sender, RoutedEventArgs e) =>
+        _vm.AccountCurrentPassword = AccountCurrentPasswordBox.Password;
+
+    private void OnAccountNewPasswordChanged(object sender, RoutedEventArgs e) =>
+        _vm.AccountNewPassword = AccountNewPasswordBox.Password;
+
+    private void OnAccountConfirmPasswordChanged(object sender, RoutedEventArgs e) =>
+        _vm.AccountConfirmPassword = AccountConfirmPasswordBox.Password;
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
