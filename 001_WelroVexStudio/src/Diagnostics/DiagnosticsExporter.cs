@@ -35,7 +35,7 @@ public sealed class DiagnosticsExporter
         {
             CaldazaPaths.EnsureDirs();
             var now = DateTimeOffset.Now;
-            var zipPath = Path.Combine(CaldazaPaths.LogsDir, $"welrovex-support-{now:yyyyMMdd-HHmmss}.zip");
+            var zipPath = Path.Combine(CaldazaPaths.LogsDir, $"welrovex-support-{now:yyyyMMdd-HHmmss-fff}.zip");
             var engine = await DescribeEngineAsync().ConfigureAwait(false);
             var runtime = DescribeRuntime();
 
