@@ -435,5 +435,11 @@ internal static partial class StringTables
         ["ClipKind_reply_general"] = "Reply: general",
         ["ClipKind_welcome"] = "Welcome",
         ["ClipKind_other"] = "Other",
+        ["Nav.Avatars"] = "Avatars",
+        ["Nav.Products"] = "Products",
+        ["Nav.Scripts"] = "Scripts",
+        ["Nav.Voices"] = "Voices",
+        ["Sidebar.Collapse.Tooltip"] = "Collapse sidebar",
+        ["Sidebar.Expand.Tooltip"] = "Expand sidebar",
     };
 }

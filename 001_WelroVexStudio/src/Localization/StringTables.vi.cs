@@ -435,5 +435,11 @@ internal static partial class StringTables
         ["ClipKind_reply_general"] = "Trả lời: hỏi chung",
         ["ClipKind_welcome"] = "Chào khách",
         ["ClipKind_other"] = "Khác",
+        ["Nav.Avatars"] = "Avatar",
+        ["Nav.Products"] = "Sản phẩm",
+        ["Nav.Scripts"] = "Kịch bản",
+        ["Nav.Voices"] = "Giọng đọc",
+        ["Sidebar.Collapse.Tooltip"] = "Thu gọn thanh bên",
+        ["Sidebar.Expand.Tooltip"] = "Mở rộng thanh bên",
     };
 }

@@ -12,6 +12,9 @@ public sealed class HomeAspectFilterOption
         Label = label;
     }
 
+    /// <summary>Both orientations.</summary>
+    public static HomeAspectFilterOption All { get; } = new(HomeAspectFilter.All, "Tất cả");
+
     public HomeAspectFilter Value { get; }
     public string Label { get; }
 }

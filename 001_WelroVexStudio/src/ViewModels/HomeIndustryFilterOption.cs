@@ -11,6 +11,9 @@ public sealed partial class HomeIndustryFilterOption : ObservableObject
         Label = label;
     }
 
+    /// <summary>No industry filter: the value is null.</summary>
+    public static HomeIndustryFilterOption All { get; } = new(null!, "Tất cả");
+
     public string Value { get; }
     public string Label { get; }
 
@@ -29,6 +32,9 @@ public sealed class HomeAvatarFilterOption
         Value = value;
         Label = label;
     }
+
+    /// <summary>No filter: the value is null.</summary>
+    public static HomeAvatarFilterOption All { get; } = new(null!, "Tất cả");
 
     public string Value { get; }
     public string Label { get; }

@@ -73,9 +73,9 @@ public partial class ShellViewModel
     private void ToggleTheme()
     {
         IsAccountMenuOpen = false;
-        var next = _themePresenter.Current == AppTheme.AnimeDark
-            ? AppTheme.StudioLight
-            : AppTheme.AnimeDark;
+        var next = _themePresenter.Current == AppTheme.Dark
+            ? AppTheme.Light
+            : AppTheme.Dark;
         _settings.SetTheme(next);
         RefreshThemeIcon();
     }
@@ -105,7 +105,7 @@ public partial class ShellViewModel
         if (_broadcast.IsConnected)
             return;
 
-        await EnsureRuntimeAndConnectAsync(true, openDialogOnError: true);
+        await EnsureRuntimeAndConnectAsync(true);
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public partial class ShellViewModel
     /// </summary>
     [RelayCommand]
     private async Task RetryBroadcastAsync()
-        => await EnsureRuntimeAndConnectAsync(true, openDialogOnError: true);
+        => await EnsureRuntimeAndConnectAsync(true);
 
     /// <summary>
     /// Chờ host ổn định rồi tự reconnect, không reset studio.
@@ -143,7 +143,7 @@ public partial class ShellViewModel
             PreviewPlaceholder = _localizer["Shell_PreviewRestoring"];
             LastError = "";
 
-            await EnsureRuntimeAndConnectAsync(false, openDialogOnError: false).ConfigureAwait(true);
+            await EnsureRuntimeAndConnectAsync(false).ConfigureAwait(true);
             if (generation != _broadcastAutoRecoverGeneration) return;
             if (!_broadcast.IsConnected || !ShowStudio) return;
 
@@ -639,7 +639,7 @@ public partial class ShellViewModel
                 {
                     // Put on top of the other layers.
                     if (!card.IsBackground)
-                        BringLayerToFront(DecorKey(card), persist: true);
+                        BringLayerToFront(DecorKey(card), true);
                     ScheduleLiveSceneRefresh();
                 }
             }

@@ -588,10 +588,10 @@ public partial class ShellViewModel : ObservableObject
             // reach the checkout view model and are not caught here.
             var checkout = new PlanCheckoutWindow(new PlanCheckoutViewModel(
                 _apiClient, BackendUrl, auth.AccessToken!, workspaceId, RefreshBackendSessionAsync));
-            var owner = Application.Current?.Windows
+            var owner = System.Windows.Application.Current?.Windows
                             .OfType<Window>()
                             .FirstOrDefault(w => w.IsActive)
-                        ?? Application.Current?.MainWindow;
+                        ?? System.Windows.Application.Current?.MainWindow;
             // WPF throws if a window is made its own owner; the active window is preferred and the
             // main window is the fallback.
             if (owner is not null && !ReferenceEquals(owner, checkout))
@@ -720,7 +720,7 @@ public partial class ShellViewModel : ObservableObject
         ClearSceneLayerSelection();
         CurrentPage = ShellPage.Studio;
         SyncShellVisibility();
-        await ActivateStudioSessionAsync(restoreRemote: true, loadDefaultAssets: true).ConfigureAwait(true);
+        await ActivateStudioSessionAsync(ownBusy: true, pullCloud: true).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -868,7 +868,7 @@ public partial class ShellViewModel : ObservableObject
 
             CurrentPage = ShellPage.Studio;
             SyncShellVisibility();
-            await ActivateStudioSessionAsync(restoreRemote: false, loadDefaultAssets: false).ConfigureAwait(true);
+            await ActivateStudioSessionAsync(ownBusy: false, pullCloud: false).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -197,7 +197,7 @@ public partial class ShellViewModel
             await Dispatcher.Yield(DispatcherPriority.Render);
 
             var fork = await _remoteLibrary
-                .ForkSessionFromTemplateAsync(templateCard.Id, templateCard.Title, allowTemplateSource: true)
+                .ForkSessionFromTemplateAsync(templateCard.Id, templateCard.Title, catalogEditScratch: true)
                 .ConfigureAwait(true);
             // There is no finally here, so each exit path clears the busy state itself. The
             // success path clears it before OpenSession runs.
@@ -289,7 +289,7 @@ public partial class ShellViewModel
         try
         {
             var created = await _remoteLibrary
-                .CreateStudioSessionAsync("Template mới", provisional.IsPortrait, isCatalogTemplate: true)
+                .CreateStudioSessionAsync("Template mới", provisional.IsPortrait, catalogEditScratch: true)
                 .ConfigureAwait(true);
             if (created is null)
             {
@@ -390,7 +390,7 @@ public partial class ShellViewModel
             string.Join("\n\n", lines),
             string.IsNullOrWhiteSpace(card.ActionLabel) ? "Dùng mẫu" : card.ActionLabel,
             "Đóng",
-            danger: false).ConfigureAwait(true);
+            primaryIsDanger: false).ConfigureAwait(true);
         // CanExecute is checked first, so the choice is ignored when UseTemplate cannot run, for
         // example while a previous run is still in progress.
         if (result == StudioConfirmResult.Primary && UseTemplateCommand.CanExecute(card))
@@ -417,7 +417,7 @@ public partial class ShellViewModel
             string.Format(_localizer["Home_DeleteSessionConfirmMessage"], card.Title),
             _localizer["Home_DeleteSessionConfirmYes"],
             _localizer["Home_DeleteSessionConfirmNo"],
-            danger: true).ConfigureAwait(true);
+            primaryIsDanger: true).ConfigureAwait(true);
         if (ok != StudioConfirmResult.Primary)
         {
             return;
@@ -570,7 +570,7 @@ public partial class ShellViewModel
             }
 
             BusyMessage = "Đang tải lại sản phẩm…";
-            await LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+            await LoadWorkspaceProductsAsync(force: true).ConfigureAwait(true);
 
             // An unparseable id in the document becomes null. The card's own script id takes
             // precedence over the document's.
@@ -801,14 +801,14 @@ public partial class ShellViewModel
                 _localizer["Shell_StopLiveConfirmMessage"],
                 _localizer["Shell_StopLiveConfirmYes"],
                 _localizer["Shell_StopLiveConfirmNo"],
-                danger: true).ConfigureAwait(true);
+                primaryIsDanger: true).ConfigureAwait(true);
             if (stop != StudioConfirmResult.Primary)
             {
                 return;
             }
 
-            await StopLiveSafelyAsync("back-home", saveToSession: true, saveHistory: true).ConfigureAwait(true);
-            await SaveSessionAndGoHomeAsync(promptName: false).ConfigureAwait(true);
+            await StopLiveSafelyAsync("back-home").ConfigureAwait(true);
+            await SaveSessionAndGoHomeAsync().ConfigureAwait(true);
             return;
         }
 
@@ -826,17 +826,17 @@ public partial class ShellViewModel
                 _localizer["Shell_LeaveSessionMessage"],
                 _localizer["Shell_LeaveSessionSave"],
                 _localizer["Shell_LeaveSessionDiscard"],
-                danger: false,
-                secondaryLabel: _localizer["Shell_LeaveSessionStay"]).ConfigureAwait(true);
-            // None keeps the studio open. Any result other than Primary or None leaves without
+                primaryIsDanger: false,
+                cancelText: _localizer["Shell_LeaveSessionStay"]).ConfigureAwait(true);
+            // None and Cancel (the "stay" button) keep the studio open. Secondary leaves without
             // saving.
-            if (exit == StudioConfirmResult.None)
+            if (exit is StudioConfirmResult.None or StudioConfirmResult.Cancel)
             {
                 return;
             }
             if (exit == StudioConfirmResult.Primary)
             {
-                await SaveSessionAndGoHomeAsync(promptName: true).ConfigureAwait(true);
+                await SaveSessionAndGoHomeAsync().ConfigureAwait(true);
             }
             else
             {

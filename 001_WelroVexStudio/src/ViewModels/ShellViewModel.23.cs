@@ -32,7 +32,7 @@ public partial class ShellViewModel : ObservableObject
     private bool _studioActivateInFlight;
     private const int EnterRevealSettleMs = 400;
     private (HomeSessionCardVm Card, DateTimeOffset Started, int Comments, int Replies)? _liveRun;
-    private HostSessionStats _hostStats = HostSessionStats.Empty;
+    private HostSessionStats _hostStats = new();
     private const int IngestWaitMs = 12000;
     private int _liveSceneRefreshGeneration;
     private int _scenePersistGen;
@@ -92,7 +92,7 @@ public partial class ShellViewModel : ObservableObject
                 {
                     PersistLibraryCatalog();
                     Interlocked.Increment(ref _scenePersistGen);
-                    SnapshotSceneLayoutToStore(forceWorkspace: true, deferCloudSync: false);
+                    SnapshotSceneLayoutToStore(saveDisk: true, pushCloud: false);
                     // A failure here is only reported through LastError. The work session is still
                     // discarded and the user is taken home.
                     await PersistCatalogTemplateFromActiveSessionAsync().ConfigureAwait(true);
@@ -144,7 +144,7 @@ public partial class ShellViewModel : ObservableObject
             // The persist generation is bumped before the layout snapshot, in both the template
             // and the session paths.
             Interlocked.Increment(ref _scenePersistGen);
-            SnapshotSceneLayoutToStore(forceWorkspace: true, deferCloudSync: false);
+            SnapshotSceneLayoutToStore(saveDisk: true, pushCloud: false);
             PersistHomeSessionCards();
             await FlushDeferredCloudSyncAsync(false).ConfigureAwait(true);
             var elapsed = DateTime.UtcNow - started;
@@ -312,7 +312,7 @@ public partial class ShellViewModel : ObservableObject
     {
         // Live output is stopped and torn down first. The thumbnail capture is then skipped on
         // this path.
-        await StopLiveSafelyAsync("back-home", waitTeardown: true, snapshotScene: true)
+        await StopLiveSafelyAsync("back-home")
             .ConfigureAwait(true);
         await SaveSessionAndGoHomeAsync(captureSessionThumbnail: false).ConfigureAwait(true);
     }
@@ -350,7 +350,7 @@ public partial class ShellViewModel : ObservableObject
                 if (!_broadcast.IsConnected)
                 {
                     BusyMessage = _localizer["Shell_BroadcastConnecting"];
-                    await EnsureRuntimeAndConnectAsync(snapshotScene: false, waitTeardown: false)
+                    await EnsureRuntimeAndConnectAsync(autoApply: false, manageBusy: false)
                         .ConfigureAwait(true);
                 }
 
@@ -741,7 +741,7 @@ public partial class ShellViewModel : ObservableObject
         var code = platform switch
         {
             StreamPlatform.TikTok => "tiktok",
-            StreamPlatform.ShopeeVideo => "shopee",
+            StreamPlatform.Shopee => "shopee",
             StreamPlatform.Facebook => "facebook",
             _ => "youtube"
         };

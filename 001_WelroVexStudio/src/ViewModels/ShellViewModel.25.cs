@@ -458,7 +458,7 @@ public partial class ShellViewModel
             if (_clipReplyActive)
             {
                 HandleClipReplyComment(author, message, product, isTest, row);
-                HandleVideoModeReplies(author, message, product, isTest, defer: false, row);
+                HandleVideoModeReplies(author, message, product, isTest, allowVoice: false, row);
                 return;
             }
             // Xin đổi sản phẩm → chuyển sang video của sản phẩm đó.
@@ -470,18 +470,18 @@ public partial class ShellViewModel
             if (TryQueueTopicClip(author, message, product))
             {
                 if (!isTest) RunLogReply(author, message, "Phát video đúng chủ đề", "topic-clip", product?.Id, product?.Name, null);
-                HandleVideoModeReplies(author, message, product, isTest, defer: false, row);
+                HandleVideoModeReplies(author, message, product, isTest, allowVoice: false, row);
                 return;
             }
             // The section switch is stored before the reply handler runs. If the handler returns
             // false, the switch is applied right away with the author mention and message.
             _pendingSectionSwitch = HandleClipComment(author, message, product, isTest);
-            if (!HandleVideoModeReplies(author, message, product, isTest, defer: true, row)) { FlushPendingSectionSwitch(AuthorMention.At(author) + ": " + message); return; }
+            if (!HandleVideoModeReplies(author, message, product, isTest, allowVoice: true, row)) { FlushPendingSectionSwitch(AuthorMention.At(author) + ": " + message); return; }
         }
         else
         {
             HandleLipsyncComment(author, message, product, isTest);
-            HandleVideoModeReplies(author, message, product, isTest, defer: true, row);
+            HandleVideoModeReplies(author, message, product, isTest, allowVoice: true, row);
         }
     }
 

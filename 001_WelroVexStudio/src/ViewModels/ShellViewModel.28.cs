@@ -399,9 +399,9 @@ public partial class ShellViewModel : ObservableObject
 
             try
             {
-                // The download itself reports no byte progress, so the bar is indeterminate while
-                // it runs.
-                await SetBusyDownloadProgressAsync(busyLabel, i, total, (i - 1) / (double)total, indeterminate: true);
+                // The download itself reports no byte progress, so the bar holds at the previous
+                // file's mark, labelled as a server download, while it runs.
+                await SetBusyDownloadProgressAsync(busyLabel, i, total, (i - 1) / (double)total, fromServer: true);
                 var ext = GuessExtension(asset.FileName, asset.ContentType);
                 var path = await diskCache.EnsureDownloadedAsync(
                     asset.AssetId,
@@ -414,7 +414,7 @@ public partial class ShellViewModel : ObservableObject
                         else
                             await _remoteLibrary.DownloadContentAsync(asset.AssetId, dest, ct).ConfigureAwait(false);
                     },
-                    extensionHint: ext);
+                    preferredExtension: ext);
                 ApplyHydratedPathToCatalog(asset.AssetId, asset.Sha256, path);
                 await SetBusyDownloadProgressAsync(busyLabel, i, total, i / (double)total);
             }

@@ -231,7 +231,7 @@ public partial class ShellViewModel : ObservableObject
         }
         if (pushHost)
             foreach (var f in _followers)
-                PushLayerTransformAsync(f.Layer, full: false);
+                PushLayerTransformAsync(f.Layer, false);
     }
 
     private void MarkOwnRatio(SceneLayerVm l)
@@ -280,11 +280,11 @@ public partial class ShellViewModel : ObservableObject
             if (f.Layer.IsFrame)
             {
                 if (moved && DecorFrameNeedsRaster) ScheduleFrameRestyle();
-                PushLayerTransformAsync(f.Layer, full: false);
+                PushLayerTransformAsync(f.Layer, false);
             }
             else if (IsExtraFrameLayer(f.Layer))
             {
-                PushLayerTransformAsync(f.Layer, full: false);
+                PushLayerTransformAsync(f.Layer, false);
                 if (moved) ScheduleExtraFrameRestyle(f.Layer);
             }
             else if (f.Layer.IsText && TextByKey(f.Layer.Key) is { IsBoxFit: true } fto)
@@ -297,7 +297,7 @@ public partial class ShellViewModel : ObservableObject
                     _ = UpsertTextItemBasicAsync(fto);
             }
             else
-                PushLayerTransformAsync(f.Layer, full: false);
+                PushLayerTransformAsync(f.Layer, false);
             if (f.Layer.Media != null) SyncProductSlotFrom(f.Layer);
         }
         // The playlist avatar is synced once after the loop, not once per follower.
@@ -506,6 +506,7 @@ public partial class ShellViewModel : ObservableObject
             "Giành quyền sửa phiên?",
             SessionLockHolder + " đang mở phiên này để sửa. Giành quyền thì thay đổi chưa lưu của người đó sẽ không lưu được.",
             primaryText: "Giành quyền sửa",
+            secondaryText: "",
             cancelText: "Huỷ");
         if (ok != StudioConfirmResult.Primary) return;
         // force:true takes the lock even if someone else holds it.
@@ -634,8 +635,9 @@ public partial class ShellViewModel : ObservableObject
                 "Bỏ thay đổi?",
                 "Các thay đổi chưa lưu của sản phẩm này sẽ mất.",
                 primaryText: "Bỏ thay đổi",
-                cancelText: "Tiếp tục sửa",
-                distructive: true);
+                secondaryText: "",
+                primaryIsDanger: true,
+                cancelText: "Tiếp tục sửa");
             if (leave != StudioConfirmResult.Primary) return;
         }
         ShowProductEditor = false;

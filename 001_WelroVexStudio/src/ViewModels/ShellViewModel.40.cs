@@ -175,12 +175,12 @@ public partial class ShellViewModel : ObservableObject
 
     private async Task PushProductSlotSiblingsAsync(List<SceneLayerVm> layers)
     {
-        // Layers are pushed in order with persist off. The first failure stops the remaining
-        // pushes, and the exception is swallowed.
+        // Layers are pushed in order without the aspect check. The first failure stops the
+        // remaining pushes, and the exception is swallowed.
         try
         {
             foreach (var layer in layers)
-                await PushLayerTransformAsync(layer, persist: false).ConfigureAwait(true);
+                await PushLayerTransformAsync(layer, false).ConfigureAwait(true);
         }
         catch { /* best effort */ }
     }
@@ -339,7 +339,7 @@ public partial class ShellViewModel : ObservableObject
         var keepAvatar = selectAvatar ?? QuickSessionAvatar?.Id;
         try
         {
-            var products = await LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+            var products = await LoadWorkspaceProductsAsync(force: true).ConfigureAwait(true);
             _quickSessionProductSource = products
                 .OrderByDescending(p => p.UpdatedAt)
                 .Select(p => new QuickSessionProductVm(new LibraryProductRowVm(p)))
@@ -486,7 +486,7 @@ public partial class ShellViewModel : ObservableObject
     private async Task QuickSessionUseSavedScriptAsync()
     {
         ShowQuickSession = false;
-        await OpenLiveScriptPickerAsync(LiveScriptPickerPurpose.NewSession).ConfigureAwait(true);
+        await OpenLiveScriptPickerAsync(LiveScriptPickerPurpose.CreateSession).ConfigureAwait(true);
     }
 
     private async Task CreateQuickSessionAsync()

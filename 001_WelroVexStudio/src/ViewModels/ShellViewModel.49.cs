@@ -503,9 +503,9 @@ public partial class ShellViewModel : ObservableObject
             _unsavedNewSessionId = null;
             PersistLibraryCatalog();
             System.Threading.Interlocked.Increment(ref _scenePersistGen);
-            SnapshotSceneLayoutToStore(persistCanonical: true, explicitUserSave: false);
+            SnapshotSceneLayoutToStore(saveDisk: true, pushCloud: false);
             PersistHomeSessionCards();
-            await FlushDeferredCloudSyncAsync(force: true).ConfigureAwait(true);
+            await FlushDeferredCloudSyncAsync(throwOnError: true).ConfigureAwait(true);
             // Reached only after the cloud flush succeeds. If anything above throws, the baseline
             // is kept and the changes stay dirty.
             MarkSessionSaved();

@@ -57,7 +57,7 @@ public partial class ShellViewModel : ObservableObject
         // The product set is built in this order: script products, then session extras, then
         // clip-bound products. Extras that fail to parse become Guid.Empty and are filtered out.
         // Distinct keeps the first-seen order, so script products get the lowest keys.
-        var productIds = script.Products.Select(p => p.ProductId)
+        var productIds = script.Products.Select(p => p.Id)
             .Concat(session.ExtraProductIds.Select(id => Guid.TryParse(id, out var g) ? g : Guid.Empty))
             .Concat(bindings.Values.Where(b => b.ProductId.HasValue).Select(b => b.ProductId!.Value))
             .Where(id => id != Guid.Empty)
@@ -66,7 +66,7 @@ public partial class ShellViewModel : ObservableObject
 
         // Only products returned in this listing can be packed. Any other id is skipped with a
         // note.
-        var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, token, ws, null, CancellationToken.None).ConfigureAwait(true);
+        var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, token, Guid.Parse(ws), null, CancellationToken.None).ConfigureAwait(true);
         var workspaceProducts = page.Items;
 
         var productKey = new Dictionary<Guid, string>();
@@ -132,7 +132,7 @@ public partial class ShellViewModel : ObservableObject
                 Variants = product.Variants,
                 Attributes = product.Attributes,
                 Faq = (product.Faq ?? Array.Empty<ApiAiFaq>())
-                    .Select(f => new ValraLinFaq { Question = f.Question, Answer = f.Answer })
+                    .Select(f => new ValraLinFaq(f.Question, f.Answer))
                     .ToList(),
                 Sku = product.Sku,
                 ShortCode = string.IsNullOrWhiteSpace(product.ShortCode) ? null : product.ShortCode,
@@ -222,17 +222,12 @@ public partial class ShellViewModel : ObservableObject
             VoiceReply = script.VoiceReply,
             Ai = script.Ai,
             Products = script.Products
-                .Where(p => productKey.ContainsKey(p.ProductId))
-                .Select(p => productKey[p.ProductId])
+                .Where(p => productKey.ContainsKey(p.Id))
+                .Select(p => productKey[p.Id])
                 .ToList(),
             ProductPrices = (script.ProductPrices ?? Array.Empty<RemoteLiveScriptProductPrice>())
                 .Where(p => productKey.ContainsKey(p.ProductId))
-                .Select(p => new ValraLinProductPrice
-                {
-                    Product = productKey[p.ProductId],
-                    PriceLabel = p.PriceLabel,
-                    PriceAmount = p.PriceAmount,
-                })
+                .Select(p => new ValraLinProductPrice(productKey[p.ProductId], p.PriceLabel))
                 .ToList(),
         };
 

@@ -29,6 +29,7 @@ public partial class ShellViewModel : ObservableObject
         Uploads,
         Stickers,
         Effects,
+        CreateMenu,
     }
 
     /// <summary>Carrega os clips da playlist na sessão Mode A e faz publish do avatar e dos overlays.</summary>

@@ -98,7 +98,7 @@ public partial class ShellViewModel
         card.Item.NormW = SizeLayer.NormW;
         card.Item.NormH = SizeLayer.NormH;
         MediaAspectProbe.ApplyToItem(card.Item);
-        DecorLayoutMath.EnforceMediaAspect(card.Item, lockAspect: true, CurrentCanvasAspect);
+        DecorLayoutMath.EnforceMediaAspect(card.Item, true, CurrentCanvasAspect);
         ApplyNormsToSelectedLayer(
             SizeLayer,
             SizeLayer.NormX,
@@ -271,7 +271,7 @@ public partial class ShellViewModel
         IsLibraryProductsLoading = true;
         try
         {
-            var products = await LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+            var products = await LoadWorkspaceProductsAsync(force: true).ConfigureAwait(true);
             _libraryProductSource = products.ToList();
             _libraryProductsLoaded = true;
             RebuildProductCategoryFilter();
@@ -388,9 +388,9 @@ public partial class ShellViewModel
             !Guid.TryParse(session.WorkspaceId, out var wsId) ||
             string.IsNullOrWhiteSpace(BackendUrl))
             throw new InvalidOperationException("Chưa đăng nhập máy chủ.");
-        // A null id saves a new product. The scene, timeline and live-script context are left
-        // null, so the clone carries none of them. A blank name falls back to the original name
-        // plus the copy suffix.
+        // A null id saves a new product. SKU and short code are left empty, so the clone does not
+        // collide with the original's. A blank name falls back to the original name plus the
+        // copy suffix.
         return await _apiClient.SaveWorkspaceProductAsync(
             BackendUrl,
             session.AccessToken,
@@ -414,14 +414,12 @@ public partial class ShellViewModel
                 p.ImageUrls,
                 p.SourceUrl,
                 p.Platform,
-                SceneId: null,
+                p.ExternalId,
                 p.Offers,
                 p.Plan,
-                TimelineJson: null,
-                LiveScriptContext: null,
-                p.Tvc,
-                p.Language,
-                p.Translations),
+                Tvc: p.Tvc,
+                Language: p.Language,
+                Translations: p.Translations),
             CancellationToken.None).ConfigureAwait(true);
     }
 
@@ -574,17 +572,17 @@ public partial class ShellViewModel
             _ = OpenAvatarPickerAsync();
             return;
         }
-        OpenLibraryPicker(MediaRole.LiveHost);
+        OpenLibraryPicker(MediaRole.Avatar);
     }
 
     [RelayCommand]
-    private void OpenDecorLibraryPicker() => OpenLibraryPicker(MediaRole.StageVideo);
+    private void OpenDecorLibraryPicker() => OpenLibraryPicker(MediaRole.Decor);
 
     private void OpenLibraryPicker(MediaRole role)
     {
         // Does not open over a busy or confirm overlay.
         if (ShowBusyOverlay || ShowConfirmOverlay) return;
-        LibraryPickerIsAvatar = role == MediaRole.LiveHost;
+        LibraryPickerIsAvatar = role == MediaRole.Avatar;
         // The filter, texts and selection are reset each time, so a reopened picker never shows
         // the previous state.
         LibraryPickerFilter = LibraryPickerMediaFilter.All;

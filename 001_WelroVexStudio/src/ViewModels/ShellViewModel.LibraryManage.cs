@@ -418,7 +418,7 @@ public partial class ShellViewModel
             SelectMediaCard(card);
             ApplyStudioBoundAvatarPersonal(card.Item.DisplayName, card.Thumbnail);
             if (HasAvatarLoaded)
-                _ = RefreshLiveAvatarPlaylistAfterEditAsync(stripBroadcastQueue: true);
+                _ = RefreshLiveAvatarPlaylistAfterEditAsync(forceSwapToSelection: true);
             else if (_broadcast.IsConnected)
                 ScheduleLiveSceneRefresh();
             return card;
@@ -629,7 +629,7 @@ public partial class ShellViewModel
                 // Yield at Background priority so the progress text renders before the synchronous
                 // import blocks the UI thread.
                 await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
-                var imported = ImportIntoLibrary(role, path, restartPlayback: false);
+                var imported = ImportIntoLibrary(role, path, false, false, false);
                 if (imported != null)
                 {
                     var item = imported.Item;
@@ -685,11 +685,11 @@ public partial class ShellViewModel
     {
         // The file may have vanished since the extension filter ran.
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
-            return L("LibraryPicker.ErrFileMissing");
+            return L["LibraryPicker.ErrFileMissing"];
 
         long fileSize;
         try { fileSize = new FileInfo(path).Length; }
-        catch { return L("LibraryPicker.ErrRead"); }
+        catch { return L["LibraryPicker.ErrRead"]; }
 
         var videoExt = path.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)
             || path.EndsWith(".mov", StringComparison.OrdinalIgnoreCase)
@@ -702,17 +702,17 @@ public partial class ShellViewModel
         if (animatedOverlay)
         {
             string? byteErr = null;
-            if (!AnimatedOverlayLimits.WithinByteLimit(path, ref byteErr))
+            if (!AnimatedOverlayLimits.WithinByteLimit(path, out byteErr))
                 return byteErr;
         }
         else if (isAvatar || videoExt)
         {
             if (fileSize > LibraryPickerMaxVideoBytes)
-                return string.Format(L("LibraryPicker.ErrVideoTooBig"), LibraryPickerMaxVideoBytes / (1024 * 1024));
+                return string.Format(L["LibraryPicker.ErrVideoTooBig"], LibraryPickerMaxVideoBytes / (1024 * 1024));
         }
         else if (fileSize > LibraryPickerMaxImageBytes)
         {
-            return string.Format(L("LibraryPicker.ErrImageTooBig"), LibraryPickerMaxImageBytes / (1024 * 1024));
+            return string.Format(L["LibraryPicker.ErrImageTooBig"], LibraryPickerMaxImageBytes / (1024 * 1024));
         }
 
         // If probing fails, the pixel checks are skipped and the file passes on size alone.
@@ -721,15 +721,15 @@ public partial class ShellViewModel
             // The longest edge decides, so 1920×1080 is checked as 1920.
             var maxEdge = Math.Max(dims.PixelWidth, dims.PixelHeight);
             if (maxEdge < LibraryPickerMinPixelEdge)
-                return string.Format(L("LibraryPicker.ErrTooSmall"), LibraryPickerMinPixelEdge);
+                return string.Format(L["LibraryPicker.ErrTooSmall"], LibraryPickerMinPixelEdge);
             if (animatedOverlay)
             {
                 string? edgeErr = null;
-                if (!AnimatedOverlayLimits.WithinPixelEdge(dims.PixelWidth, dims.PixelHeight, ref edgeErr))
+                if (!AnimatedOverlayLimits.WithinPixelEdge(dims.PixelWidth, dims.PixelHeight, out edgeErr))
                     return edgeErr;
             }
             else if (maxEdge > LibraryPickerMaxPixelEdge)
-                return string.Format(L("LibraryPicker.ErrTooLarge"), LibraryPickerMaxPixelEdge);
+                return string.Format(L["LibraryPicker.ErrTooLarge"], LibraryPickerMaxPixelEdge);
         }
 
         return null;

@@ -275,16 +275,15 @@ public sealed partial class ShellViewModel
 			: brief.PriceLabel.Trim();
 
 		var kb = new SessionKnowledge(
-			PackId: packId,
+			ProductId: packId,
 			ProductName: brief.Name.Trim(),
-			PriceLabel: priceLabel,
-			ShippingInfo: brief.ShippingInfo.Trim(),
-			AfterSalesPolicy: brief.AfterSalesPolicy.Trim(),
+			Price: priceLabel,
+			Shipping: brief.ShippingInfo.Trim(),
+			ReturnPolicy: brief.AfterSalesPolicy.Trim(),
 			Variants: brief.Variants.Trim(),
 			Category: brief.Category.Trim(),
 			Promotion: brief.Promotion.Trim(),
-			AudienceTags: null,
-			SellingPointsList: brief.SellingPointsList);
+			SellingPoints: brief.SellingPointsList);
 
 		// Save first, then reload, so the shell's knowledge shows the pack just written.
 		_knowledgeStore.Save(kb);

@@ -49,7 +49,7 @@ public partial class ShellViewModel
         // Ra mắt phiên livestream: 1 kịch bản AI cho cả ngày, người bán thêm sản phẩm bên cạnh.
         if (UsesLiveScripts && _sessionLiveScriptId is { } scriptId)
         {
-            await RefreshSessionProductsFromLiveScriptAsync(gen, scriptId).ConfigureAwait(true);
+            await RefreshSessionLiveScriptAsync(scriptId, gen).ConfigureAwait(true);
             return;
         }
 
@@ -68,7 +68,7 @@ public partial class ShellViewModel
             : _remoteLibrary.GetAiAvatarAsync(avatarId);
         var detail = await detailTask.ConfigureAwait(true);
 
-        var library = await LoadSessionLibraryAsync(forceRefresh: false).ConfigureAwait(true);
+        var library = await LoadSessionLibraryAsync(force: false).ConfigureAwait(true);
 
         RemoteAvatarScript? script = null;
         if (!string.IsNullOrWhiteSpace(avatarId))
@@ -111,8 +111,8 @@ public partial class ShellViewModel
                 binding.ProductId!.Value,
                 binding.ProductName ?? "Sản phẩm",
                 fromAvatar: true,
-                lineCount: lineCount,
-                hasClips: clipMode && clipCount > 0));
+                clipCount: lineCount,
+                canPlay: clipMode && clipCount > 0));
         }
 
         // Script products are added only when no binding already listed them, and they never carry
@@ -125,8 +125,8 @@ public partial class ShellViewModel
                 line.Id,
                 line.Name,
                 fromAvatar: true,
-                lineCount: script!.Lines.Count(l => l.ProductId == line.Id),
-                hasClips: false));
+                clipCount: script!.Lines.Count(l => l.ProductId == line.Id),
+                canPlay: false));
         }
 
         ApplySessionProducts(list, library);
@@ -152,8 +152,8 @@ public partial class ShellViewModel
                 id,
                 inLibrary?.Name ?? "Sản phẩm",
                 fromAvatar: false,
-                lineCount: 0,
-                hasClips: false));
+                clipCount: 0,
+                canPlay: false));
         }
 
         // The collection is refilled in place rather than replaced, so existing UI bindings keep
@@ -504,7 +504,7 @@ public partial class ShellViewModel
         if (running is not null)
         {
             // Start from the clip that's CURRENTLY playing (mid-phase).
-            _clipOnAir = ClipReplyCycle.StepOf(pool, running);
+            _clipOnAir = ClipReplyCycle.StepOf(pool, running, null);
             // Only the clip already on air is allowed until the next step is planned.
             _cycleAllowed = new HashSet<string>([running], StringComparer.OrdinalIgnoreCase);
             ClipReplyPlanNext();
