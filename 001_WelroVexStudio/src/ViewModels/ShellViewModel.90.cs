@@ -66,7 +66,7 @@ public partial class ShellViewModel : ObservableObject
 
         // Only products returned in this listing can be packed. Any other id is skipped with a
         // note.
-        var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, token, Guid.Parse(ws), null, CancellationToken.None).ConfigureAwait(true);
+        var page = await _apiClient.ListWorkspaceProductsAsync(BackendUrl, token, ws, null, CancellationToken.None).ConfigureAwait(true);
         var workspaceProducts = page.Items;
 
         var productKey = new Dictionary<Guid, string>();

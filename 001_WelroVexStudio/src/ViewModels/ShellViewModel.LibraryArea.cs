@@ -27,7 +27,6 @@ public partial class ShellViewModel
     private DateTimeOffset _staffAccessReadAt = DateTimeOffset.MinValue;
 
     // --- Sign-in and home shell ---
-    [ObservableProperty] private bool _showGuestHome = true;
     [ObservableProperty] private bool _showLoggedInHome;
     [ObservableProperty] private bool _isLoggingIn;
 
@@ -89,18 +88,6 @@ public partial class ShellViewModel
     private bool _tvcTickBusy;
     private static readonly HttpClient TvcHttp = new() { Timeout = TimeSpan.FromMinutes(5) };
 
-    /// <summary>Rotation state of one dynamic TVC layer: which file of which product is on it.</summary>
-    private sealed partial class TvcLayerState
-    {
-        public Guid? Product { get; set; }
-        public int Index { get; set; }
-        public int Count { get; set; }
-        public string? Path { get; set; }
-        public DateTime SwitchedUtc { get; set; }
-        /// <summary>Last play position read from the host, to see a video loop.</summary>
-        public long LastTimeMs { get; set; }
-    }
-
     // --- Broadcast auto-recover ---
     private int _broadcastAutoRecoverGeneration;
     private DateTime _broadcastAutoRecoverCooldownUtc = DateTime.MinValue;
@@ -134,56 +121,6 @@ public partial class ShellViewModel
     public string AvatarPickerModeCaption => _catalogTemplateEditorActive
         ? "Avatar catalog cho template"
         : "Chọn avatar cho phiên live";
-
-    /// <summary>
-    /// Fills the picker with the personal avatar videos of the session and the catalog avatars,
-    /// then shows it. The catalog list follows the canvas orientation.
-    /// </summary>
-    private async Task OpenAvatarPickerAsync()
-    {
-        if (ShowBusyOverlay || ShowConfirmOverlay || AvatarPickerBusy) return;
-        AvatarPickerItems.Clear();
-        SelectedAvatarPickerItem = null;
-        AvatarPickerPreviewPath = null;
-        AvatarPickerPreviewTitle = "";
-        AvatarPickerPreviewMeta = "";
-        AvatarPickerFilterIndex = 0;
-        AvatarPickerStatus = "";
-        if (!_catalogTemplateEditorActive)
-        {
-            foreach (var card in AvatarLibrary.Where(c => !c.IsAddSlot && File.Exists(c.LocalPath)))
-                AvatarPickerItems.Add(new AvatarPickerItemVm(card.Id, card.Item.DisplayName, "Video cá nhân", false,
-                    card.Thumbnail, card.LocalPath, card));
-        }
-        RefreshAvatarPickerVisible();
-        ShowAvatarPickerModal = true;
-        if (!_remoteLibrary.IsConfigured)
-        {
-            AvatarPickerStatus = "Chưa kết nối máy chủ — chỉ có avatar cá nhân.";
-            return;
-        }
-
-        AvatarPickerBusy = true;
-        AvatarPickerStatus = "Đang tải avatar catalog…";
-        try
-        {
-            var list = await _remoteLibrary.ListAiAvatarsAsync(IsPortraitCanvas ? "portrait" : "landscape")
-                .ConfigureAwait(true);
-            foreach (var a in list.Where(a => !_catalogTemplateEditorActive || !a.IsPrivate))
-                AvatarPickerItems.Add(new AvatarPickerItemVm(a.Id, a.Name, $"{a.ClipCount} video", true,
-                    gender: a.GenderTag ?? "", ageTag: a.AgeTag ?? "", industry: a.Industry ?? "", isOwnModel: a.IsPrivate));
-            AvatarPickerStatus = AvatarPickerItems.Count == 0 ? "Chưa có avatar nào." : "";
-        }
-        catch (Exception ex)
-        {
-            AvatarPickerStatus = "Không tải được avatar catalog: " + ex.Message;
-        }
-        finally
-        {
-            AvatarPickerBusy = false;
-        }
-        RefreshAvatarPickerVisible();
-    }
 
     /// <summary>Title of the session clip on that path, else the file name.</summary>
     private string ClipDisplayName(string path)
