@@ -720,7 +720,7 @@ public partial class ShellViewModel : ObservableObject
         ClearSceneLayerSelection();
         CurrentPage = ShellPage.Studio;
         SyncShellVisibility();
-        await ActivateStudioSessionAsync(restoreRemote: true, loadDefaultAssets: true).ConfigureAwait(true);
+        await ActivateStudioSessionAsync(ownBusy: true, pullCloud: true).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -868,7 +868,7 @@ public partial class ShellViewModel : ObservableObject
 
             CurrentPage = ShellPage.Studio;
             SyncShellVisibility();
-            await ActivateStudioSessionAsync(restoreRemote: false, loadDefaultAssets: false).ConfigureAwait(true);
+            await ActivateStudioSessionAsync(ownBusy: false, pullCloud: false).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
