@@ -182,7 +182,7 @@ public sealed partial class AvatarScriptLineVm : ObservableObject
 public sealed record AvatarModeOption(
     string Code,
     string Title,
-    string Subtitle,
-    string Description,
-    string BestFor,
-    string Icon);
+    string Subtitle = "",
+    string Description = "",
+    string BestFor = "",
+    string Icon = "");

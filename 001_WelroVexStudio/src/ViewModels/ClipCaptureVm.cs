@@ -39,6 +39,9 @@ public sealed class QueuedClipVm
 
 public sealed record ClipKindOption(string Code, string Label)
 {
+    /// <summary>The product-video avatar mode, offered beside lip-sync when an avatar is created.</summary>
+    public static ClipKindOption VideoGioiThieu { get; } = new("video", "Video giới thiệu");
+
     /// <summary>
     /// Pickers without an item template show ToString, so this gives the label instead of the
     /// record's own text.

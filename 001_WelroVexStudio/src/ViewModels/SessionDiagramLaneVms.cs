@@ -128,6 +128,18 @@ public sealed partial class VoiceLineRowVm(string id, string text, string produc
 /// <summary>Một clip trong chuyến quay - danh sách chính, hiện theo đúng thứ tự đã chọn.</summary>
 public sealed partial class SessionClipRowVm : ObservableObject
 {
+    public SessionClipRowVm(int number, SessionClipInfo clip, string kindLabel, string code)
+    {
+        Number = number.ToString();
+        Title = code;
+        ClipTitle = clip.Title;
+        ProductName = clip.ProductName ?? "";
+        ProductLabel = HasProduct ? ProductName : "Dùng chung";
+        KindLabel = kindLabel;
+        LocalPath = clip.LocalPath ?? "";
+        IsSilent = clip.IsSilent;
+    }
+
     public string Number { get; }
     public string Title { get; }
     public string ProductLabel { get; }

@@ -306,7 +306,7 @@ public partial class ShellViewModel : ObservableObject
             CreateAvatarStatus = $"Đang nhân bản {p.Name}…";
             var copy = await CloneWorkspaceProductAsync(p, name).ConfigureAwait(true);
             // The list is reloaded with forceRefresh so the new copy appears in the library.
-            var raw = await LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+            var raw = await LoadWorkspaceProductsAsync(true).ConfigureAwait(true);
             _avatarProductLibrary = raw.ToList();
             var copyGroup = EnsureAvatarGroup(copy.Id, copy.Name);
             SelectAvatarGroup(copyGroup);
@@ -322,7 +322,7 @@ public partial class ShellViewModel : ObservableObject
     {
         if (!ShowCreateAvatarModal)
             return;
-        var raw = await LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+        var raw = await LoadWorkspaceProductsAsync(true).ConfigureAwait(true);
         _avatarProductLibrary = raw.ToList();
         foreach (var g in AvatarProductGroups.Where(g => !g.IsUnassigned))
         {

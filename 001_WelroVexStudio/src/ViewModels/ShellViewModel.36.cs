@@ -51,7 +51,7 @@ public partial class ShellViewModel
         var confirm = await RequestConfirmAsync(
             "Xóa kịch bản live?",
             $"Xóa {row.Name}? Video tải lên riêng cho kịch bản và giọng đọc của các câu sẽ bị xóa theo. Avatar và sản phẩm giữ nguyên.",
-            "Xóa", "Giữ lại", destructive: true).ConfigureAwait(true);
+            "Xóa", "Giữ lại", primaryIsDanger: true).ConfigureAwait(true);
         // Only the primary button deletes. Dismissing the dialog or picking "keep" leaves the
         // script alone.
         if (confirm is not StudioConfirmResult.Primary) return;
@@ -563,7 +563,7 @@ public partial class ShellViewModel
         }
         // Layout is reselected when keepLayout is false, or when either normalized size is ≤ 0.01,
         // e.g. a width of 0.005.
-        await ApplyAvatarBindLikeModeAAsync("live-script", reselectFromLibrary: !keepLayout || AvatarNormW <= 0.01 || AvatarNormH <= 0.01)
+        await ApplyAvatarBindLikeModeAAsync("live-script", fitScreen: !keepLayout || AvatarNormW <= 0.01 || AvatarNormH <= 0.01)
             .ConfigureAwait(true);
         LogAvatarBind($"BIND script end clips={AvatarLibrary.Count}");
     }

@@ -118,7 +118,7 @@ public partial class ShellViewModel : ObservableObject
         var avatarScript = await BuildAvatarScriptVoiceLinesAsync().ConfigureAwait(true);
         if (avatarScript is { Count: > 0 }) return avatarScript;
 
-        var work = await LoadSessionLibraryAsync(preferLive: true).ConfigureAwait(true);
+        var work = await LoadSessionLibraryAsync(true).ConfigureAwait(true);
         var lines = new List<Domain.Voice.VoiceLine>();
         foreach (var sp in SessionProducts)
         {
@@ -161,7 +161,7 @@ public partial class ShellViewModel : ObservableObject
         // answer wins.
         if (CycleClipFilter(path) is { } cycled) return cycled;
         // Clip gắn sản phẩm đang tắt không phát.
-        if (_offProducts is { Count: > 0 } off && ProductIdOfClip(path) is { } owner && off.Contains(owner)) return false;
+        if (_pausedProducts is { Count: > 0 } off && ProductIdOfClip(path) is { } owner && off.Contains(owner)) return false;
         // Dàn seq quyết định nếu clip thuộc dàn.
         if (SequenceClipFilter(path) is { } seq) return seq;
         if (_silentClipPaths.Contains(path))
@@ -354,7 +354,7 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
         foreach (var part in Domain.Voice.VoiceLineSplitter.Split(text, 1, 240))
-            VoiceHost.Inserts.Enqueue(Domain.Voice.VoiceLine.Create(part, source: "seller"));
+            VoiceHost.Inserts.Enqueue(Domain.Voice.VoiceLine.Create(part, "", source: "seller"));
         VoiceSayText = "";
         RunLogSeller($"Nói ngay: {(text.Length > 200 ? text[..200] + "…" : text)}");
         // Clip mode: the insert is queued but no runner is started.

@@ -365,7 +365,7 @@ public partial class ShellViewModel : ObservableObject
                 SellerAddAvatarTag,
                 "+",
                 "#22C55E",
-                IsAddSlot: true));
+                isAddSlot: true));
             RefreshVisibleExploreAvatars();
             return;
         }
@@ -389,7 +389,7 @@ public partial class ShellViewModel : ObservableObject
             "PO · catalog",
             "+",
             "#22C55E",
-            IsAddSlot: true));
+            isAddSlot: true));
         RefreshVisibleExploreAvatars();
     }
 
@@ -400,7 +400,7 @@ public partial class ShellViewModel : ObservableObject
         // may edit. A null card or the add slot opens the blank form.
         if (card is { IsAddSlot: false })
         {
-            await OpenAvatarDetailAsync(card, editable: card.CanManage && CanEditAvatars).ConfigureAwait(true);
+            await OpenAvatarDetailAsync(card, editMode: card.CanManage && CanEditAvatars).ConfigureAwait(true);
         }
         else
         {
@@ -430,7 +430,7 @@ public partial class ShellViewModel : ObservableObject
         // any card.
         if (DenyWithout(PermAvatarsEdit)) return;
         if (card == null || !card.CanManage) return;
-        await OpenAvatarDetailAsync(card, editable: true).ConfigureAwait(true);
+        await OpenAvatarDetailAsync(card, editMode: true).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -443,8 +443,7 @@ public partial class ShellViewModel : ObservableObject
             $"{(card.IsPrivate ? $"Xóa avatar {card.Name} của bạn?" : $"Xóa {card.Name} khỏi catalog?")} Thao tác không hoàn tác được.",
             "Xóa",
             "Giữ lại",
-            critical: true,
-            image: "");
+            primaryIsDanger: true);
         if (choice != StudioConfirmResult.Primary) return;
         // After confirmation, a missing API connection aborts with nothing deleted.
         if (!_remoteLibrary.IsConfigured) { LastError = "Chưa kết nối API."; return; }
@@ -574,21 +573,21 @@ public partial class ShellViewModel : ObservableObject
         // through normal routing.
         if (product != null && product.Id != onAirProductId
             && (HostCommentMatcher.IsSwitchRequest(message)
-                || (route == ClipReplyRoute.BanHang && !ClipReplyRouter.LooksLikeQuestion(message))))
+                || (route == ClipReplyRoute.Promo && !ClipReplyRouter.LooksLikeQuestion(message))))
             switchHandled = QueueClipSwitch(author, message, product.Id, product.Name, isTest, row);
 
         switch (route)
         {
-            case ClipReplyRoute.DatCau:
-            case ClipReplyRoute.HoiNgoaiLe:
+            case ClipReplyRoute.Ai:
+            case ClipReplyRoute.General:
                 // GroupOf returns a group for these two routes, which the null-forgiving access
                 // relies on.
                 QueueClipReply(author, message, ClipReplyRouter.GroupOf(route)!.Value, isTest, row);
                 break;
-            case ClipReplyRoute.ChaoKhach:
+            case ClipReplyRoute.Greeting:
                 QueueClipWelcome(author, isTest, row);
                 break;
-            case ClipReplyRoute.Im:
+            case ClipReplyRoute.None:
                 // A comment already turned into a switch keeps its switch status and is not marked
                 // as skipped.
                 if (!switchHandled)
@@ -601,7 +600,7 @@ public partial class ShellViewModel : ObservableObject
             default:
                 // A comment already handled as a switch is not routed again.
                 if (switchHandled) return;
-                RouteClipCommentAsync(author, message, product, isTest, row);
+                RouteClipCommentAsync(author, message, isTest, row, product);
                 break;
         }
     }

@@ -77,6 +77,17 @@ namespace WelroVex.Studio.ViewModels
             // 1 new video and no poster gives 1+2+1+0+2 = 6.
             int totalSteps = 1 + removeCount + uploadCount + (hasPoster || autoCover ? 1 : 0) + 2;
             int step = 0;
+
+            // Counts one finished step on the progress bar and shows what was done.
+            async Task AdvanceCreateAvatarProgressAsync(string message)
+            {
+                step++;
+                CreateAvatarBusyProgress = (double)step / totalSteps;
+                CreateAvatarBusyProgressText = $"{step}/{totalSteps}";
+                CreateAvatarStatus = message;
+                await Dispatcher.Yield(DispatcherPriority.Background);
+            }
+
             CreateAvatarBusy = true;
             CreateAvatarBusyIndeterminate = false;
             CreateAvatarBusyProgress = 0;

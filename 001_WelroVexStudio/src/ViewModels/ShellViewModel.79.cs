@@ -255,7 +255,7 @@ public partial class ShellViewModel
         _cameraDeviceId = value.Id;
         // Đổi camera lúc đang phát → lên cảnh mới ngay (giữ âm thanh + 2 mic).
         if (BroadcastModeUsesCamera && _broadcast.IsConnected)
-            _ = PutCameraOnAirAsync(showToast: true);
+            _ = PutCameraOnAirAsync(force: true);
     }
 
     // ── Pre-Live Policy Gate UI ────────────────────────────────────

@@ -72,7 +72,7 @@ public partial class ShellViewModel : ObservableObject
                 case ClipReplyRoute.Greeting:
                     QueueClipWelcome(author, isTest, row);
                     break;
-                case ClipReplyRoute.Ignore:
+                case ClipReplyRoute.None:
                     if (row is not null) row.AiState = "Bỏ qua";
                     HostActivity = $"AI: không cần trả lời @{author} — “{Short(message, 40)}”.";
                     break;
@@ -112,7 +112,7 @@ public partial class ShellViewModel : ObservableObject
         // Synced before the first clip plays; later clips are synced via BeforeAdvanceClip.
         SyncPlaylistSessionAvatar(session);
 
-        await _modeA.AdvanceAvatarClipAsync(session, _broadcast, clips[0]).ConfigureAwait(true);
+        await _modeA.AdvanceAvatarClipAsync(session, _broadcast, clips[0], clips.Count <= 1).ConfigureAwait(true);
 
         // Chroma, play and visibility failures are ignored so the swap still completes.
         try { await ApplyChromaAsync().ConfigureAwait(true); } catch { /* ignore */ }
@@ -183,7 +183,8 @@ public partial class ShellViewModel : ObservableObject
                 clip.AssetId,
                 $"avatar-clip-{clip.AssetId}",
                 0,
-                ReportCatalogDownloadProgress,
+                async (dest, ct) =>
+                    await _remoteLibrary.DownloadCatalogContentAsync(clip.AssetId, dest, ct).ConfigureAwait(false),
                 ct: default,
                 preferredExtension: ".mp4").ConfigureAwait(true);
 

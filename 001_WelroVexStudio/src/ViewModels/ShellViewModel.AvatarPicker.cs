@@ -423,7 +423,7 @@ public partial class ShellViewModel
         OnPropertyChanged(nameof(HasAvatarProductGroups));
     }
 
-    private AvatarProductGroupVm EnsureAvatarGroup(Guid? productId, string? name)
+    private AvatarProductGroupVm EnsureAvatarGroup(Guid? productId, string? name = null)
     {
         // A null productId matches the shared group, so there is at most one group per product id,
         // including null.
@@ -462,7 +462,7 @@ public partial class ShellViewModel
     private async Task BuildAvatarProductGroupsAsync()
     {
         EnsureAvatarGroup(null, null);
-        var products = await LoadWorkspaceProductsAsync(useCache: true).ConfigureAwait(true);
+        var products = await LoadWorkspaceProductsAsync(false).ConfigureAwait(true);
         _avatarProductLibrary = products.ToList();
         // Only videos not already in a group are added, so calling this again does not duplicate
         // them.

@@ -34,8 +34,8 @@ public partial class ShellViewModel : ObservableObject
         }
 
         ResetCreateAvatarForm(detailMode: !editMode);
-        // Only non-private avatars are bound to the session on create.
-        SetCreateAvatarTarget(bindSessionOnCreate: !card.IsPrivate);
+        // Non-private avatars are catalog avatars.
+        SetCreateAvatarTarget(isCatalog: !card.IsPrivate);
         CanEditClipTranscript = card.CanManage;
         CreateAvatarDetailId = card.Id;
         CreateAvatarName = card.Name ?? "";
@@ -154,8 +154,8 @@ public partial class ShellViewModel : ObservableObject
                     : Path.GetFileName(path);
                 var item = new CreateAvatarMediaItemVm(
                     path,
-                    poster: true,
-                    heroUrl: null,
+                    isVideo: true,
+                    thumb: null,
                     cachedProbe.HasValue ? cachedProbe.Value.AspectRatio : 0,
                     cachedProbe.HasValue ? cachedProbe.Value.PixelWidth : 0,
                     cachedProbe.HasValue ? cachedProbe.Value.PixelHeight : 0,
@@ -458,7 +458,7 @@ public partial class ShellViewModel : ObservableObject
             CreateAvatarCanonicalAspect = probed.AspectRatio;
         }
 
-        item = new CreateAvatarMediaItemVm(path, poster: true, null, probed.AspectRatio, probed.PixelWidth, probed.PixelHeight);
+        item = new CreateAvatarMediaItemVm(path, isVideo: true, null, probed.AspectRatio, probed.PixelWidth, probed.PixelHeight);
         return true;
     }
 

@@ -43,7 +43,7 @@ public partial class ShellViewModel : ObservableObject
             if (await _shell.RequestConfirmAsync("Tạo audio hàng loạt",
                     $"Tạo giọng AI ({Voice?.Name ?? ShellViewModel.DefaultHostVoice}) cho {todo.Count} câu chưa có audio của {target.Name} — " +
                     $"khoảng {chars:N0} ký tự, credit tính theo số ký tự (câu đã tạo trước đó không tính lại).",
-                    primaryText: "Tạo audio") != StudioConfirmResult.Primary)
+                    primaryText: "Tạo audio", secondaryText: "Hủy") != StudioConfirmResult.Primary)
             {
                 return;
             }

@@ -242,10 +242,10 @@ public partial class ShellViewModel
             {
                 _ = Task.Run(() => { try { MediaAspectProbe.TryProbe(path, out _); } catch { } });
             }
-            var item = new CreateAvatarMediaItemVm(path, isVideo: true, localVideo: null,
+            var item = new CreateAvatarMediaItemVm(path, isVideo: true, thumb: null,
                 aspectRatio: aspect, pixelWidth: pw, pixelHeight: ph,
-                remoteMaterialId: string.IsNullOrWhiteSpace(title) ? null : title,
-                publicUrl: null, durationMs: durationMs);
+                displayTitle: string.IsNullOrWhiteSpace(title) ? null : title,
+                durationMs: durationMs);
             ApplyThumbnail(item);
             return item;
         }
@@ -271,7 +271,7 @@ public partial class ShellViewModel
             {
                 try
                 {
-                    var frame = ScriptVideo.DecodePreviewFrame(path);
+                    var frame = MediaThumbnailGenerator.TryCaptureVideoThumbnail(path);
                     if (frame is not null)
                     {
                         _thumbs[path] = frame;
@@ -551,7 +551,7 @@ public partial class ShellViewModel
             try
             {
                 var result = await _shell._apiClient.AiGenerateScriptLinesAsync(
-                    _shell.BackendUrl, state.AccessToken, workspaceId, tab.ProductId, ask, Language?.Code, existing: existing).ConfigureAwait(true);
+                    _shell.BackendUrl, state.AccessToken, workspaceId, tab.ProductId, ask, Language?.Code, notes: null, existing: existing).ConfigureAwait(true);
                 // Lines are cleared only after the service succeeded, so a failure leaves the tab
                 // untouched.
                 if (replace)

@@ -26,7 +26,7 @@ public partial class ShellViewModel
             if (IsWorking) return;
             // Saving while audio is still being generated would send lines whose audio is not
             // final yet.
-            if (AllLines.Any(line => line.IsUpdatingAudio))
+            if (AllLines.Any(line => line.IsGeneratingVoice))
             {
                 await ShowSaveBlockedAsync("Đang tạo audio — đợi tạo xong rồi lưu.");
                 return;
@@ -113,7 +113,7 @@ public partial class ShellViewModel
             {
                 // Chỉ hỏi về câu hiện có trên danh sách phát. Câu chỉ-chữ phát bằng TTS
                 // máy ⇒ hỏi tạo audio cho cả chúng là không cần thiết.
-                var silent = AllLines.Where(line => !line.HasAudioForPlay).ToList();
+                var silent = AllLines.Where(line => !line.HasVoice).ToList();
                 if (silent.Count > 0)
                 {
                     var answer = await _shell.RequestConfirmAsync("Câu chưa có audio",
@@ -157,26 +157,25 @@ public partial class ShellViewModel
                 // audio uploads below.
                 var scriptId = await EnsureRemoteAvatarAsync().ConfigureAwait(true);
                 // The title number is the group's 1-based position. A video whose group is not in
-                // Groups gets "Video 0". Priority is 1 for the play-me clip and 2 for all others.
+                // Groups (lip-sync videos) gets "Video 0".
+                AvatarProductGroupVm? GroupOf(CreateAvatarMediaItemVm v) => Groups.FirstOrDefault(g => g.Videos.Contains(v));
                 var clips = videos.Select(v => new RemoteSaveLiveScriptClip(
-                    v.PathOrUrl,
-                    "Video " + (Groups.IndexOf(v.Group) + 1),
-                    v.IsPlayMe ? 1 : 2,
-                    ClipKindIn(v, v.Group))).ToList();
+                    v.ClipId ?? "", v.ScriptSource ?? "avatar", v.AvatarClipId ?? "",
+                    "Video " + (Groups.IndexOf(GroupOf(v)!) + 1),
+                    ClipKindIn(v, GroupOf(v)!), GroupOf(v)?.ProductId,
+                    v.TopicsText.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                    v.Note, v.Transcript, v.ScriptAssetId, v.IsSilent, v.IsHiddenInScript)).ToList();
                 // Rates are clamped to 1..MaxRatePerHour. A clip volume that does not parse is
                 // sent as 0, and answer seconds default to 8. Voice, lines and voice reply are
                 // sent only in lipsync mode.
                 var saved = await _shell._remoteLibrary.SaveLiveScriptAsync(scriptId, new RemoteSaveLiveScript(
                     name, savedAvatarId, IsLipsync ? Voice?.Code ?? DefaultHostVoice : null, clips,
-                    Groups.Where(g => !g.IsUnassigned).Select(g => g.AvatarProductId).ToList(),
+                    Groups.Where(g => !g.IsUnassigned).Select(g => g.ProductId!.Value).ToList(),
                     IsLipsync
                         ? allLines.Select(line => new RemoteSaveAvatarScriptLine(
-                            line.Stage, line.Text, (int)line.Type, line.ProductId,
-                            line.Action, line.VoiceReplySpeed,
-                            line.CaptionUrlsFromRow(),
-                            line.LocalAudioPath,
+                            line.ServerId ?? "", line.Text, line.ProductId,
                             line.VoiceSource, line.VoiceCode,
-                            line.AudioUrl))
+                            line.HasServerAudio && !line.IsAudioDirty, line.Category))
                         .ToList()
                         : null,
                     null,
@@ -192,13 +191,13 @@ public partial class ShellViewModel
                         int.TryParse(AnswerClipSeconds, out var answerSeconds) ? answerSeconds : 8,
                         DisablePromoReply,
                         DisableAiReply),
-                    Groups.Where(g => !g.IsUnassigned).Select(g => g.AvatarProductId).ToList(),
+                    Groups.Where(g => !g.IsUnassigned && g.IsHiddenInScript).Select(g => g.ProductId!.Value).ToList(),
                     // Chỉ sản phẩm đã gõ giá mới gửi — existing tự giữ giá cũ
                     // (mở màn hàng không gửi lại mới giá xóa sạch).
                     Groups.Where(g => !g.IsUnassigned)
                         .Where(g => !string.IsNullOrWhiteSpace(g.LivePrice))
                         .Select(g => new RemoteLiveScriptProductPrice(
-                            g.AvatarProductId, g.LivePrice.Trim()))
+                            g.ProductId!.Value, g.LivePrice.Trim()))
                         .ToList(),
                     ProductLanguage?.Code ?? ""), CancellationToken.None).ConfigureAwait(true);
 
@@ -209,7 +208,7 @@ public partial class ShellViewModel
 
                 if (IsLipsync)
                 {
-                    var audioLines = allLines.Where(line => line.HasAudioForPlay).ToList();
+                    var audioLines = allLines.Where(line => line.HasVoice).ToList();
                     // ServerIds are paired by position with only the lines that have playable
                     // audio, not with every line sent. The filter is evaluated here, after voice
                     // generation, so lines that just got audio are included.
@@ -320,7 +319,7 @@ public partial class ShellViewModel
             return await _shell.RequestConfirmAsync(
                 "Đóng không lưu?",
                 "Các thay đổi của kịch bản chưa được lưu sẽ mất.",
-                "Đóng không lưu", "Tiếp tục chỉnh sửa", isDanger: true) == StudioConfirmResult.Primary;
+                "Đóng không lưu", "Tiếp tục chỉnh sửa", primaryIsDanger: true) == StudioConfirmResult.Primary;
         }
 
         [RelayCommand]
@@ -407,7 +406,7 @@ public partial class ShellViewModel
             if (ScriptId.HasValue) return;
             if (IsDirty && await _shell.RequestConfirmAsync("Đổi kiểu kịch bản?",
                     $"Đổi sang “{template.Title}” sẽ mở lại trình soạn — nội dung chưa lưu sẽ mất.",
-                    "Đổi kiểu", "Ở lại", isDanger: true) != StudioConfirmResult.Primary)
+                    "Đổi kiểu", "Ở lại", primaryIsDanger: true) != StudioConfirmResult.Primary)
                 return;
             ReopenWith = template;
             // Unsaved content is dropped on purpose; the user has already confirmed, or nothing

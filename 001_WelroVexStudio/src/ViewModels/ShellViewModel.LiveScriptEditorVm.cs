@@ -401,7 +401,7 @@ public partial class ShellViewModel
                 if (HasContent && await _shell.RequestConfirmAsync(
                         "Dùng avatar mới?",
                         $"Video của {Avatar.Name} trong sơ đồ sẽ bị bỏ — thêm video từ máy cho avatar mới.",
-                        "Dùng avatar mới", "Giữ avatar hiện tại", destructive: true) != StudioConfirmResult.Primary)
+                        "Dùng avatar mới", "Giữ avatar hiện tại", primaryIsDanger: true) != StudioConfirmResult.Primary)
                 {
                     return;
                 }
@@ -439,7 +439,7 @@ public partial class ShellViewModel
                     "Đổi avatar?",
                     $"Kịch bản sẽ làm mới theo video của {choice.Name}: sản phẩm, video" + (IsLipsync ? " và câu thoại" : "")
                     + " đang có sẽ bị thay. Đóng cửa sổ không lưu để giữ kịch bản cũ.",
-                    "Đổi avatar", Avatar is null ? "Hủy" : "Giữ avatar hiện tại", destructive: true) != StudioConfirmResult.Primary)
+                    "Đổi avatar", Avatar is null ? "Hủy" : "Giữ avatar hiện tại", primaryIsDanger: true) != StudioConfirmResult.Primary)
             {
                 return;
             }

@@ -60,7 +60,7 @@ public partial class ShellViewModel : ObservableObject
             {
                 var r = await _shell.RequestConfirmAsync(
                     "Tải lại từ máy chủ?",
-                    "Thay đổi chưa lưu trên cửa sổ này sẽ mất.", "Tải lại", "Hủy", danger: true);
+                    "Thay đổi chưa lưu trên cửa sổ này sẽ mất.", "Tải lại", "Hủy", primaryIsDanger: true);
                 // Any result other than Primary cancels the reload, including closing the dialog.
                 if (r != StudioConfirmResult.Primary) return;
             }
@@ -87,7 +87,7 @@ public partial class ShellViewModel : ObservableObject
                 WorkingText = "Đang tải lại…";
                 try
                 {
-                    var p = await _shell.LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);
+                    var p = await _shell.LoadWorkspaceProductsAsync(true).ConfigureAwait(true);
                     _products = p.ToList();
                     if (IsLipsync)
                         await _shell.EnsureAvatarScriptVoicesAsync().ConfigureAwait(true);
@@ -129,7 +129,7 @@ public partial class ShellViewModel : ObservableObject
             WorkingText = ScriptId is null ? "Đang chuẩn bị…" : "Đang tải kịch bản…";
             try
             {
-                var products = await _shell.LoadWorkspaceProductsAsync(forceRefresh: true).ConfigureAwait(true);   // ForceRefresh — mở kịch bản mới nhất, không cache TTL
+                var products = await _shell.LoadWorkspaceProductsAsync(true).ConfigureAwait(true);   // ForceRefresh — mở kịch bản mới nhất, không cache TTL
                 _products = products.ToList();
                 if (IsLipsync)
                     await _shell.EnsureAvatarScriptVoicesAsync().ConfigureAwait(true);

@@ -346,7 +346,7 @@ public static class ClipReplyCycle
     }
 
     /// <summary>What a step that started playing settles: a reply, a switch, a welcome.</summary>
-    public static (bool, bool, bool) Serves(ClipReplyStep step, ClipReplyStep? before)
+    public static (bool Reply, bool Switch, bool Welcome) Serves(ClipReplyStep step, ClipReplyStep? before)
     {
         // The tuple is (reply, switch, welcome). A reply right after its opener settles nothing
         // more, because the opener already counted. An intro of another product that no transition

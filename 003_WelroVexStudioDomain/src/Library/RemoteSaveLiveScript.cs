@@ -20,12 +20,12 @@ public sealed record RemoteSaveLiveScriptClip(
 /// 上行切片：name / avatarId / voice / clips / productIds / lines / uploadAssetIds。
 /// </summary>
 public sealed record RemoteSaveLiveScript(
-    string Name,
-    string AvatarId,
-    string Voice,
-    IReadOnlyList<RemoteSaveLiveScriptClip> Clips,
-    IReadOnlyList<Guid> ProductIds,
-    IReadOnlyList<RemoteSaveAvatarScriptLine> Lines,
+    string? Name = null,
+    string? AvatarId = null,
+    string? Voice = null,
+    IReadOnlyList<RemoteSaveLiveScriptClip>? Clips = null,
+    IReadOnlyList<Guid>? ProductIds = null,
+    IReadOnlyList<RemoteSaveAvatarScriptLine>? Lines = null,
     IReadOnlyList<string>? UploadAssetIds = null,
     string? ReplyMode = null,
     string? PlayOrder = null,

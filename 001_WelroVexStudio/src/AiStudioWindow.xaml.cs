@@ -1,0 +1,25 @@
+using System.Windows;
+using WelroVex.Studio.ViewModels;
+
+namespace WelroVex.Studio;
+
+/// <summary>
+/// The AI live room in a window of its own, beside the studio. The shell keeps it open while it
+/// shows the same room instance and reuses it (see OpenAiLiveRoom).
+/// </summary>
+public partial class AiStudioWindow : Window
+{
+    public AiStudioWindow(AiLiveRoomViewModel viewModel, Window? owner)
+    {
+        InitializeComponent();
+        ViewModel = viewModel;
+        DataContext = viewModel;
+        if (owner is not null && !ReferenceEquals(owner, this))
+        {
+            Owner = owner;
+        }
+    }
+
+    /// <summary>The room this window shows.</summary>
+    public AiLiveRoomViewModel ViewModel { get; }
+}
