@@ -136,6 +136,9 @@ public sealed partial class AvatarScriptLineVm : ObservableObject
 
     public bool NeedsVoice => !HasVoice;
 
+    /// <summary>An AI voice can be generated for the line: AI source and some text.</summary>
+    public bool CanMakeVoice => IsAi && !string.IsNullOrWhiteSpace(Text);
+
     /// <summary>
     /// Index is zero-based, and the label is one-based.
     /// </summary>

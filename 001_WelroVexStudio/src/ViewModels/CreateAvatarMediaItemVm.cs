@@ -56,6 +56,8 @@ public sealed partial class CreateAvatarMediaItemVm : ObservableObject
 
     public bool HasProduct => !string.IsNullOrWhiteSpace(ProductName);
     public bool IsIdle => ClipKind == "idle";
+    /// <summary>The clip kind as the UI names it ("ClipKind_*" strings); a blank kind reads as "other".</summary>
+    public string ClipKindLabel => Localization.LocalizationService.Instance["ClipKind_" + (string.IsNullOrWhiteSpace(ClipKind) ? "other" : ClipKind)];
     public bool HasTranscript => !string.IsNullOrWhiteSpace(Transcript);
 
     // snapshot lúc vừa Áp dụng / lưu

@@ -52,6 +52,10 @@ public sealed partial class QuickSessionAvatarVm : ObservableObject
 public sealed class LiveScriptTemplateVm
 {
     public LiveScriptTemplateVm(ScriptTemplate template) { Template = template; }
+
+    /// <summary>Every script kind card, in the catalog's order.</summary>
+    public static IReadOnlyList<LiveScriptTemplateVm> Catalog { get; } =
+        ScriptDiagram.Templates.Select(t => new LiveScriptTemplateVm(t)).ToList();
     public ScriptTemplate Template { get; }
     public string Code => Template.Code;
     public string Title => Template.Title;

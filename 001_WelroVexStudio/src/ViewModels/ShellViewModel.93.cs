@@ -48,7 +48,7 @@ public partial class ShellViewModel : ObservableObject
             // clip is on air.
             var currentProductId = session?.ProductId ?? OnAirProductId;
             var route = await _apiClient.AiCommentRouteAsync(BackendUrl, auth.AccessToken!, workspaceId,
-                message, products.Select(p => p.Id).ToList(), currentProductId, SessionLanguage, ct: default,
+                message, products.Select(p => p.Id).ToList(), currentProductId, SessionLanguage, cancellationToken: default,
                 productLanguage: SessionProductLanguage)
                 .ConfigureAwait(true);
             if (route.CreditsCharged > 0) _ = RefreshCreditsAsync();

@@ -162,7 +162,7 @@ public partial class ShellViewModel : ObservableObject
                     displayName,
                     rc.Role,
                     rc.DurationMs,
-                    sortOrder: i + 1)
+                    sortIndex: i + 1)
                 {
                     ClipId = rc.Id,
                     AvatarId = card.Id,

@@ -111,7 +111,8 @@ public partial class ShellViewModel
     public string ScriptPlayLabel => IsScriptAudioPlaying ? "Dừng" : "Nghe thử";
 
     /// <summary>Length of a WAV recording; null for other formats or unreadable files.</summary>
-    private static long? WavDurationMs(string path) => WavFile.DurationMs(path);
+    private static long? WavDurationMs(string path) =>
+        ReplyTiming.WavSeconds(path) is { } seconds ? (long)Math.Round(seconds * 1000) : null;
 
     /// <summary>Cache key (folder) of a live script's line audio; an avatar script uses the avatar id.</summary>
     private static string LiveScriptAudioKey(Guid scriptId) => "live-" + scriptId.ToString("N");
@@ -234,9 +235,6 @@ public partial class ShellViewModel
     /// <summary>Selecting a card previews it (catalog clips are downloaded through the catalog cache).</summary>
     [RelayCommand]
     private Task SelectAvatarPickerItemAsync(AvatarPickerItemVm? item) => PreviewAvatarPickerItemAsync(item);
-
-    private IRelayCommand? _closeAvatarPickerCommand;
-    public IRelayCommand CloseAvatarPickerCommand => _closeAvatarPickerCommand ??= new RelayCommand(CloseAvatarPicker);
 
     /// <summary>Binds the previewed avatar to the session: a catalog avatar's clips, or the personal video.</summary>
     [RelayCommand]

@@ -65,24 +65,6 @@ public static class WavFile
         }
     }
 
-    /// <summary>
-    /// Length of a WAV file in milliseconds: the data bytes over the fmt chunk's bytes per second.
-    /// Null when the file is missing, is not a WAV (an mp3, say) or declares no byte rate.
-    /// </summary>
-    public static long? DurationMs(string path)
-    {
-        try
-        {
-            var (fmt, data) = Read(path);
-            var byteRate = fmt.Length >= 12 ? BinaryPrimitives.ReadInt32LittleEndian(fmt.AsSpan(8)) : 0;
-            return byteRate > 0 ? data.LongLength * 1000 / byteRate : null;
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
-        {
-            return null;
-        }
-    }
-
     private static (byte[] Fmt, byte[] Data) Read(string path)
     {
         var bytes = File.ReadAllBytes(path);
