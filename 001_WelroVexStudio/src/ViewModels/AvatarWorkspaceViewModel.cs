@@ -136,6 +136,9 @@ public sealed partial class AvatarScriptLineVm : ObservableObject
 
     public bool NeedsVoice => !HasVoice;
 
+    /// <summary>An AI voice can be generated for the line: AI source and some text.</summary>
+    public bool CanMakeVoice => IsAi && !string.IsNullOrWhiteSpace(Text);
+
     /// <summary>
     /// Index is zero-based, and the label is one-based.
     /// </summary>
@@ -182,7 +185,7 @@ public sealed partial class AvatarScriptLineVm : ObservableObject
 public sealed record AvatarModeOption(
     string Code,
     string Title,
-    string Subtitle,
-    string Description,
-    string BestFor,
-    string Icon);
+    string Subtitle = "",
+    string Description = "",
+    string BestFor = "",
+    string Icon = "");
