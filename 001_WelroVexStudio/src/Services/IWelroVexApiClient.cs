@@ -266,6 +266,13 @@ public interface IWelroVexApiClient
     /// <summary>Live room metrics; the shape is Shopee's.</summary>
     Task<JsonElement> ShopeeGetMetricAsync(string baseUrl, string accessToken, Guid workspaceId,
         Guid liveId, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Asks the server to read the room's metrics (GMV included) from Shopee now, rather than the
+    /// cached figures <see cref="ShopeeGetMetricAsync"/> returns.
+    /// </summary>
+    Task<JsonDocument> ShopeePollMetricsAsync(string baseUrl, string accessToken, Guid workspaceId,
+        Guid liveId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Speech for each line, order preserved.
     /// </summary>

@@ -164,9 +164,9 @@ public sealed class LiveRunApiClient
         return await ReadAsync<List<LiveRunReplyFeedback>>(resp, ct).ConfigureAwait(false);
     }
 
-    /// <summary>Enters orders/GMV manually (manual source).</summary>
+    /// <summary>Enters orders/GMV manually (manual source); a null value clears that figure.</summary>
     public async Task<LiveRunInfo> SetManualOrdersAsync(
-        string baseUrl, string token, Guid ws, Guid runId, long orders, decimal gmv, CancellationToken ct = default)
+        string baseUrl, string token, Guid ws, Guid runId, long? orders, decimal? gmv, CancellationToken ct = default)
     {
         using var http = Create(baseUrl, token);
         using var resp = await http.PostAsJsonAsync(
@@ -174,9 +174,9 @@ public sealed class LiveRunApiClient
         return await ReadAsync<LiveRunInfo>(resp, ct).ConfigureAwait(false);
     }
 
-    /// <summary>Order-file import (preview=false, commit=true).</summary>
+    /// <summary>Order-file import: without apply it only previews; apply=true saves the orders.</summary>
     public async Task<OrderImportPreview> ImportOrdersAsync(
-        string baseUrl, string token, Guid ws, Guid runId, string filePath, bool commit, CancellationToken ct = default)
+        string baseUrl, string token, Guid ws, Guid runId, string filePath, bool apply = false, CancellationToken ct = default)
     {
         // The whole file is read into memory and posted as one part named "file". The two-minute
         // limit covers upload and parsing.
@@ -187,7 +187,7 @@ public sealed class LiveRunApiClient
         part.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         form.Add(part, "file", Path.GetFileName(filePath));
         using var resp = await http.PostAsync(
-            Root(ws) + "/runs/" + runId + "/orders/file?commit=" + (commit ? "true" : "false"), form, ct)
+            Root(ws) + "/runs/" + runId + "/orders/file?commit=" + (apply ? "true" : "false"), form, ct)
             .ConfigureAwait(false);
         return await ReadAsync<OrderImportPreview>(resp, ct).ConfigureAwait(false);
     }

@@ -808,6 +808,17 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
         return doc.RootElement.Clone();
     }
 
+    public async Task<JsonDocument> ShopeePollMetricsAsync(string baseUrl, string accessToken, Guid workspaceId, Guid liveId,
+        CancellationToken cancellationToken = default)
+    {
+        using var http = CreateAuthed(baseUrl, accessToken, TimeSpan.FromSeconds(20));
+        using var response = await http.PostAsync($"/api/v1/integrations/shopee/live/{liveId}/metric/poll?workspaceId={workspaceId}",
+            null, cancellationToken).ConfigureAwait(false);
+        await EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
+        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        return await JsonDocument.ParseAsync(stream, default, cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task FacebookEndLiveAsync(string baseUrl, string accessToken, Guid workspaceId, Guid liveId,
         CancellationToken cancellationToken = default)
     {

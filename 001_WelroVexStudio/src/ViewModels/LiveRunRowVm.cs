@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WelroVex.Studio.Domain.Analytics;
 
@@ -76,6 +77,16 @@ public static class AnalyticsFormat
         ["Chủ nhật", "Thứ Hai", "Thứ Ba", "Thứ Tư", "Thứ Năm", "Thứ Sáu", "Thứ Bảy"];
 
     public static string Num(long n) => n.ToString("N0", Vi);
+
+    /// <summary>
+    /// A text setting from a run's recorded config (e.g. "script", "avatar", "replyMode"); a dash
+    /// when the config, the key or its text is missing.
+    /// </summary>
+    public static string Cfg(JsonElement? config, string key) =>
+        config is { ValueKind: JsonValueKind.Object } c && c.TryGetProperty(key, out var v)
+        && v.ValueKind == JsonValueKind.String && v.GetString() is { Length: > 0 } text
+            ? text
+            : "—";
     /// <summary>
     /// In vi-VN, 12.34 formats as "12,3" and 12.0 as "12".
     /// </summary>

@@ -6,6 +6,9 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public sealed record LogFilterOption(string Key, string Name)
 {
+    /// <summary>The run log's starting filter: comments and the replies to them.</summary>
+    public static LogFilterOption Default { get; } = new("talk", "Comment & trả lời");
+
     /// <summary>
     /// Replaces the record's generated member listing, so bound controls display only Name.
     /// </summary>

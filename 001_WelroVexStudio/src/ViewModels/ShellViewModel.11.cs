@@ -293,7 +293,7 @@ public partial class ShellViewModel : ObservableObject
     {
         var part = new ScriptPart
         {
-            Kind = ScriptPartKind.Manual,
+            Kind = ScriptPartKind.Content,
             Title = $"Part {ScriptParts.Count + 1}",
             Text = "Nội dung mới…",
             VoiceEnabled = true,
@@ -307,8 +307,8 @@ public partial class ShellViewModel : ObservableObject
     private void RemoveScriptPart()
     {
         if (SelectedScriptPart == null) return;
-        // Placeholder parts of this kind cannot be removed.
-        if (SelectedScriptPart.Kind == ScriptPartKind.QuerytPlaceholder) return;
+        // The "Chờ" placeholder part cannot be removed.
+        if (SelectedScriptPart.Kind == ScriptPartKind.Cho) return;
         ScriptParts.Remove(SelectedScriptPart);
         // The selection moves to the first part, or to null when the list is empty.
         SelectedScriptPart = ScriptParts.FirstOrDefault();

@@ -53,14 +53,14 @@ public partial class ShellViewModel
         IsPreviewLoading = true;
 
         if (fitScreen)
-            ApplyAvatarFitScreenDefaults(persist: true);
+            ApplyAvatarFitScreenDefaults();
 
         var clips = BuildModeASession().GetClips();
         // Soft swap needs a running preview, at least one clip and an avatar source that likely
         // exists. Anything else goes straight to CreateScene.
         var softSwap = IsPreviewLive && clips.Count > 0;
         if (softSwap)
-            softSwap = await SourceLikelyExistsAsync("avatar", wait: true).ConfigureAwait(true);
+            softSwap = await SourceLikelyExistsAsync("avatar").ConfigureAwait(true);
 
         if (softSwap)
         {
@@ -443,7 +443,7 @@ public partial class ShellViewModel
                     string.Equals(itemFit, "free", StringComparison.OrdinalIgnoreCase))
                 {
                     MediaAspectProbe.ApplyToItem(card.Item);
-                    DecorLayoutMath.EnforceMediaAspect(card.Item, useOutputExtent: true, CurrentCanvasAspect);
+                    DecorLayoutMath.EnforceMediaAspect(card.Item, true, CurrentCanvasAspect);
                 }
             }
 

@@ -350,7 +350,7 @@ public partial class ShellViewModel : ObservableObject
                 if (!_broadcast.IsConnected)
                 {
                     BusyMessage = _localizer["Shell_BroadcastConnecting"];
-                    await EnsureRuntimeAndConnectAsync(snapshotScene: false, waitTeardown: false)
+                    await EnsureRuntimeAndConnectAsync(false, manageBusy: false)
                         .ConfigureAwait(true);
                 }
 

@@ -234,7 +234,7 @@ public partial class ShellViewModel : ObservableObject
         _ = GenerateVoiceReplyAsync(author, message, product, isTest);
     }
 
-    private async Task<HostReply?> RequestHostReplyAsync(string author, string message, SessionProductVm? product, int? maxChars = null, string? replyLanguage = null)
+    private async Task<HostReply?> RequestHostReplyAsync(string author, string message, SessionProductVm? product, int? maxChars = null, string? preferredLanguage = null)
     {
         var auth = _authStore.Load();
         if (string.IsNullOrWhiteSpace(auth.AccessToken) || !Guid.TryParse(auth.WorkspaceId, out var workspaceId) || string.IsNullOrWhiteSpace(BackendUrl))
@@ -268,7 +268,7 @@ public partial class ShellViewModel : ObservableObject
         var result = await _apiClient.AiHostReplyAsync(
             BackendUrl, auth.AccessToken, workspaceId, message, author,
             LiveSessionProducts().Select(p => p.Id).ToList(), product?.Id, notes,
-            default, prices, maxChars, SessionProductLanguage, replyLanguage ?? SessionLanguage).ConfigureAwait(true);
+            default, prices, maxChars, SessionProductLanguage, preferredLanguage ?? SessionLanguage).ConfigureAwait(true);
 
         if (result.CreditsCharged > 0)
         {

@@ -247,22 +247,22 @@ public partial class ShellViewModel : ObservableObject
             AnalyticsFormat.Duration(runs.Sum(r => r.DurationSeconds))));
         // Only ended runs with a peak count take part. Peaks of 100 and 250 show a maximum of 250
         // and an average of 175.
-        var withViewers = runs.Where(r => r.EndedAt != null && r.PeakViewers != null).ToList();
+        var withViewers = runs.Where(r => r.EndedUtc != null && r.Summary?.PeakViewers != null).ToList();
         AnalyticsTotals.Add(new StatTileVm("Người xem cao nhất",
-            withViewers.Count > 0 ? AnalyticsFormat.Num(withViewers.Max(r => r.PeakViewers!.Value)) : "—",
+            withViewers.Count > 0 ? AnalyticsFormat.Num(withViewers.Max(r => r.Summary!.PeakViewers!.Value)) : "—",
             withViewers.Count > 0
-                ? $"TB mỗi buổi {AnalyticsFormat.Num(withViewers.Average(r => r.PeakViewers!.Value), "0.#")}"
+                ? $"TB mỗi buổi {AnalyticsFormat.Num(withViewers.Average(r => r.Summary!.PeakViewers!.Value), "0.#")}"
                 : "Chưa có số người xem"));
         AnalyticsTotals.Add(new StatTileVm("Comment",
-            AnalyticsFormat.Num(runs.Sum(r => r.CommentCount)),
-            AnalyticsFormat.Num(runs.Sum(r => r.AiReplyCount)) + " câu AI trả lời"));
+            AnalyticsFormat.Num(runs.Sum(r => r.Summary?.Comments ?? 0)),
+            AnalyticsFormat.Num(runs.Sum(r => (r.Summary?.VoiceReplies ?? 0) + (r.Summary?.TextReplies ?? 0))) + " câu AI trả lời"));
         // Revenue is summed only over ended runs with an order count. "2/5" means 2 of the 5
         // listed runs had orders entered.
-        var withOrders = runs.Where(r => r.EndedAt != null && r.OrderCount != null).ToList();
+        var withOrders = runs.Where(r => r.EndedUtc != null && r.Orders != null).ToList();
         AnalyticsTotals.Add(new StatTileVm("Đơn hàng",
-            withOrders.Count > 0 ? AnalyticsFormat.Num(withOrders.Sum(r => r.OrderCount!.Value)) : "—",
+            withOrders.Count > 0 ? AnalyticsFormat.Num(withOrders.Sum(r => r.Orders!.Value)) : "—",
             withOrders.Count > 0
-                ? AnalyticsFormat.Money(withOrders.Sum(r => r.Revenue)) + $" · {withOrders.Count}/{runs.Count} buổi có số đơn"
+                ? AnalyticsFormat.Money(withOrders.Sum(r => r.Gmv ?? 0)) + $" · {withOrders.Count}/{runs.Count} buổi có số đơn"
                 : "Nhập đơn trong từng buổi"));
         NotifyCompare();
     }

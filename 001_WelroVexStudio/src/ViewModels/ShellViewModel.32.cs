@@ -157,7 +157,7 @@ public partial class ShellViewModel : ObservableObject
         var confirm = await RequestConfirmAsync(
             "Xoá nội dung comment của buổi này?",
             "Nhật ký comment, câu trả lời và thao tác sẽ bị xoá vĩnh viễn. Số liệu tổng, biểu đồ người xem và đơn hàng vẫn giữ.",
-            "Xoá nội dung", "Huỷ", destructive: true).ConfigureAwait(true);
+            "Xoá nội dung", "Huỷ", true).ConfigureAwait(true);
         // Anything other than the primary button, including closing the dialog, leaves the data
         // untouched.
         if (confirm != StudioConfirmResult.Primary)
@@ -182,7 +182,7 @@ public partial class ShellViewModel : ObservableObject
         var confirm = await RequestConfirmAsync(
             "Xoá buổi live khỏi thống kê?",
             $"{RunDetailTitle} — {AnalyticsFormat.When(_runDetail.Run.StartedUtc)} sẽ bị xoá vĩnh viễn khỏi thống kê và chiến dịch.",
-            "Xoá buổi live", "Huỷ", destructive: true).ConfigureAwait(true);
+            "Xoá buổi live", "Huỷ", true).ConfigureAwait(true);
         if (confirm != StudioConfirmResult.Primary)
             return;
         try
@@ -312,8 +312,8 @@ public partial class ShellViewModel : ObservableObject
             // Only samples that have a viewer count become points, and the x axis is minutes, so
             // an offset of 90 s plots at 1.5. A run with no samples gets no chart line but still
             // keeps its legend entry.
-            var points = detail.Metrics.Where(m => m.ViewerCount is not null)
-                .Select(m => new ChartPoint(m.OffsetSeconds / 60d, (double)m.ViewerCount!.Value))
+            var points = detail.Metrics.Where(m => m.Viewers is not null)
+                .Select(m => new ChartPoint(m.T / 60d, (double)m.Viewers!.Value))
                 .ToList();
             if (points.Count > 0)
                 lines.Add(new ChartLine(points, brushHex, localStart.ToString("dd/MM HH:mm")));
@@ -321,7 +321,7 @@ public partial class ShellViewModel : ObservableObject
         CompareChartLines = lines;
         // This is the longest run in seconds. With no runs it is 0, because Max would throw on an
         // empty list.
-        CompareChartDuration = runs.Count == 0 ? 0 : runs.Max(r => r.DurationSeconds);
+        CompareChartDuration = runs.Count == 0 ? 0 : runs.Max(r => r.Run.DurationSeconds);
     }
 
     public bool HasCampaignEditStatus => CampaignEditStatus.Length > 0;
@@ -420,7 +420,7 @@ public partial class ShellViewModel : ObservableObject
         var confirm = await RequestConfirmAsync(
             $"Xoá chiến dịch “{card.Name}”?",
             "Các buổi live và phiên vẫn giữ nguyên, chỉ không còn thuộc chiến dịch này.",
-            "Xoá chiến dịch", "Huỷ", destructive: true).ConfigureAwait(true);
+            "Xoá chiến dịch", "Huỷ", true).ConfigureAwait(true);
         if (confirm != StudioConfirmResult.Primary)
             return;
         try

@@ -122,7 +122,7 @@ public partial class ShellViewModel : ObservableObject
  {
  // Both permissions are required. The script check runs only when the session check passes.
  if(DenyWithout(PermSessionsManage)||DenyWithout(PermScriptsEdit))return;
- _liveScriptThen=LiveScriptPickerPurpose.NewSession;
+ _liveScriptThen=LiveScriptPickerPurpose.CreateSession;
  ShowAvatarModeChooser=true;
  }
 

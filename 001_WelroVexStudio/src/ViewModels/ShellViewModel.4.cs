@@ -94,6 +94,25 @@ public partial class ShellViewModel : ObservableObject
                 IdleSteps = idle,
                 ReplyHint = replyHint,
             });
+
+            // A missing role shows as its first code (e.g. "AO01_M1"), the way MissingLabel names it.
+            AvatarScriptStepVm PlaceholderRole(string letter) => new()
+            {
+                Code = prefix + letter + "1",
+                Label = "Chưa có · " + AvatarScriptKindLabel(letter),
+                IsMissing = true,
+            };
+
+            // An assigned clip keeps the code the group numbered it with.
+            AvatarScriptStepVm AssignedClipStep(CreateAvatarMediaItemVm item, string letter) => new()
+            {
+                Code = string.IsNullOrWhiteSpace(item.RoleCode) ? prefix + letter : item.RoleCode,
+                Label = AvatarScriptKindLabel(letter) + " · " + item.DisplayTitle,
+                Transcript = (item.Transcript ?? "").Trim(),
+                Topics = (item.TopicsText ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                Duration = item.DurationLabel,
+                Video = item,
+            };
         }
 
         // Total loop time shown as minutes and seconds, e.g. 125000 ms gives "2 phút 5 giây"; a
@@ -415,7 +434,7 @@ public partial class ShellViewModel : ObservableObject
         SceneLayerVm? src = SceneLayers.FirstOrDefault(l => l.IsAvatar);
         if (src != null && _broadcast.IsConnected)
         {
-            PushLayerTransformAsync(src, immediate: true);
+            PushLayerTransformAsync(src, true);
         }
 
         SchedulePersistSceneLayout(450);

@@ -298,7 +298,7 @@ public partial class ShellViewModel
             _answerClipPath = next.Path;
             _answerClipOnAir = false;
             _answerLeadIn = 0.3;
-            RefitBoundVoiceAsync(av, next.Path, assistant: false);
+            _ = RefitReplyVoiceAsync(next.Path, av, assistant: false);
             EnsureReplyLane();
             HostActivity = "Trả lời ở clip trả lời kế tiếp: " + av.Text;
         }
@@ -309,7 +309,7 @@ public partial class ShellViewModel
             _assistantClipPath = next.Path;
             _assistantClipOnAir = false;
             _assistantLeadIn = 0.5;
-            RefitBoundVoiceAsync(asv, next.Path, assistant: true);
+            _ = RefitReplyVoiceAsync(next.Path, asv, assistant: true);
             EnsureReplyLane();
             HostActivity = "Trợ lý trả lời ở clip chờ kế tiếp: " + asv.Text;
         }
@@ -415,7 +415,7 @@ public partial class ShellViewModel
         // rendered voice still runs past the window.
         var spoken = ReplyTiming.Fit(text, assistantMax + 10);
         var line = VoiceLine.Create(spoken, productName, "reply");
-        var audio = await SynthesizeVoiceLineAsync(line);
+        var audio = await SynthesizeVoiceLineAsync(line, CancellationToken.None);
         // At most three shorter re-renders follow the first one. The loop also stops when the WAV
         // length is unknown or Shorter has nothing left to cut. With an 8 s answer clip the window
         // is 7.2 s, so a 7.6 s voice is shortened and a 7.4 s one is kept.
@@ -426,7 +426,7 @@ public partial class ShellViewModel
             LogAvatarBind($"REPLY voice {heard:0.0}s > {window:0.0}s window, shorter: {shorter}");
             spoken = shorter;
             line = VoiceLine.Create(spoken, productName, "reply");
-            audio = await SynthesizeVoiceLineAsync(line);
+            audio = await SynthesizeVoiceLineAsync(line, CancellationToken.None);
         }
         LogAvatarBind($"REPLY {(useAssistant ? "assistant" : "answer")} voice={ReplyTiming.WavSeconds(audio):0.0}s window={window:0.0}s chars={spoken.Length}: {spoken}");
         var prepared = line with { AudioPath = audio };
@@ -488,7 +488,7 @@ public partial class ShellViewModel
         _assistantLeadIn = 1.0;
     }
 
-    public bool IsTikTokGoLive => _activeStreamPlatform == StreamPlatform.TikTokLive;
+    public bool IsTikTokGoLive => _activeStreamPlatform == StreamPlatform.TikTok;
     public bool HasStreamKeyExpiry => !string.IsNullOrWhiteSpace(StreamKeyExpiryText);
     public bool HasGoLivePlatformNotice => !string.IsNullOrWhiteSpace(GoLivePlatformNotice);
 
@@ -531,7 +531,7 @@ public partial class ShellViewModel
         OnPropertyChanged(nameof(IsTikTokGoLive));
         RefreshStreamKeyExpiry();
         GoLivePlatformNotice = "";
-        if (platform != StreamPlatform.TikTokLive) return;
+        if (platform != StreamPlatform.TikTok) return;
         GoLiveConfigSubtitle = "Dán Server URL và Stream key từ TikTok LIVE Producer "
                                + "(tài khoản được TikTok cấp quyền phát bằng phần mềm). "
                                + "Mỗi buổi live TikTok cấp key mới — key cũ hết hạn.";
@@ -583,7 +583,7 @@ public partial class ShellViewModel
     /// </summary>
     private string StreamPlatformName => _activeStreamPlatform switch
     {
-        StreamPlatform.TikTokLive => "TikTok",
+        StreamPlatform.TikTok => "TikTok",
         StreamPlatform.Shopee => "Shopee",
         StreamPlatform.Facebook => "Facebook",
         _ => "YouTube",

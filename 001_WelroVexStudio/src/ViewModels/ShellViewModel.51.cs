@@ -86,7 +86,7 @@ public partial class ShellViewModel : ObservableObject
             // text has no credit count.
             if (!IsCachedWav(path))
             {
-                var speech = await _apiClient.AiSynthesizeSpeechAsync(BackendUrl, auth.AccessToken, workspaceId, text, voice);
+                var speech = await _apiClient.AiSynthesizeSpeechAsync(BackendUrl, auth.AccessToken, workspaceId, text, voice, 1.0);
                 await File.WriteAllBytesAsync(path, speech.Wav);
                 spent = speech.CreditsCharged;
                 if (spent > 0) _ = RefreshCreditsAsync();
@@ -157,7 +157,7 @@ public partial class ShellViewModel : ObservableObject
         try
         {
             // Re-adds the mic source with the chosen device.
-            await _broadcast.AddAudioInputAsync(new AddAudioInputRequest("mic", MicDeviceId, MonitorOnly: false));
+            await _broadcast.AddAudioInputAsync(new AddAudioInputRequest("mic", MicDeviceId));
             var ch = AudioChannels.FirstOrDefault(c => c.SourceId == "mic");
             if (ch != null) PushAudioChannelAsync(ch); // replay the saved gain so the new device keeps the operator's level
         }
@@ -403,7 +403,7 @@ public partial class ShellViewModel : ObservableObject
     private async Task ClearVoiceCacheAsync()
     {
         var r = await RequestConfirmAsync(S("Set_CacheVoiceTitle"), S("Set_CacheVoiceBody"), S("Set_Delete"), S("Shell_No"),
-            destructive: false);
+            false);
         if (r != StudioConfirmResult.Primary) return;
         DeleteFilesIn(LocalDir("voice-cache"));
         RefreshCacheSizes();
@@ -417,11 +417,11 @@ public partial class ShellViewModel : ObservableObject
         if (ShowStudio || IsStreaming)
         {
             await RequestConfirmAsync(S("Set_CacheMediaTitle"), S("Set_CacheMediaInSession"), S("Set_Ok"), "",
-                destructive: false);
+                false);
             return;
         }
         var r = await RequestConfirmAsync(S("Set_CacheMediaTitle"), S("Set_CacheMediaBody"), S("Set_Delete"), S("Shell_No"),
-            destructive: false);
+            false);
         if (r != StudioConfirmResult.Primary) return;
         DeleteFilesIn(LocalDir("catalog-cache"));
         RefreshCacheSizes();

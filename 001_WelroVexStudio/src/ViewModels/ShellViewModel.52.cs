@@ -235,7 +235,7 @@ public partial class ShellViewModel : ObservableObject
         {
             // The end is already known from Shopee, so the stop runs with the remote check
             // skipped. Its failures are swallowed.
-            await StopLiveSafelyAsync("shopee-remote-end", allowWhileShopeeLive: false, skipShopeeRemoteCheck: true);
+            await StopLiveSafelyAsync("shopee-remote-end");
         }
         catch
         {
@@ -398,26 +398,13 @@ public partial class ShellViewModel : ObservableObject
         return list;
     }
 
-    private async Task<ApiShopeeLiveItemRef?> ResolveShopeeItemAsync(Guid productId)
-    {
-        try
-        {
-            var p = await _apiClient.GetWorkspaceProductAsync(BackendUrl!, productId);
-            if (!string.Equals(p.Platform, "shopee", StringComparison.OrdinalIgnoreCase)) return null;
-            // Products without a platform item id cannot be pinned and resolve to null, as do
-            // non-Shopee products and failed lookups.
-            if (p.PlatformItemId is not { } itemId) return null;
-            return new ApiShopeeLiveItemRef
-            {
-                ProductId = p.Id,
-                ItemId = itemId,
-                ShopId = p.PlatformShopId,
-                ModelId = p.PlatformModelId,
-                Name = p.Name
-            };
-        }
-        catch { return null; }
-    }
+    /// <summary>
+    /// The Shopee item behind a session product. The same lookup stands in
+    /// ResolveLiveItemForProductAsync (the product's Shopee link, then the live shop), so this
+    /// hands on to it.
+    /// </summary>
+    private Task<ApiShopeeLiveItemRef?> ResolveShopeeItemAsync(Guid productId) =>
+        ResolveLiveItemForProductAsync(productId);
 
     private void StartShopeeMetricLoop(string token, Guid ws, Guid liveId)
     {
@@ -437,8 +424,8 @@ public partial class ShellViewModel : ObservableObject
                     // 1) Metric nhanh (cache) — không poll Shopee mỗi 20s
                     var ctMetric = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     ctMetric.CancelAfter(TimeSpan.FromSeconds(6));
-                    var metricRes = await _apiClient.ShopeeGetLiveMetricsAsync(BackendUrl!, token, ws, liveId, ctMetric.Token);
-                    ApplyShopeeMetricSample(metricRes.RootElement);
+                    var metricRes = await _apiClient.ShopeeGetMetricAsync(BackendUrl!, token, ws, liveId, ctMetric.Token);
+                    ApplyShopeeMetricSample(metricRes);
 
                     // 2) GMV thật từ Shopee — mỗi ~60s, timeout ngắn (server dùng cache khi snapshot chậm)
                     metricPoll++;
@@ -583,7 +570,7 @@ public partial class ShellViewModel : ObservableObject
         {
             // Fallback: ảnh sản phẩm đầu tile
             var productUrl = SessionProducts
-                .Select(p => p.Images?.Thumb ?? p.Images?.Medium)
+                .Select(p => SessionProductData(p.Id)?.ImageUrls?.FirstOrDefault())
                 .FirstOrDefault(u => !string.IsNullOrWhiteSpace(u));
             if (productUrl != null &&
                 Uri.TryCreate(productUrl, UriKind.Absolute, out var imgUri))

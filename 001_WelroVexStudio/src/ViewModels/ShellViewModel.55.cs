@@ -67,7 +67,7 @@ public partial class ShellViewModel : CommunityToolkit.Mvvm.ComponentModel.Obser
     /// This starts with a voice already set, so the script flow has one before the user picks.
     /// Unlike the per-line voice below, the property is not nullable.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ApiAiVoice _avatarScriptVoice = new() { Name = "晓晓" };
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] ApiAiVoice _avatarScriptVoice = new(Code: "", Name: "晓晓", Gender: "", Region: "");
     /// <summary>
     /// Null here means no voice has been chosen for the selected line.
     /// </summary>

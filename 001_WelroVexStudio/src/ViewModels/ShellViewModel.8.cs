@@ -139,9 +139,6 @@ public partial class ShellViewModel : ObservableObject
             YoutubeLinked = false;
         }
 
-        // L is created before the handlers that call RefreshStrings are attached, so none of them
-        // can run without it.
-        L = new LocStrings(_localizer);
         CommentRows.CollectionChanged += OnCommentRowsChanged;
         _settings.Changed += RefreshStrings;
         _localizer.CultureChanged += RefreshStrings;

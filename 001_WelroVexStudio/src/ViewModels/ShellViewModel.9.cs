@@ -906,7 +906,7 @@ public partial class ShellViewModel : ObservableObject
         }
 
         CommentStatusText = YoutubeChatRollout.Describe();
-        EnsureRuntimeAndConnectAsync(forcePreview: false, forceOffline: true);
+        EnsureRuntimeAndConnectAsync(false, manageBusy: false);
     }
 
     private void SyncLiveChatChrome()

@@ -24,8 +24,9 @@ public partial class ShellViewModel : ObservableObject
 {
     /// <summary>
     /// Starts the media runtime when needed, connects the broadcast engine and prepares the main scene.
+    /// A user-started connect (openDialogOnError) also shows a failure in a dialog.
     /// </summary>
-    private async Task EnsureRuntimeAndConnectAsync(bool autoApply, bool manageBusy = true)
+    private async Task EnsureRuntimeAndConnectAsync(bool autoApply, bool manageBusy = true, bool openDialogOnError = false)
     {
         if (_broadcast.IsConnected)
             return;
@@ -134,6 +135,9 @@ public partial class ShellViewModel : ObservableObject
                 catch
                 {
                 }
+
+                if (openDialogOnError)
+                    _ = RequestConfirmAsync(_localizer["Shell_BroadcastOffline"], ex.Message, "Đóng", "");
             }
         }
         finally
@@ -418,9 +422,9 @@ public partial class ShellViewModel : ObservableObject
         foreach (var part in _script.Parts.OrderBy(x => x.SortOrder))
             ScriptParts.Add(part);
 
-        // The Opening part is preferred, otherwise the first by sort order; with no parts this is
-        // null.
-        SelectedScriptPart = ScriptParts.FirstOrDefault(p => p.Kind == ScriptPartKind.Opening)
+        // The first content part (the opening one) is preferred, otherwise the first by sort order;
+        // with no parts this is null.
+        SelectedScriptPart = ScriptParts.FirstOrDefault(p => p.Kind == ScriptPartKind.Content)
                              ?? ScriptParts.FirstOrDefault();
     }
 

@@ -605,7 +605,7 @@ public partial class ShellViewModel
 
         // Clip trả lời dùng khi không có trợ lý, hoặc khi câu đủ ngắn.
         var insertOk = insert && (!useAssistant || text.Length <= AnswerClipMaxChars + 10);
-        if (insertOk && await QueueAnswerSequenceAsync(text, productName, productId).ConfigureAwait(true))
+        if (insertOk && await TryQueueAnswerClipAsync(productName, productId, text).ConfigureAwait(true))
         {
             _lastReplyAssistant = false;
             return true;
@@ -659,7 +659,7 @@ public partial class ShellViewModel
     // Cắt lời thoại về các câu ĐẦU, tối đa maxChars (câu hoàn chỉnh, không cắt giữa câu).
     private static string FirstSentences(string text, int maxChars)
     {
-        var parts = VoiceLineSplitter.Split(text, maxSentencesPerLine: 1, maxCharsPerLine: 240);
+        var parts = VoiceLineSplitter.Split(text, minChars: 1, maxChars: 240);
         var acc = "";
         foreach (var part in parts)
         {

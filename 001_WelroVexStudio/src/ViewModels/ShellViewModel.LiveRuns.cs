@@ -59,10 +59,10 @@ public partial class ShellViewModel
         // Samples with zero viewers are skipped, so a platform that gives no viewer counts draws
         // no line instead of a flat line at zero.
         RunChartLines = d.Metrics.Any(m => m.Viewers > 0)
-            ? [new ChartLine(d.Metrics.Where(m => m.Viewers > 0).Select(m => new ChartPoint(m.T, m.Viewers)).ToList(),
+            ? [new ChartLine(d.Metrics.Where(m => m.Viewers > 0).Select(m => new ChartPoint(m.T, m.Viewers!.Value)).ToList(),
                 "Brush.Accent", "Người xem")]
             : Array.Empty<ChartLine>();
-        RunChartBars = d.Metrics.Where(m => m.Comments > 0).Select(m => new ChartPoint(m.T, m.Comments)).ToList();
+        RunChartBars = d.Metrics.Where(m => m.CommentsPerMin > 0).Select(m => new ChartPoint(m.T, m.CommentsPerMin!.Value)).ToList();
 
         var markers = new List<ChartMarker>();
         string? lastPos = null;
@@ -319,7 +319,7 @@ public partial class ShellViewModel
         }
         try
         {
-            await _liveRunApi.OrdersAsync(BackendUrl, token, storeId, _runDetail.Run.Id, count, gmv);
+            await _liveRunApi.SetManualOrdersAsync(BackendUrl, token, storeId, _runDetail.Run.Id, count, gmv);
             RunDetailStatus = "Đã lưu số đơn hàng.";
             await LoadRunDetailAsync(_runDetail.Run.Id);
             // Set again after the reload, so this message stays whatever the reload left in

@@ -74,6 +74,11 @@ public interface IYoutubeLiveChatController
     string StatusText { get; }
     bool IsAuthorized { get; }
     /// <summary>
+    /// True while an attach loop runs that a new StartAttachAsync would leave alone: it is waiting
+    /// for a broadcast, or its chat poll is still reading.
+    /// </summary>
+    bool IsAttachActive { get; }
+    /// <summary>
     /// The event type is nullable. It is null while nothing is subscribed, so raising it needs a
     /// null check.
     /// </summary>

@@ -78,6 +78,20 @@ public sealed class YoutubeLiveChatController : IYoutubeLiveChatController
 
     public bool IsAuthorized => _authStore.HasRefreshToken || _authStore.TryLoadTokens() is not null;
 
+    public bool IsAttachActive
+    {
+        get
+        {
+            lock (_gate)
+            {
+                // The same test StartAttachAsync makes before it keeps a running loop.
+                return _attachCts is { IsCancellationRequested: false }
+                       && (_state == YoutubeChatAttachState.WaitingForBroadcast
+                           || (_state == YoutubeChatAttachState.PollingIngest && _ingest.IsPolling));
+            }
+        }
+    }
+
     public event Action? StateChanged;
 
     public YoutubeLiveChatIngestSource IngestSource => _ingest;
