@@ -105,4 +105,53 @@ public sealed class LiveRunApiClientTests
         Assert.Equal(message, ex.Message);
         Assert.Equal((HttpStatusCode)status, ex.StatusCode);
     }
+    private static object RunInfo(Guid id, long? orders, decimal? gmv) => new
+    {
+        id, sessionId = "s-1", sessionTitle = "Phiên", campaignId = (Guid?)null, campaignName = (string?)null,
+        platform = "shopee", startedUtc = DateTimeOffset.UtcNow.AddHours(-1), endedUtc = DateTimeOffset.UtcNow,
+        durationSeconds = 3600L, summary = new { comments = 3 }, orderSource = "manual", orders, gmv,
+        currency = "VND", rating = (int?)null, note = (string?)null, eventsPurged = false, updatedUtc = DateTimeOffset.UtcNow,
+    };
+
+    [Fact]
+    public async Task ManualOrders_BlankCountIsSentAsNull()
+    {
+        using var server = new FakeHttpServer();
+        var runId = Guid.NewGuid();
+        server.On("POST", Root + $"/runs/{runId}/orders/manual", req => FakeResponse.Json(RunInfo(runId, null, 18500000m)));
+
+        // The form's order field was left blank; only the revenue was typed.
+        var run = await _api.SetManualOrdersAsync(server.BaseUrl, FakeBackend.Token, Ws, runId, null, 18500000m);
+
+        var body = Assert.Single(server.Requests).Json;
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, body.GetProperty("orders").ValueKind);
+        Assert.Equal(18500000m, body.GetProperty("gmv").GetDecimal());
+        Assert.Null(run.Orders);
+        Assert.Equal(18500000m, run.Gmv);
+    }
+
+    [Theory]
+    [InlineData(false, "commit=false")]
+    [InlineData(true, "commit=true")]
+    public async Task OrderFile_PreviewsUnlessApplied(bool apply, string query)
+    {
+        using var server = new FakeHttpServer();
+        var runId = Guid.NewGuid();
+        server.On("POST", Root + $"/runs/{runId}/orders/file", FakeResponse.Json(new
+        {
+            orders = 12, quantity = 15, gmv = 2400000m, rows = 20, inWindow = 12, outOfWindow = 8, unmatched = 1,
+            hasTimeColumn = true, products = Array.Empty<object>(), unmatchedNames = new[] { "Áo lạ" }, warnings = Array.Empty<string>(),
+        }));
+        var file = Path.Combine(AppTestEnvironment.Root, "orders-" + Guid.NewGuid().ToString("N")[..6] + ".csv");
+        await File.WriteAllTextAsync(file, "order_id,created_at\n1,2026-05-12 13:50\n");
+
+        var preview = apply
+            ? await _api.ImportOrdersAsync(server.BaseUrl, FakeBackend.Token, Ws, runId, file, apply: true)
+            : await _api.ImportOrdersAsync(server.BaseUrl, FakeBackend.Token, Ws, runId, file);
+
+        Assert.Equal(query, Assert.Single(server.Requests).Query);
+        Assert.Contains("order_id,created_at", server.Requests.Single().Body);
+        Assert.Equal((12L, 12), (preview.Orders, preview.InWindow));
+        Assert.Equal(new[] { "Áo lạ" }, preview.UnmatchedNames);
+    }
 }

@@ -41,11 +41,14 @@ public sealed class YoutubeLiveChatControllerTests
         await Wait.Until(() => { lock (comments) return comments.Count == 1; });
 
         Assert.Equal(YoutubeChatAttachState.PollingIngest, controller.State);
+        // A retry finds the loop still reading and leaves it alone.
+        Assert.True(controller.IsAttachActive);
         Assert.Equal(("An", "giá bao nhiêu"), (comments[0].Author, comments[0].Message));
         Assert.Contains(youtube.Urls, u => u.Contains("liveChatId=chat1"));
 
         await controller.StopAttachAsync().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(YoutubeChatAttachState.Detached, controller.State);
+        Assert.False(controller.IsAttachActive);
     }
 
     [Fact]
@@ -59,6 +62,8 @@ public sealed class YoutubeLiveChatControllerTests
         await Wait.Until(() => controller.State == YoutubeChatAttachState.AuthRequired);
 
         Assert.Contains("liên kết lại", controller.StatusText);
+        // The loop has ended, so a retry may start a new one.
+        Assert.False(controller.IsAttachActive);
         Assert.Empty(youtube.Urls);
     }
 }
