@@ -309,11 +309,11 @@ public partial class ShellViewModel : ObservableObject
             var legendLabel = localStart.ToString("dd/MM HH:mm") + " · " + run.SessionTitle;
             CompareLegend.Add(new ChartLegendVm(legendLabel, brushHex));
 
-            // Only samples that have a viewer count become points, and the x axis is minutes, so
-            // an offset of 90 s plots at 1.5. A run with no samples gets no chart line but still
-            // keeps its legend entry.
+            // Only samples that have a viewer count become points, and the x axis is seconds from
+            // the start, the unit of CompareChartDuration below. A run with no samples gets no
+            // chart line but still keeps its legend entry.
             var points = detail.Metrics.Where(m => m.Viewers is not null)
-                .Select(m => new ChartPoint(m.T / 60d, (double)m.Viewers!.Value))
+                .Select(m => new ChartPoint(m.T, (double)m.Viewers!.Value))
                 .ToList();
             if (points.Count > 0)
                 lines.Add(new ChartLine(points, brushHex, localStart.ToString("dd/MM HH:mm")));
