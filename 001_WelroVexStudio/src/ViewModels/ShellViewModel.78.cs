@@ -44,13 +44,13 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty] private int filterCropRight = 0;
     [ObservableProperty] private int filterCropBottom = 0;
     /// <summary>
-    /// LutOptions must be static and hold at least one entry, because this initializer runs before
+    /// LutChoices must be static and hold at least one entry, because this initializer runs before
     /// the constructor and indexes it. The first option is the default LUT.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLutCustom))]
     [NotifyPropertyChangedFor(nameof(HasLut))]
-    private SettingsOption selectedLut = LutOptions[0];
+    private SettingsOption selectedLut = LutChoices[0];
 
     [ObservableProperty] private bool isSessionsListView;
     [ObservableProperty] private bool isScriptsListView;

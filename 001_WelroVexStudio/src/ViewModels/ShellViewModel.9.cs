@@ -912,7 +912,7 @@ public partial class ShellViewModel : ObservableObject
     private void SyncLiveChatChrome()
     {
         ShowLiveChatConnectButton = IsStreaming
-            && _activeStreamPlatform == StreamPlatform.YouTube
+            && _activeStreamPlatform == StreamPlatform.Youtube
             && !_liveChatConnectRequested
             && !IsLiveChatConnecting
             && !IsFacebookChatActive
@@ -940,7 +940,7 @@ public partial class ShellViewModel : ObservableObject
         // Idle-only title; hidden once Live so the badge does not stack.
         ShowPreviewIdleTitle = !IsStreaming;
         ShowLiveOnAir = IsStreaming;
-        ShowLiveBrandYoutube = IsStreaming && _activeStreamPlatform == StreamPlatform.YouTube;
+        ShowLiveBrandYoutube = IsStreaming && _activeStreamPlatform == StreamPlatform.Youtube;
         ShowLiveBrandTikTok = IsStreaming && _activeStreamPlatform == StreamPlatform.TikTok;
         ShowLiveBrandShopee = IsStreaming && _activeStreamPlatform == StreamPlatform.Shopee;
         ShowLiveBrandFacebook = IsStreaming && _activeStreamPlatform == StreamPlatform.Facebook;

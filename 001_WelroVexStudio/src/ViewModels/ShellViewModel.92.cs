@@ -80,6 +80,10 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
+    /// <summary>The product's copy in the script's product language, or its base copy when none is set.</summary>
+    private static ApiWorkspaceProduct WithEffectiveProductLanguage(ApiWorkspaceProduct product, string? language) =>
+        string.IsNullOrWhiteSpace(language) ? product : product.Localized(language);
+
     private async Task RefreshSessionLiveScriptAsync(Guid scriptId, int gen)
     {
         // Reuse the cached script when the id matches, to skip a network fetch.
@@ -123,9 +127,16 @@ public partial class ShellViewModel : ObservableObject
         // case. The loop below repeats this filter.
         _sessionClips = script.Clips
             .Where(c => string.IsNullOrWhiteSpace(productLanguage) || string.Equals(productLanguage, ProductMessageLanguage.ForClipPath(c), StringComparison.OrdinalIgnoreCase))
-            .Select(c => new SessionClipInfo(
-                c.ProductId, c.Index, c.LocalPath, c.ClipPath, c.ProductName, c.AudioClipPath,
-                IsIdle: c.ProductId == null, IsSilent: false))
+            .Select(c =>
+            {
+                // As BuildSessionClips: only a clip whose file is on this machine gets a path.
+                var local = live.FirstOrDefault(x =>
+                    string.Equals(x.Item.CloudAssetId, c.AssetId, StringComparison.OrdinalIgnoreCase));
+                var path = local is not null && File.Exists(local.LocalPath) ? local.LocalPath : null;
+                return new SessionClipInfo(
+                    c.Id, c.AssetId ?? "", c.Title, c.Kind, c.ProductId, c.ProductName ?? "", c.Topics ?? [],
+                    path!, c.Transcript ?? "", c.Note ?? "", IsSilent: c.Silent);
+            })
             .ToList();
 
         IReadOnlyList<Guid> hidden = script.HiddenProductIds ?? Array.Empty<Guid>();

@@ -295,9 +295,6 @@ public partial class ShellViewModel
     /// <summary>Plays the Settings voice preview; made on first use and reused.</summary>
     private System.Windows.Media.MediaPlayer? _voicePreviewPlayer;
 
-    /// <summary>The backend answers with the newest release of the studio.</summary>
-    private string LatestReleaseUrl => (BackendUrl ?? "").TrimEnd('/') + "/api/v1/releases/latest";
-
     // ---- Analytics (SVM.32) ----
 
     /// <summary>Line colours of compared runs, in column order.</summary>

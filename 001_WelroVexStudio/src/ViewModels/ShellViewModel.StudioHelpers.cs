@@ -107,6 +107,17 @@ public partial class ShellViewModel
     private int _pendingInserts;
 
     /// <summary>
+    /// Reply dispatch of the comment script: the newest feed row gets its AI reply, as the seller's
+    /// "reply with AI" gives it.
+    /// </summary>
+    private Func<CancellationToken, Task> _chatTestDispatchInserts => _ =>
+    {
+        if (CommentRows.Count > 0)
+            ReplyWithAi(CommentRows[0]);
+        return Task.CompletedTask;
+    };
+
+    /// <summary>
     /// Feeds a comment into the same queue the chat pollers use, so it reaches the feed and the
     /// host's reply logic. Script comments (isReal false) are tagged with source "diag".
     /// </summary>
@@ -139,12 +150,6 @@ public partial class ShellViewModel
             => string.Join(", ", Groups.Where(g => g.Videos.Any(match))
                 .Select(g => g.IsUnassigned ? "Cả phiên" : g.Name));
     }
-}
-
-public sealed partial class CreateAvatarMediaItemVm
-{
-    /// <summary>Label of <see cref="ClipKind"/> from the studio's clip kind list ("Khác" when unknown).</summary>
-    public string ClipKindLabel => ShellViewModel.ClipKindLabelOf(ClipKind);
 }
 
 /// <summary>

@@ -335,6 +335,9 @@ namespace WelroVex.Studio.ViewModels
 
         private bool CanTestAllAiKeys() => !IsTestingAllAiKeys;
 
+        /// <summary>The AI live room window while it is open.</summary>
+        private AiStudioWindow? _aiStudioWindow;
+
         [RelayCommand]
         private void OpenAiLiveRoom()
         {

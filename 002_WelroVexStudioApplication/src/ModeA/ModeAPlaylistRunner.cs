@@ -70,6 +70,26 @@ public sealed class ModeAPlaylistRunner
     /// <summary>Fires when a PriorityQueue item is selected at handoff — tags Now Playing.</summary>
     public event Action<QueuedClip>? PriorityClipStarted;
 
+    private ModeASession? _session;
+    private volatile bool _advanceNow;
+    private volatile bool _advanceRecords = true;
+
+    /// <summary>Clips still to come in this pass after the one on air, queued priority clips included.</summary>
+    public int Remaining => IsRunning && _session is { } s
+        ? Math.Max(0, s.GetClips().Count - 1 - CurrentIndex) + (PriorityQueue?.Count ?? 0)
+        : 0;
+
+    /// <summary>
+    /// Plays the next clip (a queued priority clip first) now, cutting the one on air short. With
+    /// <paramref name="recordToHistory"/> false the cut clip does not count as played: the pass
+    /// resumes at it.
+    /// </summary>
+    public void InsertNext(bool recordToHistory = true)
+    {
+        _advanceRecords = recordToHistory;
+        _advanceNow = true;
+    }
+
     /// <summary>After a RESUME, return to base playlist and try this slot first.</summary>
     private int? ResumeIndexIn(IReadOnlyList<string> clips)
     {
@@ -94,6 +114,7 @@ public sealed class ModeAPlaylistRunner
         _preloadedPath = null;
         _onAirHostPath = null;
         _endedSinceUtc = null;
+        _advanceNow = false;
         // The seam is cleared on the engine only if one was set and the engine is still connected.
         if (_seamPath is not null)
         {
@@ -113,6 +134,7 @@ public sealed class ModeAPlaylistRunner
         // Stop cancels any earlier loop and resets all handoff state before the new run.
         Stop();
         _engine = engine;
+        _session = session;
 
         var clips = session.GetClips();
         // With no clips the loop never starts and IsRunning stays false.
@@ -430,7 +452,7 @@ public sealed class ModeAPlaylistRunner
 
                     Log($"GAPLESS fallback idx={CurrentIndex} preloaded={Path.GetFileName(_preloadedPath ?? "")}");
                 }
-                else if (!IsClipFinished(state, peakTimeMs))
+                else if (!_advanceNow && !IsClipFinished(state, peakTimeMs))
                 {
                     // Rate-limited: a stuck clip (MEDIA_STOPPED whose path never round-trips) would
                     // otherwise append ~5 lines/sec to playlist.log forever.
@@ -484,6 +506,12 @@ public sealed class ModeAPlaylistRunner
                     _resumePath = nextPick.ResumeIndex is { } ri && ri >= 0 && ri < clips.Count ? clips[ri] : null;
                     if (nextPick.Next < 0)
                         break;
+                    if (_advanceNow)
+                    {
+                        _advanceNow = false;
+                        if (!_advanceRecords)
+                            _resumePath = clips[CurrentIndex];
+                    }
                     var nextIndex = nextPick.Next;
                     if (nextPick.Priority is { } pri)
                     {
