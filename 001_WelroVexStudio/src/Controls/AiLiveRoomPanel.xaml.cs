@@ -22,6 +22,10 @@ public partial class AiLiveRoomPanel
     {
         // Clears the old VM's reader only if it is still this panel's, leaving any other reader in
         // place.
+        if (_vm is not null)
+        {
+            _vm.PropertyChanged -= OnVmPropertyChanged;
+        }
         if (_vm is not null && ReferenceEquals(_vm.PageReader, _browser))
         {
             _vm.PageReader = null; // ne jamais laisser un lecteur pendu à une VM qu'on quitte
@@ -30,6 +34,16 @@ public partial class AiLiveRoomPanel
         if (_vm is not null)
         {
             _vm.PageReader = _browser;
+            _vm.PropertyChanged += OnVmPropertyChanged;
+        }
+    }
+
+    /// <summary>"Open the page in the app" shows the product page in the in-app browser.</summary>
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(AiLiveRoomViewModel.IsBrowserOpen) && _vm is { IsBrowserOpen: true } vm)
+        {
+            _ = _browser.ShowForLoginAsync(vm.ProductUrl.Trim());
         }
     }
 
