@@ -19,7 +19,8 @@ public partial class ShellViewModel : ObservableObject
     private const int BounceDebounceMs = 150;
     private const int InsertVoiceMaxChars = 120;
     private const int LoopCrossfadeLengthMs = 80;
-    private readonly ProcessMetricsSampler _processMetrics;
+    // The media runtime (MediaRuntimeManifest.HostExe) is counted with the studio.
+    private readonly ProcessMetricsSampler _processMetrics = new("WelroVex.Broadcast");
     private CancellationTokenSource? _previewCts;
     private CancellationTokenSource? _metricsCts;
     private CancellationTokenSource? _streamHealthCts;

@@ -94,7 +94,8 @@ public partial class ShellViewModel
     }
 
     // ── Lọc phiên ở Trang chủ ──
-    public ObservableCollection<HomeAvatarFilterOption> HomeSessionFilterOptions { get; }
+    public ObservableCollection<HomeAvatarFilterOption> HomeSessionFilterOptions { get; } =
+        [HomeAvatarFilterOption.All, new("lived", "Đã live"), new("draft", "Nháp")];
 
     /// <summary>
     /// No selection is treated as "all".
@@ -109,7 +110,7 @@ public partial class ShellViewModel
     };
 
     // ── Lọc & sắp xếp Sản phẩm ──
-    public ObservableCollection<HomeAvatarFilterOption> ProductCategoryFilterOptions { get; }
+    public ObservableCollection<HomeAvatarFilterOption> ProductCategoryFilterOptions { get; } = [new(null!, "Mọi danh mục")];
 
     /// <summary>Dựng lại danh mục; nếu danh mục đang chọn không còn thì chọn về "Mọi danh mục",
     /// thay vì danh sách trống mà người dùng không hiểu vì sao lại trống.</summary>
@@ -138,7 +139,8 @@ public partial class ShellViewModel
     }
 
     // ── Lọc giọng ──
-    public ObservableCollection<HomeAvatarFilterOption> VoiceGenderFilterOptions { get; }
+    public ObservableCollection<HomeAvatarFilterOption> VoiceGenderFilterOptions { get; } =
+        [HomeAvatarFilterOption.All, new("Nữ", "Nữ"), new("Nam", "Nam")];
 
     // ── Tạo AI từ giọng trên Kho ──
     [RelayCommand]
@@ -157,7 +159,7 @@ public partial class ShellViewModel
     }
 
     // ── Lộ trình thiết lập (màn "Bắt đầu" của trang chủ) ──
-    public ObservableCollection<HomeOnboardingStepVm> HomeSteps { get; }
+    public ObservableCollection<HomeOnboardingStepVm> HomeSteps { get; } = new();
 
     private void RefreshHomeSteps()
     {
@@ -321,8 +323,8 @@ public partial class ShellViewModel
     }
 
     // ── Giọng nói explore ──
-    public ObservableCollection<HomeVoiceGroupVm> ExploreVoiceGroups { get; }
-    public ObservableCollection<HomeVoiceSampleVm> ExploreVoices { get; }
+    public ObservableCollection<HomeVoiceGroupVm> ExploreVoiceGroups { get; } = new();
+    public ObservableCollection<HomeVoiceSampleVm> ExploreVoices { get; } = new();
     public bool IsVoiceSearching => !string.IsNullOrWhiteSpace(VoiceSearchText);
     public bool VoiceGenderIsAll => VoiceGenderFilter == "all";
     public bool VoiceGenderIsFemale => VoiceGenderFilter == "Nữ";
@@ -389,7 +391,7 @@ public partial class ShellViewModel
         NotifyHomeSkeletons();
     }
 
-    public ObservableCollection<HostSuggestionVm> HostSuggestions { get; }
+    public ObservableCollection<HostSuggestionVm> HostSuggestions { get; } = new();
     public bool HasHostSuggestions => HostSuggestions.Count > 0;
     public bool HasHostActivity => !string.IsNullOrWhiteSpace(HostActivity);
     public bool HasHostFeed => HasHostActivity || HasHostSuggestions;

@@ -14,8 +14,8 @@ public partial class ShellViewModel : ObservableObject
     private readonly HashSet<Guid> _pausedProducts = new();
     private bool _productOrderQuiet;
 
-    private List<QuickSessionProductVm> _quickSessionProductSource;
-    private readonly HashSet<Guid> _quickSessionSelectedProducts;
+    private List<QuickSessionProductVm> _quickSessionProductSource = new();
+    private readonly HashSet<Guid> _quickSessionSelectedProducts = new();
 
     private bool _productEditorForQuickSession;
     private bool _createAvatarForQuickSession;

@@ -507,6 +507,6 @@ public partial class ShellViewModel : ObservableObject
             item.ApplyBinding(bindings.FirstOrDefault(b => string.Equals(b.ClipId, item.ClipId, StringComparison.Ordinal)));
     }
 
-    public ObservableCollection<SessionProductVm> SessionProducts { get; }
+    public ObservableCollection<SessionProductVm> SessionProducts { get; } = new();
     public bool SessionProductsEmpty => SessionProducts.Count == 0;
 }

@@ -42,8 +42,8 @@ public partial class ShellViewModel : ObservableObject
     private const string TemplateEditorEmail = "editor@studio-vendor.example";
 
     // Quyền/vai trò của người dùng đăng nhập — dùng để xét quyền sửa avatar catalog.
-    private readonly List<string> _authPermissions;
-    private readonly List<string> _authRoles;
+    private readonly List<string> _authPermissions = new();
+    private readonly List<string> _authRoles = new();
 
     // Lần chuyển clip gần nhất theo sản phẩm — chống chuyển dồn dập (HostProductClipCooldown).
     private readonly Dictionary<Guid, DateTime> _hostProductCooldown = [];

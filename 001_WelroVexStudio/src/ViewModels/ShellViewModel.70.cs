@@ -61,7 +61,7 @@ public partial class ShellViewModel : ObservableObject
     private bool _layerSetupShowVolume;
     [ObservableProperty]
     
-    private string _librarySearchText;
+    private string _librarySearchText = "";
     [ObservableProperty]
     
     private string _libraryAvatarMode;

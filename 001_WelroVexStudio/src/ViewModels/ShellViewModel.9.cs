@@ -867,12 +867,12 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>Row cells of the comment feed. Summary / Copy stay on
     /// <see cref="CommentItemVm"/>.</summary>
-    public ObservableCollection<CommentFeedRowVm> CommentRows { get; }
+    public ObservableCollection<CommentFeedRowVm> CommentRows { get; } = new();
 
     /// <summary>Scrolls the comments ItemsControl to the top (newest on top).</summary>
     public Action? RequestScrollCommentFeedToTop { get; set; }
 
-    public ObservableCollection<string> PlaylistItems { get; }
+    public ObservableCollection<string> PlaylistItems { get; } = new();
 
     public void Initialize()
     {
