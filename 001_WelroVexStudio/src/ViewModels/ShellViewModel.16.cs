@@ -440,7 +440,11 @@ public partial class ShellViewModel : ObservableObject
 
     // --- Text fit mode + box align ---
 
-    public IReadOnlyList<LayerOption> TextFitModeOptions { get; }
+    public IReadOnlyList<LayerOption> TextFitModeOptions { get; } = new LayerOption[]
+    {
+        new(ReplyInCommentLanguage, "Tự động"),
+        new(FitModeBox, "Khung cố định"),
+    };
     public bool DecorTextFitIsAuto => DecorTextFitMode != FitModeBox;
     public bool DecorTextFitIsBox => DecorTextFitMode == FitModeBox;
     public bool DecorTextVAlignEnabled => DecorTextFitIsBox;

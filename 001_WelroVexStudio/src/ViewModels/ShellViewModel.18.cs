@@ -135,7 +135,7 @@ public partial class ShellViewModel : ObservableObject
                 count == 0 ? "Chưa có" : DynamicImageIsSample ? $"1 / {count} ảnh" : $"{count} ảnh");
         }).ToList();
 
-    public IReadOnlyList<int> DynamicImageSecondsOptions { get; }
+    public IReadOnlyList<int> DynamicImageSecondsOptions { get; } = new[] { 3, 4, 5, 6, 8, 10, 15, 20, 30 };
 
     [RelayCommand]
     void SetDynamicImageSource(string source)

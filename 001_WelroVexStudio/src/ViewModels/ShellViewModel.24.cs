@@ -268,7 +268,7 @@ namespace WelroVex.Studio.ViewModels
 
         public bool ShowTemplateAvatarsSection => ShowAvatarsPage && (IsExploreAvatarLoading || VisibleExploreAvatars.Count > 0);
 
-        public IReadOnlyList<int> ExploreAvatarSkeletonSlots { get; }
+        public IReadOnlyList<int> ExploreAvatarSkeletonSlots { get; } = Enumerable.Range(0, 8).ToArray();
 
         /// <summary>
         /// These are computed properties with no backing field, so they must be raised by hand
@@ -671,8 +671,8 @@ namespace WelroVex.Studio.ViewModels
         public int ExploreVoiceCount => ExploreVoices.Count;
         public string VoicesHeader => $"Giọng AI ({ExploreVoices.Count})";
 
-        public IReadOnlyList<int> SkeletonSlots3 { get; }
-        public IReadOnlyList<int> SkeletonSlots8 { get; }
+        public IReadOnlyList<int> SkeletonSlots3 { get; } = Enumerable.Range(0, 3).ToArray();
+        public IReadOnlyList<int> SkeletonSlots8 { get; } = Enumerable.Range(0, 8).ToArray();
 
         public bool ShowSessionsSkeleton => IsHomeDataLoading && LibrarySessions.Count == 0;
         public bool ShowScriptsSkeleton => IsLibraryScriptsLoading && LibraryLiveScripts.Count == 0;

@@ -576,7 +576,7 @@ public partial class ShellViewModel : ObservableObject
 
     // ---- Thống kê phiên ----
 
-    public ObservableCollection<HostStatRowVm> HostStatsTop { get; }
+    public ObservableCollection<HostStatRowVm> HostStatsTop { get; } = new();
 
     public bool HasHostStats => !_hostStats.IsEmpty;
 
@@ -651,7 +651,14 @@ public partial class ShellViewModel : ObservableObject
 
     private List<LayerAnimationDocument> LayerAnims => _sceneLayout.LayerAnimations ??= new List<LayerAnimationDocument>();
 
-    public IReadOnlyList<LayerOption> LayerAnimEnterOptions { get; }
+    public IReadOnlyList<LayerOption> LayerAnimEnterOptions { get; } = new LayerOption[]
+    {
+        new(LayerAnimations.None, "Không"),
+        new(LayerAnimations.EnterFade, "Hiện dần"),
+        new(LayerAnimations.EnterSlide, "Trượt vào"),
+        new(LayerAnimations.EnterPop, "Bật ra"),
+        new(LayerAnimations.EnterZoom, "Phóng to"),
+    };
 
     public IReadOnlyList<LayerOption> LayerAnimLoopOptions
     {

@@ -661,9 +661,27 @@ public partial class ShellViewModel : ObservableObject
 
     // ── Màu lớp ───────────────────────────────────────────────────────────
 
-    public IReadOnlyList<LayerColorChipVm> LayerColorPresets { get; }
+    public IReadOnlyList<LayerColorChipVm> LayerColorPresets { get; } = new LayerColorChipVm[]
+    {
+        new("none", "Gốc"),
+        new("bw", "Đen trắng"),
+        new("sepia", "Cổ điển"),
+        new("warm", "Ấm"),
+        new("cool", "Lạnh"),
+        new("vivid", "Rực rỡ"),
+        new("soft", "Dịu"),
+        new("dark", "Tối"),
+        new("pink", "Hồng"),
+    };
 
-    public IReadOnlyList<LayerColorChipVm> LayerTintSwatches { get; }
+    public IReadOnlyList<LayerColorChipVm> LayerTintSwatches { get; } = new LayerColorChipVm[]
+    {
+        new("", "Không phủ màu"),
+        new("#E0B080", "Nâu cổ điển", "#E0B080"),
+        new("#FFD9B0", "Cam ấm", "#FFD9B0"),
+        new("#C4DAFF", "Xanh lạnh", "#C4DAFF"),
+        new("#FFC2D8", "Hồng", "#FFC2D8"),
+    };
 
     public bool LayerColorHasTint => !string.IsNullOrEmpty(LayerColorTint);
 

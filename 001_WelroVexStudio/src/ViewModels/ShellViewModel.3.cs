@@ -18,7 +18,7 @@ public partial class ShellViewModel : ObservableObject
 
     public bool ShowAvatarProductRows => !IsAvatarScriptView;
     public bool ShowAvatarScriptButton => !IsLipsyncAvatar;
-    public ObservableCollection<AvatarScriptProductVm> AvatarScriptProducts { get; }
+    public ObservableCollection<AvatarScriptProductVm> AvatarScriptProducts { get; } = new();
     public bool HasAvatarScriptProducts => AvatarScriptProducts.Count > 0;
 
     private bool _createAvatarIsCatalog;

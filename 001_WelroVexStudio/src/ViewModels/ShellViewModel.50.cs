@@ -181,13 +181,13 @@ public partial class ShellViewModel : ObservableObject
         return IsAuthenticated && token.Length > 0 && !string.IsNullOrWhiteSpace(BackendUrl);
     }
 
-    public IReadOnlyList<string> ThemeOptions { get; }
+    public IReadOnlyList<string> ThemeOptions { get; } = Enum.GetNames<AppTheme>();
 
-    public IReadOnlyList<string> PreviewZoomOptions { get; }
+    public IReadOnlyList<string> PreviewZoomOptions { get; } = new[] { "50", "75", "100", "125", "150", "175", "200" };
 
-    public IReadOnlyList<string> BitratePresetOptions { get; }
+    public IReadOnlyList<string> BitratePresetOptions { get; } = new[] { "2500", "4000", "6000" };
 
-    public IReadOnlyList<string> StreamServiceOptions { get; }
+    public IReadOnlyList<string> StreamServiceOptions { get; } = StreamServiceProfile.All.Select(p => p.DisplayName).ToArray();
 
     public string CanvasResolutionText
     {

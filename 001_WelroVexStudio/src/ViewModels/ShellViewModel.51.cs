@@ -134,7 +134,7 @@ public partial class ShellViewModel : ObservableObject
         finally { IsLocalTtsChecking = false; }
     }
 
-    public ObservableCollection<AudioCaptureDevice> MicDevices { get; }
+    public ObservableCollection<AudioCaptureDevice> MicDevices { get; } = new();
 
     internal string MicDeviceId => _studioPrefs.MicDeviceId;
 

@@ -16,7 +16,7 @@ public partial class ShellViewModel : ObservableObject
 {
     #region T13.12+T13.33 — Canvas orientation
 
-    public IReadOnlyList<string> CanvasOrientationOptions { get; }
+    public IReadOnlyList<string> CanvasOrientationOptions { get; } = new[] { "16:9", "9:16" };
 
     /// <summary>True when the canvas is not the 16:9 label.</summary>
     public bool IsPortraitCanvas
@@ -861,9 +861,9 @@ public partial class ShellViewModel : ObservableObject
         ? "Tự nhận màu nền theo từng video"
         : ChromaColor;
 
-    public ObservableCollection<ScriptPart> ScriptParts { get; }
+    public ObservableCollection<ScriptPart> ScriptParts { get; } = new();
 
-    public ObservableCollection<CommentItemVm> CommentFeed { get; }
+    public ObservableCollection<CommentItemVm> CommentFeed { get; } = new();
 
     /// <summary>Row cells of the comment feed. Summary / Copy stay on
     /// <see cref="CommentItemVm"/>.</summary>

@@ -367,7 +367,7 @@ public partial class ShellViewModel
         return groups;
     }
 
-    public ObservableCollection<ClipProductOption> AvatarVideoProductOptions { get; }
+    public ObservableCollection<ClipProductOption> AvatarVideoProductOptions { get; } = new();
 
     public bool ShowAvatarProductDetail => SelectedAvatarVideo is null && SelectedAvatarScriptLine is null && AvatarProductDetail is not null;
     public bool ShowAvatarVideoDetail => SelectedAvatarVideo is not null;

@@ -49,9 +49,24 @@ public partial class ShellViewModel : ObservableObject
     public bool LayerTextMotionIsMarquee => LayerTextMotion == "marquee";
     public bool LayerTextColorIsGradient => LayerTextColorFx == "gradient";
 
-    public IReadOnlyList<LayerOption> LayerTextMotionOptions { get; }
-    public IReadOnlyList<LayerOption> LayerTextMotionDirOptions { get; }
-    public IReadOnlyList<LayerOption> LayerTextColorOptions { get; }
+    public IReadOnlyList<LayerOption> LayerTextMotionOptions { get; } = new LayerOption[]
+    {
+        new(LayerAnimations.None, "Không"),
+        new(LayerAnimations.TextMarquee, "Chữ chạy"),
+        new(LayerAnimations.TextReveal, "Hiện từng chữ"),
+    };
+    public IReadOnlyList<LayerOption> LayerTextMotionDirOptions { get; } = new LayerOption[]
+    {
+        new("left", "Sang trái"),
+        new("right", "Sang phải"),
+    };
+    public IReadOnlyList<LayerOption> LayerTextColorOptions { get; } = new LayerOption[]
+    {
+        new(LayerAnimations.None, "Không"),
+        new(LayerAnimations.TextHue, "Đổi màu"),
+        new(LayerAnimations.TextGlow, "Phát sáng"),
+        new(LayerAnimations.TextGradient, "Chuyển sắc"),
+    };
 
     private void LoadTextMotionEditor(LayerAnimationDocument? doc, bool isText)
     {
@@ -472,8 +487,8 @@ public partial class ShellViewModel : ObservableObject
 
     // ===== Host giọng AI =====
 
-    public ObservableCollection<VoiceInsertVm> VoiceInserts { get; }
-    public ObservableCollection<ApiAiVoice> HostVoiceOptions { get; }
+    public ObservableCollection<VoiceInsertVm> VoiceInserts { get; } = new();
+    public ObservableCollection<ApiAiVoice> HostVoiceOptions { get; } = new();
 
     public string LipsyncFooterText
     {

@@ -604,13 +604,13 @@ public partial class ShellViewModel : ObservableObject
 
     public int[] TextOutlineSizeOptions { get; }
 
-    public ObservableCollection<OverlayListItemVm> TextItems { get; }
+    public ObservableCollection<OverlayListItemVm> TextItems { get; } = new();
 
-    public ObservableCollection<OverlayListItemVm> FrameItems { get; }
+    public ObservableCollection<OverlayListItemVm> FrameItems { get; } = new();
 
     public string[] TextFontOptions { get; }
 
-    public ObservableCollection<LayerOption> TextFontSizeOptions { get; }
+    public ObservableCollection<LayerOption> TextFontSizeOptions { get; } = BuildTextFontSizeOptions();
 
     private static ObservableCollection<LayerOption> BuildTextFontSizeOptions()
     {
@@ -652,9 +652,14 @@ public partial class ShellViewModel : ObservableObject
         TextFontSizeOptions.Insert(index, new LayerOption(code, code));
     }
 
-    public ObservableCollection<AlignOptionVm> TextAlignOptions { get; }
+    public ObservableCollection<AlignOptionVm> TextAlignOptions { get; } = new()
+    {
+        new AlignOptionVm("left", "Trái"),
+        new AlignOptionVm("center", "Giữa"),
+        new AlignOptionVm("right", "Phải"),
+    };
 
-    public ObservableCollection<ColorPresetVm> ColorTablePresets { get; }
+    public ObservableCollection<ColorPresetVm> ColorTablePresets { get; } = BuildColorTable();
 
     public ObservableCollection<ColorPresetVm> TextColorPresets => ColorTablePresets;
 
