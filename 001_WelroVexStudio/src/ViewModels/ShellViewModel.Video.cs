@@ -602,13 +602,15 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
-    public int[] TextOutlineSizeOptions { get; }
+    // 0..12, the range the scene layout clamps an outline to.
+    public int[] TextOutlineSizeOptions { get; } = Enumerable.Range(0, 13).ToArray();
 
     public ObservableCollection<OverlayListItemVm> TextItems { get; } = new();
 
     public ObservableCollection<OverlayListItemVm> FrameItems { get; } = new();
 
-    public string[] TextFontOptions { get; }
+    // The fonts the text layers name (the default and the headline font).
+    public string[] TextFontOptions { get; } = { "Segoe UI", "Segoe UI Black" };
 
     public ObservableCollection<LayerOption> TextFontSizeOptions { get; } = BuildTextFontSizeOptions();
 
