@@ -11,7 +11,7 @@ namespace WelroVex.Studio.ViewModels
 {
     public partial class ShellViewModel
     {
-        private SceneLayoutDocument _sceneLayout;
+        private SceneLayoutDocument _sceneLayout = new();
 
         private void RestoreLiveAvatarsFromLocalIndexIfMissing()
         {

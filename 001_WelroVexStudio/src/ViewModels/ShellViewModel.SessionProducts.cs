@@ -25,7 +25,7 @@ public partial class ShellViewModel
     public const string PlayOrderSequential = "sequential";
     private string _sessionPlayOrder = PlayOrderSequential;
     private bool _sessionVoiceReply;
-    private RemoteLiveScriptAiSettings? _sessionAi;
+    private RemoteLiveScriptAiSettings? _sessionAi = new(60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
     private string _sessionHostVoice = "";
     private volatile bool _voiceModeActive;
 
