@@ -26,7 +26,7 @@ public partial class ShellViewModel
     private bool _suppressTextNormRefresh;
 
     // Text and font size last sent to the host.
-    private string? _decorTextLastSent;
+    private string _decorTextLastSent = "";
     private int _decorTextLastSentSize;
 
     // Id of the text layer currently bound to the editor.
