@@ -28,7 +28,7 @@ public partial class ShellViewModel : ObservableObject
     private string _voiceSearchText;
 
     [ObservableProperty]
-    private string _voiceGenderFilter;
+    private string _voiceGenderFilter = "all";
 
     [ObservableProperty]
     private string _hostActivity;
