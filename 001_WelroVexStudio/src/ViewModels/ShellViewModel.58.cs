@@ -107,7 +107,7 @@ public partial class ShellViewModel : ObservableObject
     private bool _chromaEnabled;
 
     [ObservableProperty]
-    private string _chromaColor;
+    private string _chromaColor = Domain.ModeA.ChromaAutoKey.FallbackColor;
 
     [ObservableProperty]
     private double _chromaSimilarity;
