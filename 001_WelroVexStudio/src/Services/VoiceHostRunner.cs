@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using WelroVex.Studio.Application.Tts;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Voice;
 
@@ -13,13 +13,6 @@ public sealed class VoiceHostRunner
 {
     private const string SourceId = "voice_host";
     private const int IdlePollMs = 200;
-    private const int StatePollMs = 150;
-
-    /// <summary>A line that has not started playing by then is taken as done.</summary>
-    private const int StartTimeoutMs = 5000;
-
-    /// <summary>Upper bound for one line when the engine reports no duration.</summary>
-    private const int LineTimeoutMs = 120_000;
 
     private readonly IBroadcastEngine _engine;
     private readonly Func<VoiceLine, CancellationToken, Task<string>> _synthesize;
@@ -194,7 +187,7 @@ public sealed class VoiceHostRunner
 
             speaking = true;
             try { SpeakingChanged?.Invoke(true); } catch { }
-            await WaitForEndAsync(ct).ConfigureAwait(false);
+            await ModeBScriptRunner.WaitForLineEndAsync(_engine, SourceId, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -213,31 +206,6 @@ public sealed class VoiceHostRunner
             {
                 try { SpeakingChanged?.Invoke(false); } catch { }
             }
-        }
-    }
-
-    private async Task WaitForEndAsync(CancellationToken ct)
-    {
-        var clock = Stopwatch.StartNew();
-        var started = false;
-        while (true)
-        {
-            await Task.Delay(StatePollMs, ct).ConfigureAwait(false);
-            if (!_engine.IsConnected)
-                return;
-
-            var state = await _engine.GetMediaStateAsync(SourceId, ct).ConfigureAwait(false);
-            // No state means the source is gone, so nothing plays any more.
-            if (state is null || state.Ended)
-                return;
-            if (state.Playing)
-                started = true;
-            else if (started || clock.ElapsedMilliseconds >= StartTimeoutMs)
-                return;
-
-            var limit = state.DurationMs > 0 ? state.DurationMs + StartTimeoutMs : LineTimeoutMs;
-            if (clock.ElapsedMilliseconds >= limit)
-                return;
         }
     }
 }

@@ -102,7 +102,7 @@ public sealed class ModeBScriptRunner
                         if (!_engine.IsConnected)
                             return;
                         await _tts.SpeakAsync(line, voice, cancellationToken).ConfigureAwait(false);
-                        await WaitForLineEndAsync(cancellationToken).ConfigureAwait(false);
+                        await WaitForLineEndAsync(_engine, TtsBroadcastService.SourceId, cancellationToken).ConfigureAwait(false);
                     }
                 }
             }
@@ -118,17 +118,21 @@ public sealed class ModeBScriptRunner
         }
     }
 
-    private async Task WaitForLineEndAsync(CancellationToken cancellationToken)
+    /// <summary>
+    /// Waits until the audio source <paramref name="sourceId"/> has played its line to the end (or is
+    /// gone, never started, or ran past its duration), polling the engine. Also used by the voice host.
+    /// </summary>
+    public static async Task WaitForLineEndAsync(IBroadcastEngine engine, string sourceId, CancellationToken cancellationToken)
     {
         var clock = Stopwatch.StartNew();
         var started = false;
         while (true)
         {
             await Task.Delay(PollMs, cancellationToken).ConfigureAwait(false);
-            if (!_engine.IsConnected)
+            if (!engine.IsConnected)
                 return;
 
-            var state = await _engine.GetMediaStateAsync(TtsBroadcastService.SourceId, cancellationToken).ConfigureAwait(false);
+            var state = await engine.GetMediaStateAsync(sourceId, cancellationToken).ConfigureAwait(false);
             // No state means the source is gone, so nothing is playing any more.
             if (state is null || state.Ended)
                 return;
