@@ -3,109 +3,35 @@ using WelroVex.Studio.Domain.Comments;
 namespace WelroVex.Studio.Services;
 
 /// <summary>
-/// Reads the comments of a running Facebook live video through the backend (the page token stays
-/// in the cloud) and hands each new one on as a <see cref="LiveComment"/>. Comments are paged by
-/// the backend's "after" cursor; the poller keeps the cursor between polls, so each comment
-/// arrives once. Events are raised on the poller's thread.
+/// Reads the comments of a running Facebook live video through the backend. Comments are paged by
+/// the backend's "after" cursor, which the poller keeps between polls.
 /// </summary>
-public sealed class FacebookLiveCommentPoller
+public sealed class FacebookLiveCommentPoller : BackendCommentPoller
 {
-    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(3);
-    private static readonly TimeSpan MaxBackoff = TimeSpan.FromSeconds(15);
-
-    private readonly IWelroVexApiClient _api;
-    private readonly string _baseUrl;
-    private readonly string _accessToken;
-    private readonly Guid _workspaceId;
-    private readonly Guid _liveId;
-    private CancellationTokenSource? _cts;
     private string? _after;
 
     public FacebookLiveCommentPoller(IWelroVexApiClient api, string baseUrl, string accessToken, Guid workspaceId, Guid liveId)
+        : base(api, baseUrl, accessToken, workspaceId, liveId, "Facebook")
     {
-        _api = api;
-        _baseUrl = baseUrl;
-        _accessToken = accessToken;
-        _workspaceId = workspaceId;
-        _liveId = liveId;
     }
 
-    public event Action<LiveComment>? CommentReceived;
-
-    /// <summary>Status text for the comment card: an error while reading, "" once reading works again.</summary>
-    public event Action<string>? StatusChanged;
-
-    public void Start()
+    protected override async Task<IReadOnlyList<LiveComment>> ReadNextAsync(CancellationToken ct)
     {
-        if (_cts is not null)
-            return;
-        _cts = new CancellationTokenSource();
-        var token = _cts.Token;
-        _ = Task.Run(() => PollAsync(token), token);
-    }
-
-    public void Stop()
-    {
-        try { _cts?.Cancel(); } catch { }
-        try { _cts?.Dispose(); } catch { }
-        _cts = null;
-    }
-
-    private async Task PollAsync(CancellationToken ct)
-    {
-        var failing = false;
-        var delay = PollInterval;
-        while (!ct.IsCancellationRequested)
-        {
-            try
-            {
-                var page = await _api.FacebookGetCommentsAsync(_baseUrl, _accessToken, _workspaceId, _liveId, _after, ct)
-                    .ConfigureAwait(false);
-                if (ct.IsCancellationRequested)
-                    return;
-                foreach (var c in page.Items)
-                {
-                    if (string.IsNullOrWhiteSpace(c.Message))
-                        continue;
-                    var comment = new LiveComment(
-                        c.Id,
-                        string.IsNullOrWhiteSpace(c.AuthorName) ? "Facebook" : c.AuthorName,
-                        c.Message,
-                        Source: "facebook",
-                        ReceivedAt: DateTimeOffset.UtcNow,
-                        AuthorId: c.AuthorId,
-                        PublishedAt: c.CreatedTime);
-                    try { CommentReceived?.Invoke(comment); } catch { }
-                }
-
-                // A blank cursor means no newer page yet; the last one is kept.
-                if (!string.IsNullOrWhiteSpace(page.After))
-                    _after = page.After;
-                if (failing)
-                {
-                    failing = false;
-                    try { StatusChanged?.Invoke(""); } catch { }
-                }
-                delay = PollInterval;
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                // Errors are reported once per failing streak and retried with a growing pause,
-                // up to MaxBackoff.
-                if (!failing)
-                {
-                    failing = true;
-                    try { StatusChanged?.Invoke("Chưa đọc được bình luận Facebook: " + ex.Message); } catch { }
-                }
-                delay = TimeSpan.FromTicks(Math.Min(MaxBackoff.Ticks, delay.Ticks * 2));
-            }
-
-            try { await Task.Delay(delay, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { return; }
-        }
+        var page = await Api.FacebookGetCommentsAsync(BaseUrl, AccessToken, WorkspaceId, LiveId, _after, ct)
+            .ConfigureAwait(false);
+        // A blank cursor means no newer page yet; the last one is kept.
+        if (!string.IsNullOrWhiteSpace(page.After))
+            _after = page.After;
+        return page.Items
+            .Where(c => !string.IsNullOrWhiteSpace(c.Message))
+            .Select(c => new LiveComment(
+                c.Id,
+                string.IsNullOrWhiteSpace(c.AuthorName) ? "Facebook" : c.AuthorName,
+                c.Message,
+                Source: "facebook",
+                ReceivedAt: DateTimeOffset.UtcNow,
+                AuthorId: c.AuthorId,
+                PublishedAt: c.CreatedTime))
+            .ToList();
     }
 }
