@@ -2,7 +2,6 @@ using WelroVex.Studio.Application.ModeA;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Domain.ModeA;
-using WelroVex.Studio.Infrastructure.Broadcast;
 using WelroVex.Studio.Tests.Infrastructure;
 using Xunit;
 
@@ -15,12 +14,7 @@ public sealed class ModeAOnStandInTests
     public async Task Mode_A_builds_the_scene_and_plays_the_playlist_clip_after_clip()
     {
         using var bundle = new StandInBundle();
-        var (ok, log) = await bundle.Launcher.EnsureRunningAsync();
-        Assert.True(ok, log);
-        await using var engine = new WebsocketBroadcastEngine(bundle.Launcher);
-        await engine.ConnectAsync();
-        await engine.InitializeAsync(new InitializeCanvasRequest(720, 1280, 30));
-        await engine.CreateSceneAsync("main");
+        await using var engine = await WebsocketBroadcastEngineTests.ConnectAsync(bundle);
 
         string[] clips = [bundle.Clip("intro.mp4", 1200), bundle.Clip("offer.mp4", 1200)];
         var session = new ModeASession
