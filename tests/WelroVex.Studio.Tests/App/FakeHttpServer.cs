@@ -1,14 +1,17 @@
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using WelroVex.Studio.Tests.Infrastructure;
 
 namespace WelroVex.Studio.Tests.App;
 
 /// <summary>One request as the fake saw it.</summary>
-public sealed record FakeRequest(string Method, string Path, string Query, string? Authorization, string Body)
+public sealed record FakeRequest(string Method, string Path, string Query, NameValueCollection Headers, string Body)
 {
+    public string? Authorization => Headers["Authorization"];
+
     public JsonElement Json => JsonDocument.Parse(Body).RootElement;
 }
 
@@ -22,22 +25,20 @@ public sealed record FakeResponse(int Status, string? Body = null, IReadOnlyDict
 
 /// <summary>
 /// A small HTTP server on 127.0.0.1 (free port) answering from routes the test sets up
-/// ("METHOD /path"); unknown routes answer 404. It stops when disposed, or at the latest after a
-/// minute.
+/// ("METHOD /path"); unknown routes answer from <c>unrouted</c> if given, else 404. It stops when
+/// disposed, or at the latest after a minute.
 /// </summary>
 public sealed class FakeHttpServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _stop = new(TimeSpan.FromMinutes(1));
     private readonly ConcurrentDictionary<string, Func<FakeRequest, FakeResponse>> _routes = new();
+    private readonly Func<FakeRequest, FakeResponse>? _unrouted;
 
-    public FakeHttpServer()
+    public FakeHttpServer(Func<FakeRequest, FakeResponse>? unrouted = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}";
+        _unrouted = unrouted;
+        BaseUrl = $"http://127.0.0.1:{Wait.FreePort()}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
         _stop.Token.Register(() => { try { _listener.Stop(); } catch (ObjectDisposedException) { } });
@@ -73,11 +74,11 @@ public sealed class FakeHttpServer : IDisposable
             body = await reader.ReadToEndAsync();
         var url = ctx.Request.Url!;
         var req = new FakeRequest(ctx.Request.HttpMethod, url.AbsolutePath, url.Query.TrimStart('?'),
-            ctx.Request.Headers["Authorization"], body);
+            ctx.Request.Headers, body);
         Requests.Enqueue(req);
         var resp = _routes.TryGetValue(req.Method + " " + req.Path, out var handler)
             ? handler(req)
-            : FakeResponse.Json(new { error = "NOT_FOUND" }, 404);
+            : _unrouted?.Invoke(req) ?? FakeResponse.Json(new { error = "NOT_FOUND" }, 404);
         ctx.Response.StatusCode = resp.Status;
         foreach (var (k, v) in resp.Headers ?? new Dictionary<string, string>())
             ctx.Response.Headers[k] = v;

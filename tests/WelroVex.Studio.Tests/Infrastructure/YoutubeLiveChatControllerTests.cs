@@ -1,4 +1,5 @@
 using Xunit;
+using WelroVex.Studio.Tests.App;
 using System.Net;
 using WelroVex.Studio.Domain.Comments;
 using WelroVex.Studio.Domain.Comments.Youtube;
@@ -9,7 +10,7 @@ namespace WelroVex.Studio.Tests.Infrastructure;
 [Collection("Environment")]
 public sealed class YoutubeLiveChatControllerTests
 {
-    private static (YoutubeLiveChatController Controller, FakeHandler Youtube) Build(MemoryAuthStore store, LoopbackServer google)
+    private static (YoutubeLiveChatController Controller, FakeHandler Youtube) Build(MemoryAuthStore store, FakeHttpServer google)
     {
         var youtube = new FakeHandler(r => r.RequestUri!.AbsolutePath switch
         {
@@ -27,7 +28,7 @@ public sealed class YoutubeLiveChatControllerTests
     [Fact]
     public async Task SignsIn_FindsTheLiveChat_AndPollsIt()
     {
-        using var google = new LoopbackServer(_ => (200,
+        using var google = new FakeHttpServer(_ => new FakeResponse(200,
             $"{{\"access_token\":\"at1\",\"expires_in\":3599,\"refresh_token\":\"rt1\",\"scope\":\"{FakeGoogle.ChatScope}\"}}"));
         var (controller, youtube) = Build(new MemoryAuthStore(), google);
         var comments = new List<LiveComment>();
@@ -54,7 +55,7 @@ public sealed class YoutubeLiveChatControllerTests
     [Fact]
     public async Task Attach_AsksToRelink_WhenGoogleRefusesTheRefresh()
     {
-        using var google = new LoopbackServer(_ => (400, "{\"error\":\"invalid_grant\"}"));
+        using var google = new FakeHttpServer(_ => new FakeResponse(400, "{\"error\":\"invalid_grant\"}"));
         var store = new MemoryAuthStore { Tokens = new YoutubeOAuthTokens("at0", "rt0", DateTimeOffset.UtcNow.AddMinutes(-1)) };
         var (controller, youtube) = Build(store, google);
 

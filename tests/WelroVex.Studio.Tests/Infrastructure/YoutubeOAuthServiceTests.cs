@@ -1,4 +1,5 @@
 using Xunit;
+using WelroVex.Studio.Tests.App;
 using System.Security.Cryptography;
 using System.Text;
 using WelroVex.Studio.Domain.Comments.Youtube;
@@ -11,7 +12,7 @@ public sealed class YoutubeOAuthServiceTests
     [Fact]
     public async Task AuthorizeInteractive_ExchangesTheRedirectedCode_AndKeepsTheTokens()
     {
-        using var google = new LoopbackServer(_ => (200,
+        using var google = new FakeHttpServer(_ => new FakeResponse(200,
             $"{{\"access_token\":\"at1\",\"expires_in\":3599,\"refresh_token\":\"rt1\",\"scope\":\"{FakeGoogle.ChatScope}\",\"token_type\":\"Bearer\"}}"));
         var store = new MemoryAuthStore();
         var consent = new List<string>();
@@ -22,8 +23,8 @@ public sealed class YoutubeOAuthServiceTests
         var asked = System.Web.HttpUtility.ParseQueryString(new Uri(Assert.Single(consent)).Query);
         Assert.Equal(("client-1", "code", "offline", "S256"), (asked["client_id"], asked["response_type"], asked["access_type"], asked["code_challenge_method"]));
         var exchange = Assert.Single(google.Requests);
-        Assert.Equal(("/token", "authorization_code", "c1", asked["redirect_uri"]),
-            (exchange.PathAndQuery, FakeGoogle.Form(exchange, "grant_type"), FakeGoogle.Form(exchange, "code"), FakeGoogle.Form(exchange, "redirect_uri")));
+        Assert.Equal(("/token", "", "authorization_code", "c1", asked["redirect_uri"]),
+            (exchange.Path, exchange.Query, FakeGoogle.Form(exchange, "grant_type"), FakeGoogle.Form(exchange, "code"), FakeGoogle.Form(exchange, "redirect_uri")));
         var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(FakeGoogle.Form(exchange, "code_verifier"))))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         Assert.Equal(asked["code_challenge"], challenge);
@@ -37,7 +38,7 @@ public sealed class YoutubeOAuthServiceTests
     [Fact]
     public async Task GetValidAccessToken_RefreshesAnExpiredToken_AndKeepsTheRefreshToken()
     {
-        using var google = new LoopbackServer(_ => (200, "{\"access_token\":\"at2\",\"expires_in\":3599}"));
+        using var google = new FakeHttpServer(_ => new FakeResponse(200, "{\"access_token\":\"at2\",\"expires_in\":3599}"));
         var store = new MemoryAuthStore { Tokens = new YoutubeOAuthTokens("at1", "rt1", DateTimeOffset.UtcNow.AddSeconds(-5), FakeGoogle.ChatScope) };
 
         Assert.Equal("at2", await FakeGoogle.OAuth(store, google).GetValidAccessTokenAsync());
@@ -52,7 +53,7 @@ public sealed class YoutubeOAuthServiceTests
     [Fact]
     public async Task GetValidAccessToken_AsksForReauth_WhenGoogleRefusesTheRefreshToken()
     {
-        using var google = new LoopbackServer(_ => (400, "{\"error\":\"invalid_grant\",\"error_description\":\"Token has been expired or revoked.\"}"));
+        using var google = new FakeHttpServer(_ => new FakeResponse(400, "{\"error\":\"invalid_grant\",\"error_description\":\"Token has been expired or revoked.\"}"));
         var store = new MemoryAuthStore { Tokens = new YoutubeOAuthTokens("at1", "rt1", DateTimeOffset.UtcNow.AddSeconds(-5)) };
 
         await Assert.ThrowsAsync<YoutubeReauthRequiredException>(() => FakeGoogle.OAuth(store, google).GetValidAccessTokenAsync());
