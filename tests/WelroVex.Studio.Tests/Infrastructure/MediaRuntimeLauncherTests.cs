@@ -32,7 +32,7 @@ public sealed class MediaRuntimeLauncherTests
         Assert.True(bundle.Answers());
 
         bundle.Launcher.StopOwnedProcess();
-        Assert.True(await StandInBundle.Within(5000, () => !bundle.Answers()));
+        await Wait.Until(() => !bundle.Answers());
         Assert.Equal("stopped", bundle.Launcher.Snapshot().Activity);
     }
 

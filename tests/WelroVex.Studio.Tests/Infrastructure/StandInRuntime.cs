@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -52,7 +51,7 @@ public sealed class StandInBundle : IDisposable
     public string Root { get; } = Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "wvx-runtime-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public int Port { get; } = FreePort();
+    public int Port { get; } = Wait.FreePort();
 
     public PortableMediaRuntimeLauncher Launcher { get; }
 
@@ -107,26 +106,6 @@ public sealed class StandInBundle : IDisposable
         {
             return false;
         }
-    }
-
-    public static async Task<bool> Within(int ms, Func<bool> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (clock.ElapsedMilliseconds > ms) return false;
-            await Task.Delay(25);
-        }
-        return true;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public void Dispose()

@@ -38,8 +38,8 @@ public sealed class WebsocketBroadcastEngineTests
         Assert.Equal((720, 1280), await engine.GetSourceSizeAsync("avatar"));
 
         MediaState? state = null;
-        Assert.True(await StandInBundle.Within(5000, () =>
-            (state = engine.GetMediaStateAsync("avatar").GetAwaiter().GetResult())!.Ended));
+        await Wait.Until(() =>
+            (state = engine.GetMediaStateAsync("avatar").GetAwaiter().GetResult())!.Ended);
         Assert.Equal((false, 900L, "ended"), (state!.Playing, state.TimeMs, state.State));
 
         // The media is swapped in place; without auto-play it waits for Play.
@@ -111,7 +111,7 @@ public sealed class WebsocketBroadcastEngineTests
 
         bundle.Launcher.StopOwnedProcess();
 
-        Assert.True(await StandInBundle.Within(5000, () => { lock (changes) return changes.Count > 0; }));
+        await Wait.Until(() => { lock (changes) return changes.Count > 0; });
         Assert.Equal([false], changes);
         Assert.False(engine.IsConnected);
         var call = await Assert.ThrowsAsync<InvalidOperationException>(() => engine.GetStatusAsync());
