@@ -115,17 +115,29 @@ public partial class ShellViewModel
             AddExtension = true,
         };
         if (dialog.ShowDialog() != true) return;
-        ProductImportBusy = true;
-        ProductImportStatus = "Đang tải file mẫu…";
-        try
+        await RunProductImportStepAsync("Đang tải file mẫu…", "Không tải được file mẫu: ", async () =>
         {
             var bytes = await _apiClient.DownloadProductImportTemplateAsync(BackendUrl, token, ws).ConfigureAwait(true);
             await File.WriteAllBytesAsync(dialog.FileName, bytes).ConfigureAwait(true);
             ProductImportStatus = $"Đã lưu file mẫu: {Path.GetFileName(dialog.FileName)}. Điền sản phẩm rồi chọn file để kiểm tra.";
+        }).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// One server step of the import: busy (and the given status) while it runs, its failure
+    /// shown as the status after the given prefix.
+    /// </summary>
+    private async Task RunProductImportStepAsync(string busyStatus, string failurePrefix, Func<Task> step)
+    {
+        ProductImportBusy = true;
+        ProductImportStatus = busyStatus;
+        try
+        {
+            await step().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
-            ProductImportStatus = "Không tải được file mẫu: " + ex.Message;
+            ProductImportStatus = failurePrefix + ex.Message;
         }
         finally
         {
@@ -145,10 +157,8 @@ public partial class ShellViewModel
             CheckFileExists = true,
         };
         if (dialog.ShowDialog() != true) return;
-        ProductImportBusy = true;
         ProductImportFileName = Path.GetFileName(dialog.FileName);
-        ProductImportStatus = "Đang kiểm tra file…";
-        try
+        await RunProductImportStepAsync("Đang kiểm tra file…", "Không kiểm tra được file: ", async () =>
         {
             var bytes = await File.ReadAllBytesAsync(dialog.FileName).ConfigureAwait(true);
             var preview = await _apiClient
@@ -165,15 +175,7 @@ public partial class ShellViewModel
             ProductImportPreview = preview;
             ProductImportStep = "preview";
             ProductImportStatus = "";
-        }
-        catch (Exception ex)
-        {
-            ProductImportStatus = "Không kiểm tra được file: " + ex.Message;
-        }
-        finally
-        {
-            ProductImportBusy = false;
-        }
+        }).ConfigureAwait(true);
     }
 
     /// <summary>Commits the rows the preview marked create or update; error rows stay out.</summary>
@@ -186,9 +188,7 @@ public partial class ShellViewModel
             .Where(r => r.Action is "create" or "update")
             .Select(r => r.Product)
             .ToList();
-        ProductImportBusy = true;
-        ProductImportStatus = $"Đang nhập {items.Count} sản phẩm…";
-        try
+        await RunProductImportStepAsync($"Đang nhập {items.Count} sản phẩm…", "Không nhập được sản phẩm: ", async () =>
         {
             var result = await _apiClient.CommitProductImportAsync(BackendUrl, token, ws, items).ConfigureAwait(true);
             ProductImportResult = $"Đã tạo {result.Created} và cập nhật {result.Updated} sản phẩm."
@@ -199,14 +199,6 @@ public partial class ShellViewModel
             ProductImportStatus = "";
             _workspaceProductsCache = null;
             await LoadLibraryProductsAsync().ConfigureAwait(true);
-        }
-        catch (Exception ex)
-        {
-            ProductImportStatus = "Không nhập được sản phẩm: " + ex.Message;
-        }
-        finally
-        {
-            ProductImportBusy = false;
-        }
+        }).ConfigureAwait(true);
     }
 }
