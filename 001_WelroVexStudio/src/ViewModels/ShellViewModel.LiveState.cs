@@ -28,8 +28,7 @@ public partial class ShellViewModel
     private const string PolicyRegion = "VN";
 
     /// <summary>Last fetched policies, kept for the next start when the server cannot be reached.</summary>
-    private static string PolicyCachePath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelroVex", "platform-policies.json");
+    private static string PolicyCachePath { get; } = LocalDir("platform-policies.json");
 
     /// <summary>Same casing as the API, so the cache reads back what the server sent.</summary>
     private static readonly JsonSerializerOptions PolicyJson = new(JsonSerializerDefaults.Web) { WriteIndented = true };
@@ -71,11 +70,9 @@ public partial class ShellViewModel
     private CancellationTokenSource? _liveChatRetryCts;
     private int _liveChatRetryScheduled;
 
-    private static string CommentPipelineLogPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelroVex", "logs", "comment-pipeline.log");
+    private static string CommentPipelineLogPath { get; } = Path.Combine(LocalDir("logs"), "comment-pipeline.log");
 
-    private static string LiveChatLogPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelroVex", "logs", "live-chat.log");
+    private static string LiveChatLogPath { get; } = Path.Combine(LocalDir("logs"), "live-chat.log");
 
     // ---- Host AI replies (SVM.26, SVM.HostV2, SVM.34, SVM.42) ----
 
