@@ -107,13 +107,9 @@ public partial class ShellViewModel : ObservableObject
                 ReplyHint = replyHint,
             });
 
-            // A missing role shows as its first code (e.g. "AO01_M1"), the way MissingLabel names it.
-            AvatarScriptStepVm PlaceholderRole(string letter) => new()
-            {
-                Code = prefix + letter + "1",
-                Label = "Chưa có · " + AvatarScriptKindLabel(letter),
-                IsMissing = true,
-            };
+            // A missing role shows as its first code (e.g. "AO01_M1") with its line from AvatarScriptRequiredRoles.
+            AvatarScriptStepVm PlaceholderRole(string letter) =>
+                new MissingScriptStepBuilder { prefix = prefix }.CreateMissingStep(letter);
 
             // An assigned clip keeps the code the group numbered it with.
             AvatarScriptStepVm AssignedClipStep(CreateAvatarMediaItemVm item, string letter) => new()
