@@ -105,7 +105,7 @@ public partial class ShellViewModel
         if (_broadcast.IsConnected)
             return;
 
-        await EnsureRuntimeAndConnectAsync(true);
+        await EnsureRuntimeAndConnectAsync(true, openDialogOnError: true);
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public partial class ShellViewModel
     /// </summary>
     [RelayCommand]
     private async Task RetryBroadcastAsync()
-        => await EnsureRuntimeAndConnectAsync(true);
+        => await EnsureRuntimeAndConnectAsync(true, openDialogOnError: true);
 
     /// <summary>
     /// Chờ host ổn định rồi tự reconnect, không reset studio.
