@@ -372,10 +372,9 @@ public partial class ShellViewModel : ObservableObject
     {
         var text = _youtubeChat.StatusText;
         var linked = _youtubeChat.IsAuthorized;
-        var ingesting = _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.Live
-                        || _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.Backfilling;
+        var ingesting = _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.PollingIngest;
         // Nothing is dispatched when none of the three displayed values changed. The UI block
-        // below re-reads State and also counts Ready as ingesting.
+        // below re-reads State.
         if (text == YoutubeChatStatusText && linked == YoutubeLinked && ingesting == YoutubeChatIngesting)
         {
             return;
@@ -389,15 +388,13 @@ public partial class ShellViewModel : ObservableObject
             YoutubeChatStatusText = text;
             YoutubeLinked = linked;
             var st = _youtubeChat.State;
-            if (st is Domain.Comments.Youtube.YoutubeChatAttachState.Ready
-                or Domain.Comments.Youtube.YoutubeChatAttachState.Live
-                or Domain.Comments.Youtube.YoutubeChatAttachState.Backfilling)
+            if (st is Domain.Comments.Youtube.YoutubeChatAttachState.PollingIngest)
             {
                 YoutubeChatIngesting = true;
                 IsLiveChatConnecting = false;
             }
-            else if (st is Domain.Comments.Youtube.YoutubeChatAttachState.Failed
-                         or Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForIngest)
+            else if (st is Domain.Comments.Youtube.YoutubeChatAttachState.AuthRequired
+                         or Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForBroadcast)
             {
                 // Giữ cờ "đang nuốt chat" khi user đã yêu cầu kết nối để giao diện không tụt xuống LIVE CHAT OFF.
                 YoutubeChatIngesting = _liveChatConnectRequested;
@@ -406,8 +403,8 @@ public partial class ShellViewModel : ObservableObject
                                   || text.Contains("hết quota", StringComparison.OrdinalIgnoreCase);
                 if (_liveChatConnectRequested && IsStreaming && !likelyQuota)
                 {
-                    // WaitingForIngest waits IngestWaitMs; Failed waits 8 s before retrying.
-                    var delayMs = st == Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForIngest ? IngestWaitMs : 8000;
+                    // WaitingForBroadcast waits IngestWaitMs; AuthRequired waits 8 s before retrying.
+                    var delayMs = st == Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForBroadcast ? IngestWaitMs : 8000;
                     ScheduleLiveChatRetry(delayMs);
                 }
             }
@@ -460,7 +457,7 @@ public partial class ShellViewModel : ObservableObject
                 {
                     // Attach may have started on its own during the wait, and a second connect is
                     // skipped then.
-                    if (_youtubeChat.IsAttachActive || _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.Backfilling)
+                    if (_youtubeChat.IsAttachActive || _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.PollingIngest)
                     {
                         return;
                     }
@@ -485,12 +482,11 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
 
-        // Backfilling without active polling falls through and restarts attach. Only a polling or
-        // Live state skips.
-        if (_youtubeChat.State is Domain.Comments.Youtube.YoutubeChatAttachState.Backfilling
-            or Domain.Comments.Youtube.YoutubeChatAttachState.Live)
+        // PollingIngest without active polling falls through and restarts attach. Only one still
+        // polling skips.
+        if (_youtubeChat.State is Domain.Comments.Youtube.YoutubeChatAttachState.PollingIngest)
         {
-            if (_youtubeComments.IsPolling || _youtubeChat.State == Domain.Comments.Youtube.YoutubeChatAttachState.Live)
+            if (_youtubeComments.IsPolling)
             {
                 YoutubeChatStatusText = _youtubeChat.StatusText;
                 AppendLiveChatLog($"attach-skip\tstate={_youtubeChat.State}\tpolling={_youtubeComments.IsPolling}");
@@ -532,7 +528,7 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
 
-        // Set before connecting so the Failed/WaitingForIngest handler keeps the ingesting flag
+        // Set before connecting so the AuthRequired/WaitingForBroadcast handler keeps the ingesting flag
         // and schedules retries.
         _liveChatConnectRequested = true;
         IsLiveChatConnecting = true;

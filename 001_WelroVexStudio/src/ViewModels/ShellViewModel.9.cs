@@ -930,7 +930,7 @@ public partial class ShellViewModel : ObservableObject
         ShowCommentFeedEmpty = ShowCommentFeed && CommentFeedEmpty;
         ShowCommentFeedList = ShowCommentFeed;
         // Badge while attached or while FB/Shopee own the feed.
-        ShowLiveChatBadge = _youtubeChat.State == YoutubeChatAttachState.Attached
+        ShowLiveChatBadge = _youtubeChat.State == YoutubeChatAttachState.PollingIngest
             || IsFacebookChatActive
             || IsShopeeChatActive;
     }
@@ -967,7 +967,7 @@ public partial class ShellViewModel : ObservableObject
 
         var st = _youtubeChat.State;
         // Already attached or connecting: a second attach is skipped.
-        if (st is YoutubeChatAttachState.Attached or YoutubeChatAttachState.Connecting)
+        if (st is YoutubeChatAttachState.PollingIngest or YoutubeChatAttachState.WaitingForBroadcast)
         {
             return;
         }

@@ -10,11 +10,11 @@ namespace WelroVex.Studio.Tests.Infrastructure;
 [Collection("Environment")]
 public sealed class YoutubeLiveChatControllerTests
 {
-    private static (YoutubeLiveChatController Controller, FakeHandler Youtube) Build(MemoryAuthStore store, FakeHttpServer google)
+    private static (YoutubeLiveChatController Controller, FakeHandler Youtube) Build(MemoryAuthStore store, FakeHttpServer google, bool live = true)
     {
         var youtube = new FakeHandler(r => r.RequestUri!.AbsolutePath switch
         {
-            "/youtube/v3/liveBroadcasts" => (HttpStatusCode.OK,
+            "/youtube/v3/liveBroadcasts" => (HttpStatusCode.OK, !live ? "{\"items\":[]}" :
                 "{\"items\":[{\"id\":\"b1\",\"snippet\":{\"title\":\"Sale\",\"liveChatId\":\"chat1\"},\"status\":{\"lifeCycleStatus\":\"live\"}}]}"),
             "/youtube/v3/liveChat/messages" => (HttpStatusCode.OK, FakeGoogle.ChatPage(("m1", "An", "giá bao nhiêu"))),
             _ => (HttpStatusCode.NotFound, "{}"),
@@ -66,5 +66,21 @@ public sealed class YoutubeLiveChatControllerTests
         // The loop has ended, so a retry may start a new one.
         Assert.False(controller.IsAttachActive);
         Assert.Empty(youtube.Urls);
+    }
+
+    [Fact]
+    public async Task Attach_KeepsWaiting_WhileTheChannelIsNotLive()
+    {
+        using var google = new FakeHttpServer(_ => new FakeResponse(404, "{}"));
+        var store = new MemoryAuthStore { Tokens = new YoutubeOAuthTokens("at0", "rt0", DateTimeOffset.UtcNow.AddHours(1)) };
+        var (controller, _) = Build(store, google, live: false);
+
+        await controller.StartAttachAsync();
+        await Wait.Until(() => controller.StatusText.Contains("chưa Live"));
+
+        // The studio keeps the chat surface in this state and its retry leaves the running loop alone.
+        Assert.Equal(YoutubeChatAttachState.WaitingForBroadcast, controller.State);
+        Assert.True(controller.IsAttachActive);
+        await controller.StopAttachAsync().WaitAsync(TimeSpan.FromSeconds(5));
     }
 }

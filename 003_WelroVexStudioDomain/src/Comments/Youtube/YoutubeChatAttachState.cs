@@ -9,11 +9,4 @@ public enum YoutubeChatAttachState
     WaitingForBroadcast,
     PollingIngest,
     BroadcastEnded,
-    Attached,
-    Connecting,
-    Ready,
-    Live,
-    Backfilling,
-    Failed,
-    WaitingForIngest,
 }
