@@ -23,6 +23,12 @@ public partial class GoLiveConfigWindow : Window
         DataContext = vm;
         // Loads the platform's destination and evaluates its policy before the dialog shows.
         vm.PrepareGoLiveConfig(platform);
+        // A confirm still open here is cancelled, so the Start awaiting it goes on.
+        Closing += (_, _) =>
+        {
+            if (_vm.ShowConfirmOverlay)
+                _vm.ConfirmCancelCommand.Execute(null);
+        };
     }
 
     private async void OnStartClick(object sender, RoutedEventArgs e)

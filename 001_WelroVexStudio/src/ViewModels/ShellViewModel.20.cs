@@ -253,11 +253,12 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// The main host stays hidden while the settings or live-script window is open, because those
-    /// windows show their own hosts.
+    /// windows show their own hosts. The go-live dialog hosts only the confirm, so the main busy
+    /// card still shows behind it.
     /// </summary>
     public bool ShowGlobalModalHost =>
         !IsLiveScriptWindowOpen && !IsSettingsWindowOpen &&
-        (ShowBusyOverlay || ShowConfirmOverlay || ShowLibraryPicker || ShowCreateAvatarModal ||
+        (ShowBusyOverlay || (ShowConfirmOverlay && !IsGoLiveConfigWindowOpen) || ShowLibraryPicker || ShowCreateAvatarModal ||
          ShowAvatarModeChooser || ShowAvatarPickerModal ||
          ShowRenameSessionModal || ShowContactModal || ShowDevicePickerModal ||
          ShowProductEditor || ShowProductImport || ShowLiveScriptPicker ||
@@ -318,12 +319,15 @@ public partial class ShellViewModel : ObservableObject
         ConfirmDetailSubtitle = detailSubtitle ?? "";
         ShowConfirmOverlay = true;
         // The focus target is the window whose modal host shows the overlay, matching
-        // ShowSettingsWindowModalHost, ShowLiveScriptWindowModalHost and ShowGlobalModalHost.
+        // ShowSettingsWindowModalHost, ShowLiveScriptWindowModalHost, the go-live dialog's scrim
+        // and ShowGlobalModalHost.
         var host = IsSettingsWindowOpen
             ? System.Windows.Application.Current?.Windows.OfType<SettingsWindow>().FirstOrDefault()
             : IsLiveScriptWindowOpen
                 ? System.Windows.Application.Current?.Windows.OfType<LiveScriptEditorWindow>().FirstOrDefault()
-                : System.Windows.Application.Current?.MainWindow;
+                : IsGoLiveConfigWindowOpen
+                    ? System.Windows.Application.Current?.Windows.OfType<GoLiveConfigWindow>().FirstOrDefault()
+                    : System.Windows.Application.Current?.MainWindow;
         // Input priority runs after pending binding, layout and render work, so the scrim exists
         // and is visible when focused.
         host?.Dispatcher.BeginInvoke(() =>

@@ -696,6 +696,11 @@ public partial class ShellViewModel : ObservableObject
     [RelayCommand]
     private void OpenGoLiveFacebook() => OpenGoLiveConfig(StreamPlatform.Facebook);
 
+    /// <summary>While set, confirms raised by Start show in the go-live dialog, not MainWindow.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowGlobalModalHost))]
+    private bool _isGoLiveConfigWindowOpen;
+
     /// <summary>Stops a running stream, otherwise opens the go-live dialog for the platform.</summary>
     private void OpenGoLiveConfig(StreamPlatform platform)
     {
@@ -709,7 +714,15 @@ public partial class ShellViewModel : ObservableObject
         var window = new GoLiveConfigWindow(this, platform);
         if (owner is not null)
             window.Owner = owner;
-        window.ShowDialog();
+        IsGoLiveConfigWindowOpen = true;
+        try
+        {
+            window.ShowDialog();
+        }
+        finally
+        {
+            IsGoLiveConfigWindowOpen = false;
+        }
     }
 
     public async Task<bool> StartStreamingFromConfigAsync(StreamPlatform platform)
