@@ -732,7 +732,21 @@ public partial class ShellViewModel : ObservableObject
         if (IsStreaming)
             return true;
 
+        // A server/key the dialog can already tell is wrong (TikTok ingest, expired key) is shown
+        // instead of starting.
+        if (ValidateRtmpGoLive() is { } reason)
+        {
+            LastError = reason;
+            return false;
+        }
+
         if (!await EnsureLiveHoursAllowedAsync().ConfigureAwait(true))
+            return false;
+
+        // Auto mode creates the Page live / Shopee room and sets its push URL and key; a failed
+        // prepare shows its reason in the platform's status text and stops the start.
+        if (!await PrepareFacebookLiveAsync().ConfigureAwait(true)
+            || !await PrepareShopeeLiveAsync().ConfigureAwait(true))
             return false;
 
         await ToggleStreamAsync().ConfigureAwait(true);
