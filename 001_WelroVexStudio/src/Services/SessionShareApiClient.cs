@@ -22,7 +22,7 @@ public sealed class SessionShareApiClient
     public async Task SendAsync(string baseUrl, string token, Guid workspaceId, string email, string title,
         string packPath, IProgress<double>? progress, CancellationToken cancellationToken = default)
     {
-        using var http = CreateAuthed(baseUrl, token, TimeSpan.FromMinutes(30));
+        using var http = WelroVexApiClient.CreateAuthed(baseUrl, token, TimeSpan.FromMinutes(30));
         using var form = new MultipartFormDataContent();
         form.Add(new StringContent(email), "email");
         form.Add(new StringContent(title ?? ""), "title");
@@ -32,16 +32,16 @@ public sealed class SessionShareApiClient
         using var response = await http
             .PostAsync($"/api/v1/workspaces/{workspaceId}/session-shares", form, cancellationToken)
             .ConfigureAwait(false);
-        await EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
+        await WelroVexApiClient.EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Shares sent to the signed-in account that are still waiting.</summary>
     public async Task<IReadOnlyList<SessionShareInfo>> ListReceivedAsync(string baseUrl, string token,
         CancellationToken cancellationToken = default)
     {
-        using var http = CreateAuthed(baseUrl, token, TimeSpan.FromSeconds(20));
+        using var http = WelroVexApiClient.CreateAuthed(baseUrl, token, TimeSpan.FromSeconds(20));
         using var response = await http.GetAsync("/api/v1/session-shares/received", cancellationToken).ConfigureAwait(false);
-        await EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
+        await WelroVexApiClient.EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
         return await response.Content.ReadFromJsonAsync<List<SessionShareInfo>>(JsonOpts, cancellationToken)
                    .ConfigureAwait(false)
                ?? [];
@@ -55,11 +55,11 @@ public sealed class SessionShareApiClient
     public async Task DownloadAsync(string baseUrl, string token, Guid shareId, string destPath, long expectedBytes,
         IProgress<double>? progress, CancellationToken cancellationToken = default)
     {
-        using var http = CreateAuthed(baseUrl, token, TimeSpan.FromMinutes(30));
+        using var http = WelroVexApiClient.CreateAuthed(baseUrl, token, TimeSpan.FromMinutes(30));
         using var response = await http
             .GetAsync($"/api/v1/session-shares/{shareId}/content", HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
-        await EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
+        await WelroVexApiClient.EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
         var total = response.Content.Headers.ContentLength ?? expectedBytes;
         var temp = destPath + ".part";
         await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
@@ -88,45 +88,9 @@ public sealed class SessionShareApiClient
 
     private static async Task PostAsync(string baseUrl, string token, string path, CancellationToken cancellationToken)
     {
-        using var http = CreateAuthed(baseUrl, token, TimeSpan.FromSeconds(20));
+        using var http = WelroVexApiClient.CreateAuthed(baseUrl, token, TimeSpan.FromSeconds(20));
         using var response = await http.PostAsync(path, null, cancellationToken).ConfigureAwait(false);
-        await EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
-    }
-
-    private static HttpClient CreateAuthed(string baseUrl, string token, TimeSpan timeout)
-    {
-        if (!Uri.TryCreate((baseUrl ?? "").Trim().TrimEnd('/'), UriKind.Absolute, out var baseUri))
-            throw new InvalidOperationException("Backend URL is invalid.");
-        return new HttpClient
-        {
-            BaseAddress = baseUri,
-            Timeout = timeout,
-            DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
-        };
-    }
-
-    private static async Task EnsureOkAsync(HttpResponseMessage response, CancellationToken ct)
-    {
-        if (response.IsSuccessStatusCode)
-            return;
-        var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        throw new InvalidOperationException(ReadError(body) ?? $"API error {(int)response.StatusCode}");
-    }
-
-    /// <summary>"error", then "message", of a JSON error body; null for anything else.</summary>
-    private static string? ReadError(string body)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object) return null;
-            if (doc.RootElement.TryGetProperty("error", out var err)) return err.GetString();
-            if (doc.RootElement.TryGetProperty("message", out var msg)) return msg.GetString();
-        }
-        catch (JsonException)
-        {
-        }
-        return null;
+        await WelroVexApiClient.EnsureOkAsync(response, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>A file sent in chunks, reporting the part sent so far.</summary>

@@ -1150,7 +1150,7 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
     internal static long ReadLongHeader(HttpResponseMessage r, string name) =>
         r.Headers.TryGetValues(name, out var vs) && long.TryParse(vs.FirstOrDefault(), out var n) ? n : 0;
 
-    private static HttpClient CreateAuthed(string baseUrl, string accessToken, TimeSpan timeout)
+    internal static HttpClient CreateAuthed(string baseUrl, string accessToken, TimeSpan timeout)
     {
         if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/'), UriKind.Absolute, out var baseUri))
         {
@@ -1173,7 +1173,7 @@ public sealed class WelroVexApiClient : IWelroVexApiClient
                ?? throw new InvalidOperationException("Empty API response.");
     }
 
-    private static async Task EnsureOkAsync(HttpResponseMessage response, CancellationToken ct)
+    internal static async Task EnsureOkAsync(HttpResponseMessage response, CancellationToken ct)
     {
         // Runs before the success check, but it only acts on a 401, so successful responses pass
         // straight through.

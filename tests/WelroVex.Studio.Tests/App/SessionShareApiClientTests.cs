@@ -72,6 +72,19 @@ public sealed class SessionShareApiClientTests : IDisposable
         Assert.Equal([$"POST /api/v1/session-shares/{shareId}/decline"], server.Calls);
     }
 
+    [Fact]
+    public async Task Decline_SessionRevoked_ThrowsTheRevokedErrorAsOtherCalls()
+    {
+        using var server = new FakeHttpServer();
+        var shareId = Guid.NewGuid();
+        server.On("POST", $"/api/v1/session-shares/{shareId}/decline", new FakeResponse(401, "{}",
+            new Dictionary<string, string> { ["X-Auth-Error"] = "SESSION_REVOKED", ["X-Auth-Revoke-Reason"] = "device_limit" }));
+
+        var ex = await Assert.ThrowsAsync<ApiSessionRevokedException>(() => _api.DeclineAsync(server.BaseUrl, FakeBackend.Token, shareId));
+
+        Assert.Equal("device_limit", ex.Reason);
+    }
+
     [Theory]
     [InlineData("{\"error\":\"SHARE_EXPIRED\"}", 410, "SHARE_EXPIRED")]
     [InlineData("{\"message\":\"Không tìm thấy\"}", 404, "Không tìm thấy")]
