@@ -380,6 +380,7 @@ namespace WelroVex.Studio.ViewModels
         [RelayCommand]
         private void OpenUserGuide()
         {
+            IsAccountMenuOpen = false;
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(UserGuideUrl) { UseShellExecute = true });
@@ -393,6 +394,7 @@ namespace WelroVex.Studio.ViewModels
         [RelayCommand]
         private void OpenContactModal()
         {
+            IsAccountMenuOpen = false;
             ContactFormName = "";
             // The email field is pre-filled with the signed-in user's address, or left empty when
             // there is none.

@@ -390,6 +390,7 @@ public partial class ShellViewModel : ObservableObject
             SaveStudioPrefsFromUi();
 
             SavePlatformRtmpCards(int.TryParse(BitrateKbps, out var db) ? Math.Max(MaxLiveScriptVideos, db) : 2500);
+            _aiApiKeys.Save(new AiApiKeys(AiIntegrationProviders.ToDictionary(r => r.Id, r => r.ApiKey)));
 
             // An unparsable zoom keeps the current preview zoom, and both cases are clamped.
             if (!int.TryParse(SettingsDefaultZoom, out var zoom))
@@ -635,6 +636,7 @@ public partial class ShellViewModel : ObservableObject
         // dropped.
         LoadStreamDestinationForPlatform(s.Platform);
         LoadPlatformRtmpCards();
+        LoadAiApiKeys();
         _settingsSnapshot = null;
     }
 

@@ -148,6 +148,7 @@ namespace WelroVex.Studio.ViewModels
         [RelayCommand]
         private void OpenWebAccount()
         {
+            IsAccountMenuOpen = false;
             OpenWebPage("#/tai-khoan-cua-toi");
         }
 
