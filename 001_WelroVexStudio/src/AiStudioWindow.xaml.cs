@@ -18,7 +18,13 @@ public partial class AiStudioWindow : Window
         {
             Owner = owner;
         }
+
+        // "Tạo phòng live" asks the window to close, so the room that made a session can't make a second.
+        viewModel.CloseRequested += OnCloseRequested;
+        Closed += (_, _) => viewModel.CloseRequested -= OnCloseRequested;
     }
+
+    private void OnCloseRequested(object? sender, EventArgs e) => Close();
 
     /// <summary>The room this window shows.</summary>
     public AiLiveRoomViewModel ViewModel { get; }

@@ -95,6 +95,12 @@ public partial class InAppBrowserWindow : Window, IInAppPageReader
         if (_allowClose) { return; }
         // A user close only hides the window again, so the WebView2 and its login session survive.
         e.Cancel = true;
+        HideLogin();
+    }
+
+    /// <summary>Puts the shown page away again (a user close, or the room's page bar closing).</summary>
+    public void HideLogin()
+    {
         MoveOffScreen();
         // Người dùng đóng cửa sổ đăng nhập → coi như chưa đăng nhập xong.
         _login?.TrySetResult(false);

@@ -38,13 +38,21 @@ public partial class AiLiveRoomPanel
         }
     }
 
-    /// <summary>"Open the page in the app" shows the product page in the in-app browser.</summary>
+    /// <summary>
+    /// The in-app browser follows IsBrowserOpen both ways: "Open the page in the app" shows the
+    /// product page, the page bar's "Đóng" puts it away, and when the user puts it away ("Xong" or
+    /// the window's ✕) the page bar closes too, so the next open shows it again.
+    /// </summary>
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(AiLiveRoomViewModel.IsBrowserOpen) && _vm is { IsBrowserOpen: true } vm)
+        if (e.PropertyName != nameof(AiLiveRoomViewModel.IsBrowserOpen) || _vm is not { } vm) return;
+        if (!vm.IsBrowserOpen)
         {
-            _ = _browser.ShowForLoginAsync(vm.ProductUrl.Trim());
+            _browser.Hide();
+            return;
         }
+        _ = _browser.ShowForLoginAsync(vm.ProductUrl.Trim())
+            .ContinueWith(_ => vm.IsBrowserOpen = false, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     /// <summary>
@@ -90,5 +98,8 @@ public partial class AiLiveRoomPanel
         {
             return Window.ShowForLoginAsync(url);
         }
+
+        /// <summary>A browser never made is not made just to be hidden.</summary>
+        public void Hide() => _window?.HideLogin();
     }
 }

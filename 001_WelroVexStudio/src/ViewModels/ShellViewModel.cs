@@ -714,6 +714,9 @@ namespace WelroVex.Studio.ViewModels
 
                 texts.Add(new Domain.Library.TextLayerDocument
                 {
+                    // Ids as the studio gives them (first "text", then t2, t3…), so each upsert
+                    // keeps its own host source.
+                    Id = texts.Count == 0 ? Domain.Library.TextLayerDocument.LegacyId : "t" + (texts.Count + 1),
                     Text = value.Trim(),
                     X = Math.Clamp(x, 0, 1 - width),
                     Y = Math.Clamp(y, 0, 1 - height),
