@@ -115,6 +115,11 @@ public partial class LiveScriptEditorWindow : Window
             _shell.ConfirmCancelCommand.Execute(null);
             return true;
         }
+        if (_shell.ShowProductEditor)
+        {
+            _shell.CloseProductEditorCommand.Execute(null);
+            return true;
+        }
         if (_shell.ShowSessionProductLibrary)
         {
             _shell.CloseSessionProductLibraryCommand.Execute(null);
@@ -167,7 +172,8 @@ public partial class LiveScriptEditorWindow : Window
         if (e.PropertyName is nameof(ShellViewModel.ShowGlobalModalHost)
             or nameof(ShellViewModel.ShowConfirmOverlay)
             or nameof(ShellViewModel.ShowCreateAvatarModal)
-            or nameof(ShellViewModel.ShowSessionProductLibrary))
+            or nameof(ShellViewModel.ShowSessionProductLibrary)
+            or nameof(ShellViewModel.ShowProductEditor))
             Dispatcher.BeginInvoke(UpdateModalLayer);
     }
 

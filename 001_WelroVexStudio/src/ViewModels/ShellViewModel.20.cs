@@ -267,7 +267,7 @@ public partial class ShellViewModel : ObservableObject
     public bool ShowSettingsWindowModalHost => IsSettingsWindowOpen && ShowConfirmOverlay;
 
     public bool ShowLiveScriptWindowModalHost =>
-        IsLiveScriptWindowOpen && (ShowConfirmOverlay || ShowCreateAvatarModal || ShowSessionProductLibrary);
+        IsLiveScriptWindowOpen && (ShowConfirmOverlay || ShowCreateAvatarModal || ShowSessionProductLibrary || ShowProductEditor);
 
     public Task<StudioConfirmResult> RequestConfirmAsync(
         string title,
