@@ -810,7 +810,7 @@ public partial class ShellViewModel
             }
 
             await StopLiveSafelyAsync("back-home").ConfigureAwait(true);
-            await SaveSessionAndGoHomeAsync().ConfigureAwait(true);
+            await SaveSessionAndGoHomeAsync(promptName: false).ConfigureAwait(true);
             return;
         }
 
@@ -838,7 +838,7 @@ public partial class ShellViewModel
             }
             if (exit == StudioConfirmResult.Primary)
             {
-                await SaveSessionAndGoHomeAsync().ConfigureAwait(true);
+                await SaveSessionAndGoHomeAsync(promptName: true).ConfigureAwait(true);
             }
             else
             {

@@ -37,7 +37,7 @@ public partial class ShellViewModel : ObservableObject
     private int _liveSceneRefreshGeneration;
     private int _scenePersistGen;
 
-    public async Task SaveSessionAndGoHomeAsync(bool captureSessionThumbnail = true)
+    public async Task SaveSessionAndGoHomeAsync(bool captureSessionThumbnail = true, bool promptName = false)
     {
         if (!IsAuthenticated)
             return;
@@ -125,6 +125,20 @@ public partial class ShellViewModel : ObservableObject
                 SyncShellVisibility();
             }
             return;
+        }
+
+        // The leave dialog's "save" asks for the session's name first; cancelling the prompt stays
+        // in the studio. The name goes through the rename path (local card, then cloud), so only
+        // a user who may rename sessions is asked.
+        if (promptName && SelectedSession is { } named && Can(PermSessionsManage))
+        {
+            var name = await RequestTextAsync(_localizer["Shell_LeaveSessionTitle"], "Tên phiên", named.Title ?? "",
+                _localizer["Shell_LeaveSessionSave"]).ConfigureAwait(true);
+            if (name is null)
+                return;
+            _renameSessionTarget = named;
+            RenameSessionDraft = name;
+            await ConfirmRenameSessionAsync().ConfigureAwait(true);
         }
 
         IsBusy = true;
