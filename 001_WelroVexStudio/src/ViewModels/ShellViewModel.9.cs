@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WelroVex.Studio.Application.ModeA;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Domain.Comments.Youtube;
 using WelroVex.Studio.Domain.Diagnostics;
@@ -201,18 +200,24 @@ public partial class ShellViewModel : ObservableObject
                 BusyProgressText = _localizer["Shell_CanvasOrientStepSources"];
             }
 
+            // InitializeAsync reset the canvas, so no source (mic, avatar, decor, frame, text) is on
+            // the host any more: the host-present state is cleared and the scene is loaded again
+            // the way entering the session does.
+            _textHostPresent.Clear();
+            _hostBoundPathBySourceId.Clear();
+            _containLayoutApplied.Clear();
+            await EnsureMicSourceAsync().ConfigureAwait(true);
             var applySession = BuildModeASession();
             var ensureFailed = false;
             try
             {
-                await ModeABroadcastOrchestrator.EnsureOverlaysAsync(applySession, _broadcast, CancellationToken.None,
-                    true, true).ConfigureAwait(true);
+                await TryLoadSceneMediaAsync().ConfigureAwait(true);
             }
             catch
             {
                 ensureFailed = true;
             }
-            // Fallback when overlays could not be ensured; the settle still continues to the
+            // Fallback when the scene could not be loaded; the settle still continues to the
             // transform push.
             if (ensureFailed)
             {
@@ -225,6 +230,10 @@ public partial class ShellViewModel : ObservableObject
                     // best-effort
                 }
             }
+            // The sources added again (the mic muted at volume 0) start from their add-time levels;
+            // pushing every channel reapplies the saved ones, as entering the session does.
+            foreach (var ch in AudioChannels.ToList())
+                PushAudioChannelAsync(ch);
 
             if (orientApplyGate != Volatile.Read(in _canvasOrientationApplyGate))
             {
