@@ -168,6 +168,20 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>
+    /// The studio's mic combo shares SelectedMicDevice with Settings. Outside the Settings window a
+    /// new choice is saved and applied at once, the way Settings → Apply does (SaveStudioPrefsFromUi);
+    /// inside it the choice waits for Apply.
+    /// </summary>
+    partial void OnSelectedMicDeviceChanged(AudioCaptureDevice? value)
+    {
+        if (IsSettingsWindowOpen || value is null || value.Id == _studioPrefs.MicDeviceId) return;
+        _studioPrefs = (_studioPrefs with { MicDeviceId = value.Id }).Normalized();
+        _studioPrefs.Save();
+        if (_broadcast.IsConnected)
+            _ = ApplyMicDeviceAsync();
+    }
+
+    /// <summary>
     /// A new array is built on every read.
     /// </summary>
     public IReadOnlyList<SettingsOption> RenderModeOptions => new[]
