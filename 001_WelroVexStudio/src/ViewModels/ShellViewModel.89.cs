@@ -530,14 +530,16 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A clip's diagram tile: its code from the session's clip codes and, when the clip's file is
-    /// in the library, that card's thumbnail. Paths compare ordinally and ignore case.
+    /// A clip's diagram tile: its code from the session's clip codes, its length from the clip's
+    /// file and, when that file is in the library, that card's thumbnail. Paths compare ordinally
+    /// and ignore case. A clip without a local file has no code and no length.
     /// </summary>
     private SessionDiagramTileVm SessionDiagramTile(SessionClipInfo c)
     {
-        var code = _sessionClipCodes.TryGetValue(c.LocalPath, out var pre) ? pre.Item1 : "";
+        var code = c.LocalPath is { } p && _sessionClipCodes.TryGetValue(p, out var pre) ? pre.Item1 : "";
         var card = AvatarLibrary.FirstOrDefault(m => string.Equals(m.LocalPath, c.LocalPath, StringComparison.OrdinalIgnoreCase));
-        return new SessionDiagramTileVm(code, c.Title, c.LocalPath, "", card?.Thumbnail);
+        var seconds = ReplyTiming.ClipSeconds(c.LocalPath, 0);
+        return new SessionDiagramTileVm(code, c.Title, c.LocalPath, seconds > 0 ? $"{seconds:0.#} s" : "", card?.Thumbnail);
     }
 
     private sealed class DiagramLaneBuilder

@@ -83,6 +83,8 @@ public partial class ShellViewModel
         foreach (var product in SessionProducts)
             builder.AddSection(product.Name, _sessionClips.Where(c => c.ProductId == product.Id).ToList(), false);
         builder.AddSection("Dùng chung", _sessionClips.Where(c => c.ProductId is null).ToList(), true);
+        // New tiles start unmarked, so the on-air and next marks (and their labels) are set again.
+        MarkSessionDiagram(_playlist.IsRunning ? _playlist.CurrentPath : null);
         OnPropertyChanged(nameof(SessionDiagramEmpty));
         OnPropertyChanged(nameof(SessionDiagramTitle));
         OnPropertyChanged(nameof(SessionDiagramDescription));
