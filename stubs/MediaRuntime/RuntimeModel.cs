@@ -342,7 +342,7 @@ internal sealed class RuntimeModel(long defaultMediaMs)
                 return null;
             }
             default:
-                throw new Failure($"unknown method '{method}'");
+                throw new Failure($"unknown_method '{method}'");
         }
     }
 

@@ -1,3 +1,5 @@
+using System.Net.WebSockets;
+using System.Text;
 using WelroVex.Studio.Application.ModeA;
 using WelroVex.Studio.Domain.Broadcast;
 using WelroVex.Studio.Infrastructure.Broadcast;
@@ -78,6 +80,14 @@ public sealed class WebsocketBroadcastEngineTests
             ModeABroadcastOrchestrator.EnsureTransformAsync(engine, "nobody", 0, 0, 100, 100));
         Assert.StartsWith("source.setTransform failed for 'nobody'", missing.Message);
         Assert.True(ModeABroadcastOrchestrator.IsMissingSourceError(missing.InnerException!));
+
+        // A method the runtime lacks is answered with the code the studio's z-order fallback looks for.
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{bundle.Port}/"), default);
+        await socket.SendAsync("""{"id":1,"method":"source.nothing"}"""u8.ToArray(), WebSocketMessageType.Text, true, default);
+        var reply = new byte[512];
+        var read = await socket.ReceiveAsync(reply, default);
+        Assert.Contains("unknown_method", Encoding.UTF8.GetString(reply, 0, read.Count));
     }
 
     [Fact]
