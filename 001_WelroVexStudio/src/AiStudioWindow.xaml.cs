@@ -21,7 +21,13 @@ public partial class AiStudioWindow : Window
 
         // "Tạo phòng live" asks the window to close, so the room that made a session can't make a second.
         viewModel.CloseRequested += OnCloseRequested;
-        Closed += (_, _) => viewModel.CloseRequested -= OnCloseRequested;
+        // Clearing the DataContext on close detaches the room panel from the room, which the shell
+        // reuses in a later window.
+        Closed += (_, _) =>
+        {
+            viewModel.CloseRequested -= OnCloseRequested;
+            DataContext = null;
+        };
     }
 
     private void OnCloseRequested(object? sender, EventArgs e) => Close();

@@ -40,8 +40,9 @@ public partial class AiLiveRoomPanel
 
     /// <summary>
     /// The in-app browser follows IsBrowserOpen both ways: "Open the page in the app" shows the
-    /// product page, the page bar's "Đóng" puts it away, and when the user puts it away ("Xong" or
-    /// the window's ✕) the page bar closes too, so the next open shows it again.
+    /// product page, the page bar's "Đóng" puts it away, and when the user abandons it (the window's
+    /// ✕) the page bar closes too, so the next open shows it again. "Xong" keeps the bar, whose
+    /// "Đọc sản phẩm trên trang" is the next step.
     /// </summary>
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
@@ -52,7 +53,10 @@ public partial class AiLiveRoomPanel
             return;
         }
         _ = _browser.ShowForLoginAsync(vm.ProductUrl.Trim())
-            .ContinueWith(_ => vm.IsBrowserOpen = false, TaskScheduler.FromCurrentSynchronizationContext());
+            .ContinueWith(t =>
+            {
+                if (t is not { IsCompletedSuccessfully: true, Result: true }) vm.IsBrowserOpen = false;
+            }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     /// <summary>
