@@ -115,7 +115,7 @@ public sealed class DpapiAiApiKeyStore : IAiApiKeyStore
         File.WriteAllText(_filePath, JsonSerializer.Serialize(dto, JsonOptions));
     }
 
-    private static string Protect(string? plain)
+    internal static string Protect(string? plain)
     {
         // An empty key is stored as "" without encryption, and Load turns it back into "".
         if (string.IsNullOrEmpty(plain))
@@ -129,7 +129,7 @@ public sealed class DpapiAiApiKeyStore : IAiApiKeyStore
         return Convert.ToBase64String(cipher);
     }
 
-    private static string Unprotect(string? protectedB64)
+    internal static string Unprotect(string? protectedB64)
     {
         // Bad base64 or a failed decryption yields "", never an exception.
         if (string.IsNullOrWhiteSpace(protectedB64))

@@ -1,8 +1,7 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using WelroVex.Studio.Domain.Comments.Youtube;
+using WelroVex.Studio.Infrastructure.Settings;
 
 namespace WelroVex.Studio.Infrastructure.Comments.Youtube;
 
@@ -51,8 +50,8 @@ public sealed class DpapiYoutubeAuthStore : IYoutubeAuthStore
                 return null;
             }
 
-            var access = Unprotect(dto.AccessTokenProtected);
-            var refresh = Unprotect(dto.RefreshTokenProtected);
+            var access = DpapiAiApiKeyStore.Unprotect(dto.AccessTokenProtected);
+            var refresh = DpapiAiApiKeyStore.Unprotect(dto.RefreshTokenProtected);
             if (access.Length == 0 && refresh.Length == 0)
             {
                 return null;
@@ -71,8 +70,8 @@ public sealed class DpapiYoutubeAuthStore : IYoutubeAuthStore
         ArgumentNullException.ThrowIfNull(tokens);
         var dto = new Dto
         {
-            AccessTokenProtected = Protect(tokens.AccessToken),
-            RefreshTokenProtected = Protect(tokens.RefreshToken),
+            AccessTokenProtected = DpapiAiApiKeyStore.Protect(tokens.AccessToken),
+            RefreshTokenProtected = DpapiAiApiKeyStore.Protect(tokens.RefreshToken),
             ExpiresAt = tokens.ExpiresAt,
             Scope = tokens.Scope
         };
@@ -84,37 +83,6 @@ public sealed class DpapiYoutubeAuthStore : IYoutubeAuthStore
         if (File.Exists(_filePath))
         {
             File.Delete(_filePath);
-        }
-    }
-
-    private static string Protect(string? plain)
-    {
-        // An empty token is stored as "" without encryption.
-        if (string.IsNullOrEmpty(plain))
-        {
-            return "";
-        }
-
-        var cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), optionalEntropy: null, DataProtectionScope.CurrentUser);
-        return Convert.ToBase64String(cipher);
-    }
-
-    private static string Unprotect(string? protectedB64)
-    {
-        // Bad base64 or a failed decryption yields "", never an exception.
-        if (string.IsNullOrWhiteSpace(protectedB64))
-        {
-            return "";
-        }
-
-        try
-        {
-            var plain = ProtectedData.Unprotect(Convert.FromBase64String(protectedB64), optionalEntropy: null, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(plain);
-        }
-        catch
-        {
-            return "";
         }
     }
 
