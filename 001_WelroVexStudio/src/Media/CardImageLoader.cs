@@ -42,15 +42,24 @@ public static class CardImageLoader
 
     private static ImageSource? Decode(byte[] bytes, int decodeWidth)
     {
+        using var ms = new MemoryStream(bytes);
+        return Decode(ms, decodeWidth);
+    }
+
+    /// <summary>
+    /// The image in the stream, decoded <paramref name="decodeWidth"/> px wide (0: its own
+    /// width) and frozen; null when it can't be decoded.
+    /// </summary>
+    internal static ImageSource? Decode(Stream stream, int decodeWidth)
+    {
         try
         {
-            using var ms = new MemoryStream(bytes);
             var img = new BitmapImage();
             img.BeginInit();
             img.CacheOption = BitmapCacheOption.OnLoad;
             img.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
             if (decodeWidth > 0) img.DecodePixelWidth = decodeWidth;
-            img.StreamSource = ms;
+            img.StreamSource = stream;
             img.EndInit();
             img.Freeze();
             return img;

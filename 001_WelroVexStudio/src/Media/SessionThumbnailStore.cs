@@ -78,15 +78,7 @@ public static class SessionThumbnailStore
         try
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            var img = new BitmapImage();
-            img.BeginInit();
-            img.CacheOption = BitmapCacheOption.OnLoad;
-            img.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
-            if (maxWidth > 0) img.DecodePixelWidth = maxWidth;
-            img.StreamSource = fs;
-            img.EndInit();
-            img.Freeze();
-            return img;
+            return CardImageLoader.Decode(fs, maxWidth);
         }
         catch
         {
