@@ -1488,7 +1488,7 @@ public partial class CaldazaPreviewSurface : UserControl
             var availableW = neodLeft ? neoX - px0 : px1 - neoX;
             var availableH = neodTop ? neoY - py0 : py1 - neoY;
             var maxFitScale = Math.Min(1, Math.Min(availableW / Math.Max(1, baseW), availableH / Math.Max(1, baseH)));
-            if (maxFitScale < 1)
+            if (maxFitScale > 0 && maxFitScale < 1)
             {
                 baseW *= maxFitScale;
                 baseH *= maxFitScale;
