@@ -830,6 +830,7 @@ public sealed partial class AiLiveRoomViewModel : ObservableObject
         if (picked.Count > MaxRoomProducts) { ErrorText = $"Một phòng tối đa {MaxRoomProducts} sản phẩm."; return; }
         // The first ticked item becomes the main product. The rest stay ticked and become extras,
         // because ExtraProductIds skips the main one by id.
+        ClearRoomContent();
         var p = picked[0].Product; // sản phẩm đầu là chính; còn lại là phụ (bán kèm ở phòng live)
         Product = ProductBriefVm.FromApi(new ApiProductImportDraft(
             p.Platform, p.ExternalId, p.SourceUrl, null, p.Name, p.Category, p.PriceLabel,
@@ -1067,7 +1068,10 @@ public sealed partial class AiLiveRoomViewModel : ObservableObject
             var ext = Path.GetExtension(path).ToLowerInvariant();
             // Any extension other than .png or .webp is sent as JPEG.
             var mime = ext switch { ".png" => "image/png", ".webp" => "image/webp", _ => "image/jpeg" };
-            images.Add(new ApiAiImage(mime, Convert.ToBase64String(await File.ReadAllBytesAsync(path))));
+            byte[] bytes;
+            try { bytes = await File.ReadAllBytesAsync(path); }
+            catch (Exception ex) { ErrorText = Path.GetFileName(path) + ": " + ex.Message; return false; }
+            images.Add(new ApiAiImage(mime, Convert.ToBase64String(bytes)));
         }
         return await ExtractAsync(ProductUrl, PastedText, images,
             "AI đang đọc ảnh / nội dung…", images.Count > 0 ? "AI đọc từ ảnh chụp" : "AI đọc từ nội dung bạn dán", null);
