@@ -246,6 +246,11 @@ public sealed partial class PlanCheckoutViewModel : ObservableObject, IDisposabl
                 // change.
                 bmp.DownloadCompleted += (_, _) => System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
                 {
+                    if (QrImageUrl != url)
+                    {
+                        return;
+                    }
+
                     if (!bmp.IsFrozen)
                     {
                         bmp.Freeze();
@@ -256,6 +261,11 @@ public sealed partial class PlanCheckoutViewModel : ObservableObject, IDisposabl
                 });
                 bmp.DownloadFailed += (_, _) => System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
                 {
+                    if (QrImageUrl != url)
+                    {
+                        return;
+                    }
+
                     QrBitmap = null;
                     IsQrLoading = false;
                 });
