@@ -210,7 +210,6 @@ public partial class ShellViewModel : ObservableObject
                     HostActivity = $"Đã đủ {_sessionAi.ReplyRatePerHour} câu trả lời tự động trong giờ qua — AI tạm bỏ qua comment.";
                     return;
                 }
-                _hostAutoReplyHour.Enqueue(now);
             }
         }
 
@@ -225,10 +224,14 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
 
-        // The author cooldown and the minute window are stamped only after the in-flight slot is
-        // won, so rejected comments don't use them up.
+        // The author cooldown, the minute window and the hourly cap are stamped only after the
+        // in-flight slot is won, so rejected comments don't use them up.
         _hostAuthorCooldown[author] = now;
         _hostReplyTimes.Enqueue(now);
+        if (!isTest && _sessionReplyMode == ReplyInCommentLanguage && !sellerReads)
+        {
+            _hostAutoReplyHour.Enqueue(now);
+        }
         // Not awaited. GenerateVoiceReplyAsync handles its own exceptions and clears the in-flight
         // flag.
         _ = GenerateVoiceReplyAsync(author, message, product, isTest);
