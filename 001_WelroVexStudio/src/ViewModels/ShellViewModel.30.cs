@@ -171,10 +171,10 @@ public sealed partial class ShellViewModel
         // Sync mirror document so PersistSceneLayoutDebounced writes the
         // freshly-bound state into LocalAppData AND so subsequent
         // BuildRemoteSessionDocument snapshots round-trip the same layout.
-        _sceneLayout.AvatarNormX = cloud.AvatarNormX;
-        _sceneLayout.AvatarNormY = cloud.AvatarNormY;
-        _sceneLayout.AvatarNormW = cloud.AvatarNormW;
-        _sceneLayout.AvatarNormH = cloud.AvatarNormH;
+        _sceneLayout.AvatarNormX = AvatarNormX;
+        _sceneLayout.AvatarNormY = AvatarNormY;
+        _sceneLayout.AvatarNormW = AvatarNormW;
+        _sceneLayout.AvatarNormH = AvatarNormH;
         _sceneLayout.AvatarVisible = true;
         _sceneLayout.DecorText = cloud.DecorText ?? "";
         _sceneLayout.DecorTextX = cloud.DecorTextX;
