@@ -275,7 +275,7 @@ public partial class ShellViewModel : ObservableObject
         // Hours are ranked by average viewers when any hour reports them, otherwise by average
         // comments.
         var useViewers = stats.Any(s => s.AvgViewers != null);
-        double Metric(LiveRunHourStat s) => useViewers ? s.AvgViewers!.Value : s.AvgComments;
+        double Metric(LiveRunHourStat s) => useViewers ? (s.AvgViewers ?? 0) : s.AvgComments;
         // The floor of 1 avoids dividing by zero when every metric is 0. The bar fraction is
         // Metric/max, so 30 viewers against a best of 120 gives 0.25.
         var max = Math.Max(1, stats.Max(Metric));
