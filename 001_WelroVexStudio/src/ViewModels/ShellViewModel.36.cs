@@ -284,13 +284,18 @@ public partial class ShellViewModel
         {
             // Asks the server only when the id is unknown. A null answer means the session has no
             // script.
-            if (_sessionLiveScriptId is null)
-                _sessionLiveScriptId = await _remoteLibrary
-                    .EnsureSessionLiveScriptAsync(ActiveCloudSessionId)
+            var sessionId = ActiveCloudSessionId;
+            var scriptId = _sessionLiveScriptId ?? await _remoteLibrary
+                    .EnsureSessionLiveScriptAsync(sessionId)
                     .ConfigureAwait(true);
-            _sessionLiveScript = _sessionLiveScriptId is { } id
+            // The user may have moved to another session while the server answered.
+            if (ActiveCloudSessionId != sessionId) return;
+            _sessionLiveScriptId = scriptId;
+            var loaded = scriptId is { } id
                 ? await _remoteLibrary.GetLiveScriptAsync(id).ConfigureAwait(true)
                 : null;
+            if (ActiveCloudSessionId != sessionId) return;
+            _sessionLiveScript = loaded;
             // Set even when the id is null. That is the "server answered, no script" state that
             // NeedsSessionLiveScript reports.
             _sessionLiveScriptChecked = true;
