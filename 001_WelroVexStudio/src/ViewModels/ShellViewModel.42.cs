@@ -595,9 +595,8 @@ public partial class ShellViewModel
     /// The profile's audio bitrate is capped at 160 kbps.
     /// </summary>
     private int StreamAudioBitrateKbps() =>
-        Math.Clamp(StreamServiceProfile.For(_activeStreamPlatform).MaxAudioBitrateKbps,
-                   LibraryPickerMinPixelEdge,
-                   160);
+        Math.Min(StreamServiceProfile.For(_activeStreamPlatform).MaxAudioBitrateKbps,
+                 160);
 
     /// <summary>
     /// Any platform not listed is named YouTube.
