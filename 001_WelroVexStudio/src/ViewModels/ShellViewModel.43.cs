@@ -379,7 +379,18 @@ public partial class ShellViewModel : ObservableObject
             await Task.Delay(delayMs).ConfigureAwait(false);
             if (generation != Volatile.Read(ref _scenePersistGen))
                 return;
-            PersistSceneLayout();
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null)
+            {
+                PersistSceneLayout();
+                return;
+            }
+            await dispatcher.InvokeAsync(() =>
+            {
+                if (generation != Volatile.Read(ref _scenePersistGen))
+                    return;
+                PersistSceneLayout();
+            });
         });
     }
 
