@@ -149,7 +149,7 @@ public partial class ShellViewModel : ObservableObject
         {
             // One entry per product: the first matching clip wins, and its product's full clip
             // count across all languages is used.
-            if (combined.Any(p => p.Id == ck.ProductId))
+            if (ck.ProductId is null || combined.Any(p => p.Id == ck.ProductId))
                 continue;
             int ready = _sessionClips.Count(x => x.ProductId == ck.ProductId && x.LocalPath is not null && !x.IsIdle && !x.IsSilent);
             combined.Add(new SessionProductVm(ck.ProductId!.Value, ck.ProductName ?? "Sản phẩm", true,
