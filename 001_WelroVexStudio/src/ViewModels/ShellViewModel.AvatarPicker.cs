@@ -169,6 +169,8 @@ public partial class ShellViewModel
                 .Select(c => c.AssetId)
                 .Where(a => !string.IsNullOrWhiteSpace(a))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            if (remoteAssets.Count > 1)
+                remoteAssets.Remove(SharedIdleCatalogAssetId);
             var localAssets = AvatarLibrary
                 .Where(c => !c.IsAddSlot && !string.IsNullOrWhiteSpace(c.Item.CloudAssetId))
                 .Select(c => c.Item.CloudAssetId!)
