@@ -18,6 +18,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel
 {
+    private bool _fitBackgroundCleared;
     /// <summary>
     /// Fits the selected avatar, decor, background or frame layer to the canvas. Preset buttons
     /// always reset the scale to 100%; scalePercent is used only when fromPresetButton is false.
@@ -101,6 +102,7 @@ public partial class ShellViewModel
                 return;
             }
 
+            _fitBackgroundCleared = layer.Media.IsBackground || layer.Media.Item.IsBackground;
             layer.Media.IsBackground = false;
             layer.Media.Item.IsBackground = false;
         }
@@ -298,7 +300,8 @@ public partial class ShellViewModel
         }
         else if (layer.Media is not null)
         {
-            var wasBackground = layer.Media.IsBackground || layer.Media.Item.IsBackground;
+            var wasBackground = _fitBackgroundCleared || layer.Media.IsBackground || layer.Media.Item.IsBackground;
+            _fitBackgroundCleared = false;
             layer.Media.Item.NormX = x;
             layer.Media.Item.NormY = y;
             layer.Media.Item.NormW = w;
