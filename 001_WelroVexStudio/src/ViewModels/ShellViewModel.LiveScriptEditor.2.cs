@@ -284,6 +284,11 @@ public partial class ShellViewModel : ObservableObject
                 Notify.Warning("Câu này dùng file ghi âm nhưng chưa có file.");
                 return null;
             }
+            if (line.IsGeneratingVoice)
+            {
+                Notify.Info("Câu này đang được tạo giọng, vui lòng đợi.");
+                return null;
+            }
             // Generating a single line for preview skips the credit confirmation that batches ask
             // for.
             await GenerateVoicesAsync(new[] { line });
