@@ -158,8 +158,9 @@ public partial class ShellViewModel
         {
             foreach (var item in items.Where(i => i.Thumb is null && i.AvatarClip is not null))
             {
-                // Checked before each download, so closing the picker stops further work.
-                if (!IsPickerOpen) return;
+                // Checked before each download, so closing the picker stops further work unless
+                // the item is still listed in the library.
+                if (!IsPickerOpen && !LibraryItems.Contains(item)) return;
                 var local = await _shell.TryDownloadCatalogAssetAsync(item.AvatarClip!.AssetId, ".mp4")
                     .ConfigureAwait(true);
                 if (string.IsNullOrWhiteSpace(local)) continue;
