@@ -271,7 +271,9 @@ public partial class ShellViewModel
         private void ApplyVoice(ApiAiVoice value)
         {
             var voiced = 0;
-            foreach (var line in AllLines.Where(l => l.IsAi && l.VoiceCode != value.Code))
+            foreach (var line in AllLines.Where(l => l.IsAi && !string.Equals(
+                         string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode,
+                         value.Code, StringComparison.OrdinalIgnoreCase)))
             {
                 line.VoiceCode = value.Code;
                 line.VoiceName = value.Name;
