@@ -469,6 +469,7 @@ public sealed class ModeAPlaylistRunner
 
                 try
                 {
+                    IsSwapInProgress = true;
                     // The list is read again because it may have changed during the awaits above.
                     clips = session.GetClips();
                     if (clips.Count == 0)
@@ -745,6 +746,7 @@ public sealed class ModeAPlaylistRunner
         // A new seed here gives each clip a fresh shuffle pick while peeks within one clip stay
         // consistent.
         _shuffleSeed = Random.Shared.Next();
+        IsSwapInProgress = true;
         var swapIndex = IndexOfClip(clips, swappedIn);
         // A swapped-in path not in the list falls back to index 0 but stays as CurrentPath, so the
         // next pass logs CLIP_REMOVED and reloads.
@@ -762,6 +764,7 @@ public sealed class ModeAPlaylistRunner
         {
             Log("HOST SWAP settle fail: " + ex.Message);
         }
+        IsSwapInProgress = false;
     }
 
     /// <summary>
@@ -838,6 +841,7 @@ public sealed class ModeAPlaylistRunner
         // Handoff state is cleared before loading so the gate and preload start fresh for the new
         // clip.
         _shuffleSeed = Random.Shared.Next();
+        IsSwapInProgress = true;
 
         try
         {

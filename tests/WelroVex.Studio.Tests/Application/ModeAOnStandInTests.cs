@@ -34,7 +34,8 @@ public sealed class ModeAOnStandInTests
 
         var runner = new ModeAPlaylistRunner();
         var changed = new List<(int, string)>();
-        runner.ClipChanged += (i, path) => { lock (changed) changed.Add((i, path)); };
+        var swapping = new List<bool>();
+        runner.ClipChanged += (i, path) => { lock (changed) { changed.Add((i, path)); swapping.Add(runner.IsSwapInProgress); } };
         try
         {
             runner.Start(session, engine, orchestrator);
@@ -55,6 +56,9 @@ public sealed class ModeAOnStandInTests
             Assert.Equal(clips, seen);
             Assert.All(clips, c => Assert.Equal(1200, reached[c]));
             Assert.Equal([(0, clips[0]), (1, clips[1])], changed);
+            // Clip 0 is only announced by Start; clip 1 is announced while the runner loads it.
+            Assert.Equal([false, true], swapping);
+            Assert.False(runner.IsSwapInProgress);
             Assert.True((await engine.GetMediaStateAsync("avatar"))!.Ended);
         }
         finally
