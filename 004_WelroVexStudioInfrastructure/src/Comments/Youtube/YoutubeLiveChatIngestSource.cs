@@ -374,9 +374,12 @@ public sealed class YoutubeLiveChatIngestSource : ICommentIngestSource
                     // dán vào bình luận vài tin cuối (khởi động giữa live vẫn thấy
                     // chat gần đây). Tin mới phát sinh từ đây tiếp tục bình thường.
                     var catchup = SelectCatchup(page.Messages, CatchupMax);
-                    foreach (var m in page.Messages)
-                        _seenIds.Add(m.CommentId);
-                    _cursorEstablished = true;
+                    lock (_gate)
+                    {
+                        foreach (var m in page.Messages)
+                            _seenIds.Add(m.CommentId);
+                        _cursorEstablished = true;
+                    }
 
                     var emittedCatchup = 0;
                     foreach (var msg in catchup)
@@ -398,7 +401,9 @@ public sealed class YoutubeLiveChatIngestSource : ICommentIngestSource
                     {
                         // Add returns false for ids already seen. This covers backlog ids,
                         // overlaps between pages, and messages this instance posted itself.
-                        if (!_seenIds.Add(msg.CommentId))
+                        bool added;
+                        lock (_gate) added = _seenIds.Add(msg.CommentId);
+                        if (!added)
                             continue;
                         try { CommentReceived?.Invoke(msg); emitted++; }
                         catch { /* ignore per-message */ }
