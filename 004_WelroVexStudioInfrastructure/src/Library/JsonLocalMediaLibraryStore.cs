@@ -41,7 +41,9 @@ public sealed class JsonLocalMediaLibraryStore : ILocalMediaLibraryStore
 
     public string LibraryRoot => _root;
 
-    public IReadOnlyList<MediaLibraryItem> Load()
+    public IReadOnlyList<MediaLibraryItem> Load() => Load(throwOnError: false);
+
+    private IReadOnlyList<MediaLibraryItem> Load(bool throwOnError)
     {
         try
         {
@@ -63,10 +65,10 @@ public sealed class JsonLocalMediaLibraryStore : ILocalMediaLibraryStore
                 .ThenBy(i => i.AddedUtc)
                 .ToList();
         }
-        catch
+        catch when (!throwOnError)
         {
-            // Any read or parse failure gives an empty library, and the next Import then saves an
-            // index holding only the new item.
+            // Any read or parse failure gives an empty library unless the caller asks for the
+            // error instead.
             return Array.Empty<MediaLibraryItem>();
         }
     }
@@ -125,7 +127,7 @@ public sealed class JsonLocalMediaLibraryStore : ILocalMediaLibraryStore
         var destFile = Path.Combine(destDir, id + ext);
         File.Copy(sourcePath, destFile, overwrite: true);
 
-        var items = Load().ToList();
+        var items = Load(throwOnError: true).ToList();
         // SortOrder is the count of same-role items after filtering, e.g. three avatars make the
         // new one 3.
         var sortOrder = items.Count(i => i.Role == role);

@@ -63,6 +63,12 @@ public sealed class StoreRoundTripTests : IDisposable
         store.Remove(item.Id);
         Assert.Empty(store.Load());
         Assert.False(File.Exists(listed.LocalPath));
+
+        // An index that can't be read is not overwritten by the next import.
+        var index = Path.Combine(store.LibraryRoot, "index.json");
+        File.WriteAllText(index, "[{\"Id\":\"a\",");
+        Assert.ThrowsAny<JsonException>(() => store.Import(MediaRole.Avatar, source));
+        Assert.Equal("[{\"Id\":\"a\",", File.ReadAllText(index));
     }
 
     [Fact]
