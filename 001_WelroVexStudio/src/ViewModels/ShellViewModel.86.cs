@@ -78,9 +78,12 @@ public partial class ShellViewModel : ObservableObject
             {
                 return;
             }
-            // Counts lines that already carry an AI voice with a different code. Lines without an
+            // Counts lines that already carry an AI voice with a different code, compared as
+            // ApplyVoice does (blank is the default host voice, case ignored). Lines without an
             // AI voice never count, so an empty script applies the new voice at once.
-            var conflicting = AllLines.Count(l => l.HasAiVoice && l.VoiceCode != newValue.Code);
+            var conflicting = AllLines.Count(l => l.HasAiVoice && !string.Equals(
+                string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode,
+                newValue.Code, StringComparison.OrdinalIgnoreCase));
             if (conflicting == 0)
             {
                 ApplyVoice(newValue);
