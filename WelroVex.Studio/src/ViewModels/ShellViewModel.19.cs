@@ -79,7 +79,7 @@ public partial class ShellViewModel : ObservableObject
         set
         {
             if (FrameEditStyle == null) { DecorFrameBorderSize = value; return; }
-            EditExtra(s => s.BorderSize = Math.Clamp(value, 0, LibraryPickerMinPixelEdge), nameof(FrameEditBorderSize));
+            EditExtra(s => s.BorderSize = Math.Clamp(value, 0, 64), nameof(FrameEditBorderSize));
         }
     }
 

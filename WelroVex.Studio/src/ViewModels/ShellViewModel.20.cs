@@ -148,7 +148,7 @@ public partial class ShellViewModel : ObservableObject
             DecorFrameBorderColor = string.IsNullOrWhiteSpace(borderColor)
                 ? DefaultFrameBorderColor
                 : borderColor.Trim();
-            DecorFrameBorderSize = Math.Clamp(borderSize, 0, LibraryPickerMinPixelEdge);
+            DecorFrameBorderSize = Math.Clamp(borderSize, 0, 64);
             DecorFrameCornerRadius = Math.Clamp(cornerRadius, 0, 2000);
             // Opacity is a 0..1 fraction. Zero, negative or above 1 is treated as 1, and small
             // values are floored at 0.1. For example, 0.05 → 10, 0.5 → 50, 1.5 → 100.

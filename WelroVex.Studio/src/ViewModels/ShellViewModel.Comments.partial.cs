@@ -377,7 +377,7 @@ public partial class ShellViewModel : ObservableObject
         // failed load keeps the previous avatar.
         Task.Run(() =>
         {
-            ImageSource? img = CommentItemVm.TryLoadAvatarFrozen(url, LibraryPickerMinPixelEdge);
+            ImageSource? img = CommentItemVm.TryLoadAvatarFrozen(url, 64);
             if (img is null)
                 return;
 
