@@ -42,7 +42,7 @@ public partial class ShellViewModel
 
         if (!_broadcast.IsConnected)
         {
-            ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+            ScheduleLiveSceneRefresh(120);
             LogAvatarBind("APPLY_BIND skip — broadcast offline");
             return;
         }
@@ -215,7 +215,7 @@ public partial class ShellViewModel
 
         if (!_broadcast.IsConnected)
         {
-            ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+            ScheduleLiveSceneRefresh(120);
             LogAvatarBind("HARD_RELOAD skip — broadcast offline");
             return;
         }

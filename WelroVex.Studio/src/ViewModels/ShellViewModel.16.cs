@@ -237,7 +237,7 @@ public partial class ShellViewModel : ObservableObject
         });
 
         // Chờ vòng phát khởi động
-        for (var i = 0; i < InsertVoiceMaxChars && !_playlist.IsRunning; i++)
+        for (var i = 0; i < 120 && !_playlist.IsRunning; i++)
             await Task.Delay(500);
         LogPreview($"script BEGIN steps={steps.Count} running={_playlist.IsRunning} " +
                    $"products={SessionProducts.Count} paused={IsHostPaused}");

@@ -142,7 +142,7 @@ public partial class ShellViewModel
                     {
                         try { await _broadcast.RemoveSourceAsync(layer.SourceId).ConfigureAwait(true); } catch { }
                         _hostBoundPathBySourceId.Remove(layer.SourceId);
-                        ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+                        ScheduleLiveSceneRefresh(120);
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(layer.Path))

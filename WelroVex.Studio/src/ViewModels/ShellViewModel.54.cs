@@ -96,7 +96,7 @@ public partial class ShellViewModel : ObservableObject
             // AudioPath is cleared so the recursive call doesn't return this line's pinned file.
             // The greeting is cached under the same voiceKey and shared by every reply.
             var greetingPath = await SynthesizeVoiceLineAsync(line with { Text = greeting, AudioPath = null }, ct).ConfigureAwait(false);
-            WavFile.Concat([greetingPath, bodyPath], InsertVoiceMaxChars, path + ".tmp");
+            WavFile.Concat([greetingPath, bodyPath], 120, path + ".tmp");
             File.Move(path + ".tmp", path, overwrite: true);
             return true;
         }

@@ -289,7 +289,7 @@ public partial class ShellViewModel : ObservableObject
         if (_loadingTextEditor) { return; }
         SaveActiveTextFromEditor();
         PersistSceneLayout();
-        ScheduleDecorTextRefresh(InsertVoiceMaxChars);
+        ScheduleDecorTextRefresh(120);
     }
 
     // MARK: - Phân lớp (nhóm)

@@ -348,7 +348,7 @@ public sealed partial class ShellViewModel
         if (sceneMedia is not null && ReferenceEquals(sceneMedia, media))
             ScheduleSelectedLayerLook(60);
         else
-            ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+            ScheduleLiveSceneRefresh(120);
     }
 
     partial void OnDecorTextFontSizeChanged(int value)

@@ -33,7 +33,7 @@ public sealed partial class ShellViewModel
 		try
 		{
 			// Debounce: OBS/WPF có thể bắn NotifyCollectionChanged nhiều lần trong 1 frame (1 → 0 → 1).
-			await Task.Delay(InsertVoiceMaxChars).ConfigureAwait(true);
+			await Task.Delay(120).ConfigureAwait(true);
 			await RebuildAudioMixerAsync().ConfigureAwait(true);
 		}
 		finally

@@ -546,7 +546,7 @@ public partial class ShellViewModel
         else
         {
             if (!card.IsBackground) BringLayerToFront(DecorKey(card), true);
-            ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+            ScheduleLiveSceneRefresh(120);
         }
         // Chữ động: áp dụng giá trị động; ngược lại đồng bộ luật layer.
         if (added.Any(t => t.IsDynamic)) ApplyDynamicTexts();

@@ -340,7 +340,7 @@ public partial class ShellViewModel
 
         // Reached only with nothing selected, so the whole live scene is refreshed instead of one
         // layer's transform.
-        ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+        ScheduleLiveSceneRefresh(120);
     }
 
     [RelayCommand]
@@ -717,7 +717,7 @@ public partial class ShellViewModel
         if (string.IsNullOrWhiteSpace(align))
             return;
         DecorTextAlign = align.Trim().ToLowerInvariant();
-        ScheduleLiveSceneRefresh(InsertVoiceMaxChars);
+        ScheduleLiveSceneRefresh(120);
     }
 
     [RelayCommand]

@@ -620,7 +620,7 @@ public partial class ShellViewModel : ObservableObject
         {
             new LayerOption(ReplyInCommentLanguage, "Auto"),
         };
-        foreach (var size in new[] { 24, 28, 32, 36, 42, 48, 56, 64, 72, 84, 96, InsertVoiceMaxChars })
+        foreach (var size in new[] { 24, 28, 32, 36, 42, 48, 56, 64, 72, 84, 96, 120 })
         {
             options.Add(new LayerOption(size.ToString(), size.ToString()));
         }
