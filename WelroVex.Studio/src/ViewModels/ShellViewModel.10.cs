@@ -196,10 +196,10 @@ public partial class ShellViewModel
     // control stays the same range no matter the resolution.
     private void SetPreviewZoom(int percent)
     {
-        var pct = Math.Clamp(percent, 50, MaxLiveScriptVideos);
+        var pct = Math.Clamp(percent, 50, 200);
         pct = (int)(Math.Round(pct / 25.0) * 25);
         if (pct < 50) pct = 50;
-        if (pct > MaxLiveScriptVideos) pct = MaxLiveScriptVideos;
+        if (pct > 200) pct = 200;
         PreviewZoomPercent = pct;
         PreviewZoomScale = pct / 100.0;
         PreviewZoomLabel = $"{pct}%";

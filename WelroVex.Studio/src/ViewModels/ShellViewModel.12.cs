@@ -344,11 +344,11 @@ public partial class ShellViewModel
             }
 
             var scalePct = _sceneLayout.AvatarFitScalePercent;
-            // A scale percent outside 10..MaxLiveScriptVideos falls back to 82 before the clamp.
+            // A scale percent outside 10..200 falls back to 82 before the clamp.
             var fitScale = Math.Clamp(
-                scalePct >= 10 && scalePct <= MaxLiveScriptVideos ? _sceneLayout.AvatarFitScalePercent : 82,
+                scalePct >= 10 && scalePct <= 200 ? _sceneLayout.AvatarFitScalePercent : 82,
                 10,
-                MaxLiveScriptVideos);
+                200);
             var s = fitScale / 100.0;
             MediaAspectProbe.FitCenterContain(out x, out y, out w, out h, virtAspect, CurrentCanvasAspect);
             // Scaling keeps the center. For example, contain x=0.35, w=0.3 at 82% gives cx=0.5,
@@ -713,9 +713,9 @@ public partial class ShellViewModel
             throw new InvalidOperationException(preflight.Error ?? "Go Live preflight failed");
         }
 
-        // An unparsable bitrate, or one below MaxLiveScriptVideos, becomes 2500 ("abc" gives
+        // An unparsable bitrate, or one below 200, becomes 2500 ("abc" gives
         // 2500).
-        if (!int.TryParse(BitrateKbps, out var kbps) || kbps < MaxLiveScriptVideos)
+        if (!int.TryParse(BitrateKbps, out var kbps) || kbps < 200)
         {
             kbps = 2500;
         }

@@ -504,9 +504,9 @@ public partial class ShellViewModel : ObservableObject
         double W(int s) => MeasureText(lines, s, font, 1) + pad;
         double H(int s) => (MeasureText(lines, s, font, FileTextImageGenerator.LineHeightFactor) - 1) + pad;
 
-        // The start size is clamped between MaxCreateAvatarVideos and MaxLiveScriptVideos. Fitting
+        // The start size is clamped between MaxCreateAvatarVideos and 200. Fitting
         // can only shrink it, never grow it.
-        var size = Math.Clamp(fontSize, MaxCreateAvatarVideos, MaxLiveScriptVideos);
+        var size = Math.Clamp(fontSize, MaxCreateAvatarVideos, 200);
         var w = W(size);
         var h = H(size);
         if (w > boxW || h > boxH)

@@ -323,8 +323,8 @@ public sealed partial class ShellViewModel
         // KHÔNG nhảy cỡ; nới khung theo bề rộng giá
         // mới (chữ vẫn đổi size vừa khung).
         var csRaw = (t.Text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
-        // A font size outside MaxCreateAvatarVideos..MaxLiveScriptVideos falls back to 42.
-        var anchored = t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= MaxLiveScriptVideos
+        // A font size outside MaxCreateAvatarVideos..200 falls back to 42.
+        var anchored = t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= 200
             ? t.FontSize : 42;
         var fitText = t.IsBoxFit ? csRaw : WrapDecorTextToFrame(csRaw, anchored, t);
         try

@@ -709,7 +709,7 @@ public partial class ShellViewModel : ObservableObject
         OnPropertyChanged("FrameEditFillValue");
         OnPropertyChanged("FrameEditBorderValue");
         PersistSceneLayout();
-        ScheduleExtraFrameRestyle(null, MaxLiveScriptVideos);
+        ScheduleExtraFrameRestyle(null, 200);
     }
 
     public string FrameEditColor

@@ -31,10 +31,7 @@ public partial class ShellViewModel : ObservableObject
     private const long DefaultLocalCacheBudgetBytes = 20L * 1024 * 1024 * 1024;
     private readonly ConcurrentQueue<MediaLibraryItem> _pendingLibraryUploads = new();
     private int _busyServerDownloads;
-    /// <summary>
-    /// Also used as the upper bound for FitScalePercent: values from 10 to 200 are accepted,
-    /// anything else becomes 100 for new cards or is ignored for existing ones.
-    /// </summary>
+    /// <summary>Most videos one live script may hold.</summary>
     private const int MaxLiveScriptVideos = 200;
 
     public ObservableCollection<MediaCardVm> AvatarLibrary { get; } = new();
@@ -578,7 +575,7 @@ public partial class ShellViewModel : ObservableObject
                 NormH = layer.NormH,
                 Opacity = layer.Opacity,
                 FitMode = string.IsNullOrWhiteSpace(layer.FitMode) ? "free" : layer.FitMode,
-                FitScalePercent = layer.FitScalePercent is >= 10 and <= MaxLiveScriptVideos ? layer.FitScalePercent : 100,
+                FitScalePercent = layer.FitScalePercent is >= 10 and <= 200 ? layer.FitScalePercent : 100,
             }));
         }
 
@@ -616,7 +613,7 @@ public partial class ShellViewModel : ObservableObject
             // resetting it.
             if (!string.IsNullOrWhiteSpace(layer.FitMode))
                 card.Item.FitMode = layer.FitMode;
-            if (layer.FitScalePercent is >= 10 and <= MaxLiveScriptVideos)
+            if (layer.FitScalePercent is >= 10 and <= 200)
                 card.Item.FitScalePercent = layer.FitScalePercent;
             SanitizeFullBleedDecor(card);
         }

@@ -228,10 +228,10 @@ public partial class ShellViewModel : ObservableObject
 
     private async Task LoadRunsAsync(string token, Guid ws)
     {
-        // At most MaxLiveScriptVideos (200) runs are requested for the selected campaign, or for
+        // At most 200 runs are requested for the selected campaign, or for
         // all campaigns when the Id is null.
         var runs = await _liveRunApi.ListRunsAsync(BackendUrl, token, ws,
-            SelectedAnalyticsCampaignFilter?.Id, null, MaxLiveScriptVideos).ConfigureAwait(true);
+            SelectedAnalyticsCampaignFilter?.Id, null, 200).ConfigureAwait(true);
         // Detach from the old rows before clearing, so discarded rows no longer call
         // OnRunRowChanged.
         foreach (var r in LiveRunRows) r.PropertyChanged -= OnRunRowChanged;

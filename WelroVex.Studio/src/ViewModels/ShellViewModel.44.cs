@@ -194,7 +194,7 @@ namespace WelroVex.Studio.ViewModels
                 // ratio of 1.015 changes nothing.
                 if (Math.Abs(ratio - 1) > 0.02)
                     fixedFontFromResize = Math.Clamp(
-                        (int)Math.Round((DecorTextFontSize > 0 ? DecorTextFontSize : 42) * ratio), MaxCreateAvatarVideos, MaxLiveScriptVideos);
+                        (int)Math.Round((DecorTextFontSize > 0 ? DecorTextFontSize : 42) * ratio), MaxCreateAvatarVideos, 200);
             }
 
             SyncPersistFieldsFromLayer(SelectedSceneLayer);
@@ -583,8 +583,8 @@ namespace WelroVex.Studio.ViewModels
             // next push.
             _pendingLayerTransform = layer;
             _pendingLayerTransformEnforceAspect = enforceAspect;
-            // Commit-style pushes use a 100 ms spacing. Live pushes use MaxLiveScriptVideos.
-            var minMs = enforceAspect ? 100 : MaxLiveScriptVideos;
+            // Commit-style pushes use a 100 ms spacing. Live pushes use 200 ms.
+            var minMs = enforceAspect ? 100 : 200;
             var sinceMs = (DateTime.UtcNow - _lastLayerTransformPushUtc).TotalMilliseconds;
             if (_layerTransformPushInFlight || sinceMs < minMs)
             {
@@ -635,7 +635,7 @@ namespace WelroVex.Studio.ViewModels
                     await PushLayerTransformAsync(pendingLayer, enforceAspect: enforce).ConfigureAwait(false);
                     _lastLayerTransformPushUtc = DateTime.UtcNow;
                     if (_pendingLayerTransform != null)
-                        await Task.Delay(enforce ? 100 : MaxLiveScriptVideos).ConfigureAwait(false);
+                        await Task.Delay(enforce ? 100 : 200).ConfigureAwait(false);
                     else
                         break;
                 }

@@ -352,7 +352,7 @@ public partial class ShellViewModel
             // Box-fit: fit BEFORE the source is bound, because AddTextAsync sizes the
             // host text box from the current properties.
             // Auto size starts from the maximum (200); the fit below shrinks it.
-            int fontSize = boxFit && DecorTextFontSizeAuto ? MaxLiveScriptVideos :
+            int fontSize = boxFit && DecorTextFontSizeAuto ? 200 :
                  (DecorTextFontSize > 0 ? DecorTextFontSize : 42);
             (double W, double H) boxText = (0d, 0d);
             EngineStatus? boxStatus = boxFit
@@ -506,8 +506,8 @@ public partial class ShellViewModel
         try
         {
             // Box-fit: grow-fit font FIRST, so the source is bound with the final fit size.
-            int fontSize = t.IsBoxFit && t.FontSizeAuto ? MaxLiveScriptVideos :
-                 (t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= MaxLiveScriptVideos ? t.FontSize : 42);
+            int fontSize = t.IsBoxFit && t.FontSizeAuto ? 200 :
+                 (t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= 200 ? t.FontSize : 42);
             string raw = t.Text.Replace("\r\n", "\n").Replace('\r', '\n').Trim();
             EngineStatus status = await _broadcast.GetStatusAsync().ConfigureAwait(true);
             int cw0 = Math.Max(1, status.Width);

@@ -59,9 +59,9 @@ public partial class ShellViewModel : ObservableObject
 
         var title = (ShopeeLiveTitle ?? "").Trim();
         if (title.Length == 0) title = DefaultShopeeTitle();
-        // Titles are cut to MaxLiveScriptVideos (200) characters, the limit TITLE_INVALID reports
+        // Titles are cut to 200 characters, the limit TITLE_INVALID reports
         // in ShopeeErrorText.
-        if (title.Length > MaxLiveScriptVideos) title = title[..MaxLiveScriptVideos];
+        if (title.Length > 200) title = title[..200];
 
         if (!_broadcast.IsConnected)
         {

@@ -123,7 +123,7 @@ public partial class ShellViewModel : ObservableObject
     {
         RefreshTextFrameLists();
         RebuildSceneLayers();
-        ScheduleLiveSceneRefresh(MaxLiveScriptVideos);
+        ScheduleLiveSceneRefresh(200);
     }
     partial void OnShowDecorFrameChanged(bool value)
     {
@@ -135,7 +135,7 @@ public partial class ShellViewModel : ObservableObject
     {
         if (!DecorFrameEnabled) { return; }
         RefreshTextFrameLists();
-        ScheduleFrameRestyle(MaxLiveScriptVideos);
+        ScheduleFrameRestyle(200);
     }
     partial void OnDecorFrameNormWChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }
     partial void OnDecorFrameNormHChanged(double value) { SyncFrameLayerNorms(); NotifyDecorFramePixelSize(); }

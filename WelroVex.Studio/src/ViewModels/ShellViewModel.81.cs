@@ -286,14 +286,14 @@ public sealed partial class ShellViewModel
         ScheduleDecorTextRefresh(180);
     }
 
-    partial void OnDecorTextFontChanged(string value) => ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+    partial void OnDecorTextFontChanged(string value) => ScheduleDecorTextRefresh(200);
 
     partial void OnDecorTextAlignChanged(string value)
     {
         OnPropertyChanged(nameof(DecorTextAlignLeft));
         OnPropertyChanged(nameof(DecorTextAlignCenter));
         OnPropertyChanged(nameof(DecorTextAlignRight));
-        ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+        ScheduleDecorTextRefresh(200);
     }
 
     partial void OnDecorTextVAlignChanged(string value)
@@ -301,10 +301,10 @@ public sealed partial class ShellViewModel
         OnPropertyChanged(nameof(DecorTextVAlignTop));
         OnPropertyChanged(nameof(DecorTextVAlignCenter));
         OnPropertyChanged(nameof(DecorTextVAlignBottom));
-        ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+        ScheduleDecorTextRefresh(200);
     }
 
-    partial void OnDecorTextOutlineChanged(bool value) => ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+    partial void OnDecorTextOutlineChanged(bool value) => ScheduleDecorTextRefresh(200);
 
     partial void OnDecorTextOpacityChanged(double value)
     {
@@ -316,7 +316,7 @@ public sealed partial class ShellViewModel
             try { DecorTextOpacityPercent = (int)Math.Round(Math.Clamp(value, 0.0, 1.0) * 100.0); }
             finally { _suppressOpacityPercentSync = false; }
         }
-        ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+        ScheduleDecorTextRefresh(200);
     }
 
     partial void OnDecorTextOpacityPercentChanged(int value)
@@ -360,12 +360,12 @@ public sealed partial class ShellViewModel
         if (_suppressFontSizeFitWrite || _suppressFontSizeCodeSync)
             return;
         SyncDecorTextFontSizeCodeFromState();
-        ScheduleDecorTextRefresh(MaxLiveScriptVideos);
+        ScheduleDecorTextRefresh(200);
     }
 
     /// <summary>
     /// Resizes the selected avatar or media layer from the fit-scale slider. The percent is kept
-    /// between 10 and MaxLiveScriptVideos. Layers in a fixed fit mode are refitted after a short
+    /// between 10 and 200. Layers in a fixed fit mode are refitted after a short
     /// delay. All other layers are rescaled around their centre.
     /// </summary>
     partial void OnLayerFitScalePercentChanged(int value)
@@ -383,7 +383,7 @@ public sealed partial class ShellViewModel
 
         // An out-of-range value is written back in clamped form. The guard flag stops that write
         // from running this handler a second time.
-        var scalePct = Math.Clamp(value, 10, MaxLiveScriptVideos);
+        var scalePct = Math.Clamp(value, 10, 200);
         if (scalePct != value)
         {
             _suppressFitScaleSync = true;
@@ -397,16 +397,16 @@ public sealed partial class ShellViewModel
         {
             prevMode = _sceneLayout.AvatarFitMode ?? "free";
             // The stored scale has to be read before it is overwritten, because the ratio below
-            // depends on it. A stored value outside 10..MaxLiveScriptVideos counts as 100.
+            // depends on it. A stored value outside 10..200 counts as 100.
             var raw = _sceneLayout.AvatarFitScalePercent;
-            prevScale = Math.Clamp(raw is >= 10 and <= MaxLiveScriptVideos ? _sceneLayout.AvatarFitScalePercent : 100, 10, MaxLiveScriptVideos);
+            prevScale = Math.Clamp(raw is >= 10 and <= 200 ? _sceneLayout.AvatarFitScalePercent : 100, 10, 200);
             _sceneLayout.AvatarFitScalePercent = scalePct;
         }
         else
         {
             prevMode = layer.Media!.Item.FitMode ?? "free";
             var raw = layer.Media.Item.FitScalePercent;
-            prevScale = Math.Clamp(raw is >= 10 and <= MaxLiveScriptVideos ? layer.Media.Item.FitScalePercent : 100, 10, MaxLiveScriptVideos);
+            prevScale = Math.Clamp(raw is >= 10 and <= 200 ? layer.Media.Item.FitScalePercent : 100, 10, 200);
             layer.Media.Item.FitScalePercent = scalePct;
         }
 

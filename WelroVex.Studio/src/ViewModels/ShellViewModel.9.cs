@@ -504,9 +504,9 @@ public partial class ShellViewModel : ObservableObject
             }
 
             var percent = _sceneLayout.AvatarFitScalePercent;
-            // Percentages outside 10..MaxLiveScriptVideos fall back to 100. For example, 5 becomes
+            // Percentages outside 10..200 fall back to 100. For example, 5 becomes
             // scale 1.0 and 150 becomes 1.5, provided it is within that bound.
-            scale = Math.Clamp(percent >= 10 && percent <= MaxLiveScriptVideos ? percent : 100, 10, MaxLiveScriptVideos) / 100.0;
+            scale = Math.Clamp(percent >= 10 && percent <= 200 ? percent : 100, 10, 200) / 100.0;
 
             double boxX, boxY, boxW, boxH;
             if (string.Equals(fitMode, "original", StringComparison.OrdinalIgnoreCase)
@@ -588,7 +588,7 @@ public partial class ShellViewModel : ObservableObject
                 }
 
                 var percent = layer.Item.FitScalePercent;
-                var scale = Math.Clamp(percent >= 10 && percent <= MaxLiveScriptVideos ? percent : 100, 10, MaxLiveScriptVideos) / 100.0;
+                var scale = Math.Clamp(percent >= 10 && percent <= 200 ? percent : 100, 10, 200) / 100.0;
 
                 double boxX, boxY, boxW, boxH;
                 if (string.Equals(fitMode, "original", StringComparison.OrdinalIgnoreCase)

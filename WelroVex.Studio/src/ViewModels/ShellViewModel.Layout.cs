@@ -32,7 +32,7 @@ public partial class ShellViewModel
         if (!layer.IsAvatar && !layer.IsDecor && !layer.IsBackground && !layer.IsFrame)
             return;
 
-        var scale = Math.Clamp(fromPresetButton ? 100 : scalePercent, 10, MaxLiveScriptVideos);
+        var scale = Math.Clamp(fromPresetButton ? 100 : scalePercent, 10, 200);
         // The flag marks this write as programmatic. When the value is unchanged, the notification
         // is raised anyway so a bound control shows the clamped value again.
         _suppressFitScaleSync = true;
@@ -351,7 +351,7 @@ public partial class ShellViewModel
 
     /// <summary>
     /// All three toggles are cleared first, so at most one ends up set. An empty or unknown mode
-    /// leaves none set, and a stored scale outside 10–MaxLiveScriptVideos shows as 100.
+    /// leaves none set, and a stored scale outside 10–200 shows as 100.
     /// </summary>
     private void SyncLayerFitUiFromSelection()
     {
@@ -368,22 +368,22 @@ public partial class ShellViewModel
             {
                 var avatarScale = _sceneLayout.AvatarFitScalePercent;
                 scale = Math.Clamp(
-                    avatarScale >= 10 && avatarScale <= MaxLiveScriptVideos
+                    avatarScale >= 10 && avatarScale <= 200
                         ? _sceneLayout.AvatarFitScalePercent
                         : 100,
                     10,
-                    MaxLiveScriptVideos);
+                    200);
                 mode = _sceneLayout.AvatarFitMode ?? "";
             }
             else if (layer?.Media is { } media)
             {
                 var presetScale = media.Item.FitScalePercent;
                 scale = Math.Clamp(
-                    presetScale >= 10 && presetScale <= MaxLiveScriptVideos
+                    presetScale >= 10 && presetScale <= 200
                         ? media.Item.FitScalePercent
                         : 100,
                     10,
-                    MaxLiveScriptVideos);
+                    200);
                 mode = media.Item.FitMode ?? "";
             }
             else if (layer?.IsFrame == true)

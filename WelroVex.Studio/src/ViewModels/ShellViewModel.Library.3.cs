@@ -77,7 +77,7 @@ public partial class ShellViewModel
             Math.Clamp(normW, 0.01, 8d),
             Math.Clamp(normH, 0.01, 8d),
             fitMode,
-            card.Item.FitScalePercent >= 10 && card.Item.FitScalePercent <= MaxLiveScriptVideos
+            card.Item.FitScalePercent >= 10 && card.Item.FitScalePercent <= 200
                 ? card.Item.FitScalePercent
                 : 100);
         NotifyLayerSize();
@@ -106,7 +106,7 @@ public partial class ShellViewModel
             card.Item.NormW,
             card.Item.NormH,
             "free",
-            card.Item.FitScalePercent >= 10 && card.Item.FitScalePercent <= MaxLiveScriptVideos
+            card.Item.FitScalePercent >= 10 && card.Item.FitScalePercent <= 200
                 ? card.Item.FitScalePercent
                 : 100);
         // The layout is saved before bound fields refresh, so the saved layout matches the sizes
