@@ -470,22 +470,22 @@ public partial class ShellViewModel : ObservableObject
     {
         code = (code ?? "").Trim();
         // The auto code forces box fit mode. It raises the size to 96 when it is below
-        // MaxCreateAvatarVideos, so fitting starts from a large size.
+        // 12, so fitting starts from a large size.
         if (string.Equals(code, ReplyInCommentLanguage, StringComparison.OrdinalIgnoreCase))
         {
             DecorTextFontSizeAuto = true;
             if (DecorTextFitMode != FitModeBox)
                 DecorTextFitMode = FitModeBox;          // Auto ⇒ khung autofit
-            if (DecorTextFontSize < MaxCreateAvatarVideos)
+            if (DecorTextFontSize < 12)
                 DecorTextFontSize = 96;
             SaveActiveTextFromEditor();
             PersistSceneLayout();
             ScheduleDecorTextRefresh(60);
             return;
         }
-        // Non-numeric codes and sizes below MaxCreateAvatarVideos are ignored without changing
+        // Non-numeric codes and sizes below 12 are ignored without changing
         // state.
-        if (!int.TryParse(code, out var px) || px < MaxCreateAvatarVideos) return;
+        if (!int.TryParse(code, out var px) || px < 12) return;
         EnsureTextFontSizeOption(px);
         DecorTextFontSizeAuto = false;
         DecorTextFontSize = px;
@@ -504,20 +504,20 @@ public partial class ShellViewModel : ObservableObject
         double W(int s) => MeasureText(lines, s, font, 1) + pad;
         double H(int s) => (MeasureText(lines, s, font, FileTextImageGenerator.LineHeightFactor) - 1) + pad;
 
-        // The start size is clamped between MaxCreateAvatarVideos and 200. Fitting
+        // The start size is clamped between 12 and 200. Fitting
         // can only shrink it, never grow it.
-        var size = Math.Clamp(fontSize, MaxCreateAvatarVideos, 200);
+        var size = Math.Clamp(fontSize, 12, 200);
         var w = W(size);
         var h = H(size);
         if (w > boxW || h > boxH)
         {
             // The proportional shrink is a first guess, and the loop then steps down one pixel
             // until both sides fit. For example, size 100 with width 500 in a 400-wide box gives
-            // 0.8 and so 80. The result may still overflow if the floor MaxCreateAvatarVideos is
+            // 0.8 and so 80. The result may still overflow if the floor 12 is
             // reached.
             var shrink = Math.Min(boxW / Math.Max(1, w), boxH / Math.Max(1, h));
-            size = Math.Clamp((int)Math.Floor(size * shrink), MaxCreateAvatarVideos, size);
-            while (size > MaxCreateAvatarVideos && (W(size) > boxW || H(size) > boxH)) size--;
+            size = Math.Clamp((int)Math.Floor(size * shrink), 12, size);
+            while (size > 12 && (W(size) > boxW || H(size) > boxH)) size--;
             w = W(size);
             h = H(size);
         }

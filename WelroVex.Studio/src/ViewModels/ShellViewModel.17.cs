@@ -60,10 +60,10 @@ public sealed partial class ShellViewModel
             double needPx = MeasureDecorTextWidestPx(fs0) + strokeAllow;
             if (needPx > maxPx)
             {
-                // This shrinks one point at a time but never below MaxCreateAvatarVideos, so the
+                // This shrinks one point at a time but never below 12, so the
                 // text can still be wider than maxPx at that floor.
                 int fs = fs0;
-                while (fs > MaxCreateAvatarVideos && MeasureDecorTextWidestPx(fs) + strokeAllow > maxPx) fs--;
+                while (fs > 12 && MeasureDecorTextWidestPx(fs) + strokeAllow > maxPx) fs--;
                 // Height scales with the font size. Example: 42 shrunk to 30 gives h × 0.714.
                 h *= fs / (double)fs0;// giữ tỉ lệ h ↔ cỡ chữ khi đồng bộ thanh cỡ/Tọa độ
                 // This re-measures at the final size so the width below matches what will be
@@ -323,8 +323,8 @@ public sealed partial class ShellViewModel
         // KHÔNG nhảy cỡ; nới khung theo bề rộng giá
         // mới (chữ vẫn đổi size vừa khung).
         var csRaw = (t.Text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
-        // A font size outside MaxCreateAvatarVideos..200 falls back to 42.
-        var anchored = t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= 200
+        // A font size outside 12..200 falls back to 42.
+        var anchored = t.FontSize >= 12 && t.FontSize <= 200
             ? t.FontSize : 42;
         var fitText = t.IsBoxFit ? csRaw : WrapDecorTextToFrame(csRaw, anchored, t);
         try

@@ -194,7 +194,7 @@ namespace WelroVex.Studio.ViewModels
                 // ratio of 1.015 changes nothing.
                 if (Math.Abs(ratio - 1) > 0.02)
                     fixedFontFromResize = Math.Clamp(
-                        (int)Math.Round((DecorTextFontSize > 0 ? DecorTextFontSize : 42) * ratio), MaxCreateAvatarVideos, 200);
+                        (int)Math.Round((DecorTextFontSize > 0 ? DecorTextFontSize : 42) * ratio), 12, 200);
             }
 
             SyncPersistFieldsFromLayer(SelectedSceneLayer);
@@ -206,7 +206,7 @@ namespace WelroVex.Studio.ViewModels
                     var room = DecorTextRoomPx();
                     // Only when growing, the size steps down by 1 until the widest line fits the
                     // box or the lower bound is reached.
-                    for (; rf > MaxCreateAvatarVideos && MeasureDecorTextWidestPx(rf) > room; rf--)
+                    for (; rf > 12 && MeasureDecorTextWidestPx(rf) > room; rf--)
                     { }
                     fixedFontFromResize = rf;
                 }

@@ -507,7 +507,7 @@ public partial class ShellViewModel
         {
             // Box-fit: grow-fit font FIRST, so the source is bound with the final fit size.
             int fontSize = t.IsBoxFit && t.FontSizeAuto ? 200 :
-                 (t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= 200 ? t.FontSize : 42);
+                 (t.FontSize >= 12 && t.FontSize <= 200 ? t.FontSize : 42);
             string raw = t.Text.Replace("\r\n", "\n").Replace('\r', '\n').Trim();
             EngineStatus status = await _broadcast.GetStatusAsync().ConfigureAwait(true);
             int cw0 = Math.Max(1, status.Width);

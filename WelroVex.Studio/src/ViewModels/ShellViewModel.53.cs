@@ -507,7 +507,7 @@ public partial class ShellViewModel : ObservableObject
         // Opacity outside (0, 1] falls back to fully opaque.
         DecorTextOpacity = t.Opacity is > 0 and <= 1 ? t.Opacity : 1;
         // A font size outside the allowed range falls back to 42.
-        DecorTextFontSize = t.FontSize is >= MaxCreateAvatarVideos and <= 200 ? t.FontSize : 42;
+        DecorTextFontSize = t.FontSize is >= 12 and <= 200 ? t.FontSize : 42;
         DecorTextFontSizeAuto = t.IsBoxFit && t.FontSizeAuto;
         DecorTextColor = string.IsNullOrWhiteSpace(t.Color) ? "#FFF5F7FB" : t.Color!;
         DecorTextStrikethrough = t.Strikethrough;

@@ -236,7 +236,7 @@ public partial class ShellViewModel : ObservableObject
                 try
                 {
                     DecorTextFontSizeAuto = false;
-                    if (DecorTextFontSize < MaxCreateAvatarVideos) { DecorTextFontSize = 42; }
+                    if (DecorTextFontSize < 12) { DecorTextFontSize = 42; }
                     SyncDecorTextFontSizeCodeFromState();
                 }
                 finally { _suppressFontSizeCodeSync = false; }

@@ -86,7 +86,7 @@ public partial class ShellViewModel : ObservableObject
             productKey[id] = key;
 
             var images = new List<string>();
-            foreach (var url in (product.ImageUrls ?? Array.Empty<string>()).Take(MaxCreateAvatarVideos))
+            foreach (var url in (product.ImageUrls ?? Array.Empty<string>()).Take(12))
             {
                 BusyMessage = $"Sản phẩm {packProducts.Count + 1}/{productIds.Count}: ảnh {images.Count + 1}";
                 // The index is taken before the download. After a failed image the next URL reuses
@@ -108,7 +108,7 @@ public partial class ShellViewModel : ObservableObject
             }
 
             // This compares against every URL, including those beyond the cap. A product with more
-            // URLs than MaxCreateAvatarVideos is therefore reported as partly downloaded even when
+            // URLs than 12 is therefore reported as partly downloaded even when
             // no fetch failed.
             if (images.Count < (product.ImageUrls?.Count ?? 0))
             {

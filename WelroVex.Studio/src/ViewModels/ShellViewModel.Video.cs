@@ -631,8 +631,8 @@ public partial class ShellViewModel : ObservableObject
     /// after the "Auto" entry.</summary>
     private void EnsureTextFontSizeOption(int size)
     {
-        // Sizes below MaxCreateAvatarVideos are not added.
-        if (size < MaxCreateAvatarVideos)
+        // Sizes below 12 are not added.
+        if (size < 12)
         {
             return;
         }
