@@ -355,8 +355,8 @@ public partial class ShellViewModel
             // w=0.246, x=0.377.
             var cx = x + w * 0.5;
             var cy = y + h * 0.5;
-            w = Math.Clamp(w * s, AvatarVideoAspectTolerance, 8.0);
-            h = Math.Clamp(h * s, AvatarVideoAspectTolerance, 8.0);
+            w = Math.Clamp(w * s, 0.04, 8.0);
+            h = Math.Clamp(h * s, 0.04, 8.0);
             x = cx - w * 0.5;
             y = cy - h * 0.5;
             // With no application dispatcher, the layer is not updated, but the session below

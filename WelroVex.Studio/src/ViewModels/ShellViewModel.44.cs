@@ -785,7 +785,7 @@ namespace WelroVex.Studio.ViewModels
                     : Math.Clamp(layer.NormW, 0.05, 8.0) * cw;
                 var pxH = layer.IsText
                     ? 0
-                    : Math.Clamp(layer.NormH, AvatarVideoAspectTolerance, 8.0) * ch;
+                    : Math.Clamp(layer.NormH, 0.04, 8.0) * ch;
                 await ApplyLayerTransformHostAsync(layer, pxX, pxY, pxW, pxH, enforceAspect)
                     .ConfigureAwait(enforceAspect);
             }
@@ -816,7 +816,7 @@ namespace WelroVex.Studio.ViewModels
                                 : Math.Clamp(layer.NormW, 0.05, 8.0) * cw,
                             layer.IsText
                                 ? 0
-                                : Math.Clamp(layer.NormH, AvatarVideoAspectTolerance, 8.0) * ch,
+                                : Math.Clamp(layer.NormH, 0.04, 8.0) * ch,
                             enforceAspect: true).ConfigureAwait(true);
                     }
                     catch (Exception ex2) { LastError = ex2.Message; }

@@ -449,11 +449,11 @@ public sealed partial class ShellViewModel
 
         // Example: the scale goes from 100 to 150, so the ratio is 1.5. With NormX 0.1 and NormW
         // 0.4, the centre is 0.3, the new width is 0.6 and the new X is 0.0. Width and height are
-        // clamped between AvatarVideoAspectTolerance and 8.
+        // clamped between 0.04 and 8.
         var cx = layer.NormX + layer.NormW * 0.5;
         var cy = layer.NormY + layer.NormH * 0.5;
-        var nw = Math.Clamp(layer.NormW * ratio, AvatarVideoAspectTolerance, 8);
-        var nh = Math.Clamp(layer.NormH * ratio, AvatarVideoAspectTolerance, 8);
+        var nw = Math.Clamp(layer.NormW * ratio, 0.04, 8);
+        var nh = Math.Clamp(layer.NormH * ratio, 0.04, 8);
         ApplyNormsToSelectedLayer(
             layer,
             cx - nw * 0.5,

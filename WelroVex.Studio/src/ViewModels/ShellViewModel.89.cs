@@ -434,16 +434,15 @@ public partial class ShellViewModel : ObservableObject
 
         /// <summary>
         /// Norms are fractions of the canvas size. A width or height of 0.01 or less falls back to
-        /// 0.28 and is then clamped to [AvatarVideoAspectTolerance, 8.0]. For example, NormW 0 on a
-        /// 1920 px canvas gives 537.6 px. X and Y are not clamped. Math.Clamp throws if
-        /// AvatarVideoAspectTolerance is greater than 8.0.
+        /// 0.28 and is then clamped to [0.04, 8.0]. For example, NormW 0 on a
+        /// 1920 px canvas gives 537.6 px. X and Y are not clamped.
         /// </summary>
         internal (double X, double Y, double W, double H) ComputeRect()
         {
             return (item.NormX * this.cw,
                 item.NormY * this.ch,
-                Math.Clamp(item.NormW > 0.01 ? item.NormW : 0.28, AvatarVideoAspectTolerance, 8.0) * this.cw,
-                Math.Clamp(item.NormH > 0.01 ? item.NormH : 0.28, AvatarVideoAspectTolerance, 8.0) * this.ch);
+                Math.Clamp(item.NormW > 0.01 ? item.NormW : 0.28, 0.04, 8.0) * this.cw,
+                Math.Clamp(item.NormH > 0.01 ? item.NormH : 0.28, 0.04, 8.0) * this.ch);
         }
 
         internal async Task ApplyTransformAsync()

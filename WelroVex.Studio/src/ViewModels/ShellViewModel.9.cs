@@ -518,8 +518,8 @@ public partial class ShellViewModel : ObservableObject
                     var centerY = boxY + boxH * 0.5;
                     // Scaled about the box centre. Width and height may grow to 8× the canvas, so
                     // the box can overflow the frame.
-                    boxW = Math.Clamp(boxW * scale, AvatarVideoAspectTolerance, 8.0);
-                    boxH = Math.Clamp(boxH * scale, AvatarVideoAspectTolerance, 8.0);
+                    boxW = Math.Clamp(boxW * scale, 0.04, 8.0);
+                    boxH = Math.Clamp(boxH * scale, 0.04, 8.0);
                     boxX = centerX - boxW * 0.5;
                     boxY = centerY - boxH * 0.5;
                 }
@@ -598,8 +598,8 @@ public partial class ShellViewModel : ObservableObject
                     {
                         var centerX = boxX + boxW * 0.5;
                         var centerY = boxY + boxH * 0.5;
-                        boxW = Math.Clamp(boxW * scale, AvatarVideoAspectTolerance, 8.0);
-                        boxH = Math.Clamp(boxH * scale, AvatarVideoAspectTolerance, 8.0);
+                        boxW = Math.Clamp(boxW * scale, 0.04, 8.0);
+                        boxH = Math.Clamp(boxH * scale, 0.04, 8.0);
                         boxX = centerX - boxW * 0.5;
                         boxY = centerY - boxH * 0.5;
                     }
@@ -751,8 +751,8 @@ public partial class ShellViewModel : ObservableObject
 
         // Native pixel size divided by canvas pixels. A 640×360 clip on 1280×720 gives 0.5×0.5 at
         // x = y = 0.25. Each side is capped at 4× the canvas.
-        w = Math.Clamp(probe.PixelWidth / (double)canvasW, AvatarVideoAspectTolerance, 4.0);
-        h = Math.Clamp(probe.PixelHeight / (double)canvasH, AvatarVideoAspectTolerance, 4.0);
+        w = Math.Clamp(probe.PixelWidth / (double)canvasW, 0.04, 4.0);
+        h = Math.Clamp(probe.PixelHeight / (double)canvasH, 0.04, 4.0);
         x = (1.0 - w) * 0.5;
         y = (1.0 - h) * 0.5;
         return true;
@@ -784,8 +784,8 @@ public partial class ShellViewModel : ObservableObject
 
         var centerX = x + w * 0.5;
         var centerY = y + h * 0.5;
-        w = Math.Clamp(w * scale, AvatarVideoAspectTolerance, 8.0);
-        h = Math.Clamp(h * scale, AvatarVideoAspectTolerance, 8.0);
+        w = Math.Clamp(w * scale, 0.04, 8.0);
+        h = Math.Clamp(h * scale, 0.04, 8.0);
         x = centerX - w * 0.5;
         y = centerY - h * 0.5;
         return true;
@@ -814,7 +814,7 @@ public partial class ShellViewModel : ObservableObject
 
         var centerX = normX + normW * 0.5;
         var centerY = normY + normH * 0.5;
-        var w = Math.Clamp(normW > 0.01 ? normW : 0.28, AvatarVideoAspectTolerance, 1.0);
+        var w = Math.Clamp(normW > 0.01 ? normW : 0.28, 0.04, 1.0);
         // Height follows from the media aspect in canvas units. With w 0.28 on a 16:9 canvas and
         // 9:16 media, h = 0.28 × 1.778 / 0.5625 ≈ 0.885.
         var h = w * canvasAspect / mediaAspect;
@@ -825,14 +825,14 @@ public partial class ShellViewModel : ObservableObject
             h = 1.0;
             w = h * mediaAspect / canvasAspect;
         }
-        else if (h < AvatarVideoAspectTolerance)
+        else if (h < 0.04)
         {
-            h = AvatarVideoAspectTolerance;
+            h = 0.04;
             w = h * mediaAspect / canvasAspect;
         }
 
-        w = Math.Clamp(w, AvatarVideoAspectTolerance, 1.0);
-        h = Math.Clamp(h, AvatarVideoAspectTolerance, 1.0);
+        w = Math.Clamp(w, 0.04, 1.0);
+        h = Math.Clamp(h, 0.04, 1.0);
         normW = w;
         normH = h;
         // The centre is kept where possible, but the box is clamped so it never leaves the canvas.
@@ -850,8 +850,8 @@ public partial class ShellViewModel : ObservableObject
 
         var centerX = x + w * 0.5;
         var centerY = y + h * 0.5;
-        w = Math.Clamp(w, AvatarVideoAspectTolerance, 1.0);
-        h = Math.Clamp(h, AvatarVideoAspectTolerance, 1.0);
+        w = Math.Clamp(w, 0.04, 1.0);
+        h = Math.Clamp(h, 0.04, 1.0);
         x = Math.Clamp(centerX - w * 0.5, 0.0, 1.0 - w);
         y = Math.Clamp(centerY - h * 0.5, 0.0, 1.0 - h);
     }

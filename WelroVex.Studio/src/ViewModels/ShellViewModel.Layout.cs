@@ -144,8 +144,8 @@ public partial class ShellViewModel
                 var factor = scale / 100.0;
                 var cx = x + w / 2;
                 var cy = y + h / 2;
-                w = Math.Clamp(w * factor, AvatarVideoAspectTolerance, 8);
-                h = Math.Clamp(h * factor, AvatarVideoAspectTolerance, 8);
+                w = Math.Clamp(w * factor, 0.04, 8);
+                h = Math.Clamp(h * factor, 0.04, 8);
                 x = cx - w / 2;
                 y = cy - h / 2;
             }
@@ -521,8 +521,8 @@ public partial class ShellViewModel
                 Id = index == 0 ? "text" : NewTextLayerId(),
                 Text = "WelroVex",
                 Visible = true,
-                X = Math.Min(0.6, AvatarVideoAspectTolerance + AvatarVideoAspectTolerance * index),
-                Y = Math.Min(0.8, AvatarVideoAspectTolerance + 0.07 * index),
+                X = Math.Min(0.6, 0.04 + 0.04 * index),
+                Y = Math.Min(0.8, 0.04 + 0.07 * index),
                 W = 0.5,
                 H = 0.1
             };

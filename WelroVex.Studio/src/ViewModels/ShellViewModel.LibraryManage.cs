@@ -486,10 +486,10 @@ public partial class ShellViewModel
         ApplyNewLayerOriginalNorms(fresh);
         if (!fresh.IsEffect)
         {
-            // Non-effect clones are nudged by AvatarVideoAspectTolerance on both axes and clamped
+            // Non-effect clones are nudged by 0.04 on both axes and clamped
             // to [0, 0.9]. Effects keep their norms.
-            fresh.NormX = Math.Clamp(fresh.NormX + AvatarVideoAspectTolerance, 0.0, 0.9);
-            fresh.NormY = Math.Clamp(fresh.NormY + AvatarVideoAspectTolerance, 0.0, 0.9);
+            fresh.NormX = Math.Clamp(fresh.NormX + 0.04, 0.0, 0.9);
+            fresh.NormY = Math.Clamp(fresh.NormY + 0.04, 0.0, 0.9);
         }
 
         var clone = new MediaCardVm(fresh);

@@ -816,8 +816,8 @@ namespace WelroVex.Studio.ViewModels
                 // The height follows from the width, the image aspect and CurrentCanvasAspect. For
                 // example, w 0.4, image aspect 2.0 and CurrentCanvasAspect 0.5625 give 0.4 / 2.0 *
                 // 0.5625 = 0.1125. The result is then clamped to the range from
-                // AvatarVideoAspectTolerance to 0.9.
-                item.NormH = Math.Clamp(w / aspect * CurrentCanvasAspect, AvatarVideoAspectTolerance, 0.9);
+                // 0.04 to 0.9.
+                item.NormH = Math.Clamp(w / aspect * CurrentCanvasAspect, 0.04, 0.9);
                 // Math.Clamp throws when its minimum is above its maximum, so w must stay at 1 or
                 // below. The callers here pass 0.4.
                 item.NormX = Math.Clamp(x, 0, 1 - item.NormW);
