@@ -442,7 +442,7 @@ public partial class ShellViewModel : ObservableObject
 
     public IReadOnlyList<LayerOption> TextFitModeOptions { get; } = new LayerOption[]
     {
-        new(ReplyInCommentLanguage, "Tự động"),
+        new("auto", "Tự động"),
         new(FitModeBox, "Khung cố định"),
     };
     public bool DecorTextFitIsAuto => DecorTextFitMode != FitModeBox;
@@ -453,9 +453,9 @@ public partial class ShellViewModel : ObservableObject
 
     private void SyncDecorTextFontSizeCodeFromState()
     {
-        // In auto mode the code is ReplyInCommentLanguage. A non-positive size falls back to "42".
+        // In auto mode the code is "auto". A non-positive size falls back to "42".
         var code = DecorTextFontSizeAuto
-            ? ReplyInCommentLanguage
+            ? "auto"
             : DecorTextFontSize > 0 ? DecorTextFontSize.ToString() : "42";
         // If the code is unchanged, nothing is written and no change notification fires.
         if (string.Equals(_decorTextFontSizeCode, code, StringComparison.Ordinal)) return;
@@ -471,7 +471,7 @@ public partial class ShellViewModel : ObservableObject
         code = (code ?? "").Trim();
         // The auto code forces box fit mode. It raises the size to 96 when it is below
         // 12, so fitting starts from a large size.
-        if (string.Equals(code, ReplyInCommentLanguage, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(code, "auto", StringComparison.OrdinalIgnoreCase))
         {
             DecorTextFontSizeAuto = true;
             if (DecorTextFitMode != FitModeBox)

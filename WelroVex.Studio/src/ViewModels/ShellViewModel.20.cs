@@ -591,7 +591,7 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// This runs only when WELROVEX_AUTO_ENTER_SESSION is set. "1", "*", "latest" or
-    /// ReplyInCommentLanguage pick the first non-template session; any other value is a session id.
+    /// "auto" pick the first non-template session; any other value is a session id.
     /// </summary>
     private async Task TryAutoEnterStudioSessionAsync()
     {
@@ -674,7 +674,7 @@ public partial class ShellViewModel : ObservableObject
                 }
             }
 
-            if (raw is "1" or "*" or "latest" or ReplyInCommentLanguage)
+            if (raw is "1" or "*" or "latest" or "auto")
             {
                 card = MySessions.FirstOrDefault(c => !c.IsTemplate);
             }
@@ -687,7 +687,7 @@ public partial class ShellViewModel : ObservableObject
 
         // An explicit id that is not listed gets a placeholder card at the top, so that id is
         // still opened.
-        if (card is null && raw is not ("1" or "*" or "latest" or ReplyInCommentLanguage))
+        if (card is null && raw is not ("1" or "*" or "latest" or "auto"))
         {
             card = new HomeSessionCardVm(raw, raw, "auto-enter", false, true);
             MySessions.Insert(0, card);

@@ -35,7 +35,7 @@ public partial class ShellViewModel : ObservableObject
         _studioPrefs = new StudioPrefs(
                 SettingsAiVoice?.Code ?? old.DefaultAiVoice,
                 SelectedMicDevice?.Id ?? DefaultStudioSessionId,
-                SelectedRenderMode?.Code ?? ReplyInCommentLanguage,
+                SelectedRenderMode?.Code ?? StudioPrefs.RenderAuto,
                 IgnoreStreamServiceRecommendations,
                 SettingsTtsLocal ? "local" : "cloud",
                 SettingsLocalTtsUrl,
@@ -186,7 +186,7 @@ public partial class ShellViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<SettingsOption> RenderModeOptions => new[]
     {
-        new SettingsOption(ReplyInCommentLanguage, S("Set_RenderAuto")),
+        new SettingsOption(StudioPrefs.RenderAuto, S("Set_RenderAuto")),
         new SettingsOption("software", S("Set_RenderSoftware")),
         new SettingsOption("hardware", S("Set_RenderHardware")),
     };
@@ -532,7 +532,7 @@ public partial class ShellViewModel : ObservableObject
         // The prefs are replaced directly, and LoadPrefsIntoUi pushes them into the controls
         // before ApplySettingsChanges saves them once.
         _studioPrefs = new StudioPrefs("", DefaultStudioSessionId,
-            ReplyInCommentLanguage, false, "cloud",
+            StudioPrefs.RenderAuto, false, "cloud",
             "http://127.0.0.1:8791", "cloud");
         LoadPrefsIntoUi();
         ApplySettingsChanges();

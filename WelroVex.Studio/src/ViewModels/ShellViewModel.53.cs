@@ -472,7 +472,7 @@ public partial class ShellViewModel : ObservableObject
         // Auto font size is stored only in box fit mode.
         t.Opacity = DecorTextOpacity; t.FontSize = DecorTextFontSize; t.FontSizeAuto = DecorTextFontSizeAuto && DecorTextFitMode == FitModeBox;
         t.Color = DecorTextColor; t.Strikethrough = DecorTextStrikethrough;
-        t.FitMode = DecorTextFitMode == FitModeBox ? FitModeBox : ReplyInCommentLanguage;
+        t.FitMode = DecorTextFitMode == FitModeBox ? FitModeBox : "auto";
         // A template is kept only for dynamic text.
         t.Template = DecorTextIsDynamic ? DecorTextTemplate : null;
         t.Source = string.IsNullOrWhiteSpace(DecorTextSource) ? "current" : DecorTextSource;
@@ -511,7 +511,7 @@ public partial class ShellViewModel : ObservableObject
         DecorTextFontSizeAuto = t.IsBoxFit && t.FontSizeAuto;
         DecorTextColor = string.IsNullOrWhiteSpace(t.Color) ? "#FFF5F7FB" : t.Color!;
         DecorTextStrikethrough = t.Strikethrough;
-        DecorTextFitMode = t.IsBoxFit ? FitModeBox : ReplyInCommentLanguage;
+        DecorTextFitMode = t.IsBoxFit ? FitModeBox : "auto";
         SyncDecorTextFontSizeCodeFromState();
         DecorTextIsDynamic = t.IsDynamic;
         DecorTextTemplate = t.Template ?? "";

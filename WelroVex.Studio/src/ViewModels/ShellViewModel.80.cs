@@ -217,9 +217,9 @@ public partial class ShellViewModel : ObservableObject
     }
     partial void OnDecorTextFitModeChanged(string value)
     {
-        if (value != FitModeBox && value != ReplyInCommentLanguage)
+        if (value != FitModeBox && value != "auto")
         {
-            DecorTextFitMode = ReplyInCommentLanguage;
+            DecorTextFitMode = "auto";
             return;
         }
         if (!_loadingTextEditor && !_suppressFontSizeCodeSync)

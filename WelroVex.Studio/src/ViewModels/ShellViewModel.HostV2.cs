@@ -195,7 +195,7 @@ public partial class ShellViewModel
         {
             var reply = await RequestHostReplyAsync(
                 row.Author, row.Message, MatchSessionProduct(row.Message),
-                preferredLanguage: ReplyInCommentLanguage).ConfigureAwait(true);
+                preferredLanguage: "auto").ConfigureAwait(true);
 
             if (reply is null) { row.AiState = "AI không soạn được câu trả lời"; return; }
 
@@ -413,7 +413,7 @@ public partial class ShellViewModel
                 ? new HostReply(banked, product!.Id, product.Name, "", true, 0)
                 : await RequestHostReplyAsync(
                     author, message, product, budget,
-                    preferredLanguage: wantVoice ? null : ReplyInCommentLanguage).ConfigureAwait(true);
+                    preferredLanguage: wantVoice ? null : "auto").ConfigureAwait(true);
 
             if (reply is null) return;
 
@@ -458,7 +458,7 @@ public partial class ShellViewModel
                 if (wantVoice && !sameLanguage)
                 {
                     var sameLang = await RequestHostReplyAsync(
-                        author, message, product, preferredLanguage: ReplyInCommentLanguage)
+                        author, message, product, preferredLanguage: "auto")
                         .ConfigureAwait(true);
                     text = sameLang is { Warning.Length: 0 } ? sameLang : null;
                 }

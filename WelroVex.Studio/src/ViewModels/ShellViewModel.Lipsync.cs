@@ -197,9 +197,9 @@ public partial class ShellViewModel : ObservableObject
                 SelectChromaColor(DetectCurrentAvatarKey() ?? "#00B140");
                 return;
             }
-            // When the code equals ReplyInCommentLanguage, that value is passed through as it is.
+            // When the code equals ChromaAutoKey.Auto, that value is passed through as it is.
             // Any other code must be a key of ChromaPresetColors.
-            SelectChromaColor(value.Code == ReplyInCommentLanguage ? ReplyInCommentLanguage : ChromaPresetColors[value.Code]);
+            SelectChromaColor(value.Code == ChromaAutoKey.Auto ? ChromaAutoKey.Auto : ChromaPresetColors[value.Code]);
         }
     }
 
@@ -298,7 +298,7 @@ public partial class ShellViewModel : ObservableObject
     [RelayCommand]
     private void ResetChromaDefaults()
     {
-        SelectChromaColor(ReplyInCommentLanguage);
+        SelectChromaColor(ChromaAutoKey.Auto);
         ChromaSimilarity = 0.15;
         ChromaSmoothness = 0.08;
         ChromaSpill = 0.08;

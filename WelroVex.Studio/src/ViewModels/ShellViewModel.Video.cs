@@ -618,7 +618,7 @@ public partial class ShellViewModel : ObservableObject
     {
         var options = new ObservableCollection<LayerOption>
         {
-            new LayerOption(ReplyInCommentLanguage, "Auto"),
+            new LayerOption("auto", "Auto"),
         };
         foreach (var size in new[] { 24, 28, 32, 36, 42, 48, 56, 64, 72, 84, 96, 120 })
         {
