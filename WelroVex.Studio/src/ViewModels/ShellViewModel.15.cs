@@ -17,7 +17,7 @@ namespace WelroVex.Studio.ViewModels;
 /// <summary>Vòng đời tài khoản / thiết bị / quyền trên máy (huỷ đăng nhập, heartbeat, giới hạn thiết bị, gói hết hạn).</summary>
 public partial class ShellViewModel
 {
-    private const string ReplyInCommentLanguage = "auto";
+    private const string AutoReplyMode = "auto";
 
     private DispatcherTimer? _deviceHeartbeatTimer;
     private int _deviceRevokeHandled;

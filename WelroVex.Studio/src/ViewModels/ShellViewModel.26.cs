@@ -197,7 +197,7 @@ public partial class ShellViewModel : ObservableObject
                 return;
             }
 
-            if (_sessionReplyMode == ReplyInCommentLanguage && !sellerReads)
+            if (_sessionReplyMode == AutoReplyMode && !sellerReads)
             {
                 while (_hostAutoReplyHour.Count > 0 && now - _hostAutoReplyHour.Peek() > TimeSpan.FromHours(1))
                 {
@@ -228,7 +228,7 @@ public partial class ShellViewModel : ObservableObject
         // in-flight slot is won, so rejected comments don't use them up.
         _hostAuthorCooldown[author] = now;
         _hostReplyTimes.Enqueue(now);
-        if (!isTest && _sessionReplyMode == ReplyInCommentLanguage && !sellerReads)
+        if (!isTest && _sessionReplyMode == AutoReplyMode && !sellerReads)
         {
             _hostAutoReplyHour.Enqueue(now);
         }
@@ -331,7 +331,7 @@ public partial class ShellViewModel : ObservableObject
 
             // Spoken automatically only in comment-language mode, with no warning, and when AI
             // voice may go on air. Every other case becomes a suggestion.
-            if (_sessionReplyMode == ReplyInCommentLanguage && warning.Length == 0 && AiVoiceOnAirAllowed)
+            if (_sessionReplyMode == AutoReplyMode && warning.Length == 0 && AiVoiceOnAirAllowed)
             {
                 HostActivity = "Đang tạo giọng trả lời @" + author + "…";
                 if (await SpeakHostReplyAsync(text, replyProductId, replyProductName, isTest, author).ConfigureAwait(true))

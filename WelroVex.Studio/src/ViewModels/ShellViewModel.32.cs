@@ -299,7 +299,7 @@ public partial class ShellViewModel : ObservableObject
                     AnalyticsFormat.Cfg(cfg, "avatar"),
                     AnalyticsFormat.Cfg(cfg, "replyMode") switch
                     {
-                        ReplyInCommentLanguage => "Tự động",
+                        AutoReplyMode => "Tự động",
                         "manual" => "Duyệt tay",
                         var m1 => m1
                     },

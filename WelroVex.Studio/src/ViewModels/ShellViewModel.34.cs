@@ -263,7 +263,7 @@ public partial class ShellViewModel : ObservableObject
 
     public string SessionVoiceRowLabel =>
         !HostModeIsVoice || _sessionVoiceReply
-            ? (_sessionAi.VoiceReplyMode == ReplyInCommentLanguage
+            ? (_sessionAi.VoiceReplyMode == AutoReplyMode
                 ? $"Tự động · {_sessionAi.VoiceReplyRatePerHour} câu/giờ"
                 : "Duyệt tay")
             : "Tắt";
@@ -378,8 +378,8 @@ public partial class ShellViewModel : ObservableObject
     public IReadOnlyList<LiveScriptOption> LiveControlClipVolumeOptions { get; } = ReplyInsertVolumeOptions;
 
     // Rows only render their rate box for the on-button modes.
-    public bool LiveControlReplyIsAuto => LiveControlReplyMode == ReplyInCommentLanguage;
-    public bool LiveControlVoiceIsAuto => LiveControlVoiceMode == ReplyInCommentLanguage;
+    public bool LiveControlReplyIsAuto => LiveControlReplyMode == AutoReplyMode;
+    public bool LiveControlVoiceIsAuto => LiveControlVoiceMode == AutoReplyMode;
 
     public string LiveControlAssistantCaption => HostModeIsVoice
         ? (IdleClipCount > 0

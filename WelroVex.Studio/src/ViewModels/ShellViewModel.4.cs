@@ -544,7 +544,7 @@ public partial class ShellViewModel : ObservableObject
             CameraOnAir: !BroadcastModeUsesCamera || (_cameraOnAir && CameraDevices.Count > 0),
             AvatarCoveragePercent: IsBroadcastModeHost ? 0 : AvatarCoveragePercent,
             AiVoiceRequested: IsBroadcastModeAi && (_sessionHostMode == "voice"
-                                                    || (_sessionReplyMode == ReplyInCommentLanguage && _sessionVoiceReply)),
+                                                    || (_sessionReplyMode == AutoReplyMode && _sessionVoiceReply)),
             HasLoop: !IsBroadcastModeHost && clipCount > 0,
             LoopLooksLikeOneReply: !IsBroadcastModeHost && clipCount == 1,
             IsSharedAvatar: !IsBroadcastModeHost && IsSessionAvatarShared());

@@ -541,7 +541,7 @@ public partial class ShellViewModel : ObservableObject
                 new RemoteSaveLiveScript(name, avatar.Id, script.Voice, clips, products,
                     mode == "video" ? Array.Empty<RemoteSaveAvatarScriptLine>() : null,
                     null,
-                    QuickSessionAiReply ? ReplyInCommentLanguage : "manual")).ConfigureAwait(true);
+                    QuickSessionAiReply ? AutoReplyMode : "manual")).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -367,8 +367,8 @@ public partial class ShellViewModel : ObservableObject
 
     // ── Live-Skript-Editor: Antwort / Reihenfolge ─────────────────────
 
-    public bool LiveScriptReplyIsManual => LiveScriptReplyMode != ReplyInCommentLanguage;
-    public bool LiveScriptReplyIsAuto => LiveScriptReplyMode == ReplyInCommentLanguage;
+    public bool LiveScriptReplyIsManual => LiveScriptReplyMode != AutoReplyMode;
+    public bool LiveScriptReplyIsAuto => LiveScriptReplyMode == AutoReplyMode;
     /// <summary>
     /// Anything other than shuffle, including cycle and clip reply, shows as sequential in the
     /// editor.
@@ -378,7 +378,7 @@ public partial class ShellViewModel : ObservableObject
 
     [RelayCommand]
     private void SetLiveScriptReplyMode(string? mode) =>
-        LiveScriptReplyMode = mode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+        LiveScriptReplyMode = mode == AutoReplyMode ? AutoReplyMode : "manual";
 
     /// <summary>
     /// The editor offers only sequential and shuffle, and any other value is stored as sequential.
@@ -389,14 +389,14 @@ public partial class ShellViewModel : ObservableObject
 
     private void LoadLiveScriptEditorSettings(RemoteLiveScript? script)
     {
-        LiveScriptReplyMode = script?.ReplyMode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+        LiveScriptReplyMode = script?.ReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
         LiveScriptPlayOrder = NormalizePlayOrder(script?.PlayOrder, script?.Mode == AvatarModeLipsync);
     }
 
     private void ApplyLiveScriptSessionSettings(RemoteLiveScript script)
     {
         SetHostMode(script.Mode == AvatarModeLipsync ? "voice" : "clip");
-        SetReplyMode(script.ReplyMode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual");
+        SetReplyMode(script.ReplyMode == AutoReplyMode ? AutoReplyMode : "manual");
         _sessionPlayOrder = NormalizePlayOrder(script.PlayOrder, script.Mode == AvatarModeLipsync);
         _sessionVoiceReply = script.VoiceReply;
         // These defaults apply when the script carries no AI settings.

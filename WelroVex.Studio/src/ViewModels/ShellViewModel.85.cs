@@ -547,8 +547,8 @@ public partial class ShellViewModel
                     list2.Add("Bật “Chèn câu thoại vào video tiếp theo” để giọng AI đọc trên clip Trả lời.");
                 }
 
-                // Any mode other than ReplyInCommentLanguage gets the manual-approval notice.
-                if (VoiceReplyMode != ShellViewModel.ReplyInCommentLanguage)
+                // Any mode other than AutoReplyMode gets the manual-approval notice.
+                if (VoiceReplyMode != ShellViewModel.AutoReplyMode)
                 {
                     list2.Add("“Trả lời bằng voice” đang Duyệt tay — clip Trả lời chỉ phát khi bạn duyệt câu trả lời.");
                 }
@@ -628,7 +628,7 @@ public partial class ShellViewModel
                 list.Add("Ô chưa có video sẽ được bỏ qua khi live: " + string.Join(", ", items) + ".");
             }
 
-            if (ReplyMode != ShellViewModel.ReplyInCommentLanguage)
+            if (ReplyMode != ShellViewModel.AutoReplyMode)
             {
                 list.Add("“Trả lời comment” đang Duyệt tay — clip trả lời chỉ được gợi ý, không tự phát.");
             }

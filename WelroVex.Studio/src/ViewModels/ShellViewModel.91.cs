@@ -33,14 +33,14 @@ public partial class ShellViewModel : ObservableObject
             // Any mode other than "voice" is labelled as product video.
             yield return "Chế độ host: " + ((hostMode == "voice") ? "Nhép miệng (đọc câu thoại)" : "Video sản phẩm");
         }
-        // The auto label is shown only for the ReplyInCommentLanguage value, and "manual" for
+        // The auto label is shown only for the AutoReplyMode value, and "manual" for
         // manual review. Any other value is shown as-is, and a missing value skips the line.
-        string replyMode = ((ReadString("replyMode", ref settings) == ReplyInCommentLanguage) ? $"Tự động ({ReadNumber("replyRatePerHour", ref settings)} câu/giờ)" : ((!(ReadString("replyMode", ref settings) == "manual")) ? ReadString("replyMode", ref settings) : "Duyệt tay"));
+        string replyMode = ((ReadString("replyMode", ref settings) == AutoReplyMode) ? $"Tự động ({ReadNumber("replyRatePerHour", ref settings)} câu/giờ)" : ((!(ReadString("replyMode", ref settings) == "manual")) ? ReadString("replyMode", ref settings) : "Duyệt tay"));
         if (replyMode != null)
         {
             yield return "Trả lời comment bằng chữ: " + replyMode;
         }
-        string voiceReplyMode = ((ReadString("voiceReplyMode", ref settings) == ReplyInCommentLanguage) ? $"Tự động ({ReadNumber("voiceReplyRatePerHour", ref settings)} câu/giờ)" : ((!(ReadString("voiceReplyMode", ref settings) == "manual")) ? ReadString("voiceReplyMode", ref settings) : "Duyệt tay"));
+        string voiceReplyMode = ((ReadString("voiceReplyMode", ref settings) == AutoReplyMode) ? $"Tự động ({ReadNumber("voiceReplyRatePerHour", ref settings)} câu/giờ)" : ((!(ReadString("voiceReplyMode", ref settings) == "manual")) ? ReadString("voiceReplyMode", ref settings) : "Duyệt tay"));
         if (voiceReplyMode != null)
         {
             yield return "Trả lời bằng giọng: " + voiceReplyMode;

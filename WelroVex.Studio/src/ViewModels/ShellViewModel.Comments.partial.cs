@@ -164,8 +164,8 @@ public partial class ShellViewModel : ObservableObject
     private void ApplyCommentSettings()
     {
         // With auto-reply off the assistant is configured with "suggest" instead of
-        // ReplyInCommentLanguage.
-        _comments.Configure(new HostAssistantSettings(CommentAutoReply ? ReplyInCommentLanguage : "suggest", true));
+        // AutoReplyMode.
+        _comments.Configure(new HostAssistantSettings(CommentAutoReply ? AutoReplyMode : "suggest", true));
     }
 
     private void OnCommentRawReceived(LiveComment comment)

@@ -296,7 +296,7 @@ public partial class ShellViewModel
     //   AI đọc → phát thoại chen vào ngay.
 
     private bool VoiceReplyIsAuto =>
-        _sessionAi.VoiceReplyMode == ReplyInCommentLanguage;
+        _sessionAi.VoiceReplyMode == AutoReplyMode;
 
     private int VoiceReplyRate => _sessionAi.VoiceReplyRatePerHour;
 

@@ -26,11 +26,11 @@ public partial class ShellViewModel
         private string _savedSignature = "";
 
         /// <summary>
-        /// Every value other than ReplyInCommentLanguage counts as manual, so exactly one of
+        /// Every value other than AutoReplyMode counts as manual, so exactly one of
         /// ReplyIsManual and ReplyIsAuto is true.
         /// </summary>
-        public bool ReplyIsManual => ReplyMode != ReplyInCommentLanguage;
-        public bool ReplyIsAuto => ReplyMode == ReplyInCommentLanguage;
+        public bool ReplyIsManual => ReplyMode != AutoReplyMode;
+        public bool ReplyIsAuto => ReplyMode == AutoReplyMode;
 
         /// <summary>
         /// This is the fallback. Any PlayOrder outside the three named orders counts as sequential,
@@ -113,7 +113,7 @@ public partial class ShellViewModel
             set
             {
                 if (value == "off") { VoiceReply = false; }
-                else { VoiceReply = true; VoiceReplyMode = value == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual"; }
+                else { VoiceReply = true; VoiceReplyMode = value == AutoReplyMode ? AutoReplyMode : "manual"; }
                 // LipsyncVoiceMode is computed from VoiceReply and VoiceReplyMode, so its own
                 // change must be raised by hand. VoiceReplyIsAuto is raised too, because choosing
                 // "off" changes only VoiceReply, which carries no notification for it.
@@ -126,7 +126,7 @@ public partial class ShellViewModel
         /// In video mode auto depends only on VoiceReplyMode. In lip-sync mode VoiceReply must also
         /// be on.
         /// </summary>
-        public bool VoiceReplyIsAuto => VoiceReplyMode == ReplyInCommentLanguage && (IsVideo || VoiceReply);
+        public bool VoiceReplyIsAuto => VoiceReplyMode == AutoReplyMode && (IsVideo || VoiceReply);
 
         public IReadOnlyList<LiveScriptOption> LanguageOptions { get; } =
         [
@@ -300,7 +300,7 @@ public partial class ShellViewModel
 
         [RelayCommand]
         private void SetReplyMode(string? mode) =>
-            ReplyMode = mode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+            ReplyMode = mode == AutoReplyMode ? AutoReplyMode : "manual";
 
         [RelayCommand]
         private void SetPlayOrder(string? order) => PlayOrder = NormalizePlayOrder(order, IsLipsync);

@@ -114,21 +114,21 @@ public partial class ShellViewModel
     /// <summary>Comment reply modes; the codes are the ones the live script stores.</summary>
     private static readonly IReadOnlyList<LiveScriptOption> ReplyModes =
     [
-        new(ReplyInCommentLanguage, "Tự động"),
+        new(AutoReplyMode, "Tự động"),
         new("manual", "Nhập tay"),
     ];
 
     /// <summary>Voice reply modes of a video (clip) host.</summary>
     private static readonly IReadOnlyList<LiveScriptOption> VideoVoiceModes =
     [
-        new(ReplyInCommentLanguage, "Tự động"),
+        new(AutoReplyMode, "Tự động"),
         new("manual", "Duyệt tay"),
     ];
 
     /// <summary>Voice reply modes of a voice (lip-sync) host, which can also turn voice replies off.</summary>
     private static readonly IReadOnlyList<LiveScriptOption> LipsyncVoiceModes =
     [
-        new(ReplyInCommentLanguage, "Tự động"),
+        new(AutoReplyMode, "Tự động"),
         new("manual", "Duyệt tay"),
         new("off", "Tắt"),
     ];

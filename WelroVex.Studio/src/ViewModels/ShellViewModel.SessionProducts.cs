@@ -227,7 +227,7 @@ public partial class ShellViewModel
     {
         // Only the "auto" value turns on automatic replies; every other value falls back to
         // manual.
-        _sessionReplyMode = mode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+        _sessionReplyMode = mode == AutoReplyMode ? AutoReplyMode : "manual";
         NotifyHostModeUi();
     }
 
@@ -255,7 +255,7 @@ public partial class ShellViewModel
         StopVoiceHost();
         ResetHostBrain();
         _sessionHostMode = cloud.HostMode == "voice" ? "voice" : "clip";
-        _sessionReplyMode = cloud.ReplyMode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+        _sessionReplyMode = cloud.ReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
         ApplyBroadcastModeFromDocument(cloud.BroadcastMode, cloud.CameraDeviceId);
         _sessionPlayOrder = PlayOrderSequential;
         _sessionVoiceReply = true;

@@ -142,11 +142,11 @@ public partial class ShellViewModel : ObservableObject
                     var script = await _shell._remoteLibrary.GetLiveScriptAsync(sid).ConfigureAwait(true);
                     Name = script.Name;
                     // Any mode other than reply-in-comment-language becomes "manual".
-                    ReplyMode = script.ReplyMode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+                    ReplyMode = script.ReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
                     var ai = script.Ai ?? new RemoteLiveScriptAiSettings(
                         60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
                     ReplyRatePerHour = ai.ReplyRatePerHour;
-                    VoiceReplyMode = ai.VoiceReplyMode == ReplyInCommentLanguage ? ReplyInCommentLanguage : "manual";
+                    VoiceReplyMode = ai.VoiceReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
                     VoiceReplyRatePerHour = ai.VoiceReplyRatePerHour;
                     AutoSwitchClip = ai.AutoSwitchClip;
                     InsertVoiceNextClip = ai.InsertVoiceNextClip;
@@ -174,7 +174,7 @@ public partial class ShellViewModel : ObservableObject
 
                 // Câu thoại hiện là hành vi đồng bộ với bình luận nên form mới luôn mở theo bình luận.
                 if (IsLipsync && ScriptId is null)
-                    VoiceReplyMode = ReplyInCommentLanguage;
+                    VoiceReplyMode = AutoReplyMode;
 
                 // A lipsync script always ends up with at least the general group, and that group
                 // is selected.
