@@ -8,7 +8,7 @@ public sealed partial class ShellViewModel
 {
 	public IReadOnlyList<AvatarModeOption> AvatarModeOptions { get; } = new[]
 	{
-		new AvatarModeOption(AvatarModeNightStandard, "Dạng đêm tiêu chuẩn"),
+		new AvatarModeOption(AvatarModeVideo, "Dạng đêm tiêu chuẩn"),
 		new AvatarModeOption(AvatarModeLipsync, "Chế độ nhép miệng")
 	};
 

@@ -19,7 +19,7 @@ public partial class ShellViewModel
     public const string PlayOrderClipReply = "clips";
 
     /// <summary>The product-video avatar: every mode other than lip-sync plays as video.</summary>
-    public const string AvatarModeNightStandard = "video";
+    public const string AvatarModeVideo = "video";
 
     /// <summary>Clip kinds of a lip-sync avatar's videos: talking (stored as "other") or idle.</summary>
     public static IReadOnlyList<ClipKindOption> LipsyncKindOptionList { get; } =
