@@ -140,7 +140,7 @@ public partial class ShellViewModel
                     await GenerateVoicesAsync(makeVoices).ConfigureAwait(true);
                 }
                 // When materialising local videos fails, the save stops without a warning here.
-                if (IsVideo && !await MaterializeLocalVideosAsync(EnsureRemoteAvatarAsync)
+                if (IsVideo && !await MaterializeLocalVideosAsync(EnsureRemoteScriptAsync)
                         .ConfigureAwait(true))
                 {
                     IsBusy = false;
@@ -155,7 +155,7 @@ public partial class ShellViewModel
                 WorkingText = "Đang lưu kịch bản…";
                 // The returned value is what identifies the script in both the save call and the
                 // audio uploads below.
-                var scriptId = await EnsureRemoteAvatarAsync().ConfigureAwait(true);
+                var scriptId = await EnsureRemoteScriptAsync().ConfigureAwait(true);
                 // The title number is the group's 1-based position. A video whose group is not in
                 // Groups (lip-sync videos) gets "Video 0".
                 AvatarProductGroupVm? GroupOf(CreateAvatarMediaItemVm v) => Groups.FirstOrDefault(g => g.Videos.Contains(v));

@@ -268,7 +268,7 @@ public partial class ShellViewModel
         /// The id of the script on the server, creating it (for the chosen avatar) on the first
         /// save of a new script.
         /// </summary>
-        private async Task<Guid> EnsureRemoteAvatarAsync()
+        private async Task<Guid> EnsureRemoteScriptAsync()
         {
             if (ScriptId is { } id) return id;
             var created = await _shell._remoteLibrary.CreateLiveScriptAsync((Name ?? "").Trim(), Mode, Avatar?.Id)
