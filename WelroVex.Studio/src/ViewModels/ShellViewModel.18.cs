@@ -306,7 +306,7 @@ public partial class ShellViewModel : ObservableObject
         // The file name comes from a SHA-1 of the URL, so the same URL always maps to the same
         // cache file and is downloaded once.
         var fileName = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url)))
-            .Substring(0, HostMaxSuggestions)
+            .Substring(0, 20)
             .ToLowerInvariant() + ext;
         var path = Path.Combine(TvcCacheDir, fileName);
         // A non-empty existing file is reused without contacting the server.

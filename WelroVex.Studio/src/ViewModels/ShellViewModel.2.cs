@@ -364,7 +364,7 @@ public partial class ShellViewModel : ObservableObject
         {
             // Máy chủ tạo giọng theo đúng giọng từng câu.
             foreach (var byVoice in lines.GroupBy(l => string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode))
-                foreach (var chunk in byVoice.Chunk(HostMaxSuggestions))
+                foreach (var chunk in byVoice.Chunk(20))
                 {
                     AvatarScriptStatus = $"Đang tạo giọng AI ({made + 1}–{made + chunk.Length}/{lines.Count})…";
                     var result = await _apiClient.AiSynthesizeSpeechBatchAsync(

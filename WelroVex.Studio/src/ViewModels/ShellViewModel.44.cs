@@ -597,7 +597,7 @@ namespace WelroVex.Studio.ViewModels
                 {
                     try
                     {
-                        await Task.Delay(minMs + HostMaxSuggestions).ConfigureAwait(false);
+                        await Task.Delay(minMs + 20).ConfigureAwait(false);
                         Interlocked.Exchange(ref _layerTransformWakeScheduled, 0);
                         // The wake exits if it was cancelled (the generation moved on), if nothing
                         // is pending, or if a push is already draining the queue.

@@ -400,7 +400,7 @@ public partial class ShellViewModel : ObservableObject
         _sessionPlayOrder = NormalizePlayOrder(script.PlayOrder, script.Mode == AvatarModeLipsync);
         _sessionVoiceReply = script.VoiceReply;
         // These defaults apply when the script carries no AI settings.
-        _sessionAi = script.Ai ?? new RemoteLiveScriptAiSettings(60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
+        _sessionAi = script.Ai ?? new RemoteLiveScriptAiSettings(60, "manual", 20, true, false, false, 0, 8, false, false);
         // Lipsync scripts always turn video audio off.
         if (script.Mode == AvatarModeLipsync && KeepVideoAudio)
             KeepVideoAudio = false;

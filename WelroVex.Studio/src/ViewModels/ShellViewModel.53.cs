@@ -501,7 +501,7 @@ public partial class ShellViewModel : ObservableObject
         DecorTextAlign = string.IsNullOrWhiteSpace(t.Align) ? "left" : t.Align;
         DecorTextVAlign = t.VAlign is "top" or "bottom" ? t.VAlign! : "center";
         DecorTextOutlineColor = string.IsNullOrWhiteSpace(t.OutlineColor) ? "#FF000000" : t.OutlineColor!;
-        DecorTextOutlineSize = Math.Clamp(t.OutlineSize, 0, HostMaxSuggestions);
+        DecorTextOutlineSize = Math.Clamp(t.OutlineSize, 0, 20);
         // Outline stays off when the stored size is 0 or less, whatever the Outline flag says.
         DecorTextOutline = t.Outline && t.OutlineSize > 0;
         // Opacity outside (0, 1] falls back to fully opaque.

@@ -323,9 +323,9 @@ public partial class ShellViewModel : ObservableObject
             }
         }
 
-        // Runs even when nothing was added, so CommentFeed never stays above HostMaxSuggestions
+        // Runs even when nothing was added, so CommentFeed never stays above 20
         // after a flush.
-        while (CommentFeed.Count > HostMaxSuggestions)
+        while (CommentFeed.Count > 20)
             CommentFeed.RemoveAt(CommentFeed.Count - 1);
     }
 

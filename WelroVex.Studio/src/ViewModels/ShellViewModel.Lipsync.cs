@@ -601,11 +601,11 @@ public partial class ShellViewModel : ObservableObject
         foreach (var text in missing)
         {
             // A new batch starts when there is none yet, when the last one holds
-            // HostMaxSuggestions texts, or when adding this text would take it over 6000
+            // 20 texts, or when adding this text would take it over 6000
             // characters. For example, texts of 4000 and 2500 characters go into two batches. A
             // single text over 6000 still gets a batch of its own.
             if (batches.Count == 0
-                || batches[^1].Count >= HostMaxSuggestions
+                || batches[^1].Count >= 20
                 || batches[^1].Sum(x => x.Length) + text.Length > 6000)
             {
                 batches.Add(new List<string>());

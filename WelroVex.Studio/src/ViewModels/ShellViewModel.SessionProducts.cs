@@ -25,7 +25,7 @@ public partial class ShellViewModel
     public const string PlayOrderSequential = "sequential";
     private string _sessionPlayOrder = PlayOrderSequential;
     private bool _sessionVoiceReply;
-    private RemoteLiveScriptAiSettings? _sessionAi = new(60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
+    private RemoteLiveScriptAiSettings? _sessionAi = new(60, "manual", 20, true, false, false, 0, 8, false, false);
     private string _sessionHostVoice = "";
     private volatile bool _voiceModeActive;
 
@@ -260,7 +260,7 @@ public partial class ShellViewModel
         _sessionPlayOrder = PlayOrderSequential;
         _sessionVoiceReply = true;
         // These defaults match ResetSessionHost, so keep the two in step.
-        _sessionAi = new RemoteLiveScriptAiSettings(60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
+        _sessionAi = new RemoteLiveScriptAiSettings(60, "manual", 20, true, false, false, 0, 8, false, false);
         _voiceModeActive = _sessionHostMode == "voice";
         _sessionHostVoice = cloud.HostVoice ?? "";
         LoadHostStats(cloud.HostStats);
@@ -285,7 +285,7 @@ public partial class ShellViewModel
         ApplyBroadcastModeFromDocument(null, null);
         _sessionPlayOrder = PlayOrderSequential;
         _sessionVoiceReply = true;
-        _sessionAi = new RemoteLiveScriptAiSettings(60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
+        _sessionAi = new RemoteLiveScriptAiSettings(60, "manual", 20, true, false, false, 0, 8, false, false);
         _voiceModeActive = false;
         _sessionHostVoice = "";
         LoadHostStats(null);

@@ -144,7 +144,7 @@ public partial class ShellViewModel : ObservableObject
                     // Any mode other than reply-in-comment-language becomes "manual".
                     ReplyMode = script.ReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
                     var ai = script.Ai ?? new RemoteLiveScriptAiSettings(
-                        60, "manual", HostMaxSuggestions, true, false, false, 0, 8, false, false);
+                        60, "manual", 20, true, false, false, 0, 8, false, false);
                     ReplyRatePerHour = ai.ReplyRatePerHour;
                     VoiceReplyMode = ai.VoiceReplyMode == AutoReplyMode ? AutoReplyMode : "manual";
                     VoiceReplyRatePerHour = ai.VoiceReplyRatePerHour;
