@@ -446,8 +446,8 @@ public partial class ShellViewModel : ObservableObject
         while (true)
         {
             // The wait comes before each try. The first 40 tries wait 3 s each (two minutes);
-            // later ones wait HybridAvatarCoveragePercent seconds.
-            await Task.Delay(TimeSpan.FromSeconds(attempt < 40 ? 3 : HybridAvatarCoveragePercent)).ConfigureAwait(true);
+            // later ones wait 30 seconds.
+            await Task.Delay(TimeSpan.FromSeconds(attempt < 40 ? 3 : 30)).ConfigureAwait(true);
             // The loop stops if the user signed out meanwhile.
             if (!IsAuthenticated)
                 return;

@@ -138,7 +138,7 @@ namespace WelroVex.Studio.ViewModels
                         }
                         else if (doc is { IsBoxFit: true })
                         {
-                            ScheduleDecorTextRefresh(HybridAvatarCoveragePercent);
+                            ScheduleDecorTextRefresh(30);
                         }
                         else
                         {

@@ -288,7 +288,7 @@ public partial class ShellViewModel : ObservableObject
         StreamServiceLimitsText = profile.FormatLimitsSummary();
 
         var (w, h) = ResolveCanvasPixelSize();
-        var fps = HybridAvatarCoveragePercent;
+        var fps = 30;
         // Unparsable or non-positive text, e.g. "abc" or "0", is evaluated as 2500 kbps.
         if (!int.TryParse(BitrateKbps, out var bitrate) || bitrate <= 0)
             bitrate = 2500;
@@ -323,7 +323,7 @@ public partial class ShellViewModel : ObservableObject
         // selected service name.
         var profile = StreamServiceProfile.For(_activeStreamPlatform);
         var (w, h) = ResolveCanvasPixelSize();
-        var fps = HybridAvatarCoveragePercent;
+        var fps = 30;
         if (!int.TryParse(BitrateKbps, out var bitrate) || bitrate <= 0)
             bitrate = 2500;
 

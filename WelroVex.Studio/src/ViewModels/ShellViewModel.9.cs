@@ -142,7 +142,7 @@ public partial class ShellViewModel : ObservableObject
             _cachedCanvasW = 0;
             _cachedCanvasH = 0;
             await _broadcast.InitializeAsync(new InitializeCanvasRequest(
-                w, h, HybridAvatarCoveragePercent));
+                w, h, 30));
 
             // Every await is followed by this check. A newer orientation change increments the
             // gate, and this call then stops without touching layout or settled state.

@@ -68,7 +68,7 @@ public partial class ShellViewModel : ObservableObject
                 // mic input and media are added to.
                 await _broadcast.ConnectAsync(default).ConfigureAwait(true);
                 var (width, height) = ResolveCanvasPixelSize();
-                await _broadcast.InitializeAsync(new InitializeCanvasRequest(width, height, HybridAvatarCoveragePercent), default).ConfigureAwait(true);
+                await _broadcast.InitializeAsync(new InitializeCanvasRequest(width, height, 30), default).ConfigureAwait(true);
                 await _broadcast.CreateSceneAsync("main", default).ConfigureAwait(true);
 
                 // The mic input is registered muted and silent; a missing device must not block the connection.

@@ -303,7 +303,7 @@ public partial class ShellViewModel
                     // Chữ box-fit đang chỉnh trên panel: làm mới chữ trang trí.
                     if (text is { IsBoxFit: true })
                     {
-                        ScheduleDecorTextRefresh(HybridAvatarCoveragePercent);
+                        ScheduleDecorTextRefresh(30);
                         continue;
                     }
                 }
