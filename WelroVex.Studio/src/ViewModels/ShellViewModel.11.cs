@@ -54,7 +54,7 @@ public partial class ShellViewModel : ObservableObject
                 try { await _broadcast.RemoveSourceAsync("avatar").ConfigureAwait(true); } catch { /* ignore */ }
                 RebuildSceneLayers();
                 PlaylistStatusText = "";
-                ScheduleLiveSceneRefresh(LoopCrossfadeLengthMs);
+                ScheduleLiveSceneRefresh(80);
                 return;
             }
 

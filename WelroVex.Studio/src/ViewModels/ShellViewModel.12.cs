@@ -68,12 +68,12 @@ public partial class ShellViewModel
             {
                 await SoftSwapAvatarPlaylistAsync(reason).ConfigureAwait(true);
                 var armed = false;
-                // Poll up to 6 times, waiting LoopCrossfadeLengthMs before each check, so the
-                // worst case is 6 × LoopCrossfadeLengthMs before falling back to the full path
+                // Poll up to 6 times, waiting 80 ms before each check, so the
+                // worst case is 6 × 80 ms before falling back to the full path
                 // (500 ms gives 3 s). Playing with TimeMs >= 0 counts as armed.
                 for (var attempt = 0; attempt < 6; attempt++)
                 {
-                    await Task.Delay(LoopCrossfadeLengthMs).ConfigureAwait(true);
+                    await Task.Delay(80).ConfigureAwait(true);
                     // A failed state query counts as not armed for this attempt, and the loop
                     // keeps going.
                     try

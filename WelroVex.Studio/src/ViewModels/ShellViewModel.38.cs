@@ -259,6 +259,6 @@ public partial class ShellViewModel : ObservableObject
             name = name.Replace(ch, '_');
         // Names are cut to at most 80 characters. For example, a 100-character title keeps its
         // first 80.
-        return name.Length <= LoopCrossfadeLengthMs ? name : name.Substring(0, LoopCrossfadeLengthMs);
+        return name.Length <= 80 ? name : name.Substring(0, 80);
     }
 }

@@ -604,7 +604,7 @@ public partial class ShellViewModel
         // A stale z-order entry for "frame" is dropped so the new frame is not placed by an old
         // position.
         _sceneLayout.ZOrderKeys?.RemoveAll(k => string.Equals(k, "frame", StringComparison.OrdinalIgnoreCase));
-        ScheduleLiveSceneRefresh(LoopCrossfadeLengthMs);
+        ScheduleLiveSceneRefresh(80);
         SelectFrameLayerSoonAsync();
         NotifyDeleteCommandsCanExecute();
     }
@@ -615,7 +615,7 @@ public partial class ShellViewModel
         // Only the main frame is turned off; extra frame layers stay.
         DecorFrameEnabled = false;
         ShowDecorFrame = false;
-        ScheduleLiveSceneRefresh(LoopCrossfadeLengthMs);
+        ScheduleLiveSceneRefresh(80);
         RefreshTextFrameLists();
         RefreshLayerSetupPanel();
         NotifyDeleteCommandsCanExecute();
