@@ -458,7 +458,7 @@ public partial class ShellViewModel
             if (_broadcast.IsConnected && HasAvatarLoaded)
                 _ = SwapAvatarClipLiveAsync(card.LocalPath);
             else if (_broadcast.IsConnected)
-                ScheduleLiveSceneRefresh(BounceDebounceMs);
+                ScheduleLiveSceneRefresh(150);
         }
         else
         {

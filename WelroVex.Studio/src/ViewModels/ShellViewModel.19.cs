@@ -344,8 +344,8 @@ public partial class ShellViewModel : ObservableObject
             && Math.Abs(oldH - layer.NormH) < 0.0005) return;
         OnPropertyChanged(nameof(FrameEditWidthPx));
         OnPropertyChanged(nameof(FrameEditHeightPx));
-        // Dragging uses BounceDebounceMs instead of the 200 ms panel delay.
-        ScheduleExtraFrameRestyle(layer, BounceDebounceMs);
+        // Dragging uses 150 ms instead of the 200 ms panel delay.
+        ScheduleExtraFrameRestyle(layer, 150);
     }
 
     /// <summary>Dựng khung PNG từ style: nền đục/trong + viền trơn/gradient, viền thu vào trong.</summary>

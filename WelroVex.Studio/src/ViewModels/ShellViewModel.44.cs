@@ -238,7 +238,7 @@ namespace WelroVex.Studio.ViewModels
                 DecorFrameNormW = nw;
                 DecorFrameNormH = nh;
                 if (changedAspect && DecorFrameNeedsRaster)
-                    ScheduleFrameRestyle(BounceDebounceMs);
+                    ScheduleFrameRestyle(150);
             }
 
             // overlay precisa acompanhar o layer mexido.

@@ -637,7 +637,7 @@ public partial class ShellViewModel
     {
         // Waits before looking up the layer. ConfigureAwait(true) resumes on the captured context,
         // which is the dispatcher when called from the UI.
-        await Task.Delay(BounceDebounceMs).ConfigureAwait(true);
+        await Task.Delay(150).ConfigureAwait(true);
         if (ActiveTextLayer is { } sceneLayer)
         {
             BringLayerToFront(sceneLayer.Key, pushHostOrder: true);
@@ -651,7 +651,7 @@ public partial class ShellViewModel
 
     private async Task SelectFrameLayerSoonAsync()
     {
-        await Task.Delay(BounceDebounceMs).ConfigureAwait(true);
+        await Task.Delay(150).ConfigureAwait(true);
         var frame = SceneLayers.FirstOrDefault(l => l.IsFrame);
         if (frame is not null)
         {
