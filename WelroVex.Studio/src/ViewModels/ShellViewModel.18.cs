@@ -119,7 +119,7 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Dynamic TVC kind of a sticker showing the product's images (the other kind is "video").</summary>
     public const string DynamicTvcImage = "image";
 
-    /// <summary>Dynamic image source that shows only the product's first image (the other is <see cref="DynamicImageList"/>).</summary>
+    /// <summary>Dynamic image source that shows only the product's first image (the other is "list").</summary>
     public const string DynamicImageSample = "sample";
 
     public bool DynamicImageIsSample => DynamicImageSource == DynamicImageSample;
@@ -140,7 +140,7 @@ public partial class ShellViewModel : ObservableObject
     [RelayCommand]
     void SetDynamicImageSource(string source)
     {
-        DynamicImageSource = source == DynamicImageSample ? DynamicImageSample : DynamicImageList;
+        DynamicImageSource = source == DynamicImageSample ? DynamicImageSample : "list";
     }
 
     void NotifyImageSetupTabs()
@@ -166,7 +166,7 @@ public partial class ShellViewModel : ObservableObject
             var layer = SelectedSceneLayer;
             var rule = layer is not null ? RuleFor(layer.Key) : null;
             LayerIsDynamicTvcImage = rule?.DynamicTvc == DynamicTvcImage;
-            DynamicImageSource = rule?.DynamicImageSource == DynamicImageSample ? DynamicImageSample : DynamicImageList;
+            DynamicImageSource = rule?.DynamicImageSource == DynamicImageSample ? DynamicImageSample : "list";
             DynamicImageSeconds = rule?.DynamicImageSeconds ?? 6;
         }
         finally
