@@ -22,7 +22,7 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>
     /// This is the AnalyticsView value for the run list.
     /// </summary>
-    public const string DynamicImageList = "list";
+    public const string AnalyticsViewList = "list";
     private readonly WelroVex.Studio.Services.IAuthSessionStore _authStore;
     private List<LiveCampaign> _campaigns = new();
     private bool _analyticsFilterSilent;
@@ -31,7 +31,7 @@ public partial class ShellViewModel : ObservableObject
     private LiveRunRecorder? _runRecorder;
     private bool _runUploading;
     public bool ShowAnalyticsPage => HomeHubSection == HomeHubSection.Analytics;
-    public bool IsAnalyticsList => AnalyticsView == DynamicImageList;
+    public bool IsAnalyticsList => AnalyticsView == AnalyticsViewList;
     public bool IsAnalyticsDetail => AnalyticsView == "detail";
     public bool IsAnalyticsCompare => AnalyticsView == "compare";
     public bool IsAnalyticsCampaignEditor => AnalyticsView == "campaign";
@@ -141,7 +141,7 @@ public partial class ShellViewModel : ObservableObject
     {
         // Each visit resets to the list. The load is not awaited, and it catches its expected
         // errors itself.
-        AnalyticsView = DynamicImageList;
+        AnalyticsView = AnalyticsViewList;
         _ = LoadAnalyticsAsync();
     }
 
@@ -333,7 +333,7 @@ public partial class ShellViewModel : ObservableObject
     [RelayCommand]
     private void BackToAnalyticsList()
     {
-        AnalyticsView = DynamicImageList;
+        AnalyticsView = AnalyticsViewList;
         RunDetailStatus = "";
     }
 

@@ -191,7 +191,7 @@ public partial class ShellViewModel : ObservableObject
             // The detail is cleared before the list reloads, so run commands return early instead
             // of acting on the deleted run.
             _runDetail = null;
-            AnalyticsView = ShellViewModel.DynamicImageList;
+            AnalyticsView = ShellViewModel.AnalyticsViewList;
             await LoadAnalyticsAsync().ConfigureAwait(true);
         }
         catch (Exception ex) when (ex is LiveRunApiException || ex is HttpRequestException || ex is TaskCanceledException)
@@ -359,7 +359,7 @@ public partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void CancelCampaignEdit() => AnalyticsView = ShellViewModel.DynamicImageList;
+    private void CancelCampaignEdit() => AnalyticsView = ShellViewModel.AnalyticsViewList;
 
     [RelayCommand]
     private async Task SaveCampaignAsync()
@@ -401,7 +401,7 @@ public partial class ShellViewModel : ObservableObject
             await _liveRunApi.SaveCampaignAsync(BackendUrl, token, workspaceId, _editingCampaignId, CampaignEditName.Trim(),
                 start, end, targetOrders, targetGmv, CampaignEditNote ?? "",
                 CampaignSessionChoices.Where(s => s.IsChecked).Select(s => s.Id).ToList()).ConfigureAwait(true);
-            AnalyticsView = ShellViewModel.DynamicImageList;
+            AnalyticsView = ShellViewModel.AnalyticsViewList;
             // After a save the list opens on the campaigns tab, so the edited campaign is in view.
             AnalyticsTab = "campaigns";
             await LoadAnalyticsAsync().ConfigureAwait(true);
