@@ -72,7 +72,7 @@ public partial class ShellViewModel : ObservableObject
 
     private void ConfigureRemoteLibraryFromSession(Uri baseUri, string? workspaceId = null, string? accessToken = null)
     {
-        var ws = string.IsNullOrWhiteSpace(workspaceId) ? DefaultStudioSessionId : workspaceId.Trim();
+        var ws = string.IsNullOrWhiteSpace(workspaceId) ? "default" : workspaceId.Trim();
         _remoteLibrary.Configure(baseUri, ws, Environment.MachineName);
         _remoteLibrary.SetEditorEmail(CurrentUserEmail);
         _remoteLibrary.SetAccessToken(accessToken ?? _authStore.Load().AccessToken);

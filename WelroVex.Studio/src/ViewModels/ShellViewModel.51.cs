@@ -30,11 +30,11 @@ public partial class ShellViewModel : ObservableObject
     {
         var old = _studioPrefs;
         // When a control has no selection, the voice keeps its old value, the mic falls back to
-        // DefaultStudioSessionId, and the render mode falls back to the same code used by the
+        // "default", and the render mode falls back to the same code used by the
         // first entry of RenderModeOptions.
         _studioPrefs = new StudioPrefs(
                 SettingsAiVoice?.Code ?? old.DefaultAiVoice,
-                SelectedMicDevice?.Id ?? DefaultStudioSessionId,
+                SelectedMicDevice?.Id ?? "default",
                 SelectedRenderMode?.Code ?? StudioPrefs.RenderAuto,
                 IgnoreStreamServiceRecommendations,
                 SettingsTtsLocal ? "local" : "cloud",
@@ -145,11 +145,11 @@ public partial class ShellViewModel : ObservableObject
         // rebuild.
         var keep = SelectedMicDevice?.Id ?? _studioPrefs.MicDeviceId;
         MicDevices.Clear();
-        MicDevices.Add(new AudioCaptureDevice(DefaultStudioSessionId, S("Set_MicDefault")));
+        MicDevices.Add(new AudioCaptureDevice("default", S("Set_MicDefault")));
         foreach (var d in AudioCaptureDevices.List()) MicDevices.Add(d);
         // The default entry is never treated as missing. A saved device that is no longer listed
         // gets a placeholder entry so it stays selected.
-        if (keep != DefaultStudioSessionId && MicDevices.All(d => d.Id != keep))
+        if (keep != "default" && MicDevices.All(d => d.Id != keep))
             MicDevices.Add(new AudioCaptureDevice(keep, S("Set_MicMissing")));   // the saved mic is unplugged
         // MicDevices[0] always exists because the default entry is added first.
         SelectedMicDevice = MicDevices.FirstOrDefault(d => d.Id == keep) ?? MicDevices[0];
@@ -531,7 +531,7 @@ public partial class ShellViewModel : ObservableObject
         if (CanvasOrientation != d.DefaultCanvasOrientation) CanvasOrientation = d.DefaultCanvasOrientation;
         // The prefs are replaced directly, and LoadPrefsIntoUi pushes them into the controls
         // before ApplySettingsChanges saves them once.
-        _studioPrefs = new StudioPrefs("", DefaultStudioSessionId,
+        _studioPrefs = new StudioPrefs("", "default",
             StudioPrefs.RenderAuto, false, "cloud",
             "http://127.0.0.1:8791", "cloud");
         LoadPrefsIntoUi();
