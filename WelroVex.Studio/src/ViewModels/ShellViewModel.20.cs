@@ -126,7 +126,7 @@ public partial class ShellViewModel : ObservableObject
         ScheduleLiveSceneRefresh(0);
     }
 
-    /// <summary>The decor frame's border colour when none is set (opaque white); also the default text colour.</summary>
+    /// <summary>The decor frame's border colour when none is set (opaque white).</summary>
     private const string DefaultFrameBorderColor = "#FFFFFFFF";
 
     private void ApplyDecorFrameStyle(string color, string borderColor, int borderSize, int cornerRadius, double opacity,

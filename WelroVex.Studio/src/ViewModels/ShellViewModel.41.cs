@@ -39,7 +39,7 @@ public partial class ShellViewModel : ObservableObject
         {
             Id = "quick-name", Text = first?.Name ?? "",
             X = 0.06, Y = 0.815, W = 0.88, H = 0.05,
-            Font = "Segoe UI Black", FontSize = 56, Color = DefaultFrameBorderColor,
+            Font = "Segoe UI Black", FontSize = 56, Color = "#FFFFFFFF",
             Outline = true, OutlineColor = "#CC111827", OutlineSize = 3, FitMode = FitModeBox,
             Template = "{ten}", Source = "current",
         };

@@ -730,13 +730,13 @@ namespace WelroVex.Studio.ViewModels
                 });
             }
 
-            AddText(r.Headline, 0.03, 0.03, 0.92, 0.07, 46, DefaultFrameBorderColor, "center");
+            AddText(r.Headline, 0.03, 0.03, 0.92, 0.07, 46, "#FFFFFFFF", "center");
             AddText(r.PromoBanner, 0.03, 0.105, 0.92, 0.05, 34, "#FFFFD166", "center");
             AddText(r.PriceTag, 0.03, 0.82, 0.55, 0.08, 56, "#FFFF3F68", "left");
             // The caption text layer is added only when the sticker image path is set.
             if (!string.IsNullOrWhiteSpace(r.StickerPath))
             {
-                AddText(r.StickerText, 0.58, 0.195, 0.36, 0.06, 36, DefaultFrameBorderColor, "center");
+                AddText(r.StickerText, 0.58, 0.195, 0.36, 0.06, 36, "#FFFFFFFF", "center");
             }
 
             if (texts.Count > 0)
