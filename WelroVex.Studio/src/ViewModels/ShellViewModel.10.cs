@@ -129,7 +129,7 @@ public partial class ShellViewModel
     {
         try
         {
-            var delay = EnterRevealSettleMs;
+            var delay = 400;
             if (DateTime.UtcNow < _broadcastAutoRecoverCooldownUtc)
                 delay = Math.Max(delay,
                     (int)(_broadcastAutoRecoverCooldownUtc - DateTime.UtcNow).TotalMilliseconds);
