@@ -403,8 +403,8 @@ public partial class ShellViewModel : ObservableObject
                                   || text.Contains("hết quota", StringComparison.OrdinalIgnoreCase);
                 if (_liveChatConnectRequested && IsStreaming && !likelyQuota)
                 {
-                    // WaitingForBroadcast waits IngestWaitMs; AuthRequired waits 8 s before retrying.
-                    var delayMs = st == Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForBroadcast ? IngestWaitMs : 8000;
+                    // WaitingForBroadcast waits 12 s; AuthRequired waits 8 s before retrying.
+                    var delayMs = st == Domain.Comments.Youtube.YoutubeChatAttachState.WaitingForBroadcast ? 12000 : 8000;
                     ScheduleLiveChatRetry(delayMs);
                 }
             }

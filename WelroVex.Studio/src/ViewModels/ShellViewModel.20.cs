@@ -730,7 +730,7 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// This runs only when WELROVEX_SOAK_FLIP_ORIENTATION is exactly "1". After 28 s it switches to
-    /// 16:9, after IngestWaitMs back to 9:16, then 2 s later clears the locked fit scale. Errors
+    /// 16:9, after 12 s back to 9:16, then 2 s later clears the locked fit scale. Errors
     /// are swallowed.
     /// </summary>
     private void ScheduleSoakOrientationFlip()
@@ -768,7 +768,7 @@ public partial class ShellViewModel : ObservableObject
                     CanvasOrientation = "16:9";
                 }).Task.ConfigureAwait(false);
 
-                await Task.Delay(IngestWaitMs).ConfigureAwait(false);
+                await Task.Delay(12000).ConfigureAwait(false);
 
                 await dispatcher.InvokeAsync(() =>
                 {
