@@ -306,12 +306,12 @@ public partial class ShellViewModel
         }
     }
 
-    /// <summary>Name given to a new live script; also the Scripts nav label.</summary>
+    /// <summary>Name given to a new live script.</summary>
     public const string LiveScriptDefaultName = "Kịch bản";
 
     private void RefreshHomePageStrings()
     {
-        NavScriptsLabel = LiveScriptDefaultName;
+        NavScriptsLabel = "Kịch bản";
         NavAvatarsLabel = "Avatar AI";
         NavProductsLabel = "Sản phẩm";
         NavVoicesLabel = "Giọng nói";
