@@ -354,8 +354,8 @@ public partial class ShellViewModel : ObservableObject
         // Any failure returns null, and callers skip their update on null.
         try
         {
-            w = Math.Clamp(w, 8, LibraryPickerMaxPixelEdge);
-            h = Math.Clamp(h, 8, LibraryPickerMaxPixelEdge);
+            w = Math.Clamp(w, 8, 4096);
+            h = Math.Clamp(h, 8, 4096);
             // Border and radius are capped at half the shorter side. On 100×40 both are at most
             // 20.
             int border = Math.Clamp(st.BorderSize, 0, Math.Min(w, h) / 2);
