@@ -14,8 +14,7 @@ public partial class ShellViewModel : ObservableObject
 {
     private const int HostMaxSuggestions = 20;
     /// <summary>
-    /// 15 × 1024 × 1024 = 15728640 bytes. PickAvatarScriptLineAudio also uses this as the audio
-    /// file cap, shown to the user as "15 MB".
+    /// 15 × 1024 × 1024 = 15728640 bytes.
     /// </summary>
     public const long LibraryPickerMaxImageBytes = 15728640L;
     /// <summary>Smallest longest edge, in pixels, of an image added from the library picker.</summary>
@@ -428,7 +427,7 @@ public partial class ShellViewModel : ObservableObject
         };
         if (dialog.ShowDialog() != true) return;
         var info = new System.IO.FileInfo(dialog.FileName);
-        if (info.Length > LibraryPickerMaxImageBytes)
+        if (info.Length > 15728640L)
         {
             AvatarScriptStatus = "File âm thanh tối đa 15 MB.";
             return;
