@@ -631,8 +631,8 @@ public partial class ShellViewModel
                     break;
                 }
                 var info = new FileInfo(path);
-                // 15728640 bytes is 15 × 1024 × 1024, which matches the 15 MB in the messages.
-                if (info.Length > 15728640L)
+                // MaxAudioFileBytes is 15 × 1024 × 1024, which matches the 15 MB in the messages.
+                if (info.Length > MaxAudioFileBytes)
                 {
                     tooBig.Add(info.Name);
                     continue;
@@ -673,7 +673,7 @@ public partial class ShellViewModel
                 return;
             }
             var info = new FileInfo(dialog.FileName);
-            if (info.Length > 15728640L)
+            if (info.Length > MaxAudioFileBytes)
             {
                 Notify.Warning("File âm thanh tối đa 15 MB.");
                 return;
