@@ -48,10 +48,10 @@ public static class InfrastructureServiceCollectionExtensions
         services.AddSingleton<IYoutubeLiveChatController, YoutubeLiveChatController>();
         services.AddSingleton<IMediaRuntimeLauncher, PortableMediaRuntimeLauncher>();
 
-        // ADR-003/004 — Studio→Runtime WebSocket broadcast
+        // Studio→Runtime WebSocket broadcast
         services.AddSingleton<IBroadcastEngine, WebsocketBroadcastEngine>();
 
-        // ADR-010/011 — TTS: cache disk ร่วมกับ synthesizer ที่ห่อไว้
+        // TTS: cache disk ร่วมกับ synthesizer ที่ห่อไว้
         services.AddSingleton<FileTtsCacheStore>();
         // The chain runs from the cache outermost, through Windows speech, to the stub tone
         // innermost. The cache therefore stores whichever file the inner pair returns. The cache

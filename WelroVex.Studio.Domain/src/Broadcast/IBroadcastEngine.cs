@@ -3,7 +3,7 @@ namespace WelroVex.Studio.Domain.Broadcast;
 /// <summary>
 /// 브릿지(@welrovex/caster-core)가 호출하는 native 방송 포트.
 /// Windows 구현 = WelroVex Studio(obs-studio); 미리보기 = libobs SRV + D3D11/Metal sRGB RTV → venus:texture-present(WebGPU composite.wgsl).
-/// 구현은 <see cref="Studio.Platform"/>(P/Invoke). 실엔진 파이프라인 E1(2026-07-30):
+/// 구현은 <see cref="Studio.Platform"/>(P/Invoke). 실엔진 파이프라인:
 /// 캔버스 리셋 + 씬 + 트랙별 first-class 액션 + 목록.
 /// 읽기/명령 분리: "get*"/"list*"만 상태 읽기.
 /// </summary>
@@ -40,13 +40,13 @@ public interface IBroadcastEngine : IAsyncDisposable
     Task ReplaceMediaAsync(ReplaceMediaRequest request, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 전환 더블버퍼 선적재(다음 교체처 엔진 내부 프리로드, E12 thin shell): hidden 보조 image 소스에
+    /// 전환 더블버퍼 선적재(다음 교체처 엔진 내부 프리로드): hidden 보조 image 소스에
     /// 로드+PLAY해 VRAM 샘플을 워밍업한다. 교체 트랙·씬 트리·출력에 일절 무관(기존 HideAfterMs 경로
     /// 깜빡 방지 회귀 0).
     /// </summary>
     Task PreloadMediaAsync(ReplaceMediaRequest request, CancellationToken cancellationToken = default);
 
-    /// <summary>영상 루프 경계 시드 크로스페이드 아밍(frame-soak(2026-08-01) SeekFirstConsumer 측정: 응급 트림=시각 speed-up, 워핑=타일 왜곡, 페이드=캔버스 전역 GPU 병목, 위치=부하무관 성립 → 경계 1~2루프만 마무리 traffic seek 1회, 핑퐁/16c영상/2.8ms throttle 완충 확인). 조건부 액션: 값 범위 밖·거부(mediaslot/1080p/카탈로그-소스명불일치)는 에러 없는 no-op — 호출부는 무조건 보내도 된다.</summary>
+    /// <summary>영상 루프 경계 시드 크로스페이드 아밍(SeekFirstConsumer 측정: 응급 트림=시각 speed-up, 워핑=타일 왜곡, 페이드=캔버스 전역 GPU 병목, 위치=부하무관 성립 → 경계 1~2루프만 마무리 traffic seek 1회, 핑퐁/16c영상/2.8ms throttle 완충 확인). 조건부 액션: 값 범위 밖·거부(mediaslot/1080p/카탈로그-소스명불일치)는 에러 없는 no-op — 호출부는 무조건 보내도 된다.</summary>
     Task SetLoopSeamAsync(string id, string path, int crossfadeMs, CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -172,7 +172,7 @@ public interface IBroadcastEngine : IAsyncDisposable
     Task<AnimationStats?> GetAnimationStatsAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<AnimationStats?>(new AnimationStats(0, 0, false, 0, 0, 0));
 
-    /// <summary>GFX 숫자 줄마름(count-up). 새 val mid-flight면 재목표+리베이스, 끝나면 최신 값 적기 재개. 약속 연기: 값=값/max 소스 대상(empty 채움소스는 closed 검증 거부·엔진 무작용, E12-2 조사).</summary>
+    /// <summary>GFX 숫자 줄마름(count-up). 새 val mid-flight면 재목표+리베이스, 끝나면 최신 값 적기 재개. 약속 연기: 값=값/max 소스 대상(empty 채움소스는 closed 검증 거부·엔진 무작용).</summary>
     Task TextCountUpAsync(TextCountUpRequest request, CancellationToken cancellationToken = default) =>
         Task.CompletedTask;
 }

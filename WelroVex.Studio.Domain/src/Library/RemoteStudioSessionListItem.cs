@@ -1,7 +1,7 @@
 namespace WelroVex.Studio.Domain.Library;
 
 /// <summary>
-/// Compact session row for the library grid. Extends the Phase 1
+/// Compact session row for the library grid. Extends the
 /// <see cref="RemoteSessionListItem"/> shape with the live-stream rollup so the
 /// Sessions library can surface "presented X times" + last-live metadata
 /// without a second round trip per tile.

@@ -7,7 +7,7 @@ using WelroVex.Studio.Domain.Settings;
 namespace WelroVex.Studio.Infrastructure.Settings;
 
 /// <summary>
-/// ADR-021: AI API Key ต่อ provider (Gemini/ChatGPT/Claude …) — DPAPI CurrentUser.
+/// AI API Key ต่อ provider (Gemini/ChatGPT/Claude …) — DPAPI CurrentUser.
 /// ไม่ SQLite; ไม่ log plaintext.
 /// </summary>
 public sealed class DpapiAiApiKeyStore : IAiApiKeyStore
@@ -67,7 +67,7 @@ public sealed class DpapiAiApiKeyStore : IAiApiKeyStore
             }
             else
             {
-                // ADR-021 v1 migration: Gemini/ChatGPT top-level fields
+                // v1 migration: Gemini/ChatGPT top-level fields
                 map["gemini"] = Unprotect(dto.GeminiApiKeyProtected);
                 map["chatgpt"] = Unprotect(dto.ChatGptApiKeyProtected);
             }

@@ -7,9 +7,9 @@ using WelroVex.Studio.Domain.Settings;
 namespace WelroVex.Studio.Infrastructure.Settings;
 
 /// <summary>
-/// Test C: เก็บ Stream Key ต่อ "แพลตฟอร์ม" (YouTube Live / TikTok Live) — key เปลือย 1 ค่าไม่พอ
+/// เก็บ Stream Key ต่อ "แพลตฟอร์ม" (YouTube Live / TikTok Live) — key เปลือย 1 ค่าไม่พอ
 /// เพราะสลับ YouTube↔TikTok ในหน้าปลายทางแล้ว key ของเดิมหาย
-/// ADR-009: ใช้ DPAPI (CurrentUser) ไม่ log plaintext key
+/// ใช้ DPAPI (CurrentUser) ไม่ log plaintext key
 /// </summary>
 public sealed class DpapiStreamDestinationStore : IStreamDestinationStore
 {

@@ -8,7 +8,7 @@ namespace WelroVex.Studio.Infrastructure.Tts;
 /// <summary>
 /// Dev/Test synthesizer: พ่น WAV ความถี่เดี่ยวเล็กๆ ไม่พึ่ง Microsoft.CognitiveServices.Speech.
 /// ผลิตเพื่อ end-to-end flow: ตัดสินใจ → สังเคราะห์ → เล่นเสียงใน preview/broadcast
-/// ไม่ใช้ใน production จริง แต่ปิด ADR-010/011 สำหรับ dev/test ได้ทันที
+/// ไม่ใช้ใน production จริง แต่ใช้สำหรับ dev/test ได้ทันที
 /// </summary>
 public sealed class LocalStubTtsSynthesizer : ITtsSynthesizer
 {

@@ -7,7 +7,7 @@ using WelroVex.Studio.Domain.Tts;
 namespace WelroVex.Studio.Infrastructure.Tts;
 
 /// <summary>
-/// ADR-035 Development TTS: Windows SAPI — ใช้ voiceName ถ้ามี ไม่งั้นใช้เสียง default.
+/// Development TTS: Windows SAPI — ใช้ voiceName ถ้ามี ไม่งั้นใช้เสียง default.
 /// ใช้เพื่อให้ได้ยินของจริงเวลาเทสต์ ไม่ใช่ production realistic TTS
 /// สำเร็จเสมอ: SAPI/Voice/ไฟล์ไม่พร้อม → fallback เป็น synthesizer สำรอง (ไม่ค้าง)
 /// Synthesize off UI thread; เช็ค cancel ก่อน Speak เสมอ.
