@@ -4,8 +4,8 @@ using Xunit;
 namespace WelroVex.Studio.Tests.App;
 
 /// <summary>
-/// The account jobs past sign-in, against the loopback backend: password and sign-out everywhere
-/// (J3), the account's devices (J4), billing admin (J5) and the usage of the plan (J39).
+/// The account jobs past sign-in, against the loopback backend: password and sign-out everywhere,
+/// the account's devices, billing admin and the usage of the plan.
 /// </summary>
 public sealed class AccountApiTests
 {

@@ -8,7 +8,7 @@ using Xunit;
 namespace WelroVex.Studio.Tests.App;
 
 /// <summary>
-/// Diagnostics (J46): the support zip built from the studio's logs, the media runtime launcher and
+/// Diagnostics: the support zip built from the studio's logs, the media runtime launcher and
 /// the broadcast engine. The collection points the local data folder at a temporary one.
 /// </summary>
 [Collection(MediaRuntimeCollection.Name)]

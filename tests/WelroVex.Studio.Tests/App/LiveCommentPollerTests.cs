@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WelroVex.Studio.Tests.App;
 
-/// <summary>Comment ingest of Shopee live rooms through the backend (J27, J34); Facebook: FacebookLiveCommentPollerTests.</summary>
+/// <summary>Comment ingest of Shopee live rooms through the backend; Facebook: FacebookLiveCommentPollerTests.</summary>
 public sealed class LiveCommentPollerTests
 {
     private static readonly Guid Ws = FakeBackend.WorkspaceId;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WelroVex.Studio.Tests.App;
 
-/// <summary>J12: spreadsheet template, row preview and commit of the product import.</summary>
+/// <summary>Spreadsheet template, row preview and commit of the product import.</summary>
 public sealed class ProductImportApiTests
 {
     private readonly WelroVexApiClient _api = new();

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WelroVex.Studio.Tests.App;
 
-/// <summary>J9: a session pack sent to another account, and the receiver's list, download, accept and decline.</summary>
+/// <summary>A session pack sent to another account, and the receiver's list, download, accept and decline.</summary>
 public sealed class SessionShareApiClientTests : IDisposable
 {
     private readonly SessionShareApiClient _api = new();

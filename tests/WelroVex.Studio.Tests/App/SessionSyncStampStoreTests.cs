@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WelroVex.Studio.Tests.App;
 
-/// <summary>J7: what a session looked like when last opened here, kept per session id.</summary>
+/// <summary>What a session looked like when last opened here, kept per session id.</summary>
 [Collection(AppStateCollection.Name)]
 public sealed class SessionSyncStampStoreTests
 {

@@ -6,7 +6,7 @@ using WelroVex.Studio.Infrastructure.Library;
 namespace WelroVex.Studio.Tests.Infrastructure;
 
 /// <summary>
-/// J17/J18: the live-script editor and the session's play-order switch save through
+/// The live-script editor and the session's play-order switch save through
 /// PUT …/live-scripts/{id}; a partial save names only the fields it changes.
 /// </summary>
 public sealed class LiveScriptSaveTests
