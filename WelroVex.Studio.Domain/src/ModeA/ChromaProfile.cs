@@ -44,7 +44,7 @@ public sealed record ChromaProfile(
                 ? new ChromaKeyRequest(sourceId, Enabled, detected, Similarity, Smoothness, Spill)
                 // No detection, or a detection that is not a safe key → the fallback color with a
                 // wider similarity and a spill clean-up.
-                : new ChromaKeyRequest(sourceId, Enabled, ChromaAutoKey.FallbackFor(detected), 0.40, Smoothness, 0.10);
+                : new ChromaKeyRequest(sourceId, Enabled, ChromaAutoKey.FallbackFor(detected), ChromaAutoKey.FallbackSimilarity, Smoothness, ChromaAutoKey.FallbackSpill);
         }
         // The looks ride along on every render. Opacity is 1.0 (opaque) by default.
         return key with { Opacity = Opacity, Contrast = Contrast, Brightness = Brightness, Gamma = Gamma };
