@@ -16,7 +16,7 @@ public sealed record ClipReplyStep(
     int Resume = 0,
 
     /// <summary>Intro clips of the current product elapsed since the last interruption, clamped to 99.</summary>
-    int IntrosSinceReply = 99,
+    int IntrosSinceReply = ClipReplyCycle.NoReplyYet,
 
     ClipReplyGroup? Group = null,
     Guid? Target = null);

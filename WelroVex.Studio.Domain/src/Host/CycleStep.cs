@@ -8,5 +8,5 @@ public sealed record CycleStep(
     Guid ProductId,
     bool CarriesVoice = false,
     int Resume = -1,
-    int IntrosSinceReply = 99,
+    int IntrosSinceReply = RoleCyclePlanner.NoReplyYet,
     int[] Round = null);
