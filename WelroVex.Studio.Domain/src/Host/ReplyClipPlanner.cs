@@ -150,7 +150,7 @@ public static class ReplyClipPlanner
                 continue;
             }
             var at = start;
-            var worst = 0;
+            var total = 0;
             var found = true;
             for (var i = 1; i < topic.Count && found; i++)
             {
@@ -172,12 +172,12 @@ public static class ReplyClipPlanner
                 }
                 // Skipped words are summed over the whole topic; in the example above the total is
                 // 2 - 0 - 1 = 1.
-                worst += next - at - 1;
+                total += next - at - 1;
                 at = next;
             }
-            if (found && (best is null || worst < best))
+            if (found && (best is null || total < best))
             {
-                best = worst;
+                best = total;
             }
         }
         return best;
