@@ -4,8 +4,7 @@ using System.Windows.Input;
 namespace WelroVex.Studio.Controls;
 
 /// <summary>
-/// Modal de importação full-window com backdrop fosco — carcaça do spec
-/// Estúdio Minimalista §4.5 (tela 05). Mesmo padrão dos demais modais.
+/// Modal de importação full-window com backdrop fosco. Mesmo padrão dos demais modais.
 /// </summary>
 public partial class ProductImportModal : System.Windows.Controls.UserControl
 {

@@ -7,7 +7,7 @@ namespace WelroVex.Studio.Controls;
 /// <summary>
 /// Centraliza o elemento na viewport do 1º ScrollViewer ancestral ao ativar.
 /// Attached property segura para ItemsControl: re-dispara a cada
-/// ativação (IsVisibleChanged), sem flag que trava (lição Simple Mode).
+/// ativação (IsVisibleChanged), sem flag que trava.
 /// </summary>
 public static class ScrollIntoViewWhen
 {
