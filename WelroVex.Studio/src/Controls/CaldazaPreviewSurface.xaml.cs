@@ -609,8 +609,8 @@ public partial class CaldazaPreviewSurface : UserControl
         var normH = Clamp(layer.NormH > 0.01 ? layer.NormH : layer.IsText ? 0.10 : 0.28, NormSizeMin, NormSizeMax);
         var w = normW * CanvasW;
         var h = normH * CanvasH;
-        var pasteX = Math.Clamp(layer.NormX, -4, 4);
-        var pasteY = Math.Clamp(layer.NormY, -4, 4);
+        var pasteX = Math.Clamp(layer.NormX, NormPosMin, NormPosMax);
+        var pasteY = Math.Clamp(layer.NormY, NormPosMin, NormPosMax);
         // Example: portrait NormX 0.5 → 24 + 0.5×270 = 159.
         var x = PadX + pasteX * CanvasW;
         var y = PadY + pasteY * CanvasH;
@@ -633,8 +633,8 @@ public partial class CaldazaPreviewSurface : UserControl
         // limited size.
         if (clamped)
         {
-            layer.NormX = Math.Clamp((x - PadX) / CanvasW, -4, 4);
-            layer.NormY = Math.Clamp((y - PadY) / CanvasH, -4, 4);
+            layer.NormX = Math.Clamp((x - PadX) / CanvasW, NormPosMin, NormPosMax);
+            layer.NormY = Math.Clamp((y - PadY) / CanvasH, NormPosMin, NormPosMax);
             layer.NormW = normW;
             layer.NormH = normH;
         }
@@ -991,8 +991,8 @@ public partial class CaldazaPreviewSurface : UserControl
             Canvas.SetLeft(box, x);
             Canvas.SetTop(box, y);
             ClearOutsideProgramTint(box);
-            layer.NormX = Math.Clamp((x - PadX) / CanvasW, -4, 4);
-            layer.NormY = Math.Clamp((y - PadY) / CanvasH, -4, 4);
+            layer.NormX = Math.Clamp((x - PadX) / CanvasW, NormPosMin, NormPosMax);
+            layer.NormY = Math.Clamp((y - PadY) / CanvasH, NormPosMin, NormPosMax);
             if (layer.Media != null)
             {
                 layer.Media.Item.NormX = layer.NormX;
@@ -1238,10 +1238,10 @@ public partial class CaldazaPreviewSurface : UserControl
         if (double.IsNaN(x) || double.IsNaN(y) || w < 1 || h < 1)
             return;
         // Inverse of the PlaceBox mapping. Example: portrait x=159 → (159−24)/270 = 0.5.
-        _activeLayer.NormX = Math.Clamp((x - PadX) / CanvasW, -4, 4);
-        _activeLayer.NormY = Math.Clamp((y - PadY) / CanvasH, -4, 4);
-        _activeLayer.NormW = Math.Clamp(w / CanvasW, 0.04, 8);
-        _activeLayer.NormH = Math.Clamp(h / CanvasH, 0.04, 8);
+        _activeLayer.NormX = Math.Clamp((x - PadX) / CanvasW, NormPosMin, NormPosMax);
+        _activeLayer.NormY = Math.Clamp((y - PadY) / CanvasH, NormPosMin, NormPosMax);
+        _activeLayer.NormW = Math.Clamp(w / CanvasW, NormSizeMin, NormSizeMax);
+        _activeLayer.NormH = Math.Clamp(h / CanvasH, NormSizeMin, NormSizeMax);
         ClampActiveTextInsideStickerBox();
         if (commitHost)
             LayerTransformCommitted?.Invoke();
@@ -1322,10 +1322,10 @@ public partial class CaldazaPreviewSurface : UserControl
         Canvas.SetTop(_activeBox, nextY);
         _activeBox.Width = textW;
         _activeBox.Height = textH;
-        text.NormX = Math.Clamp((nextX - PadX) / CanvasW, -4, 4);
-        text.NormY = Math.Clamp((nextY - PadY) / CanvasH, -4, 4);
-        text.NormW = Math.Clamp(textW / CanvasW, 0.04, 8);
-        text.NormH = Math.Clamp(textH / CanvasH, 0.04, 8);
+        text.NormX = Math.Clamp((nextX - PadX) / CanvasW, NormPosMin, NormPosMax);
+        text.NormY = Math.Clamp((nextY - PadY) / CanvasH, NormPosMin, NormPosMax);
+        text.NormW = Math.Clamp(textW / CanvasW, NormSizeMin, NormSizeMax);
+        text.NormH = Math.Clamp(textH / CanvasH, NormSizeMin, NormSizeMax);
     }
 
     private void OnCornerDragStarted(object sender, DragStartedEventArgs e)
