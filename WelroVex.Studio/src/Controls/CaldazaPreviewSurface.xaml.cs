@@ -341,11 +341,11 @@ public partial class CaldazaPreviewSurface : UserControl
             var isD3D = FrameSource is D3DImage;
             // Bitmaps and D3DImage always use Linear. Other sources use HighQuality only at fit
             // zoom with a stage area up to 900,000px² (about 949×949).
-            var nnZoom = z > 1.001 || fw * fh > 900_000;
+            var preferLinear = z > 1.001 || fw * fh > 900_000;
             RenderOptions.SetBitmapScalingMode(
                 FrameImage,
                 isBitmapSource || isD3D ? BitmapScalingMode.Linear
-                    : (nnZoom ? BitmapScalingMode.Linear : BitmapScalingMode.HighQuality));
+                    : (preferLinear ? BitmapScalingMode.Linear : BitmapScalingMode.HighQuality));
         }
 
         // Fit always scrolls back to the origin. A size change keeps the current offsets.
@@ -1519,10 +1519,10 @@ public partial class CaldazaPreviewSurface : UserControl
                 var pcy = y0 + baseH / 2;
                 var dcx = cx - pcx;
                 var dcy = cy - pcy;
-                var tos = dcx * cos - dcy * sin;
-                var toy = dcx * sin + dcy * cos;
-                x0 += dcx - tos;
-                y0 += dcy - toy;
+                var rdx = dcx * cos - dcy * sin;
+                var rdy = dcx * sin + dcy * cos;
+                x0 += dcx - rdx;
+                y0 += dcy - rdy;
             }
         }
 

@@ -101,9 +101,9 @@ public partial class StudioWorkspace : UserControl
         if (w <= 0) return;
         // Column widths switch at a window width of 1520. At 1520 the narrower 300/340 columns
         // apply, and from 1521 the 360/380 columns apply.
-        bool twoCol = w + 16 <= 1536;
-        int leftW = twoCol ? 300 : 360;
-        int rightW = twoCol ? 340 : 380;
+        bool narrowSides = w + 16 <= 1536;
+        int leftW = narrowSides ? 300 : 360;
+        int rightW = narrowSides ? 340 : 380;
         ColLeft.Width = new GridLength(leftW);
         ColRight.Width = new GridLength(rightW);
         RowBottom.Height = new GridLength(LiveRoot.ActualHeight + 16 >= 860 ? 260 : 220);
