@@ -6,7 +6,7 @@ using WelroVex.Studio.Services;
 
 namespace WelroVex.Studio.ViewModels;
 
-/// <summary>Thẻ gói credit (CU-7.3 rework dựa trên mẫu HTML duyệt): <see cref="Sku"/> null = gói Free.</summary>
+/// <summary>Thẻ gói credit (dựa trên mẫu HTML duyệt): <see cref="Sku"/> null = gói Free.</summary>
 public sealed partial class SkuCardVm : ObservableObject
 {
     public required ApiSku? Sku { get; init; }
@@ -164,7 +164,7 @@ public sealed partial class AddOnGroupVm : ObservableObject
     public static string Vnd(long amount) => amount.ToString("N0", Vi) + " ₫";
 }
 
-/// <summary>Một dòng tính năng trong card gói (CU-7.3 rework step 2): true = có ✓, false = dòng gạch <see cref="IsExcluded"/>.</summary>
+/// <summary>Một dòng tính năng trong card gói: true = có ✓, false = dòng gạch <see cref="IsExcluded"/>.</summary>
 public sealed class PlanFeatureVm(string text, bool included = true, bool bold = false)
 {
     public string Text { get; } = text;

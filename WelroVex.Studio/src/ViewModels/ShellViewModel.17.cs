@@ -203,7 +203,7 @@ public sealed partial class ShellViewModel
         if (!string.IsNullOrWhiteSpace(keep) && keep != "current"
             && DynamicTextSourceOptions.All(o => o.Code != keep))
             DynamicTextSourceOptions.Add(new LayerOption(keep, "Cố định · (sản phẩm không còn trong kịch bản)"));
-        // Cùng lúc: ô chọn sản phẩm của điều kiện hiện lớp (#171 – Q173).
+        // Cùng lúc: ô chọn sản phẩm của điều kiện hiện lớp.
         LayerShowProductOptions.Clear();
         foreach (var p in _dynamicProducts.Values)
             LayerShowProductOptions.Add(new LayerOption(p.Id.ToString("D"), p.Name));
@@ -254,7 +254,7 @@ public sealed partial class ShellViewModel
                     if (!string.Equals(DecorText, shown, StringComparison.Ordinal))
                     {
                         var oldShown = DecorText ?? "";
-                        // #169: đổi chỉ giá ⇒ cuộn số ngay trên kênh (không đổi item).
+                        // Đổi chỉ giá ⇒ cuộn số ngay trên kênh (không đổi item).
                         if (t.CountUpOnPriceChange
                             && DynamicTextResolver.TryPriceOnlyChange(oldShown, shown, out var af, out var bt)
                             && _broadcast.IsConnected)
@@ -286,7 +286,7 @@ public sealed partial class ShellViewModel
                     {
                         if (t.CountUpOnPriceChange
                             && DynamicTextResolver.TryPriceOnlyChange(oldText, shown, out var af, out var bt))
-                            _ = RunPriceCountUpAsync(t, af, bt);// #169: cuộn số ở lớp không active
+                            _ = RunPriceCountUpAsync(t, af, bt);// cuộn số ở lớp không active
                         else
                             _ = UpsertTextItemBasicAsync(t);
                     }
@@ -311,15 +311,15 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>Cuộn số đổi giá trên kênh cho lớp "Khi đổi giá, đổi số dần":
-    /// client kênh tự cuộn vft; lỗi ⇒ resend text (#169/Q102).</summary>
+    /// client kênh tự cuộn vft; lỗi ⇒ resend text.</summary>
     private async Task RunPriceCountUpAsync(TextLayerDocument t, long from, long to)
     {
         if (!_broadcast.IsConnected) return;
         var speedId = AnimDocFor(t.Key)?.Speed ?? "mid";
         // Duration: slow 840, mid 600, fast 420. Any other speed id uses 600.
         double f = speedId == "slow" ? 1.4 : speedId == "fast" ? 0.7 : 1.0;
-        var b = (int)Math.Round(600 * f); // slow/mid/fast #169
-        // Bám fit kênh (lớp đổi số giữ chữ): dùng cỡ CHỐT (Q119) ⇒ giá ngắn hơn
+        var b = (int)Math.Round(600 * f); // slow/mid/fast
+        // Bám fit kênh (lớp đổi số giữ chữ): dùng cỡ CHỐT ⇒ giá ngắn hơn
         // KHÔNG nhảy cỡ; nới khung theo bề rộng giá
         // mới (chữ vẫn đổi size vừa khung).
         var csRaw = (t.Text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
@@ -420,7 +420,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     private void AddPlainText() { IsTextAddMenuOpen = false; AddTextOverlay(); }
 
-    // --- #171: Điều kiện hiện theo sản phẩm + Nhóm lớp (Q172, Q173) ---
+    // --- Điều kiện hiện theo sản phẩm + Nhóm lớp ---
     private List<LayerGroupDocument> LayerGroups => _sceneLayout.LayerGroups ??= new();
     private List<LayerRuleDocument> LayerRules => _sceneLayout.LayerRules ??= new();
 
@@ -463,9 +463,9 @@ public sealed partial class ShellViewModel
 
     private async Task ApplyLayerRulesAsync()
     {
-        // Q173: client phải thấy hiện/ẩn ngay ("gửi tin mới sẽ bị ẩn"): bước
+        // Client phải thấy hiện/ẩn ngay ("gửi tin mới sẽ bị ẩn"): bước
         // decorate (Z + nhãn) LUÔN chạy trước check còn 2 nguồn — kịch bản
-        // hay clip Live (cả lặp vòng, #170).
+        // hay clip Live (cả lặp vòng).
         DecorateLayersWithRules();
         if (!_broadcast.IsConnected)
             return;
@@ -483,7 +483,7 @@ public sealed partial class ShellViewModel
                 if (hidden)
                 {
                     _ruleHiddenKeys.Add(layer.Key);
-                    // Q175: rule ẩn cũng đi qua đợt OUT (nếu lớp có hiệu ứng).
+                    // Rule ẩn cũng đi qua đợt OUT (nếu lớp có hiệu ứng).
                     await HideLayerWithOptionalExitAsync(layer).ConfigureAwait(true);
                 }
                 else
@@ -495,7 +495,7 @@ public sealed partial class ShellViewModel
                     if (layer.Visible)
                     {
                         await _broadcast.SetVisibleAsync(HostIdOf(layer), true).ConfigureAwait(true);
-                        if (wasHiddenByRule) TriggerEnterIfAnimated(layer); // Q175: rule hiện lại ⇒ đợt vào nếu đã cài
+                        if (wasHiddenByRule) TriggerEnterIfAnimated(layer); // rule hiện lại ⇒ đợt vào nếu đã cài
                     }
                 }
             }
@@ -522,7 +522,7 @@ public sealed partial class ShellViewModel
         foreach (var layer in SceneLayers)
         {
             var ownGroup = GroupOf(layer.Key);
-            // Q173: tag LUÔN hiện. Nhãn: Sticker = tên sticker; Nhãn = tên nhãn; lớp gắn nhãn ⇒
+            // Tag LUÔN hiện. Nhãn: Sticker = tên sticker; Nhãn = tên nhãn; lớp gắn nhãn ⇒
             // tên nhãn; gắn Sticker || lớp ĐỘC LẬP (không gắn đâu) ⇒ nhãn riêng của nó
             // (tên nhóm tự gen, hiện y nguyên); sticker bị xoá ⇒ bỏ tag.
             string? tag;
@@ -542,25 +542,25 @@ public sealed partial class ShellViewModel
             // bồi = hiệu ứng end→start nguyên khung.
             layer.IsDynamicText = layer.IsText && TextByKey(layer.Key) is { IsDynamic: true };
             // Ảnh/Video các phép bồi y nguyên chữ (dynamic content
-            // replace đầy đủ on-air). Q184: ảnh bồi theo TVC (ảnh TVC) hoặc ảnh riêng upload bằng
+            // replace đầy đủ on-air). Ảnh bồi theo TVC (ảnh TVC) hoặc ảnh riêng upload bằng
             // nút Ảnh/Bồi (custom, không nối TVC) — video chỉ qua DynamicTvc.
             layer.IsDynamicMedia = layer.IsDecor
                 && ((RuleFor(layer.Key)?.DynamicTvc is DynamicTvcImage or "video") || (layer.Media is ImageSource && _imageCustomUrls.ContainsKey(layer.Key)));
-            // #173: tỉ lệ khoá của lớp (rule.Frame.LockRatio; mặc định khoá = preview cũ).
+            // Tỉ lệ khoá của lớp (rule.Frame.LockRatio; mặc định khoá = preview cũ).
             if (layer.IsDecor)
                 layer.FrameLockAspect = RuleFor(layer.Key)?.Frame?.LockRatio ?? RuleFor(layer.Key)?.LockRatio ?? true;
             // Only text and decor layers can be rule-hidden.
             layer.RuleHidden = (layer.IsText || layer.IsDecor) && IsRuleHidden(layer.Key);
-            // #173: chấm badge "có hiệu ứng" trên chip.
+            // Chấm badge "có hiệu ứng" trên chip.
             layer.HasAnimation = AnimDocFor(layer.Key)?.HasEffect == true;
         }
         // Nhãn vừa đổi ⇒ refresh textarea panel phải nếu lớp đang chọn vừa bị đổi nhóm.
         RefreshLayerRuleEditor();
-        // #171-2: danh sách sticker chọn lớp gắn (refresh khi rule/phiên đổi).
+        // Danh sách sticker chọn lớp gắn (refresh khi rule/phiên đổi).
         RefreshStickerAttachOptions();
     }
 
-    // --- #171 sticker-1-chiều: lớp gắn vào Nhãn đang chọn (Q172/Q173) ---
+    // --- Sticker-1-chiều: lớp gắn vào Nhãn đang chọn ---
     public ObservableCollection<LayerOption> LayerGroupOptions { get; } = new();
     public ObservableCollection<LayerOption> LayerShowProductOptions { get; } = new();
 
@@ -598,10 +598,10 @@ public sealed partial class ShellViewModel
             var grp = GroupOf(layer.Key);
             var rule = RuleFor(layer.Key);
             LayerGroupCode = grp?.Id ?? "";
-            // #171-2: theo ngữ cảnh — sticker 3D ⇢ tên mới chụp 3D
+            // Theo ngữ cảnh — sticker 3D ⇢ tên mới chụp 3D
             // tag; lớp đang gắn Nhãn ⇢ Nhãn; còn lại ⇢ Nhãn riêng.
             LayerGroupName = grp?.Name ?? "";
-            // #171b + #173: 1 điều kiện+sản phẩm cho mọi lớp ở nhóm (đồng bộ khi vào nhóm); chủ nhóm
+            // 1 điều kiện+sản phẩm cho mọi lớp ở nhóm (đồng bộ khi vào nhóm); chủ nhóm
             // lưu ở cả bản ghi nhóm và lớp.
             LayerShowWhenCode = LayerShowWhen.Normalize(grp?.ShowWhen ?? rule?.ShowWhen);
             // With no product in the group or rule, the first product option is chosen, or null

@@ -39,7 +39,7 @@ public partial class ShellViewModel : ObservableObject
     private int _shopeeReconnectStreak;
     private int _shopeeRemoteEndGate;
 
-    /// <summary>SPEC-20260710 — gọi NGAY KHI bấm Start livestream: tạo phiên Shopee + nạp link đẩy luồng (nếu bật Tự động live).</summary>
+    /// <summary>Gọi NGAY KHI bấm Start livestream: tạo phiên Shopee + nạp link đẩy luồng (nếu bật Tự động live).</summary>
     public async Task<bool> PrepareShopeeLiveAsync()
     {
         // Returns true when Shopee go-live or auto-live is off, so the caller starts a plain
@@ -320,7 +320,7 @@ public partial class ShellViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>SPEC-20260710 — ghim SP của buổi live (tối đa 50) vào giỏ Shopee ngay khi start.</summary>
+    /// <summary>Ghim SP của buổi live (tối đa 50) vào giỏ Shopee ngay khi start.</summary>
     private async Task PinShopeeSessionItemsAsync(string token, Guid ws, Guid liveId)
     {
         try
@@ -650,7 +650,7 @@ public partial class ShellViewModel : ObservableObject
         _ => code
     };
 
-    /// <summary>SPEC-20260610 — Mục Mẫu: danh mục slug trong thư viện.</summary>
+    /// <summary>Mục Mẫu: danh mục slug trong thư viện.</summary>
     public ObservableCollection<StickerCategoryChipVm> StickerCategories { get; } = new();
 
     public bool HasStickerCategories => StickerCategories.Count > 2; // "Tất cả" + ít nhất 2 danh mục

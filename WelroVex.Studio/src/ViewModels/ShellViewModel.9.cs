@@ -13,7 +13,7 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    #region T13.12+T13.33 — Canvas orientation
+    #region Canvas orientation
 
     public IReadOnlyList<string> CanvasOrientationOptions { get; } = new[] { "16:9", "9:16" };
 
