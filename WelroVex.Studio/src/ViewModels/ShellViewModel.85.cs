@@ -49,11 +49,11 @@ public partial class ShellViewModel
             get
             {
                 // The unassigned group is not counted as a product.
-                int num = Groups.Count((AvatarProductGroupVm g) => !g.IsUnassigned);
+                int productCount = Groups.Count((AvatarProductGroupVm g) => !g.IsUnassigned);
                 if (IsLipsync)
                 {
                     // Counts lines of every group, including the unassigned and hidden ones.
-                    return $"{num} sản phẩm · {AllLines.Count()} câu";
+                    return $"{productCount} sản phẩm · {AllLines.Count()} câu";
                 }
 
                 if (Avatar == null)
@@ -61,7 +61,7 @@ public partial class ShellViewModel
                     return "Chưa chọn avatar";
                 }
 
-                return $"{Avatar.Name} · {num} sản phẩm · {Groups.Sum((AvatarProductGroupVm g) => g.Videos.Count)} clip";
+                return $"{Avatar.Name} · {productCount} sản phẩm · {Groups.Sum((AvatarProductGroupVm g) => g.Videos.Count)} clip";
             }
         }
 
@@ -182,24 +182,24 @@ public partial class ShellViewModel
                 }
 
                 // Uses the first group holding the clip; a clip in no group shows no group name.
-                AvatarProductGroupVm avatarProductGroupVm = Groups.FirstOrDefault((AvatarProductGroupVm g) => g.Videos.Contains(sel));
-                List<string> list = new List<string>();
-                if (avatarProductGroupVm != null)
+                AvatarProductGroupVm group = Groups.FirstOrDefault((AvatarProductGroupVm g) => g.Videos.Contains(sel));
+                List<string> parts = new List<string>();
+                if (group != null)
                 {
-                    list.Add(avatarProductGroupVm.Name);
+                    parts.Add(group.Name);
                 }
 
                 if (sel.IsIdle)
                 {
-                    list.Add("Video chờ");
+                    parts.Add("Video chờ");
                 }
 
                 if (!string.IsNullOrWhiteSpace(sel.DurationLabel))
                 {
-                    list.Add(sel.DurationLabel);
+                    parts.Add(sel.DurationLabel);
                 }
 
-                return string.Join(" · ", list);
+                return string.Join(" · ", parts);
             }
         }
 
@@ -288,7 +288,7 @@ public partial class ShellViewModel
             ApiWorkspaceProduct product = ((!productId.HasValue) ? null : _products.FirstOrDefault((ApiWorkspaceProduct x) => x.Id == productId.GetValueOrDefault()));
             // Distinct labels in first-seen order: line categories for lip-sync, with unknown
             // codes shown as "Khác", clip kinds otherwise.
-            List<string> list = (IsLipsync ? (from x in @group.Lines.Select((AvatarScriptLineVm l) => CategoryOptions.FirstOrDefault((LiveScriptOption c) => c.Code == l.Category)?.Label ?? "Khác").Distinct()
+            List<string> kindLabels = (IsLipsync ? (from x in @group.Lines.Select((AvatarScriptLineVm l) => CategoryOptions.FirstOrDefault((LiveScriptOption c) => c.Code == l.Category)?.Label ?? "Khác").Distinct()
                                               select x).ToList() : (from x in @group.Videos.Select((CreateAvatarMediaItemVm v) => v.ClipKindLabel).Distinct()
                                                                     select x).ToList());
             string name = group.Name;
@@ -299,7 +299,7 @@ public partial class ShellViewModel
             string countLabel = (IsLipsync ? group.LineCountLabel : group.CountLabel);
             string instructions = product?.Description ?? "";
             string imageUrl = group.ImageUrl;
-            InfoProduct = new ScriptProductInfoVm(name, tag, priceLabel, livePriceLabel, countLabel, list, instructions, imageUrl, !group.IsUnassigned);
+            InfoProduct = new ScriptProductInfoVm(name, tag, priceLabel, livePriceLabel, countLabel, kindLabels, instructions, imageUrl, !group.IsUnassigned);
         }
 
         [RelayCommand]
@@ -314,14 +314,13 @@ public partial class ShellViewModel
 
             // Prefers the first visible clip and falls back to the first clip even if hidden, so a
             // group with only hidden clips still plays.
-            CreateAvatarMediaItemVm createAvatarMediaItemVm = (group != null ? group.Videos.FirstOrDefault((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript) : null);
-            if (createAvatarMediaItemVm == null)
+            CreateAvatarMediaItemVm clip = (group != null ? group.Videos.FirstOrDefault((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript) : null);
+            if (clip == null)
             {
-                createAvatarMediaItemVm = (group != null ? group.Videos.FirstOrDefault() : null);
+                clip = (group != null ? group.Videos.FirstOrDefault() : null);
             }
 
-            CreateAvatarMediaItemVm createAvatarMediaItemVm2 = createAvatarMediaItemVm;
-            if (group == null || createAvatarMediaItemVm2 == null)
+            if (group == null || clip == null)
             {
                 if (group != null)
                 {
@@ -333,12 +332,12 @@ public partial class ShellViewModel
 
             StopPlayAll();
             // When the clip is already selected, the preview is also asked to restart it.
-            if (SelectedVideo == createAvatarMediaItemVm2)
+            if (SelectedVideo == clip)
             {
                 PreviewRestartRequested?.Invoke();
             }
 
-            SelectedVideo = createAvatarMediaItemVm2;
+            SelectedVideo = clip;
             InfoProduct = null;
             // Remembered so PeekPlayAllVideo and NextPlayAllVideo can advance inside this group.
             _playAllGroup = group;
@@ -356,10 +355,10 @@ public partial class ShellViewModel
                 return null;
             }
 
-            List<CreateAvatarMediaItemVm> list = playAllGroup.Videos.Where((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript).ToList();
+            List<CreateAvatarMediaItemVm> visible = playAllGroup.Videos.Where((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript).ToList();
             // With one or no visible clip there is nothing to advance to, so null ends the run
             // instead of replaying the same clip.
-            if (list.Count <= 1)
+            if (visible.Count <= 1)
             {
                 return null;
             }
@@ -368,13 +367,13 @@ public partial class ShellViewModel
             // second selected, (1 + 1) % 3 picks the third; with the third selected, (2 + 1) % 3 =
             // 0 picks the first. A selected clip that is no longer visible gives IndexOf -1, so
             // the first visible clip is chosen.
-            return list[(list.IndexOf(SelectedVideo) + 1) % list.Count];
+            return visible[(visible.IndexOf(SelectedVideo) + 1) % visible.Count];
         }
 
         public CreateAvatarMediaItemVm NextPlayAllVideo()
         {
-            CreateAvatarMediaItemVm createAvatarMediaItemVm = PeekPlayAllVideo();
-            if (createAvatarMediaItemVm == null)
+            CreateAvatarMediaItemVm next = PeekPlayAllVideo();
+            if (next == null)
             {
                 return null;
             }
@@ -382,10 +381,10 @@ public partial class ShellViewModel
             // The group is captured before SelectedVideo is assigned and written back afterwards,
             // so the run stays on this group whatever that assignment does to the field.
             AvatarProductGroupVm playAllGroup = _playAllGroup;
-            SelectedVideo = createAvatarMediaItemVm;
+            SelectedVideo = next;
             _playAllGroup = playAllGroup;
             playAllGroup.IsPlayingAll = true;
-            return createAvatarMediaItemVm;
+            return next;
         }
 
         private async Task PlayGroupLinesAsync(AvatarProductGroupVm group)
@@ -495,18 +494,18 @@ public partial class ShellViewModel
                 return;
             }
 
-            AvatarProductGroupVm avatarProductGroupVm = Groups.FirstOrDefault((AvatarProductGroupVm g) => g.Videos.Contains(video));
-            if (avatarProductGroupVm == null)
+            AvatarProductGroupVm group = Groups.FirstOrDefault((AvatarProductGroupVm g) => g.Videos.Contains(video));
+            if (group == null)
             {
                 return;
             }
 
-            int num = avatarProductGroupVm.Videos.IndexOf(video);
-            int num2 = num + step;
+            int oldIndex = group.Videos.IndexOf(video);
+            int newIndex = oldIndex + step;
             // A move past either end is ignored; there is no wrap.
-            if (num2 >= 0 && num2 < avatarProductGroupVm.Videos.Count)
+            if (newIndex >= 0 && newIndex < group.Videos.Count)
             {
-                avatarProductGroupVm.Videos.Move(num, num2);
+                group.Videos.Move(oldIndex, newIndex);
                 // Order feeds IsLast and the outro-at-end warning, so everything is re-notified.
                 NotifyContent();
             }
@@ -522,8 +521,8 @@ public partial class ShellViewModel
                 }
 
                 // Hidden groups and hidden clips are left out of every check below.
-                List<AvatarProductGroupVm> list = Groups.Where((AvatarProductGroupVm g) => !g.IsHiddenInScript).ToList();
-                var all = list.SelectMany((AvatarProductGroupVm g) => from v in g.Videos
+                List<AvatarProductGroupVm> visibleGroups = Groups.Where((AvatarProductGroupVm g) => !g.IsHiddenInScript).ToList();
+                var all = visibleGroups.SelectMany((AvatarProductGroupVm g) => from v in g.Videos
                                                                       where !v.IsHiddenInScript
                                                                       select new { g, v }).ToList();
                 // Clip-reply order uses its own checklist, checked against kinds across the whole
@@ -535,83 +534,83 @@ public partial class ShellViewModel
 
                 // The per-product checks below run only once at least one visible faq, filler or
                 // outro clip exists; otherwise there is no warning at all.
-                bool flag = all.Any(x => x.v.ClipKind is "faq" or "filler" or "outro");
-                if (!flag)
+                bool hasAnswerSetupClips = all.Any(x => x.v.ClipKind is "faq" or "filler" or "outro");
+                if (!hasAnswerSetupClips)
                 {
                     return "";
                 }
 
-                List<string> list2 = new List<string>();
+                List<string> warnings = new List<string>();
                 if (!InsertVoiceNextClip)
                 {
-                    list2.Add("Bật “Chèn câu thoại vào video tiếp theo” để giọng AI đọc trên clip Trả lời.");
+                    warnings.Add("Bật “Chèn câu thoại vào video tiếp theo” để giọng AI đọc trên clip Trả lời.");
                 }
 
                 // Any mode other than ReplyInCommentLanguage gets the manual-approval notice.
                 if (VoiceReplyMode != ShellViewModel.ReplyInCommentLanguage)
                 {
-                    list2.Add("“Trả lời bằng voice” đang Duyệt tay — clip Trả lời chỉ phát khi bạn duyệt câu trả lời.");
+                    warnings.Add("“Trả lời bằng voice” đang Duyệt tay — clip Trả lời chỉ phát khi bạn duyệt câu trả lời.");
                 }
 
                 // Only real products with at least one visible clip are checked, so empty products
                 // get no warnings.
-                List<AvatarProductGroupVm> list3 = (from g in list
+                List<AvatarProductGroupVm> products = (from g in visibleGroups
                                                     where !g.IsUnassigned && g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript)
                                                     select g).ToList();
-                List<string> list4 = list3.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "faq")).Select((AvatarProductGroupVm g) => g.Name).ToList();
-                if (list4 != null && list4.Count > 0)
+                List<string> missingFaq = products.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "faq")).Select((AvatarProductGroupVm g) => g.Name).ToList();
+                if (missingFaq != null && missingFaq.Count > 0)
                 {
-                    list2.Add("Chưa có clip Trả lời: " + string.Join(", ", list4) + ".");
+                    warnings.Add("Chưa có clip Trả lời: " + string.Join(", ", missingFaq) + ".");
                 }
 
-                List<string> list5 = (from g in list3
+                List<string> missingFiller = (from g in products
                                       where !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "filler")
                                       select g.Name).ToList();
-                if (list5 != null && list5.Count > 0)
+                if (missingFiller != null && missingFiller.Count > 0)
                 {
-                    list2.Add("Chưa có Câu nối sau trả lời: " + string.Join(", ", list5) + ".");
+                    warnings.Add("Chưa có Câu nối sau trả lời: " + string.Join(", ", missingFiller) + ".");
                 }
 
                 // An intro only matters when there is more than one product to switch between.
-                if (list3.Count > 1)
+                if (products.Count > 1)
                 {
-                    List<string> list6 = list3.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "intro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
-                    if (list6 != null && list6.Count > 0)
+                    List<string> missingIntro = products.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "intro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
+                    if (missingIntro != null && missingIntro.Count > 0)
                     {
-                        list2.Add("Chưa có clip Mở đầu (chuyển sang sẽ bắt đầu từ clip giới thiệu đầu tiên): " + string.Join(", ", list6) + ".");
+                        warnings.Add("Chưa có clip Mở đầu (chuyển sang sẽ bắt đầu từ clip giới thiệu đầu tiên): " + string.Join(", ", missingIntro) + ".");
                     }
                 }
 
                 // Outro checks apply only when some visible clip anywhere is an outro.
                 if (all.Any(x => x.v.ClipKind == "outro"))
                 {
-                    List<string> list7 = list3.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "outro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
-                    if (list7 != null && list7.Count > 0)
+                    List<string> missingOutro = products.Where((AvatarProductGroupVm g) => !g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "outro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
+                    if (missingOutro != null && missingOutro.Count > 0)
                     {
-                        list2.Add("Chưa có clip Hạ sản phẩm (đổi sản phẩm sẽ cắt thẳng): " + string.Join(", ", list7) + ".");
+                        warnings.Add("Chưa có clip Hạ sản phẩm (đổi sản phẩm sẽ cắt thẳng): " + string.Join(", ", missingOutro) + ".");
                     }
 
                     // Names products whose last visible clip is not an outro although they have a
                     // visible outro. For visible clips intro, faq, outro, filler the last is
                     // filler, so the product is listed.
-                    List<string> list8 = list3.Where((AvatarProductGroupVm g) => g.Videos.Where((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript).LastOrDefault()?.ClipKind != "outro" && g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "outro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
-                    if (list8 != null && list8.Count > 0)
+                    List<string> outroNotLast = products.Where((AvatarProductGroupVm g) => g.Videos.Where((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript).LastOrDefault()?.ClipKind != "outro" && g.Videos.Any((CreateAvatarMediaItemVm v) => !v.IsHiddenInScript && v.ClipKind == "outro")).Select((AvatarProductGroupVm g) => g.Name).ToList();
+                    if (outroNotLast != null && outroNotLast.Count > 0)
                     {
-                        list2.Add("Đưa clip Hạ sản phẩm xuống cuối khối (dùng ↓): " + string.Join(", ", list8) + ".");
+                        warnings.Add("Đưa clip Hạ sản phẩm xuống cuối khối (dùng ↓): " + string.Join(", ", outroNotLast) + ".");
                     }
                 }
 
                 // Empty when nothing is listed; HasAnswerSetupWarning relies on that.
-                return string.Join("\n", list2);
+                return string.Join("\n", warnings);
             }
         }
 
         private string ClipReplySetupWarning(IReadOnlyList<string> kinds)
         {
-            List<string> list = new List<string>();
+            List<string> warnings = new List<string>();
             // A slot counts as filled if any visible clip in any visible group has its code. Promo
             // and AI reply slots are skipped while those replies are disabled.
-            List<string> items = (from k in new (string Code, string Label)[]
+            List<string> missingSlots = (from k in new (string Code, string Label)[]
                                   {
                                       ("reply_general", "Trả lời: hỏi chung (dự phòng cho mọi câu hỏi)"),
                                       ("reply_promo", "Trả lời: khuyến mãi"),
@@ -623,22 +622,22 @@ public partial class ShellViewModel
                                   }
                                   where (k.Code != "reply_promo" || !DisablePromoReply) && (k.Code != "reply_ai" || !DisableAiReply) && !kinds.Contains(k.Code)
                                   select k.Label).ToList();
-            if (items.Count > 0)
+            if (missingSlots.Count > 0)
             {
-                list.Add("Ô chưa có video sẽ được bỏ qua khi live: " + string.Join(", ", items) + ".");
+                warnings.Add("Ô chưa có video sẽ được bỏ qua khi live: " + string.Join(", ", missingSlots) + ".");
             }
 
             if (ReplyMode != ShellViewModel.ReplyInCommentLanguage)
             {
-                list.Add("“Trả lời comment” đang Duyệt tay — clip trả lời chỉ được gợi ý, không tự phát.");
+                warnings.Add("“Trả lời comment” đang Duyệt tay — clip trả lời chỉ được gợi ý, không tự phát.");
             }
 
             if (!AutoSwitchClip)
             {
-                list.Add("“Tự chuyển clip phù hợp” đang tắt — khách hỏi sản phẩm khác sẽ không chuyển.");
+                warnings.Add("“Tự chuyển clip phù hợp” đang tắt — khách hỏi sản phẩm khác sẽ không chuyển.");
             }
 
-            return string.Join("\n", list);
+            return string.Join("\n", warnings);
         }
 
         /// <summary>

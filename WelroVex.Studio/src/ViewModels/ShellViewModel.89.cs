@@ -12,9 +12,9 @@ namespace WelroVex.Studio.ViewModels;
 
 public partial class ShellViewModel : ObservableObject
 {
-    private sealed partial class nu
+    private sealed partial class BusyProgressUpdate
     {
-        public ShellViewModel fnd;
+        public ShellViewModel owner;
         public double progress;
         public bool fromServer;
         public string name;
@@ -24,13 +24,13 @@ public partial class ShellViewModel : ObservableObject
         internal void ApplyBusyProgress()
         {
             // The message depends on whether any server downloads are counted.
-            this.fnd.BusyMessage = this.fnd._busyServerDownloads > 0
-                ? $"Đang tải {this.fnd._busyServerDownloads} file từ máy chủ (chỉ lần đầu)"
+            this.owner.BusyMessage = this.owner._busyServerDownloads > 0
+                ? $"Đang tải {this.owner._busyServerDownloads} file từ máy chủ (chỉ lần đầu)"
                 : "Đang mở tài nguyên từ máy";
-            this.fnd.BusyIsIndeterminate = false;
+            this.owner.BusyIsIndeterminate = false;
             // Progress outside 0..1 is clamped, so 1.3 shows as full.
-            this.fnd.BusyProgress = Math.Clamp(this.progress, 0d, 1d);
-            this.fnd.BusyProgressText = this.fromServer
+            this.owner.BusyProgress = Math.Clamp(this.progress, 0d, 1d);
+            this.owner.BusyProgressText = this.fromServer
                 ? $"Tải về: {this.name}  ·  {this.safeIndex}/{this.safeTotal}"
                 : $"{this.name}  ·  {this.safeIndex}/{this.safeTotal}";
         }
@@ -59,28 +59,28 @@ public partial class ShellViewModel : ObservableObject
 
     private sealed class RunCampaignMatcher
     {
-        public LiveRunInfo r;
+        public LiveRunInfo run;
 
         public RunCampaignMatcher()
         {
         }
 
-        internal bool Matches(AnalyticsFilterOption o3)
+        internal bool Matches(AnalyticsFilterOption option)
         {
-            Guid? id_ = o3.Id;
-            Guid? campaignId = this.r.CampaignId;
+            Guid? optionId = option.Id;
+            Guid? campaignId = this.run.CampaignId;
             // Null matches null, so the option with no Id matches runs that have no campaign.
-            if (id_.HasValue != campaignId.HasValue)
+            if (optionId.HasValue != campaignId.HasValue)
             {
                 return false;
             }
 
-            if (!id_.HasValue)
+            if (!optionId.HasValue)
             {
                 return true;
             }
 
-            return id_.GetValueOrDefault() == campaignId.GetValueOrDefault();
+            return optionId.GetValueOrDefault() == campaignId.GetValueOrDefault();
         }
     }
 
@@ -110,20 +110,20 @@ public partial class ShellViewModel : ObservableObject
 
         internal bool MatchesGroup(AvatarProductGroupVm x)
         {
-            Guid? productId = x.ProductId;
-            Guid? productId1 = this.productId;
+            Guid? groupProductId = x.ProductId;
+            Guid? wantedProductId = this.productId;
             // Null matches null, so a group with no product matches when productId is null.
-            if (productId.HasValue != productId1.HasValue)
+            if (groupProductId.HasValue != wantedProductId.HasValue)
             {
                 return false;
             }
 
-            if (!productId.HasValue)
+            if (!groupProductId.HasValue)
             {
                 return true;
             }
 
-            return productId.GetValueOrDefault() == productId1.GetValueOrDefault();
+            return groupProductId.GetValueOrDefault() == wantedProductId.GetValueOrDefault();
         }
 
         internal bool MatchesProduct(ApiWorkspaceProduct x)
@@ -370,13 +370,13 @@ public partial class ShellViewModel : ObservableObject
         /// </summary>
         internal void PrependMatching(Func<SceneLayerVm, bool> pred)
         {
-            List<SceneLayerVm> list = (from l in this.byKey.Values.Where(pred)
-                                       where !this.used.Contains(l.Key)
-                                       select l).ToList();
-            for (int i = list.Count - 1; i >= 0; i--)
+            List<SceneLayerVm> matches = (from l in this.byKey.Values.Where(pred)
+                                          where !this.used.Contains(l.Key)
+                                          select l).ToList();
+            for (int i = matches.Count - 1; i >= 0; i--)
             {
-                this.used.Add(list[i].Key);
-                this.ordered.Insert(0, list[i]);
+                this.used.Add(matches[i].Key);
+                this.ordered.Insert(0, matches[i]);
             }
         }
 
@@ -501,31 +501,31 @@ public partial class ShellViewModel : ObservableObject
         internal void AddSection(string title, IReadOnlyList<SessionClipInfo> clips, bool shared)
         {
             DiagramScope scope = (shared ? DiagramScope.SharedOverlay : DiagramScope.Main);
-            List<DiagramLane> list = (from l in this.lanes
-                                      where l.Scope == scope
-                                      select l).ToList();
+            List<DiagramLane> scopeLanes = (from l in this.lanes
+                                            where l.Scope == scope
+                                            select l).ToList();
             // A section is skipped only when its scope has no lanes and there are no clips. Lanes
             // with no clips still give a section.
-            if (list.Count == 0 && clips.Count == 0)
+            if (scopeLanes.Count == 0 && clips.Count == 0)
             {
                 return;
             }
 
-            List<SessionDiagramLaneVm> list2 = (from l in list
-                                                select new SessionDiagramLaneVm(l, (from c in clips
-                                                                                    where ScriptDiagram.LaneOf(this.order, c.Kind, c.IsSilent, shared) == l
-                                                                                    select this.owner.SessionDiagramTile(c)).ToList())).ToList();
+            List<SessionDiagramLaneVm> laneVms = (from l in scopeLanes
+                                                  select new SessionDiagramLaneVm(l, (from c in clips
+                                                                                      where ScriptDiagram.LaneOf(this.order, c.Kind, c.IsSilent, shared) == l
+                                                                                      select this.owner.SessionDiagramTile(c)).ToList())).ToList();
             // Clips that LaneOf puts in no lane are collected into one trailing lane with a null
             // header. That lane is added only if it has clips.
-            List<SessionDiagramTileVm> list3 = (from c in clips
-                                                where ScriptDiagram.LaneOf(order, c.Kind, c.IsSilent, shared) == null
-                                                select this.owner.SessionDiagramTile(c)).ToList();
-            if (list3.Count > 0)
+            List<SessionDiagramTileVm> unassignedTiles = (from c in clips
+                                                          where ScriptDiagram.LaneOf(order, c.Kind, c.IsSilent, shared) == null
+                                                          select this.owner.SessionDiagramTile(c)).ToList();
+            if (unassignedTiles.Count > 0)
             {
-                list2.Add(new SessionDiagramLaneVm(null, list3));
+                laneVms.Add(new SessionDiagramLaneVm(null, unassignedTiles));
             }
 
-            this.owner.SessionDiagramSections.Add(new SessionDiagramSectionVm(title, list2));
+            this.owner.SessionDiagramSections.Add(new SessionDiagramSectionVm(title, laneVms));
         }
     }
 
@@ -728,18 +728,18 @@ public partial class ShellViewModel : ObservableObject
         }
     }
 
-    private sealed partial class tz
+    private sealed partial class BoundProductMatcher
     {
-        public RemoteAvatarClipBinding b;
+        public RemoteAvatarClipBinding binding;
 
-        public tz()
+        public BoundProductMatcher()
         {
         }
 
         internal bool MatchesBoundProduct(SessionProductVm p)
         {
             Guid id = p.Id;
-            Guid? productId = this.b.ProductId;
+            Guid? productId = this.binding.ProductId;
             // A binding with no product matches no session product.
             if (!productId.HasValue)
             {
