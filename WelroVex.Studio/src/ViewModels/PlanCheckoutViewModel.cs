@@ -611,7 +611,7 @@ public sealed partial class PlanCheckoutViewModel : ObservableObject, IDisposabl
 
         // The base is the first plan SKU in API order with a period of 1 to 31 days. It is not
         // filtered by IsActive or by plan code.
-        var base1 = skus.FirstOrDefault(s => s.Kind == "plan" && s.PeriodDays is > 0 and <= 31);
+        var baseSku = skus.FirstOrDefault(s => s.Kind == "plan" && s.PeriodDays is > 0 and <= 31);
 
         foreach (var sku in skus.Where(s => s.IsActive).OrderBy(s => s.SortOrder))
         {
@@ -620,12 +620,12 @@ public sealed partial class PlanCheckoutViewModel : ObservableObject, IDisposabl
                 var months = Math.Max(1, (int)Math.Round((sku.PeriodDays ?? 30) / 30.4));
                 var perMonth = sku.AmountVnd / months;
                 string? save = null;
-                if (base1 is not null && months > 1 && base1.AmountVnd > 0)
+                if (baseSku is not null && months > 1 && baseSku.AmountVnd > 0)
                 {
                     // Percent saved against the one-month base price. For example, a base of
                     // 200,000 and a six-month SKU of 1,080,000 give 180,000 a month, so the card
                     // shows "Tiết kiệm 10%". A result of zero or less gives no badge.
-                    var pct = (int)Math.Round(100 - (perMonth * 100.0 / base1.AmountVnd));
+                    var pct = (int)Math.Round(100 - (perMonth * 100.0 / baseSku.AmountVnd));
                     if (pct > 0)
                     {
                         save = $"Tiết kiệm {pct}%";

@@ -67,12 +67,12 @@ public partial class ShellViewModel : ObservableObject
         private void EnsureD3d9PresentHook() {
             // Keyed-mutex mode: an event-driven pump thread posts frames
             // here. No DispatcherTimer.
-            var skp = _sharedPreview;
-            if (skp != null && skp.ModeName == "d3d11-bitmap") {
+            var presenter = _sharedPreview;
+            if (presenter != null && presenter.ModeName == "d3d11-bitmap") {
                 // Starts the pump once, unless WELROVEX_PREVIEW_OFF is exactly "1". This branch
                 // always returns, so every other mode falls through to the timer hook.
-                if (!skp.IsPumping && !string.Equals(Environment.GetEnvironmentVariable("WELROVEX_PREVIEW_OFF"), "1", StringComparison.Ordinal)) {
-                    skp.StartFramePump(OnPumpFrame);
+                if (!presenter.IsPumping && !string.Equals(Environment.GetEnvironmentVariable("WELROVEX_PREVIEW_OFF"), "1", StringComparison.Ordinal)) {
+                    presenter.StartFramePump(OnPumpFrame);
                     LogPreview("shared preview pump started (keyed-mutex driven)");
                     StartStressIfEnabled();
                 }

@@ -256,7 +256,7 @@ public sealed partial class ShellViewModel
                         var oldShown = DecorText ?? "";
                         // Đổi chỉ giá ⇒ cuộn số ngay trên kênh (không đổi item).
                         if (t.CountUpOnPriceChange
-                            && DynamicTextResolver.TryPriceOnlyChange(oldShown, shown, out var af, out var bt)
+                            && DynamicTextResolver.TryPriceOnlyChange(oldShown, shown, out var fromPrice, out var toPrice)
                             && _broadcast.IsConnected)
                         {
                             // With the flag set, OnDynamicEditorChanged returns early, so this
@@ -264,7 +264,7 @@ public sealed partial class ShellViewModel
                             _loadingTextEditor = true;
                             try { DecorText = shown; } finally { _loadingTextEditor = false; }
                             t.Text = shown;
-                            _ = RunPriceCountUpAsync(t, af, bt);
+                            _ = RunPriceCountUpAsync(t, fromPrice, toPrice);
                         }
                         else
                         {
@@ -285,8 +285,8 @@ public sealed partial class ShellViewModel
                     if (_broadcast.IsConnected)
                     {
                         if (t.CountUpOnPriceChange
-                            && DynamicTextResolver.TryPriceOnlyChange(oldText, shown, out var af, out var bt))
-                            _ = RunPriceCountUpAsync(t, af, bt);// cuộn số ở lớp không active
+                            && DynamicTextResolver.TryPriceOnlyChange(oldText, shown, out var fromPrice, out var toPrice))
+                            _ = RunPriceCountUpAsync(t, fromPrice, toPrice);// cuộn số ở lớp không active
                         else
                             _ = UpsertTextItemBasicAsync(t);
                     }
@@ -317,21 +317,21 @@ public sealed partial class ShellViewModel
         if (!_broadcast.IsConnected) return;
         var speedId = AnimDocFor(t.Key)?.Speed ?? "mid";
         // Duration: slow 840, mid 600, fast 420. Any other speed id uses 600.
-        double f = speedId == "slow" ? 1.4 : speedId == "fast" ? 0.7 : 1.0;
-        var b = (int)Math.Round(600 * f); // slow/mid/fast
+        double speedFactor = speedId == "slow" ? 1.4 : speedId == "fast" ? 0.7 : 1.0;
+        var durationMs = (int)Math.Round(600 * speedFactor); // slow/mid/fast
         // Bám fit kênh (lớp đổi số giữ chữ): dùng cỡ CHỐT ⇒ giá ngắn hơn
         // KHÔNG nhảy cỡ; nới khung theo bề rộng giá
         // mới (chữ vẫn đổi size vừa khung).
-        var csRaw = (t.Text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
+        var rawText = (t.Text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
         // A font size outside MaxCreateAvatarVideos..MaxLiveScriptVideos falls back to 42.
         var anchored = t.FontSize >= MaxCreateAvatarVideos && t.FontSize <= MaxLiveScriptVideos
             ? t.FontSize : 42;
-        var fitText = t.IsBoxFit ? csRaw : WrapDecorTextToFrame(csRaw, anchored, t);
+        var fitText = t.IsBoxFit ? rawText : WrapDecorTextToFrame(rawText, anchored, t);
         try
         {
             await _broadcast.TextCountUpAsync(new TextCountUpRequest(
                 t.SourceId, from, to, DynamicPriceFormats.Normalize(t.PriceFormat),
-                b, fitText)).ConfigureAwait(true);
+                durationMs, fitText)).ConfigureAwait(true);
         }
         catch
         {

@@ -782,7 +782,7 @@ public partial class ShellViewModel : ObservableObject
         }
 
         var newId = Guid.NewGuid();
-        var card2 = new HomeSessionCardVm(
+        var localCard = new HomeSessionCardVm(
             newId.ToString("N")[..8],
             tempTitle,
             DateTime.Now.ToString("g"),
@@ -791,10 +791,10 @@ public partial class ShellViewModel : ObservableObject
         {
             LastLiveLabel = "—",
         };
-        StampSessionOpened(card2);
-        MySessions.Insert(0, card2);
-        SelectedSession = card2;
-        _unsavedNewSessionId = card2.Id;
+        StampSessionOpened(localCard);
+        MySessions.Insert(0, localCard);
+        SelectedSession = localCard;
+        _unsavedNewSessionId = localCard.Id;
         PersistHomeSessionCards();
         RefreshHomeStats();
         _ = ResetStudioWorkspaceForNewSessionAsync();

@@ -421,7 +421,7 @@ public partial class ShellViewModel
         // switched-off products are removed, so a product keeps its number when others are
         // stopped. Matching runs only against products that are still on.
         var product = HostCommentMatcher.MatchProduct(message, live)
-            is { } live0 && SessionProducts.FirstOrDefault(p => p.Id == live0) is { } pv
+            is { } matchedId && SessionProducts.FirstOrDefault(p => p.Id == matchedId) is { } pv
                 ? pv
                 : null;
         // Comment khớp một sản phẩm đã dừng trong phiên → bỏ qua, không chuyển sang sản phẩm đó.

@@ -301,7 +301,7 @@ public partial class ShellViewModel : ObservableObject
                     {
                         ReplyInCommentLanguage => "Tự động",
                         "manual" => "Duyệt tay",
-                        var m1 => m1
+                        var other => other
                     },
                     $"{AnalyticsFormat.DayNames[(int)localStart.DayOfWeek]} {localStart:HH:mm}"
                 }));

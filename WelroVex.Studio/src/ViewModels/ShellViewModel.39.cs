@@ -287,14 +287,14 @@ public partial class ShellViewModel : ObservableObject
                 PushLayerTransformAsync(f.Layer, false);
                 if (moved) ScheduleExtraFrameRestyle(f.Layer);
             }
-            else if (f.Layer.IsText && TextByKey(f.Layer.Key) is { IsBoxFit: true } fto)
+            else if (f.Layer.IsText && TextByKey(f.Layer.Key) is { IsBoxFit: true } boxFitText)
             {
                 // The text being edited is refreshed through the decor path. Other box-fit texts
                 // are upserted without awaiting.
-                if (string.Equals(fto.Id, _activeTextId, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(boxFitText.Id, _activeTextId, StringComparison.OrdinalIgnoreCase))
                     ScheduleDecorTextRefresh();
                 else
-                    _ = UpsertTextItemBasicAsync(fto);
+                    _ = UpsertTextItemBasicAsync(boxFitText);
             }
             else
                 PushLayerTransformAsync(f.Layer, false);

@@ -656,8 +656,8 @@ public partial class ShellViewModel : ObservableObject
                 nextProductId = nextProduct;
         }
         UpdatePlaylistProductStates(line.ProductId, nextProductId);
-        if (line.ProductId is {} ofsp)
-            SetDynamicOnAirProduct(ofsp);
+        if (line.ProductId is {} onAirProductId)
+            SetDynamicOnAirProduct(onAirProductId);
         NotifyPlaylistTitle();
     }
 

@@ -389,7 +389,7 @@ public partial class ShellViewModel : ObservableObject
 
             SaveStudioPrefsFromUi();
 
-            SavePlatformRtmpCards(int.TryParse(BitrateKbps, out var db) ? Math.Max(MaxLiveScriptVideos, db) : 2500);
+            SavePlatformRtmpCards(int.TryParse(BitrateKbps, out var kbps) ? Math.Max(MaxLiveScriptVideos, kbps) : 2500);
             _aiApiKeys.Save(new AiApiKeys(AiIntegrationProviders.ToDictionary(r => r.Id, r => r.ApiKey)));
 
             // An unparsable zoom keeps the current preview zoom, and both cases are clamped.

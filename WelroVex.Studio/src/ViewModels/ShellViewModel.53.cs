@@ -84,13 +84,13 @@ public partial class ShellViewModel : ObservableObject
             // live drag are skipped, so only writes outside the drag are logged.
             if (Math.Abs(newV - oldV) < 0.02) return;
             if (_liveLayerDragActive) return;
-            LogPreview($"layer-trace VM {layer.DisplayName} {prop} {oldV:0.000}->{newV:0.000} by {bnr()}");
+            LogPreview($"layer-trace VM {layer.DisplayName} {prop} {oldV:0.000}->{newV:0.000} by {TraceCallers()}");
         };
         MediaLibraryItem.NormTrace = (item, prop, oldV, newV) =>
         {
             if (Math.Abs(newV - oldV) < 0.02) return;
             if (_liveLayerDragActive) return;
-            LogPreview($"layer-trace ITEM {item.DisplayName} {prop} {oldV:0.000}->{newV:0.000} by {bnr()}");
+            LogPreview($"layer-trace ITEM {item.DisplayName} {prop} {oldV:0.000}->{newV:0.000} by {TraceCallers()}");
         };
         LogPreview("layer-trace installed");
     }

@@ -65,15 +65,15 @@ public partial class ShellViewModel
         RunChartBars = d.Metrics.Where(m => m.CommentsPerMin > 0).Select(m => new ChartPoint(m.T, m.CommentsPerMin!.Value)).ToList();
 
         var markers = new List<ChartMarker>();
-        string? lastPos = null;
+        string? lastProductName = null;
         foreach (var e in d.Events)
         {
             // A product marker is added only when the product changes, so replaying clips of the
-            // same product adds nothing. Clips with no product leave lastPos as it was.
-            if (e.Type == "clip" && e.ProductName is { } pn && pn != lastPos)
+            // same product adds nothing. Clips with no product leave lastProductName as it was.
+            if (e.Type == "clip" && e.ProductName is { } pn && pn != lastProductName)
             {
                 markers.Add(new ChartMarker(e.T, "product", "Chuyển sang " + pn + " (" + e.Clip + ")"));
-                lastPos = pn;
+                lastProductName = pn;
             }
             else if (e.Type == "reply" && e.Mode != "held")
             {

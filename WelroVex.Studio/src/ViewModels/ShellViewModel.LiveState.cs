@@ -245,7 +245,7 @@ public partial class ShellViewModel
     /// Who wrote a traced value: the nearest callers outside the trace delegate, innermost first,
     /// e.g. "OnDrag<ApplyNorms<Push".
     /// </summary>
-    private static string bnr()
+    private static string TraceCallers()
     {
         var names = new StackTrace(2, false).GetFrames()
             .Select(f => f.GetMethod())
