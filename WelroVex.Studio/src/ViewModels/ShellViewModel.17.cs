@@ -488,14 +488,13 @@ public sealed partial class ShellViewModel
                 }
                 else
                 {
-                    var wasHiddenByRule = wasHidden;
                     _ruleHiddenKeys.Remove(layer.Key);
                     // The rule mark is removed either way, but the layer is shown on air only if
                     // it is locally visible.
                     if (layer.Visible)
                     {
                         await _broadcast.SetVisibleAsync(HostIdOf(layer), true).ConfigureAwait(true);
-                        if (wasHiddenByRule) TriggerEnterIfAnimated(layer); // rule hiện lại ⇒ đợt vào nếu đã cài
+                        if (wasHidden) TriggerEnterIfAnimated(layer); // rule hiện lại ⇒ đợt vào nếu đã cài
                     }
                 }
             }

@@ -52,8 +52,7 @@ public partial class ShellViewModel : ObservableObject
             }
 
             // A missing viewer average counts as 0.
-            double? avgViewers = h.AvgViewers;
-            return avgViewers.GetValueOrDefault();
+            return h.AvgViewers.GetValueOrDefault();
         }
     }
 
@@ -302,8 +301,7 @@ public partial class ShellViewModel : ObservableObject
                     this.persistAction = this.PersistIfCurrent;
                 }
 
-                Action persist = this.persistAction;
-                await dispatcher.InvokeAsync(persist);
+                await dispatcher.InvokeAsync(this.persistAction);
             }
             catch
             {
