@@ -15,8 +15,6 @@ using SysIO = System.IO;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MediaDuration = System.TimeSpan;
-using ColorsPrimitives = System.Windows.Media.Colors;
 
 namespace WelroVex.Studio.ViewModels;
 

@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using MessageBox = System.Windows.MessageBox;
-using MediaOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using WelroVex.Studio.Domain.Library;
 using WelroVex.Studio.Infrastructure;
 using WelroVex.Studio.Infrastructure.Broadcast;
