@@ -46,18 +46,18 @@ public partial class ShellViewModel : ObservableObject
             yield return "Trả lời bằng giọng: " + voiceReplyMode;
         }
         List<string> enabled = new List<string>();
-        bool? flag = ReadBool("autoSwitchClip", ref settings);
-        if (flag.GetValueOrDefault())
+        bool? isOn = ReadBool("autoSwitchClip", ref settings);
+        if (isOn.GetValueOrDefault())
         {
             enabled.Add("tự chuyển clip");
         }
-        flag = ReadBool("insertVoiceNextClip", ref settings);
-        if (flag.GetValueOrDefault())
+        isOn = ReadBool("insertVoiceNextClip", ref settings);
+        if (isOn.GetValueOrDefault())
         {
             enabled.Add("chèn câu thoại vào clip");
         }
-        flag = ReadBool("assistantReply", ref settings);
-        if (flag.GetValueOrDefault())
+        isOn = ReadBool("assistantReply", ref settings);
+        if (isOn.GetValueOrDefault())
         {
             enabled.Add("trợ lý trả lời");
         }
