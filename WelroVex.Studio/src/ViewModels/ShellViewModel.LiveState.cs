@@ -22,7 +22,7 @@ namespace WelroVex.Studio.ViewModels;
 /// </summary>
 public partial class ShellViewModel
 {
-    // ---- Go-live policy (SVM.4) ----
+    // ---- Go-live policy (ShellViewModel.BroadcastMode) ----
 
     /// <summary>Region whose platform policies are fetched, cached and attested.</summary>
     private const string PolicyRegion = "VN";
@@ -41,7 +41,7 @@ public partial class ShellViewModel
     private bool _liveAiVoiceAllowed = true;
     private bool _normalizingDestination;
 
-    // ---- Live run recording (SVM.35) ----
+    // ---- Live run recording (ShellViewModel.LibraryLiveScripts) ----
 
     /// <summary>How often a metric snapshot is taken while a run records; every fifth tick uploads.</summary>
     private static readonly TimeSpan RunSampleInterval = TimeSpan.FromSeconds(10);
@@ -55,7 +55,7 @@ public partial class ShellViewModel
     private int _runLastCredits;
     private bool _pendingRunsFlushed;
 
-    // ---- Comment feed (SVM.Comments.partial, SVM.11, SVM.53) ----
+    // ---- Comment feed (ShellViewModel.CommentPipeline, ShellViewModel.LiveChat, ShellViewModel.StressDiagnostics) ----
 
     private readonly ConcurrentQueue<CommentReplyPlan> _pendingCommentPlans = new();
     private int _commentFlushScheduled;
@@ -74,7 +74,7 @@ public partial class ShellViewModel
 
     private static string LiveChatLogPath { get; } = Path.Combine(LocalDir("logs"), "live-chat.log");
 
-    // ---- Host AI replies (SVM.26, SVM.HostV2, SVM.34, SVM.42) ----
+    // ---- Host AI replies (ShellViewModel.HostReplies, ShellViewModel.HostV2, ShellViewModel.LiveControl, ShellViewModel.ReplyCycle) ----
 
     /// <summary>One author gets at most one AI reply in this span.</summary>
     private static readonly TimeSpan HostAuthorCooldown = TimeSpan.FromSeconds(30);
@@ -92,7 +92,7 @@ public partial class ShellViewModel
     private bool _lastReplyAssistant;
     private bool _replyDucked;
 
-    // ---- Role cycle (SVM.42) ----
+    // ---- Role cycle (ShellViewModel.ReplyCycle) ----
 
     private CycleStep? _cycleOnAir;
     private CycleStep? _cycleTopic;
@@ -100,7 +100,7 @@ public partial class ShellViewModel
     private VoiceLine? _cycleAssistant;
     private Guid? _cycleJumpTarget;
 
-    // ---- Live control modal, live output, playlist tab (SVM.34) ----
+    // ---- Live control modal, live output, playlist tab (ShellViewModel.LiveControl) ----
 
     private bool _loadingLiveControl;
     private bool _applyingLiveControl;
@@ -144,17 +144,17 @@ public partial class ShellViewModel
         new("50", "50%"),
     ];
 
-    // ---- Studio layout tiers (SVM.35, SVM.72; written by StudioWorkspace) ----
+    // ---- Studio layout tiers (ShellViewModel.LibraryLiveScripts, ShellViewModel.LiveControlFields; written by StudioWorkspace) ----
 
     private const string LiveLayoutWide = "wide";
     private const string LiveLayoutMedium = "medium";
 
-    // ---- Script (SVM.11, SVM.Comments.partial) ----
+    // ---- Script (ShellViewModel.LiveChat, ShellViewModel.CommentPipeline) ----
 
     /// <summary>The Mode B script; LoadScript replaces it with the stored one at start.</summary>
     private ScriptDocument _script = ScriptDocument.CreateDefault();
 
-    // ---- Scene (SVM.11, SVM.12) ----
+    // ---- Scene (ShellViewModel.LiveChat, ShellViewModel.AvatarBinding) ----
 
     private int _chromaApplyScheduled;
 
@@ -235,7 +235,7 @@ public partial class ShellViewModel
         public const string LayoutTierFull = LiveLayoutWide;
     }
 
-    // ---- Diagnostics (SVM.53) ----
+    // ---- Diagnostics (ShellViewModel.StressDiagnostics) ----
 
     /// <summary>WELROVEX_STRESS picks one stress run (drag, resize or order) for the session.</summary>
     private static readonly string? StressMode = Environment.GetEnvironmentVariable("WELROVEX_STRESS");
@@ -255,7 +255,7 @@ public partial class ShellViewModel
         return string.Join("<", names);
     }
 
-    // ---- Sidebar / AI Studio labels (SVM.66): start values until RefreshStrings fills them ----
+    // ---- Sidebar / AI Studio labels (ShellViewModel.HomeSidebarFields): start values until RefreshStrings fills them ----
 
     private const string PlanTagLiteral = "Gói của bạn";
     private const string UsageCreditLabel = "Mức dùng";
@@ -277,7 +277,7 @@ public partial class ShellViewModel
     private const string WatchLive3DLabel = "Mẫu live";
     private const string WatchLive2DLabel = "Avatar";
 
-    // ---- Settings (SVM.51) ----
+    // ---- Settings (ShellViewModel.SettingsIntegrations) ----
 
     /// <summary>Texts of the local TTS check in Settings.</summary>
     private static class LocalTtsStatusCatalog
@@ -292,7 +292,7 @@ public partial class ShellViewModel
     /// <summary>Plays the Settings voice preview; made on first use and reused.</summary>
     private System.Windows.Media.MediaPlayer? _voicePreviewPlayer;
 
-    // ---- Analytics (SVM.32) ----
+    // ---- Analytics (ShellViewModel.RunActions) ----
 
     /// <summary>Line colours of compared runs, in column order.</summary>
     private static readonly string[] CompareBrushes =
@@ -324,7 +324,7 @@ public partial class ShellViewModel
     private void OnShopeeSessionLost(string code) =>
         RunOnUi(() => _ = HandleShopeeRemoteEndAsync("comments:" + code));
 
-    // ---- Library (SVM.Comments.partial) ----
+    // ---- Library (ShellViewModel.CommentPipeline) ----
 
     /// <summary>
     /// Runs on a pool thread after the library loads: makes the missing thumbnail files, then

@@ -28,14 +28,14 @@ public partial class ShellViewModel
         new("idle", "Chờ"),
     ];
 
-    // ── Reply bank (ShellViewModel.41) ─────────────────────────────────────
+    // ── Reply bank (ShellViewModel.ReplyBank) ─────────────────────────────────────
     private static readonly JsonSerializerOptions BankJson = new(JsonSerializerDefaults.Web);
     private Dictionary<string, BankEntry>? _replyBank;
     private string? _replyBankWorkspace;
     private readonly Dictionary<string, int> _replyBankTurn = new();
     private int _replyBankPrewarmGen;
 
-    // ── Session clip routing (ShellViewModel.41 / .54 / .48 / .93) ──────────
+    // ── Session clip routing (ShellViewModel.ReplyBank / ShellViewModel.VoiceHost / ShellViewModel.SessionPlaylist / ShellViewModel.CommentClipRouting) ──────────
     private HashSet<string> _sequenceOnlyPaths = new(StringComparer.OrdinalIgnoreCase);
     private HashSet<string> _idleClipPaths = new(StringComparer.OrdinalIgnoreCase);
     private HashSet<string> _silentClipPaths = new(StringComparer.OrdinalIgnoreCase);
