@@ -178,6 +178,8 @@ public partial class ShellViewModel : ObservableObject
         }
 
         var now = DateTime.UtcNow;
+        // Only automatic replies the seller doesn't read count against the hourly cap.
+        var hourlyCapped = _sessionReplyMode == AutoReplyMode && !sellerReads;
         if (!isTest)
         {
             // Per-author cooldown; test comments bypass this and both rate windows.
@@ -197,7 +199,7 @@ public partial class ShellViewModel : ObservableObject
                 return;
             }
 
-            if (_sessionReplyMode == AutoReplyMode && !sellerReads)
+            if (hourlyCapped)
             {
                 while (_hostAutoReplyHour.Count > 0 && now - _hostAutoReplyHour.Peek() > TimeSpan.FromHours(1))
                 {
@@ -228,7 +230,7 @@ public partial class ShellViewModel : ObservableObject
         // in-flight slot is won, so rejected comments don't use them up.
         _hostAuthorCooldown[author] = now;
         _hostReplyTimes.Enqueue(now);
-        if (!isTest && _sessionReplyMode == AutoReplyMode && !sellerReads)
+        if (!isTest && hourlyCapped)
         {
             _hostAutoReplyHour.Enqueue(now);
         }

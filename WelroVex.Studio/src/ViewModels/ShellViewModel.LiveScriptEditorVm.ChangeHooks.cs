@@ -81,9 +81,7 @@ public partial class ShellViewModel : ObservableObject
             // Counts lines that already carry an AI voice with a different code, compared as
             // ApplyVoice does (blank is the default host voice, case ignored). Lines without an
             // AI voice never count, so an empty script applies the new voice at once.
-            var conflicting = AllLines.Count(l => l.HasAiVoice && !string.Equals(
-                string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode,
-                newValue.Code, StringComparison.OrdinalIgnoreCase));
+            var conflicting = AllLines.Count(l => l.HasAiVoice && !UsesVoice(l, newValue.Code));
             if (conflicting == 0)
             {
                 ApplyVoice(newValue);

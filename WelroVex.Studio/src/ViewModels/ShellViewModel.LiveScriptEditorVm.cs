@@ -271,9 +271,7 @@ public partial class ShellViewModel
         private void ApplyVoice(ApiAiVoice value)
         {
             var voiced = 0;
-            foreach (var line in AllLines.Where(l => l.IsAi && !string.Equals(
-                         string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode,
-                         value.Code, StringComparison.OrdinalIgnoreCase)))
+            foreach (var line in AllLines.Where(l => l.IsAi && !UsesVoice(l, value.Code)))
             {
                 line.VoiceCode = value.Code;
                 line.VoiceName = value.Name;
@@ -495,10 +493,13 @@ public partial class ShellViewModel
             var voice = Voice;
             return voice is null
                 ? []
-                : AllLines.Where(l => l.IsAi && !string.IsNullOrWhiteSpace(l.Text) && !string.Equals(
-                    string.IsNullOrWhiteSpace(l.VoiceCode) ? DefaultHostVoice : l.VoiceCode,
-                    voice.Code, StringComparison.OrdinalIgnoreCase)).ToList();
+                : AllLines.Where(l => l.IsAi && !string.IsNullOrWhiteSpace(l.Text) && !UsesVoice(l, voice.Code)).ToList();
         }
+
+        /// <summary>A blank VoiceCode counts as DefaultHostVoice, and codes compare ignoring case.</summary>
+        private static bool UsesVoice(AvatarScriptLineVm line, string code) => string.Equals(
+            string.IsNullOrWhiteSpace(line.VoiceCode) ? DefaultHostVoice : line.VoiceCode,
+            code, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// HasVoiceMismatch and UnifyVoicesLabel each rescan all lines on every read.
