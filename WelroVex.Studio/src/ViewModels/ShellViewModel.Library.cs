@@ -16,6 +16,9 @@ namespace WelroVex.Studio.ViewModels;
 public partial class ShellViewModel : ObservableObject
 {
     private const long MaxAvatarVideoBytes = 300L * 1024 * 1024;
+    // Bumped by every form reset, so a detail load that another open has replaced stops after
+    // its next await.
+    private int _createAvatarFormGeneration;
 
     /// <summary>
     /// Mở chi tiết avatar từ library: nạp form, poster và các clip video.
@@ -34,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         }
 
         ResetCreateAvatarForm(detailMode: !editMode);
+        var generation = _createAvatarFormGeneration;
         // Non-private avatars are catalog avatars.
         SetCreateAvatarTarget(isCatalog: !card.IsPrivate);
         CanEditClipTranscript = card.CanManage;
@@ -65,6 +69,7 @@ public partial class ShellViewModel : ObservableObject
             }
 
             var detail = await _remoteLibrary.GetAiAvatarAsync(card.Id).ConfigureAwait(true);
+            if (generation != _createAvatarFormGeneration) return;
             if (detail is null)
             {
                 CreateAvatarStatus = "Không tải được chi tiết avatar.";
@@ -102,6 +107,7 @@ public partial class ShellViewModel : ObservableObject
                                             ?? detail.PosterContentPath;
                     var posterPath = await TryDownloadCatalogAssetAsync(posterFetchKey, ".jpg")
                         .ConfigureAwait(true);
+                    if (generation != _createAvatarFormGeneration) return;
                     if (!string.IsNullOrWhiteSpace(posterPath))
                     {
                         CreateAvatarPosterPath = posterPath;
@@ -123,6 +129,7 @@ public partial class ShellViewModel : ObservableObject
             if (clips.Count == 0)
             {
                 await BuildAvatarProductGroupsAsync().ConfigureAwait(true);
+                if (generation != _createAvatarFormGeneration) return;
                 CreateAvatarStatus = "Avatar chưa có video.";
                 NotifyCreateAvatarMediaUi();
                 return;
@@ -133,6 +140,7 @@ public partial class ShellViewModel : ObservableObject
             // clips[i]. A failed download yields null and is skipped below.
             var paths = await Task.WhenAll(clips.Select(c =>
                 TryDownloadCatalogAssetAsync(c.AssetId, ".mp4"))).ConfigureAwait(true);
+            if (generation != _createAvatarFormGeneration) return;
             int loaded = 0;
             var pendingProbe = new List<CreateAvatarMediaItemVm>();
             for (var i = 0; i < clips.Count; i++)
@@ -206,6 +214,7 @@ public partial class ShellViewModel : ObservableObject
             }
 
             await BuildAvatarProductGroupsAsync().ConfigureAwait(true);
+            if (generation != _createAvatarFormGeneration) return;
             NotifyAvatarEditUi();
             CreateAvatarStatus = loaded == 0 ? "Không tải được video." : $"Đã tải {loaded} video · chọn video để xem và chỉnh thông tin.";
             NotifyCreateAvatarMediaUi();
@@ -213,15 +222,19 @@ public partial class ShellViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            CreateAvatarStatus = "Lỗi: " + ex.Message;
+            if (generation == _createAvatarFormGeneration) CreateAvatarStatus = "Lỗi: " + ex.Message;
         }
         finally
         {
             // This runs on every exit, including the early returns for an unconfigured API,
-            // missing detail or no clips. The loading overlay is always cleared.
-            IsCreateAvatarContentLoading = false;
-            CreateAvatarBusy = false;
-            CreateAvatarBusyIndeterminate = true;
+            // missing detail or no clips. The loading overlay is cleared unless a newer load
+            // owns it.
+            if (generation == _createAvatarFormGeneration)
+            {
+                IsCreateAvatarContentLoading = false;
+                CreateAvatarBusy = false;
+                CreateAvatarBusyIndeterminate = true;
+            }
         }
     }
 
@@ -262,6 +275,7 @@ public partial class ShellViewModel : ObservableObject
 
     private void ResetCreateAvatarForm(bool detailMode)
     {
+        _createAvatarFormGeneration++;
         _bindCreatedAvatarToSession = false;
         CreateAvatarMode = "video";
         ResetAvatarProductGroups();

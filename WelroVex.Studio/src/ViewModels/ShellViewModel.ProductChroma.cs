@@ -503,7 +503,7 @@ public partial class ShellViewModel : ObservableObject
     private async Task ApplyClipBindingsToModalAsync(string avatarId)
     {
         var bindings = await _remoteLibrary.ListAvatarClipBindingsAsync(avatarId);
-        foreach (var item in CreateAvatarMediaItems.Where(i => i.HasClip))
+        foreach (var item in CreateAvatarMediaItems.Where(i => i.HasClip && i.AvatarId == avatarId))
             item.ApplyBinding(bindings.FirstOrDefault(b => string.Equals(b.ClipId, item.ClipId, StringComparison.Ordinal)));
     }
 
